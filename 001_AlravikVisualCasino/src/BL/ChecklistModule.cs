@@ -1,0 +1,11 @@
+namespace Alravik.VisualCasino.BL
+{
+    /// <summary>
+    /// The values are implicit. CustomForm is 0 and is therefore the default.
+    /// </summary>
+    public enum ChecklistModule
+    {
+        CustomForm,
+        IRChecklist
+    }
+}

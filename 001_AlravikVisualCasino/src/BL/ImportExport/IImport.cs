@@ -1,0 +1,16 @@
+using Renronia.Data;
+using Alravik.GalnoBex.Threading;
+
+namespace Alravik.VisualCasino.BL.ImportExport
+{
+    /// <summary>
+    /// Copies data from the source connections into the destination connections, reporting through
+    /// reporter.
+    /// </summary>
+    internal interface IImport
+    {
+        void Import(IDbConnectionFactory sourceFactory
+            , IDbConnectionFactory destFactory
+            , ThreadReporter reporter);
+    }
+}

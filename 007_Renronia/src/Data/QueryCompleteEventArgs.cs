@@ -1,0 +1,9 @@
+using System;
+
+namespace Renronia.Data
+{
+	public class QueryCompleteEventArgs : EventArgs    
+	{
+		public QueryCompleteEventArgs() { }
+	}
+}
