@@ -4,7 +4,6 @@ using System.Text;
 using System.Data.Common;
 using System.IO;
 using Renronia.Data;
-using GalnoBex.Domain;
 using GalnoBex.Data;
 
 namespace Alravik.VisualCasino

@@ -33,7 +33,7 @@ namespace Alravik.ProgenyFRestfull
             list.Add(match);
         }
 
-        public List<IFaceGalleryMatch> list = new List<IFaceGalleryMatch>();
+        public List<ProgenyFaceGalleryMatch> list = new List<ProgenyFaceGalleryMatch>();
     }
 
     public class ProgenyFaceGalleryMatch : IFaceGalleryMatch

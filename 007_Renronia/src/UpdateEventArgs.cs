@@ -72,7 +72,7 @@ namespace Renronia
 		/// <param name="statusDisplay"></param>
 		/// <param name="updateStatus"></param>
 		/// <param name="tag"></param>
-		public UpdateEventArgs(int progress, int total, string statusDisplay, UpdateStatus updateStatus, object tag)
+		public UpdateEventArgs(int progress, int total, string statusDisplay, UpdateStatus updateStatus, object tag = null)
 		{
 			this.progress = progress;
 			this.total = total;

@@ -94,7 +94,7 @@ namespace Alravik.VisualCasino.BL
 		// GetPropertiesSelectFrom
 		//
 		//---------------------------------------------------------------------------------------
-		public static string GetPropertiesSelectFrom(int? maxResults)
+		public static string GetPropertiesSelectFrom(int? maxResults = null)
 		{
 			return GetPropertiesSelect(maxResults) + "\n" + GetPropertiesFrom();
 		}

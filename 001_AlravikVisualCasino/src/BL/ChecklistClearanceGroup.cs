@@ -9,7 +9,6 @@ using System.Security.Cryptography;
 using System.Net.Mail;
 using System.Web;
 
-using Alravik.VisualCasino.DAL;
 
 namespace Alravik.VisualCasino.BL
 {

@@ -8,7 +8,6 @@ using System.Net.Mail;
 using Renronia;
 using Renronia.Data;
 
-using Alravik.VisualCasino.DAL;
 
 namespace Alravik.VisualCasino.BL
 {

@@ -1,8 +1,7 @@
 using System.Data.Common;
 using System.Windows.Forms;
 using Renronia;
-using Renronia.Toolkit;
-using Renronia.Reports;
+using static Renronia.Toolkit;
 using Renronia.Data;
 using GalnoBex.Data;
 

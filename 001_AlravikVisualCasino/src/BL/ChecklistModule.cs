@@ -6,6 +6,7 @@ namespace Alravik.VisualCasino.BL
     public enum ChecklistModule
     {
         CustomForm,
-        IRChecklist
+        IRChecklist,
+        ComplianceAVS
     }
 }

@@ -46,7 +46,9 @@ namespace Alravik.VisualCasino.BL
 			get
 			{
 				// The upper bound is exclusive, so the number always has four digits.
-				int radomNumber = RandomNumberGenerator.GetInt32(1000, 10000); //min 1000 max 9999
+				byte[] randomBytes = new byte[4];
+				using (var rng = RandomNumberGenerator.Create()) rng.GetBytes(randomBytes);
+				int radomNumber = 1000 + (int)(BitConverter.ToUInt32(randomBytes, 0) % 9000); //min 1000 max 9999
 
 				string customer = CustomerCode;
 				string appVersion = FileVersionInfo.GetVersionInfo(Shim.Application.ExecutablePath).FileVersion;

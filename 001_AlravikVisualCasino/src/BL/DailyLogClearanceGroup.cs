@@ -1,5 +1,4 @@
 using Renronia.Data;
-using Renronia.DynamicSQL;
 using System;
 using System.Collections.Generic;
 using System.Data;

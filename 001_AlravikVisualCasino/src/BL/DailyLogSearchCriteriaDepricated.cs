@@ -51,7 +51,7 @@ namespace Alravik.VisualCasino.BL
                 string whereClause = "";
 
                 // Keyword
-                if (!Alravik.GalnoBex.Utils.StringHelper.IsNullOrEmptyTrimmed(Keyword))
+                if (!GalnoBex.Utils.StringHelper.IsNullOrEmptyTrimmed(Keyword))
                 {
                     string temp = "";
 
@@ -131,7 +131,7 @@ namespace Alravik.VisualCasino.BL
                 }
 
                 // DailyLogNumber
-                if (!Alravik.GalnoBex.Utils.StringHelper.IsNullOrEmptyTrimmed(DailyLogNumber))
+                if (!GalnoBex.Utils.StringHelper.IsNullOrEmptyTrimmed(DailyLogNumber))
                 {
                     whereClause = Renronia.Toolkit.AddToken(whereClause, "DailyLogs.DailyLogNumber LIKE " + Renronia.Toolkit.QuotedStr("%" + DailyLogNumber.Replace(" ", "%") + "%"), " AND\n");
                 }

@@ -117,7 +117,7 @@ namespace Alravik.VisualCasino.BL
         /// <summary>
         /// Contains the properties that must be included in select statement with properties and any joins.
         /// </summary>
-        public static string GetPropertiesSelectFrom(int? maxResults)
+        public static string GetPropertiesSelectFrom(int? maxResults = null)
         {
             return GetPropertiesSelect(maxResults) + "\n" + GetPropertiesFrom();
         }

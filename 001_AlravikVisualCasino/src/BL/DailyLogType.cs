@@ -102,7 +102,7 @@ namespace Alravik.VisualCasino.BL
             }
         }
 
-        public static string GetPropertiesSelectFrom(int? maxResults)
+        public static string GetPropertiesSelectFrom(int? maxResults = null)
         {
             return GetPropertiesSelect(maxResults)
                 + "\n" + GetPropertiesFrom();

@@ -152,24 +152,24 @@ namespace Alravik.VisualCasino.BL
             set { controlDbFactory = value; }
         }
 
-        private static Alravik.GalnoBex.Data.IDatabaseConnectionFactory controlDatabaseFactory = new ControlDatabaseFactory();
+        private static GalnoBex.Data.IDatabaseConnectionFactory controlDatabaseFactory = new ControlDatabaseFactory();
 
-        public static Alravik.GalnoBex.Data.IDatabaseConnectionFactory ControlDatabaseFactory
+        public static GalnoBex.Data.IDatabaseConnectionFactory ControlDatabaseFactory
         {
             get { return controlDatabaseFactory; }
             set { controlDatabaseFactory = value; }
         }
 
-        private static Alravik.GalnoBex.Data.IDatabaseConnectionFactory databaseFactory = new DatabaseFactory();
+        private static GalnoBex.Data.IDatabaseConnectionFactory databaseFactory = new DatabaseFactory();
 
-        public static Alravik.GalnoBex.Data.IDatabaseConnectionFactory DatabaseFactory
+        public static GalnoBex.Data.IDatabaseConnectionFactory DatabaseFactory
         {
             get { return databaseFactory; }
             set { databaseFactory = value; }
         }
     }
 
-    class ControlDatabaseFactory : Alravik.GalnoBex.Data.IDatabaseConnectionFactory
+    class ControlDatabaseFactory : GalnoBex.Data.IDatabaseConnectionFactory
     {
 
         public System.Data.Common.DbConnection CreateConnection()
@@ -190,7 +190,7 @@ namespace Alravik.VisualCasino.BL
 
     }
 
-    class DatabaseFactory : Alravik.GalnoBex.Data.IDatabaseConnectionFactory
+    class DatabaseFactory : GalnoBex.Data.IDatabaseConnectionFactory
     {
 
         public System.Data.Common.DbConnection CreateConnection()

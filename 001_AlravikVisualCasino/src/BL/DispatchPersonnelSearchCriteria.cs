@@ -1,7 +1,6 @@
 using GalnoBex.Controls;
 using GalnoBex.Data;
 using GalnoBex.Json;
-using GalnoBex.Mapping;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

@@ -3,8 +3,6 @@ using Renronia.Data;
 using GalnoBex.Controls;
 using GalnoBex.Data;
 using GalnoBex.Json;
-using GalnoBex.Json.PublicClasses;
-using GalnoBex.Mapping;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

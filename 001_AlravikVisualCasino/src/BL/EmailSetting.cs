@@ -45,7 +45,7 @@ namespace Alravik.VisualCasino.BL {
                         msg.To.Add(toAddress);
                     }
                     foreach (string attachmentFileName in attachmentFileNames) {
-                        msg.Attachments.Add(new Attachment(attachmentFileName));
+                        msg.Attachments.Add(new System.Net.Mail.Attachment(attachmentFileName));
                     }
                     msg.Subject = subject;
                     msg.IsBodyHtml = true;
@@ -102,7 +102,7 @@ namespace Alravik.VisualCasino.BL {
         public static string GetSMTPServer(DbConnection connection, DbTransaction trans) {
             string smtpServer = "";
 
-            SystemConfiguration.ReadValue(connection, trans, SMTP_Name, ref smtpServer);
+            SystemConfiguration.ReadValue(connection, trans, SMTP_Name, out smtpServer);
 
             return smtpServer;
         }
@@ -118,7 +118,7 @@ namespace Alravik.VisualCasino.BL {
         public static int GetSMTPPort(DbConnection connection, DbTransaction trans) {
             string smtpPort = "";
 
-            SystemConfiguration.ReadValue(connection, trans, SMTP_Port, ref smtpPort);
+            SystemConfiguration.ReadValue(connection, trans, SMTP_Port, out smtpPort);
 
             try {
                 return Int32.Parse(smtpPort);
@@ -139,7 +139,7 @@ namespace Alravik.VisualCasino.BL {
         public static bool GetSMTPUseAuthenticate(DbConnection connection, DbTransaction trans) {
             string smtpAuth = "";
 
-            SystemConfiguration.ReadValue(connection, trans, SMTP_Auth, ref smtpAuth);
+            SystemConfiguration.ReadValue(connection, trans, SMTP_Auth, out smtpAuth);
 
             try {
                 return Boolean.Parse(smtpAuth);
@@ -160,7 +160,7 @@ namespace Alravik.VisualCasino.BL {
         public static bool GetSMTPSSL(DbConnection connection, DbTransaction trans) {
             string smtpAuth = "";
 
-            SystemConfiguration.ReadValue(connection, trans, SMTP_SSL, ref smtpAuth);
+            SystemConfiguration.ReadValue(connection, trans, SMTP_SSL, out smtpAuth);
 
             try {
                 return Boolean.Parse(smtpAuth);
@@ -177,7 +177,7 @@ namespace Alravik.VisualCasino.BL {
         public static string GetSMTPUsername(DbConnection connection, DbTransaction trans) {
             string smtpUsername = "";
 
-            SystemConfiguration.ReadValue(connection, trans, SMTP_Username, ref smtpUsername);
+            SystemConfiguration.ReadValue(connection, trans, SMTP_Username, out smtpUsername);
 
             return smtpUsername;
         }
@@ -189,7 +189,7 @@ namespace Alravik.VisualCasino.BL {
         public static string GetSMTPPassword(DbConnection connection, DbTransaction trans) {
             string smtpPassword = "";
 
-            SystemConfiguration.ReadValue(connection, trans, SMTP_Password, ref smtpPassword);
+            SystemConfiguration.ReadValue(connection, trans, SMTP_Password, out smtpPassword);
 
             return smtpPassword;
         }
@@ -201,7 +201,7 @@ namespace Alravik.VisualCasino.BL {
         public static string GetDefaultFrom(DbConnection connection, DbTransaction trans) {
             string defaultFrom = "";
 
-            SystemConfiguration.ReadValue(connection, trans, From_Name, ref defaultFrom);
+            SystemConfiguration.ReadValue(connection, trans, From_Name, out defaultFrom);
 
             return defaultFrom;
         }
@@ -213,7 +213,7 @@ namespace Alravik.VisualCasino.BL {
         public static string GetDefaultFromDisplay(DbConnection connection, DbTransaction trans) {
             string defaultFromDisplay = "";
 
-            SystemConfiguration.ReadValue(connection, trans, FromDisplay_Name, ref defaultFromDisplay);
+            SystemConfiguration.ReadValue(connection, trans, FromDisplay_Name, out defaultFromDisplay);
 
             return defaultFromDisplay;
         }
@@ -228,7 +228,7 @@ namespace Alravik.VisualCasino.BL {
         public static string GetMobileUrl(DbConnection connection, DbTransaction trans) {
             string mobileUrl = "";
 
-            SystemConfiguration.ReadValue(connection, trans, Mobile_Url, ref mobileUrl);
+            SystemConfiguration.ReadValue(connection, trans, Mobile_Url, out mobileUrl);
 
             return mobileUrl;
         }

@@ -6,6 +6,7 @@ using System.Windows.Forms;
 
 using Alravik.VisualCasino.ManagedFR;
 using Alravik.VisualCasino.SourceFoundationSDK8_4;
+using Gallery = Alravik.VisualCasino.ManagedFR.Gallery;
 using Renronia.Data;
 
 

@@ -9,7 +9,6 @@ using GalnoBex.Win32;
 using IO = GalnoBex.IO.PathHelper;
 using Alravik.VisualCasino.BL.Reporting;
 using Renronia.Data;
-using Database2 = Renronia.Data.Database;
 using GalnoBex.Threading;
 
 namespace Alravik.VisualCasino.BL;
@@ -205,7 +204,7 @@ public class HtmlReporterEx
         try
         {
             //Convert html to PDF
-            GalnoBex.Utils.wkhtmltopdfHelper.Run(htmlFileName, fullFileName, isLandscape, threadReporter);
+            wkhtmltopdfHelper.Run(htmlFileName, fullFileName, isLandscape, threadReporter);
 
             if (openPDF)
             {
@@ -237,7 +236,7 @@ public class HtmlReporterEx
             File.WriteAllText(htmlFileName, htmlToPrint);
 
             //Convert html to PDF
-            GalnoBex.Utils.wkhtmltopdfHelper.Run(htmlFileName, fullFileName, isLandscape, threadReporter);
+            wkhtmltopdfHelper.Run(htmlFileName, fullFileName, isLandscape, threadReporter);
 
             if (openPDF)
             {

@@ -1,6 +1,5 @@
 using Renronia;
 using Renronia.Data;
-using Alravik.CasinoSurveillance.BL;
 using System;
 using System.Collections.Generic;
 using System.Data.Common;
@@ -278,7 +277,7 @@ namespace Alravik.VisualCasino.BL
 
       string sqlCommand = @"DELETE FROM IncidentPersonNotifies
                 WHERE IncidentPersonNotifies.IncidentPersonGUID = " + IncidentPersonGUID.GuidToQuotedStr();
-      ADOHelper.ExecuteNonQuery(con, tx, sqlCommand);
+      ADOHelper.ExecuteNonQuery(con, tx, sqlCommand, -1);
 
     }
     /// <summary>

@@ -8,8 +8,6 @@ using System.Windows.Forms;
 using GalnoBex.Controls;
 using GalnoBex.Data;
 
-using Alravik.VisualCasino.Forms;
-using GalnoBex.SecuritySystem;
 
 namespace Alravik.VisualCasino.BL
 {
@@ -97,7 +95,7 @@ namespace Alravik.VisualCasino.BL
             values.AddFieldValue("IsActive", IsActive);
         }
 
-        public static string GetPropertiesSelectFrom(int? maxResults)
+        public static string GetPropertiesSelectFrom(int? maxResults = null)
         {
             string s = GetPropertiesSelect(maxResults);
             s += "\n" + GetPropertiesFrom();

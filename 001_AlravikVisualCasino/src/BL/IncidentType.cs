@@ -74,7 +74,7 @@ namespace Alravik.VisualCasino.BL
             return CanDelete(connection, transaction, RecordID, out noDeleteReason);
         }
 
-        public static string GetPropertiesSelectFrom(Nullable<int> maxResults)
+        public static string GetPropertiesSelectFrom(Nullable<int> maxResults = null)
         {
             return GetPropertiesSelect(maxResults) + "\n" + GetPropertiesFrom();
         }

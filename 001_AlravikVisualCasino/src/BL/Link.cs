@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Data.Common;
-using Alravik.VisualCasino.Common;
 using GalnoBex.Data;
 
 namespace Alravik.VisualCasino.BL

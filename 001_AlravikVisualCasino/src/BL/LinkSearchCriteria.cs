@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Data.Common;
-using Alravik.VisualCasino.Common;
 
 namespace Alravik.VisualCasino.BL
 {

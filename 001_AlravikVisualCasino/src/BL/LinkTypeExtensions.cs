@@ -1,7 +1,6 @@
 using Renronia;
 using GalnoBex.Data;
 using System.Data.Common;
-using Alravik.DataConnect;
 
 namespace Alravik.VisualCasino.BL
 {

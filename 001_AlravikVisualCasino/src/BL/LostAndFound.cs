@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data.Common;
 using Renronia.Data;
-using Alravik.VisualCasino.Common;
 using GalnoBex.Data;
 
 namespace Alravik.VisualCasino.BL

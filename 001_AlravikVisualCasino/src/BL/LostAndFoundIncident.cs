@@ -1,7 +1,6 @@
 using System;
 using System.Data.Common;
 using Renronia.Data;
-using Alravik.VisualCasino.Common;
 
 namespace Alravik.VisualCasino.BL
 {

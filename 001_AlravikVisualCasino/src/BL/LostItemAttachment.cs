@@ -4,7 +4,6 @@ using Renronia.Data;
 using System.Data.Common;
 using GalnoBex.Data;
 using GalnoBex.Utils;
-using GalnoBex;
 
 namespace Alravik.VisualCasino.BL
 {

@@ -19,7 +19,7 @@ namespace Alravik.VisualCasino.BL
     /// Searches go through IndexOf in fixed windows rather than turning the whole builder into one
     /// string.
     /// </summary>
-    public class MhtHelper
+    public static class MhtHelper
     {
         public const string crcHeader = "CRC";
         public const string contentTypeHeader = "Content-Type";
@@ -237,7 +237,7 @@ namespace Alravik.VisualCasino.BL
         /// consumers that filter on Content-Type pass over them. No boundary header gives an empty
         /// list. A boundary with no closing quote throws.
         /// </summary>
-        public static List<StringBuilder> ToSections(StringBuilder mhtString)
+        public static List<StringBuilder> ToSections(this StringBuilder mhtString)
         {
             List<StringBuilder> sections = new List<StringBuilder>();
             string boundary = "";
@@ -556,7 +556,7 @@ namespace Alravik.VisualCasino.BL
 
             return imageList;
         }
-        public static List<Image> GetImageList(List<StringBuilder> sections, out List<string> imageTitles)
+        public static List<Image> GetImageList(this List<StringBuilder> sections, out List<string> imageTitles)
         {
             return GetImageList(sections, out imageTitles, 0);
         }

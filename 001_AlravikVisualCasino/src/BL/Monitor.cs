@@ -200,7 +200,7 @@ namespace Alravik.VisualCasino.BL
         /// </summary>
         /// <param name="maxResults"></param>
         /// <returns></returns>
-        public static string GetPropertiesSelectFrom(int? maxResults)
+        public static string GetPropertiesSelectFrom(int? maxResults = null)
         {
             // With maxResults 5 this gives "SELECT TOP 5 Monitors.*\nFROM Monitors\n", and callers
             // append their own WHERE clause. Null leaves out the TOP clause.

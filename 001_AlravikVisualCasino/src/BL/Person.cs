@@ -1856,7 +1856,7 @@ AND Persons.PersonID <= @Max
             }
         }
 
-        public static string GetPropertiesSelectFrom(int? maxResults)
+        public static string GetPropertiesSelectFrom(int? maxResults = null)
         {
             return GetPropertiesSelect(maxResults) + "\r\n" + GetPropertiesFrom();
         }
@@ -2020,7 +2020,7 @@ AND Persons.PersonId = @PersonId";
             idRecordData.Fetch(con, tx, this.RecordID);
             if (asyncPhotos)
             {
-                TemplateImage.FetchTemplateImageListByPersonThreaded(Alravik.VisualCasino.Database2.ControlDbFactory, this, callback);
+                TemplateImage.FetchTemplateImageListByPersonThreaded(Alravik.VisualCasino.BL.Database2.ControlDbFactory, this, callback);
             }
             else
             {

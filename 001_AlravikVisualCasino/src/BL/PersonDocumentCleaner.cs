@@ -4,7 +4,6 @@ using System.Threading;
 
 using GalnoBex;
 using GalnoBex.Logging;
-using GalnoBex.Config;
 using GalnoBex.Data;
 
 namespace Alravik.VisualCasino.BL
@@ -86,7 +85,7 @@ namespace Alravik.VisualCasino.BL
 						// Falls back to 7 days when the setting is missing or not an integer.
 						int iDays = 7;
 
-						if (SystemConfiguration.ReadValue(conn, "3MScanHistory", ref sDays))
+						if (SystemConfiguration.ReadValue(conn, "3MScanHistory", out sDays))
 						{
 							try { iDays = int.Parse(sDays); }
 							catch { iDays = 7; }

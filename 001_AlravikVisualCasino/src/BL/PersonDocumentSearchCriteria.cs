@@ -4,7 +4,6 @@ using System.Windows.Forms;
 using System.Collections.Generic;
 
 using Renronia;
-using Renronia.Forms;
 using GalnoBex.Data;
 using GalnoBex.Controls;
 

@@ -9,7 +9,7 @@ using System.Drawing.Imaging;
 
 using Renronia;
 using Renronia.Data;
-using Renronia.Threading;
+using UpdateStatus = Renronia.UpdateStatus;
 
 
 namespace Alravik.VisualCasino.BL

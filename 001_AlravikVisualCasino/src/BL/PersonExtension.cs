@@ -4,7 +4,6 @@ using System.Drawing;
 
 using Renronia;
 using Renronia.Data;
-using Renronia.Forms;
 
 using Alravik.VisualCasino.SinClient7.BL;
 using Alravik.VisualCasino.SinClient7;

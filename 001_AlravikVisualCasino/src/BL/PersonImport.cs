@@ -24,7 +24,7 @@ namespace Alravik.VisualCasino.BL
         {
             public object ConvertFromString(string text, IReaderRow row, MemberMapData memberMapData)
             {
-                return Parse<T>(text);
+                return (T)Parse(typeof(T), text);
             }
 
             public string ConvertToString(object value, IWriterRow row, MemberMapData memberMapData)

@@ -5,7 +5,6 @@ using Renronia;
 using Renronia.Data;
 using Alravik.VisualCasino.SinClient7.BL;
 using Alravik.VisualCasino.SinClient7.BL.Finders;
-using Alravik.VisualCasino.SinClient7.BL.Indexing;
 
 namespace Alravik.VisualCasino.BL
 {

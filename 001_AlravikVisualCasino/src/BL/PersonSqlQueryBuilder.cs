@@ -2,8 +2,6 @@ using System;
 using System.Data.SqlTypes;
 using System.Text;
 using Renronia.Data;
-using Database2 = Renronia.Data.Database;
-using DatabaseRecord = Renronia.Data.DatabaseRecord;
 
 namespace Alravik.VisualCasino.BL
 {

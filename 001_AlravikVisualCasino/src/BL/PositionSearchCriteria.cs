@@ -1,6 +1,5 @@
 using System;
 
-using GalnoBex;
 using Renronia;
 using GalnoBex.Utils;
 

@@ -3,7 +3,6 @@ using System.Data.SqlClient;
 using System.IO;
 using System.Windows.Forms;
 using Renronia;
-using Renronia.XML;
 
 namespace Alravik.VisualCasino.BL
 {

@@ -10,7 +10,6 @@ using Alravik.VisualCasino.SinClient7;
 
 using GalnoBex.Data;
 using GalnoBex.IO;
-using GalnoBex;
 using Ionic.Zip;
 using System.IO;
 using System.Security.Cryptography;
@@ -240,20 +239,20 @@ namespace Alravik.VisualCasino.BL
         /// Looks a property up by its code. When importProperty is set and the lookup fails, it
         /// creates the property and returns the first one the service reports as created.
         /// </summary>
-        static Property GetProperty(SinConnection2 connection, IDestination destination, bool importProperty)
+        static SinClient7.BL.Property GetProperty(SinConnection2 connection, IDestination destination, bool importProperty)
         {
-            Property property = Property.GetProperty(connection, destination.DestinationId);
+            SinClient7.BL.Property property = SinClient7.BL.Property.GetProperty(connection, destination.DestinationId);
             if (property != null) return property;
             if (!importProperty) return null;
 
-            List<Property> propertiesCreated;
-            Property prop = new Property();
+            List<SinClient7.BL.Property> propertiesCreated;
+            SinClient7.BL.Property prop = new SinClient7.BL.Property();
             prop.propertyCode = destination.DestinationId;
             prop.name = destination.DestinationName;
             // The code doubles as the name when no name is given.
             if (string.IsNullOrEmpty(prop.name)) prop.name = destination.DestinationId;
             prop.description = "Import";
-            propertiesCreated = Property.ImportPropery(connection, prop);
+            propertiesCreated = SinClient7.BL.Property.ImportPropery(connection, prop);
 
             if (propertiesCreated != null)
                 foreach (var prop2 in propertiesCreated)
@@ -263,14 +262,14 @@ namespace Alravik.VisualCasino.BL
             return null;
         }
 
-        static Property GetPropertyById(SinConnection2 connection, string propertyId)
+        static SinClient7.BL.Property GetPropertyById(SinConnection2 connection, string propertyId)
         {
             // An empty id returns null without a lookup.
             if (string.IsNullOrEmpty(propertyId)) return null;
-            return Property.GetPropertyById(connection, propertyId);
+            return SinClient7.BL.Property.GetPropertyById(connection, propertyId);
         }
 
-        public Alert GetExportAlert(SinConnection2 connection, SinChildren sinChildren, out Suspect suspect, bool isPublished, bool isPublic, out Property originProperty, bool importPropertiesAndTags)
+        public Alert GetExportAlert(SinConnection2 connection, SinChildren sinChildren, out Suspect suspect, bool isPublished, bool isPublic, out SinClient7.BL.Property originProperty, bool importPropertiesAndTags)
         {
             var alert = new Alert();
             if (!string.IsNullOrEmpty(Alert7Id))
@@ -306,13 +305,13 @@ namespace Alravik.VisualCasino.BL
 
             bool sendToOrigin = true;
 
-            alert.recipients = new List<Property>();
+            alert.recipients = new List<SinClient7.BL.Property>();
 
             var destinations = new List<String>(); //To track repeated destinations
 
             foreach (var destination in sinChildren.Destinations)
             {
-                Property prop = GetProperty(connection, destination, importPropertiesAndTags);
+                SinClient7.BL.Property prop = GetProperty(connection, destination, importPropertiesAndTags);
                 if (prop != null)
                 {
                     if (destination is DbObject)
@@ -348,13 +347,13 @@ namespace Alravik.VisualCasino.BL
             }
 
             //REMOVE properties that we had in Vc7 alert and are not now
-            foreach (Property prop in Property.GetCachedProperties(connection).Values)
+            foreach (SinClient7.BL.Property prop in SinClient7.BL.Property.GetCachedProperties(connection).Values)
             {
                 if (!destinations.Contains(prop.id))
                 {
                     if (prop != null)
                     {
-                        Property removeProperty = new Property();
+                        SinClient7.BL.Property removeProperty = new SinClient7.BL.Property();
                         removeProperty.id = prop.id;
                         removeProperty.action = "REMOVE";
                         alert.recipients.Add(removeProperty);
@@ -371,19 +370,19 @@ namespace Alravik.VisualCasino.BL
             }
 
             //Now for the tags
-            alert.tags = new List<Tag>();
+            alert.tags = new List<SinClient7.BL.Tag>();
             foreach (var keyword in sinChildren.Keywords)
             {
-                Tag tag;
+                SinClient7.BL.Tag tag;
                 // Importing creates the tag on the service when it is missing. Otherwise unknown
                 // keywords are left out.
                 if (importPropertiesAndTags)
                 {
-                    tag = Tag.ImportTag(connection, keyword.Value);
+                    tag = SinClient7.BL.Tag.ImportTag(connection, keyword.Value);
                 }
                 else
                 {
-                    tag = Tag.GetTag(connection, keyword.Value);
+                    tag = SinClient7.BL.Tag.GetTag(connection, keyword.Value);
                 }
                 if (tag != null)
                 {
@@ -411,12 +410,12 @@ namespace Alravik.VisualCasino.BL
             return alert;
         }
 
-        public static SinAlert ImportFromVC7(SinConnection2 sinConnection, List<Property> allPropertyList, Alravik.VisualCasino.SinClient7.BL.Alert sin7Alert, out SinChildren sinChildren)
+        public static SinAlert ImportFromVC7(SinConnection2 sinConnection, List<SinClient7.BL.Property> allPropertyList, Alravik.VisualCasino.SinClient7.BL.Alert sin7Alert, out SinChildren sinChildren)
         {
             return ImportFromVC7(sinConnection, allPropertyList, sin7Alert, out sinChildren, false, "");
         }
 
-        public static SinAlert ImportFromVC7(SinConnection2 sinConnection, List<Property> allPropertyList, Alravik.VisualCasino.SinClient7.BL.Alert sin7Alert, out SinChildren sinChildren, bool updateType, string propertyCode)
+        public static SinAlert ImportFromVC7(SinConnection2 sinConnection, List<SinClient7.BL.Property> allPropertyList, Alravik.VisualCasino.SinClient7.BL.Alert sin7Alert, out SinChildren sinChildren, bool updateType, string propertyCode)
         {
             SinAlert sinAlert = new SinAlert();
             sinChildren = new SinChildren();
@@ -453,7 +452,7 @@ namespace Alravik.VisualCasino.BL
 
             sinAlert.Comment = GalnoBex.Utils.HtmlHelper.HtmlDecode(sin7Alert.description);
 
-            Property origProperty = GetPropertyById(sinConnection, sin7Alert.property_id);
+            SinClient7.BL.Property origProperty = GetPropertyById(sinConnection, sin7Alert.property_id);
 
             // An unknown origin property id falls back to origin "UNK" / "UNKNOWN".
             if (origProperty != null)
@@ -538,7 +537,7 @@ namespace Alravik.VisualCasino.BL
             if (sin7Alert.isPublic)
             {
                 var destinations = new List<IDestination>();
-                foreach (Property prop in allPropertyList)
+                foreach (SinClient7.BL.Property prop in allPropertyList)
                 {
                     var dest = new Destination();
                     dest.DestinationId = prop.propertyCode;
@@ -553,9 +552,9 @@ namespace Alravik.VisualCasino.BL
             else
             {
                 // Recipients not found in the property cache are dropped.
-                foreach (Property prop in sin7Alert.recipients)
+                foreach (SinClient7.BL.Property prop in sin7Alert.recipients)
                 {
-                    var destinationProperty = Property.GetPropertyByIdCache(sinConnection, prop.id);
+                    var destinationProperty = SinClient7.BL.Property.GetPropertyByIdCache(sinConnection, prop.id);
                     if (destinationProperty != null)
                     {
                         var dest = new Destination();

@@ -11,5 +11,6 @@ namespace Alravik.VisualCasino.BL
         Sending,
         Draft,
         Read,
+        Empty,
     }
 }

@@ -1147,7 +1147,7 @@ namespace Alravik.VisualCasino.BL
             // number".
             int sinAlertNumber = 0;
             sinEntity.SinAlertNumber = -1;
-            if (XmlUtils.GetNodeText(doc.SelectSingleNode("//SINAlertNumber"), ref sinAlertNumber))
+            if (XmlUtils.GetNodeText(doc.SelectSingleNode("//SINAlertNumber"), out sinAlertNumber))
             {
                 sinEntity.SinAlertNumber = sinAlertNumber;
             }
@@ -1288,7 +1288,7 @@ namespace Alravik.VisualCasino.BL
             if (repliesNode != null)
             {
                 int replies = 0;
-                XmlUtils.GetNodeText(repliesNode, ref replies);
+                XmlUtils.GetNodeText(repliesNode, out replies);
                 sinEntity.ReplyCount = replies;
             }
 
@@ -1297,7 +1297,7 @@ namespace Alravik.VisualCasino.BL
             if (originalSinAlertNumberNode != null)
             {
                 int replies = 0;
-                XmlUtils.GetNodeText(originalSinAlertNumberNode, ref replies);
+                XmlUtils.GetNodeText(originalSinAlertNumberNode, out replies);
                 sinEntity.OriginalSinAlertNumber = replies;
             }
 

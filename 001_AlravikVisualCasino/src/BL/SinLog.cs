@@ -7,9 +7,7 @@ using System.Data.SqlClient;
 using Renronia.Data;
 using System.Collections.Generic;
 
-using GalnoBex;
 using GalnoBex.Data;
-using GalnoBex.Exceptions;
 #endregion
 
 namespace Alravik.VisualCasino.BL

@@ -4,7 +4,6 @@ using System.Data.Common;
 using Renronia.Data;
 using GalnoBex.Logging;
 using Microsoft.Extensions.Logging;
-using Renronia.RenroniaBizRules;
 namespace Alravik.VisualCasino.BL
 {
     /// <summary>

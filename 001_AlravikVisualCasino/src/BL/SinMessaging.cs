@@ -14,12 +14,9 @@ using System.Collections.Generic;
 using Renronia.Data;
 using Renronia.Web;
 
-using GalnoBex;
 using GalnoBex.Data;
 using GalnoBex.Logging;
 
-using GalnoBex.AppSecurity;
-using GalnoBex.Machines;
 using LogLevel = Microsoft.Extensions.Logging.LogLevel;
 
 namespace Alravik.VisualCasino.BL

@@ -109,7 +109,7 @@ namespace Alravik.VisualCasino.BL
 
 		#region Select From
 
-		public static string GetPropertiesSelectFrom(int? maxResults)
+		public static string GetPropertiesSelectFrom(int? maxResults = null)
 		{
 			return GetPropertiesSelect(maxResults) + "\n" +
 				GetPropertiesFrom();

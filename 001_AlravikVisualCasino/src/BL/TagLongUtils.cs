@@ -29,7 +29,7 @@ namespace Alravik.VisualCasino.BL
         public static object[] GetNoTagLongObjectArray<T>(DbConnection connection, DbTransaction trans)
             where T : ITagableLong, ILoader, ILoaderID, new()
         {
-            List<T> objList = TagLongUtils.GetNoTagLongList<T>(connection, trans);
+            List<T> objList = GalnoBex.Data.TagLongUtils.GetNoTagLongList<T>(connection, trans);
 
             // The list is copied into a plain object[] so the reflection caller can cast the
             // result whatever T is.

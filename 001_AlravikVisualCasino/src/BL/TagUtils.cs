@@ -48,7 +48,7 @@ namespace Alravik.VisualCasino.BL
         public static object[] GetNoTagObjectArray<T>(DbConnection connection, DbTransaction trans)
             where T : ITagable, ILoader, ILoaderGuid, new()
         {
-            List<T> objList = TagUtils.GetNoTagList<T>(connection, trans);
+            List<T> objList = GalnoBex.Data.TagUtils.GetNoTagList<T>(connection, trans);
 
             // The list is copied into a plain object[] so the reflection caller's cast to object[]
             // works for any T.

@@ -4,7 +4,6 @@ using System.Data; // CommandType, etc.
 using System;
 using Renronia;
 using Renronia.Data; // ADOHelper classes
-using Renronia.UI; // DbUIObject class
 using System.Windows.Forms;
 using System.Linq.Expressions;
 

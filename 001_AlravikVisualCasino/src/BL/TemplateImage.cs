@@ -12,7 +12,6 @@ using Renronia.Data;
 using GalnoBex.Logging;
 using GalnoBex.Data;
 using GalnoBex.Drawing;
-using GalnoBex.Face;
 using GalnoBex.IO;
 
 using Microsoft.Extensions.Logging;

@@ -4,9 +4,7 @@ using Renronia.Data;
 using System.Data.SqlClient;
 using System.Windows.Forms;
 using Renronia;
-using Renronia.Drawing;
 using System.Data.Common;
-using Renronia.XML;
 
 namespace Alravik.VisualCasino.BL
 {

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Alravik.VisualCasino.DL;
 using System.Diagnostics;
 using Alravik.VisualCasino.BL;
 using System.IO;

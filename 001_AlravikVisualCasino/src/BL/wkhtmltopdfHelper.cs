@@ -1,5 +1,4 @@
 using System;
-using Alravik.VisualCasino.DL;
 using System.Diagnostics;
 using Alravik.VisualCasino.BL;
 using System.IO;

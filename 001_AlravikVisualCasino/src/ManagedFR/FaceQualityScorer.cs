@@ -60,7 +60,7 @@ namespace Alravik.VisualCasino.ManagedFR
                 }
 
                 double score = (double)(minDimension - minPx) / (maxPx - minPx) * 100.0;
-                return Math.Clamp((int)Math.Round(score, MidpointRounding.AwayFromZero), 0, 100);
+                return Math.Min(Math.Max((int)Math.Round(score, MidpointRounding.AwayFromZero), 0), 100);
             }
         }
 
@@ -321,7 +321,7 @@ namespace Alravik.VisualCasino.ManagedFR
             Console.WriteLine($"Contrast Score: {contrastScore:F1}");
             Console.WriteLine($"Final Face Quality Score: {finalScore}");
 
-            return Math.Clamp(finalScore, 0, 100);
+            return Math.Min(Math.Max(finalScore, 0), 100);
         }
 
         private int CalculateTiltFromLandmarks(PointF leftEyeCenter, PointF rightEyeCenter)

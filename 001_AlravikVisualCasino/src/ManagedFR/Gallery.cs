@@ -82,7 +82,7 @@ namespace Alravik.VisualCasino.ManagedFR
                     else
                     {
                         ApplicationLogs.AddLog("FaceNet", $"Loading FaceNet model from: {modelPath}");
-                        return new FaceNetEmbeddingModel(modelPath, trackChannelsFirst: true, assumeBgr: true);
+                        return new FaceNetEmbeddingModel(modelPath, nchw: true, bgr: true);
                     }
                 }
                 catch (Exception ex)
@@ -169,7 +169,7 @@ namespace Alravik.VisualCasino.ManagedFR
                     {
                         ApplicationLogs.AddLog("FaceNet", $"Loading FaceNet model from: {modelPath}");
                         // Try BGR first (OpenCV default)
-                        return new FaceNetEmbeddingModel(modelPath, trackChannelsFirst: true, assumeBgr: true);
+                        return new FaceNetEmbeddingModel(modelPath, nchw: true, bgr: true);
                     }
                     catch (PlatformNotSupportedException)
                     {
@@ -184,7 +184,7 @@ namespace Alravik.VisualCasino.ManagedFR
                         ApplicationLogs.AddLog("FaceNet", $"Failed to load FaceNet model: {ex.Message}. Trying RGB order...");
                         try
                         {
-                            return new FaceNetEmbeddingModel(modelPath, trackChannelsFirst: true, assumeBgr: false);
+                            return new FaceNetEmbeddingModel(modelPath, nchw: true, bgr: false);
                         }
                         catch (PlatformNotSupportedException)
                         {

@@ -1,8 +1,6 @@
 using Renronia.Data;
-using Renronia.Forms;
 using Alravik.VisualCasino.BL;
 using Alravik.VisualCasino.BL.Licensing;
-using Alravik.VisualCasino.Forms;
 using GalnoBex.Data;
 using GalnoBex.License;
 using GalnoBex.Logging;

@@ -1,6 +1,4 @@
-using Renronia.Forms;
 using Alravik.VisualCasino.BL.Licensing;
-using Emgu.CV.Flann;
 using System.Data.Common;
 using System.Windows.Forms;
 

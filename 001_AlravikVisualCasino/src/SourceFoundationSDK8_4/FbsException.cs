@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics.Contracts;
 using System.Reflection.Metadata;
 using GalnoBex.Logging;
-using GalnoBex.Exceptions;
 
 namespace Alravik.VisualCasino.SourceFoundationSDK8_4
 

@@ -371,15 +371,15 @@ namespace Alravik.VisualCasino.SourceFoundationSDK8_4
 			// unusable from the handle alone.
 			if (!FbsStandardImageCreationManaged.StandardImageCreatorInit(standardImageCreator, FbsModality.fbsModalityFaceC, FbsStandardImageCreationMode.fbsStandardImageCreationFaceAnsiC))
 			{
-				standardImageCreator = 0;
+				standardImageCreator = IntPtr.Zero;
 			}
 			else if (!FbsStandardImageCreationManaged.StandardImageCreatorSetParameter(standardImageCreator, FbsStandardImageCreationParameter.fbsStandardImageCreationParameterFullFrontalAspectRatioC, 0.75f))
 			{
-				standardImageCreator = 0;
+				standardImageCreator = IntPtr.Zero;
 			}
 			else if (!FbsStandardImageCreationManaged.StandardImageCreatorSetParameter(standardImageCreator, FbsStandardImageCreationParameter.fbsStandardImageCreationParameterFullFrontalMaxDestWidthToEyeDistRatioC, 4.0f))
 			{
-				standardImageCreator = 0;
+				standardImageCreator = IntPtr.Zero;
 			}
 		}
 

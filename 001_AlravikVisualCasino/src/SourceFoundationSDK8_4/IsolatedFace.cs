@@ -1049,7 +1049,7 @@ namespace Alravik.VisualCasino.SourceFoundationSDK8_4
                 FbsException.CheckErrors(inputImageDescriptorHandle, true);
             }
             // Get quality handle
-            IntPtr qualityHandle = 0;
+            IntPtr qualityHandle = IntPtr.Zero;
             if (!FbsImageDescriptorManaged.ImageDescriptorGetQuality(inputImageDescriptorHandle, ref qualityHandle))
             {
                 // Get and handle error

@@ -453,7 +453,7 @@ namespace Alravik.VisualCasino.SourceFoundationSDK8_4
                 float score2 = scores[currentIndex];
                 if (insertScore < score2)
                 {
-                    return currentIndex;
+                    return currentIndex + 1;
                 }
                 int newMinIndex = 0;
                 int newMaxIndex = currentIndex;
@@ -534,7 +534,7 @@ namespace Alravik.VisualCasino.SourceFoundationSDK8_4
                 int sortScore2 = sortScores[currentIndex];
                 if (insertSortScore > sortScore2)
                 {
-                    return currentIndex;
+                    return currentIndex + 1;
                 }
                 int newMinIndex = 0;
                 int newMaxIndex = currentIndex;

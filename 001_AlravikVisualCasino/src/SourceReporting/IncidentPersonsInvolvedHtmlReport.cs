@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Windows.Forms;
 using GalnoBex.HtmlList.Interfaces;
 using Alravik.VisualCasino.BL;
-using Utils;
 using GalnoBex.Utils;
 using GalnoBex.Reporting;
 using Alravik.VisualCasino.SinClient7;

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Alravik.VisualCasino.BL;
-using Utils;
 using GalnoBex.HtmlList.Interfaces;
 using System.Windows.Forms;
 using GalnoBex.Utils;

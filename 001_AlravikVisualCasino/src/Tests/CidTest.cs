@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data.Common;
 using Alravik;
 using GalnoBex.Debugging;
-using Renronia.Common;
 using Renronia.Data;
 using Alravik.VisualCasino.BL;
 using GalnoBex;

@@ -4,8 +4,6 @@ using System.Data.Common;
 using System.Text;
 using GalnoBex.Debugging;
 using Alravik.VisualCasino.BL;
-using Alravik.VisualCasino.BL.Resources;
-using Renronia.CommonControl;
 
 namespace Alravik.VisualCasino.Tests
 {

@@ -11,6 +11,9 @@ namespace UserManagement;
 /// </summary>
 public class GroupPermission : DbObject, IComparable
 {
+    private string permissionCode;
+    private Guid groupGUID;
+
     public string PermissionCode
     {
         get { return permissionCode; }

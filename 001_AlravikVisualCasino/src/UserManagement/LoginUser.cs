@@ -1,6 +1,7 @@
 using System.DirectoryServices;
 using Renronia.Cryptography;
 using Renronia.Data;
+using GalnoBex.Data;
 using Alravik.VisualCasino.BL;
 using Alravik.VisualCasino.BL.Licensing;
 using Alravik.VisualCasino.BL.LoginTracking;
@@ -833,7 +834,7 @@ public class LoginUser : User
 	    string acctName = "";
 
 	    Guid propertyGuid = Guid.Empty;
-	    if (Renronia.Toolkit.ParseUserDomainAccount(username, ref domainName, ref acctName))
+	    if (Renronia.Toolkit.ParseUserDomainAccount(username, out domainName, out acctName))
 		    loginError = loginUser.DoDomainLogin(connection, acctName, password, domainName, version, false, null, null, out propertyGuid);
 	    else
 		    loginError = loginUser.DoLogin(connection, username, password, version, false, null, null, out propertyGuid);

@@ -1,4 +1,5 @@
 using Renronia.Data;
+using GalnoBex.Data;
 
 namespace UserManagement;
 

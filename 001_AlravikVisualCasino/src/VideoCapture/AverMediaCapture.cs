@@ -3,6 +3,7 @@ using DirectShowLib;
 using System.Drawing;
 using System.Windows.Forms;
 using GalnoBex;
+using Logging = GalnoBex.Logging;
 using Microsoft.Extensions.Logging;
 
 namespace VideoCapture

@@ -3,10 +3,8 @@ namespace Alravik.VisualCasino.SinClient7.BL
     /// <summary>
     /// Company reference carried by properties and users.
     /// </summary>
-    public class Corporation:IdObject
+    public partial class Corporation:IdObject
     {
-        public string name;
-        public string description;
 
 
     }

@@ -4,7 +4,7 @@ namespace Alravik.VisualCasino.SinClient7.BL
      /// <summary>
      /// Data holder only. casinos and users start as empty lists, never null.
      /// </summary>
-     public class Corporation
+     public partial class Corporation
     {
         public string identifier, name, description;
         public Industry industry;

@@ -1,4 +1,4 @@
-using GalnoBex.JSon;
+using GalnoBex.Json;
 using System;
 using System.Collections.Generic;
 using System.Threading;

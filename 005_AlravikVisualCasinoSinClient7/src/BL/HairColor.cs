@@ -1,8 +1,8 @@
 using Alravik.VisualCasino.SinClient7.BL;
-using Alravik.Visualcasino.SinClient7.BL;
+using Alravik.VisualCasino.SinClient7.BL;
 using System;
 using System.Collections.Generic;
-using GalnoBex.JSon;
+using GalnoBex.Json;
 using GalnoBex.Logging;
 
 namespace Alravik.VisualCasino.SinClient7.BL

@@ -1,6 +1,6 @@
-using GalnoBex.JSon;
+using GalnoBex.Json;
 using GalnoBex.Logging;
-using Alravik.Visualcasino.SinClient7.BL;
+using Alravik.VisualCasino.SinClient7.BL;
 using Microsoft.Extensions.Logging;
 using System;
 

@@ -1,4 +1,3 @@
-using GalnoBex.Stuff;
 using System.Collections.Generic;
 
 namespace Alravik.VisualCasino.SinClient7.BL

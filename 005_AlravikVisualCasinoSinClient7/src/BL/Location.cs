@@ -1,4 +1,3 @@
-using GalnoBex.Stuff;
 
 namespace Alravik.VisualCasino.SinClient7.BL
 {

@@ -1,4 +1,3 @@
-using Alravik.VisualCasino.SinClient7.Authorize;
 using GalnoBex.Json;
 using GalnoBex.Logging;
 using GalnoBex.Web;

@@ -72,8 +72,8 @@ namespace Alravik.VisualCasino.SinClient7.Caching
             {
                 try
                 {
-                    var slidding = absoluteExpirationTimeSpan - (DateTime.Now - item.creationDate);
-                    instance.cache.Set(item.key, item.item, new MemoryCacheEntryOptions { AbsoluteExpirationRelativeToNow = slidding > TimeSpan.Zero ? slidding : TimeSpan.FromSeconds(10) });
+                    var slidding = absoluteExpirationTimeSpan - (DateTime.Now - item.Item2.creationDate);
+                    instance.cache.Set(item.key, item.Item2.item, new MemoryCacheEntryOptions { AbsoluteExpirationRelativeToNow = slidding > TimeSpan.Zero ? slidding : TimeSpan.FromSeconds(10) });
                 }
                 catch (Exception ex)
                 {

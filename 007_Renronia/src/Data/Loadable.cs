@@ -81,7 +81,7 @@ namespace Renronia.Data
 
 		public static List<T> LoadList<T>(SqlCommand command) where T : ILoadable, new()
 		{
-			return LoadList<T>(command, null);
+			return LoadList<T>(command, (UpdateEventEventHandler)null);
 		}
 
 		public static List<T> LoadList<T>(SqlCommand command, UpdateEventEventHandler updateEvent) where T : ILoadable, new()

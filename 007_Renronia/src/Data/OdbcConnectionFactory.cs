@@ -1,7 +1,6 @@
 using System;
 using System.Data.Odbc;
 using System.Data.OleDb;
-using GARVILIO.Logging;
 using System.Diagnostics;
 using System.Data.Common;
 

@@ -1,6 +1,5 @@
 using System;
 using System.Data.OleDb;
-using GARVILIO.Logging;
 using System.Diagnostics;
 using System.Data.Common;
 

@@ -5,9 +5,9 @@ namespace Renronia.Web
 	/// <summary>
 	/// Some URL utility functions.
 	/// </summary>
-	public class UrlUtils
+	public static class UrlUtils
 	{
-		public static string ForceEndSlash(string originalUrl) {
+		public static string ForceEndSlash(this string originalUrl) {
 			// Trims, then adds "/" unless the text already ends in '/' or '\'. For example, " a/b
 			// " gives "a/b/", and blank input gives "".
 			string info = originalUrl.Trim();

@@ -10,7 +10,7 @@ namespace GalnoBex.Controls
 		/// Sets the protected DoubleBuffered property through reflection; skipped in Remote Desktop
 		/// sessions, where buffering makes painting slower.
 		/// </summary>
-		public static void SetDoubleBuffered(Control c)
+		public static void SetDoubleBuffered(this Control c)
 		{
 			//Taxes: Remote Desktop Connection and painting
 			//http://blogs.msdn.com/oldnewthing/archive/2006/01/03/508694.aspx

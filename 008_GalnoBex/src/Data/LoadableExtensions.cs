@@ -4,6 +4,7 @@ using System.Data;
 using System.Data.Common;
 using System.Text.RegularExpressions;
 using GalnoBex.Threading;
+using UpdateStatus = GalnoBex.Threading.UpdateStatus;
 
 namespace GalnoBex.Data
 {
@@ -189,7 +190,7 @@ WHERE " + loader.RecordFieldName + " = @PrimaryKey";
     /// <summary>
     /// Loads every row of the loader's select query plus the where text into a new T.
     /// </summary>
-    public static List<T> GetList<T>(DbConnection connection, DbTransaction transaction, String where, Dictionary<String, Object> parameters, UpdateEventEventHandler eventHandler) where T : ILoader, new()
+    public static List<T> GetList<T>(this DbConnection connection, DbTransaction transaction, String where, Dictionary<String, Object> parameters, UpdateEventEventHandler eventHandler) where T : ILoader, new()
     {
       var items = new List<T>();
       ILoader item = new T();
@@ -239,7 +240,7 @@ WHERE " + loader.RecordFieldName + " = @PrimaryKey";
     /// Same as the where-based list, but query is the complete statement and its total comes from
     /// GetCountSQL.
     /// </summary>
-    public static List<T> GetListSQL<T>(DbConnection connection, DbTransaction transaction, String query, Dictionary<String, Object> parameters, UpdateEventEventHandler eventHandler) where T : ILoader, new()
+    public static List<T> GetListSQL<T>(this DbConnection connection, DbTransaction transaction, String query, Dictionary<String, Object> parameters, UpdateEventEventHandler eventHandler) where T : ILoader, new()
     {
       var items = new List<T>();
       ILoader item = new T();
@@ -276,7 +277,7 @@ WHERE " + loader.RecordFieldName + " = @PrimaryKey";
       return items;
     }
 
-    public static List<T> GetList<T>(DbConnection connection, DbTransaction transaction, String sql, UpdateEventEventHandler eventHandler) where T : ILoader, new()
+    public static List<T> GetList<T>(this DbConnection connection, DbTransaction transaction, String sql, UpdateEventEventHandler eventHandler) where T : ILoader, new()
     {
       return GetList<T>(connection, transaction, sql, -1, eventHandler);
     }
@@ -285,7 +286,7 @@ WHERE " + loader.RecordFieldName + " = @PrimaryKey";
     /// maxResults of 0 or less means no limit. The total for progress comes from GetCount, which
     /// strips ORDER BY.
     /// </summary>
-    public static List<T> GetList<T>(DbConnection connection, DbTransaction transaction, String sql, int maxResults, UpdateEventEventHandler eventHandler) where T : ILoader, new()
+    public static List<T> GetList<T>(this DbConnection connection, DbTransaction transaction, String sql, int maxResults, UpdateEventEventHandler eventHandler) where T : ILoader, new()
     {
       var items = new List<T>();
       ILoader item = new T();
@@ -330,19 +331,19 @@ WHERE " + loader.RecordFieldName + " = @PrimaryKey";
     }
 
 
-    public static List<T> GetListSQL<T>(DbConnection connection, DbTransaction transaction, String sql, Dictionary<string, object> parameters) where T : ILoader, new()
+    public static List<T> GetListSQL<T>(this DbConnection connection, DbTransaction transaction, String sql, Dictionary<string, object> parameters) where T : ILoader, new()
     {
       return GetListSQL<T>(connection, transaction, sql, parameters, null);
     }
-    public static List<T> GetList<T>(DbConnection connection, DbTransaction transaction, String where, Dictionary<string, object> parameters) where T : ILoader, new()
+    public static List<T> GetList<T>(this DbConnection connection, DbTransaction transaction, String where, Dictionary<string, object> parameters) where T : ILoader, new()
     {
       return GetList<T>(connection, transaction, where, parameters, null);
     }
-    public static List<T> GetList<T>(DbConnection connection, DbTransaction transaction, String sql) where T : ILoader, new()
+    public static List<T> GetList<T>(this DbConnection connection, DbTransaction transaction, String sql) where T : ILoader, new()
     {
       return GetList<T>(connection, transaction, sql, -1, null);
     }
-    public static List<T> GetList<T>(DbConnection connection, DbTransaction transaction, String sql, int maxResults) where T : ILoader, new()
+    public static List<T> GetList<T>(this DbConnection connection, DbTransaction transaction, String sql, int maxResults) where T : ILoader, new()
     {
       return GetList<T>(connection, transaction, sql, maxResults, null);
     }

@@ -1,4 +1,3 @@
-using Extension;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,3 @@
-using Extension;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
@@ -164,9 +163,9 @@ FROM TagLongs
         {
             get
             {
-                // Unlike Tag, no key is assigned here; TagId keeps whatever value it already
-                // holds.
-                var sql = Track.GetInsertQuery(TableName, trackers);
+                // Unlike Tag, no key is assigned here: TagId is the identity, left out of the
+                // insert and read back through SCOPE_IDENTITY.
+                var sql = Track.GetInsertQuery(TableName, trackers.FindAll(t => !t.IsPrimary));
                 return sql;
             }
         }

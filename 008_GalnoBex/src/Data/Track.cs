@@ -176,9 +176,9 @@ SET " + valueList + @"
             }
         }
 
-        public Track(string fieldName, bool isPrimary, T initialValue, T nullIfValue)
+        public Track(string fieldName, bool isPrimary, T value, T unchanged)
         {
-            this.InitValue(fieldName, isPrimary, initialValue, nullIfValue);
+            this.InitValue(fieldName, isPrimary, value, unchanged);
         }
 
         public Track(string fieldName, bool isPrimary, T initialValue)

@@ -271,11 +271,11 @@ namespace GalnoBex.Drawing
             }
             return newImage;
         }
-        public static byte[] ToByteArray(Image image)
+        public static byte[] ToByteArray(this Image image)
         {
             return ToByteArray(image, ImageFormat.Png);
         }
-        public static byte[] ToByteArray(Image image, ImageFormat format)
+        public static byte[] ToByteArray(this Image image, ImageFormat format)
         {
             using (var ms = new MemoryStream())
             {

@@ -244,7 +244,7 @@ namespace GalnoBex.IO
             {
                 UnixFileModeBuilder builder = new UnixFileModeBuilder(7, 6, 6);
 
-                Directory.CreateDirectory(directory, builder.build());            
+                UnixDirectory.CreateDirectory(directory, builder.build());            
             }
         }
 

@@ -5,7 +5,7 @@ using System;
 namespace GalnoBex.Json
 {
     /// <summary>
-    /// Writes a DateTime as whole milliseconds since 1970-01-01. Reading converts only JSON object
+    /// Writes a DateTime as whole milliseconds since 1970-01-01. Reading converts only JSON number
     /// tokens; any other token gives null.
     /// </summary>
     public class DateToLongConverter : JsonConverter
@@ -21,7 +21,7 @@ namespace GalnoBex.Json
         public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
         {
             JToken t = JToken.Load(reader);
-            if (t.Type == JTokenType.Object)
+            if (t.Type == JTokenType.Integer || t.Type == JTokenType.Float)
             {
                 var x = t.ToObject<double>().ToString();
                 return Json.ToDateTime(x);

@@ -75,7 +75,7 @@ namespace GalnoBex.License
         }
         public string RecordFieldName
         {
-            get { return "LicenseModules"; }
+            get { return "LicenseModuleGuid"; }
         }
         public void SetProperties(DbDataReader reader)
         {

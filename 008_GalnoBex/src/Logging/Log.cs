@@ -167,7 +167,7 @@ namespace GalnoBex.Logging
 
         /// <summary>
         /// A new record sends every non-primary field. An existing record sends only the changed
-        /// ones.
+        /// ones, and its key for the WHERE.
         /// </summary>
         public void SetParameters(System.Data.Common.DbCommand command)
         {
@@ -175,12 +175,13 @@ namespace GalnoBex.Logging
                 if (item.IsChanged || IsNew)
                     if (!item.IsPrimary)
                         item.AddParameter(command);
+            if (!IsNew) globalLogIDTrack.AddParameter(command);
         }
 
         [JsonIgnore]
         public string InsertQuery
         {
-            get { return Track.GetInsertQuery(TableName, trackers); }
+            get { return Track.GetInsertQuery(TableName, trackers.FindAll(t => !t.IsPrimary)); }
         }
 
         [JsonIgnore]

@@ -96,8 +96,8 @@ namespace GalnoBex.Logging
         public List<Log> logs { get; set; }
 
         /// <summary>
-        /// This is the only primary track. SetParameters skips primary tracks, so the id is never
-        /// added as a parameter.
+        /// This is the only primary track, the identity key: inserts leave it out, and
+        /// SetParameters sends it only for an update's WHERE.
         /// </summary>
         private Track<long> LogInfoIDTrack = new Track<long>("LogInfoID", 
                     isPrimary: true,
@@ -298,6 +298,7 @@ FROM " + TableName;
                 if (t.IsChanged || IsNew)
                     if (!t.IsPrimary)
                         t.AddParameter(command);
+            if (!IsNew) LogInfoIDTrack.AddParameter(command);
         }
 
         [JsonIgnore]
@@ -305,7 +306,7 @@ FROM " + TableName;
         {
             get
             {
-                return Track.GetInsertQuery(TableName, trackers);
+                return Track.GetInsertQuery(TableName, trackers.FindAll(t => !t.IsPrimary));
             }
         }
 

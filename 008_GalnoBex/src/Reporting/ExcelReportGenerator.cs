@@ -373,7 +373,7 @@ namespace GalnoBex.Reporting
         {
             // Every row element with this index is updated, not just the first.
             List<Row> rows = worksheet.Descendants<Row>().Where(r =>
-                   (int)(r.RowIndex) == rowIndex).ToList();
+                   (int)r.RowIndex.Value == rowIndex).ToList();
 
             foreach (Row row in rows)
             {

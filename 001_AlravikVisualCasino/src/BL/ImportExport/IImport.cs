@@ -1,5 +1,5 @@
 using Renronia.Data;
-using Alravik.GalnoBex.Threading;
+using GalnoBex.Threading;
 
 namespace Alravik.VisualCasino.BL.ImportExport
 {

@@ -1,17 +1,12 @@
 using GalnoBex.Data;
 using GalnoBex.Threading;
-using GalnoBex.Types;
 using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
 using Renronia.Data;
-using GalnoBex.Exceptions;
 using System.Security.Cryptography;
-using Renronia.Exceptions;
 using GalnoBex.Utils;
-using Renronia.Types;
-using GalnoBex;
 namespace Alravik.VisualCasino.BL.ImportExport
 {
 	/// <summary>

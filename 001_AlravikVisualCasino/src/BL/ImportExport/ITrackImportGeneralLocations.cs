@@ -1,6 +1,5 @@
 using GalnoBex.Data;
 using GalnoBex.Threading;
-using GalnoBex.Types;
 using System.Collections.Generic;
 using System.Data.Common;
 using Renronia.Data;

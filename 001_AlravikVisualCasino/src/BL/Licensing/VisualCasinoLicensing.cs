@@ -19,6 +19,8 @@ using GalnoBex.Data;
 using Renronia.Data;
 using License = GalnoBex.License.License;
 using ILicense = GalnoBex.License.ILicense;
+using LicenseModule = GalnoBex.License.LicenseModule;
+using Module = Renronia.Licensing.Module;
 
 namespace Alravik.VisualCasino.BL.Licensing
 {
@@ -274,10 +276,11 @@ ORDER BY Properties.CustomerID, Properties.IsActive DESC, ISNULL(NULLIF(Property
             {
                 while (key.Length < 5)
                 {
-                    // GetInt32 excludes its upper bound, so codes 66 to 89 are drawn. Vowels,
-                    // including Y, are rejected, and the loop repeats until five consonants are
-                    // collected.
-                    string temp = Char.ConvertFromUtf32(RandomNumberGenerator.GetInt32(66, 90));
+                    // Codes 66 to 89 are drawn. Vowels, including Y, are rejected, and the loop
+                    // repeats until five consonants are collected.
+                    byte[] draw = new byte[4];
+                    RandomNumberGenerator.Create().GetBytes(draw);
+                    string temp = Char.ConvertFromUtf32(66 + (int)(BitConverter.ToUInt32(draw, 0) % 24));
                     if (!vowels.Contains(temp))
                     {
                         key += temp;
@@ -743,7 +746,7 @@ ORDER BY Properties.CustomerID, Properties.IsActive DESC, ISNULL(NULLIF(Property
         public static bool HasAccess(string moduleCode, Guid propertyGuid)
         {
 
-            if (BuildOptions.BuildType == Setup.BuildType.IncidentReporting)
+            if (BuildOptions.BuildType == BuildType.IncidentReporting)
             {
                 if (!IsApartOfIncidentModule(moduleCode))
                 {

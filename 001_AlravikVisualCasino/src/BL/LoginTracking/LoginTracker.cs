@@ -295,7 +295,7 @@ END
             {
                 LoginStatus = LoginStatus.LoggedOut;
             }
-            Save(connection, trans);
+            this.Save(connection, trans);
         }
 
         /// <summary>
@@ -326,7 +326,7 @@ WHERE LoginTrackerGuid = @LoginTrackerGuid";
             if (this.LoginStatus == LoginStatus.LoggedIn)
             {
                 LastActivityDateTime = DateTime.UtcNow;
-                Save(connection, trans);                
+                this.Save(connection, trans);                
             }
         }
 
@@ -337,7 +337,7 @@ WHERE LoginTrackerGuid = @LoginTrackerGuid";
             {
                 LastActivity = lastActivity;
                 LastActivityDateTime = DateTime.UtcNow;
-                Save(connection, trans);
+                this.Save(connection, trans);
             }
         }
 

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
-using Alravik.GalnoBex;
-using Alravik.GalnoBex.Controls;
+using GalnoBex.Controls;
 
 namespace Alravik.VisualCasino.BL.Notifications
 {

@@ -15,7 +15,7 @@ namespace Alravik.VisualCasino.BL.Notifications
     /// column and is moved only through SaveFile and LoadFile, never through the select, insert or
     /// update queries.
     /// </summary>
-    public class NotificationAttachment : IAttachment, IThumbnail
+    public class NotificationAttachment : IAttachment, IThumbnail, ISaver
     {
         private Guid notificationAttachmentGuid;
         private Guid notificationCommonGuid;

@@ -1,6 +1,5 @@
 using Alravik.VisualCasino.BL.Modules;
 using GalnoBex.Data;
-using Extension;
 using System;
 using System.Collections.Generic;
 
@@ -15,8 +14,8 @@ namespace Alravik.VisualCasino.BL.Notifications
         {
             // Defaults restrict a search to active recipients of active Incident setups. Set a
             // property to null to drop that filter.
-            ParentSavableStatus = SavableStatus.Active;
-            SavableStatus = SavableStatus.Active;
+            ParentSavableStatus = GalnoBex.Data.SavableStatus.Active;
+            SavableStatus = GalnoBex.Data.SavableStatus.Active;
             Module = Modules.Module.Incident;            
             ClearanceGroupGuids = new List<Guid>();            
         }        

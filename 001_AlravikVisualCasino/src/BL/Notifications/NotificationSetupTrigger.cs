@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 using GalnoBex.Data;
-using GalnoBex.Crypto;
 using System.Data.Common;
-using GalnoBex;
 using System.Threading;
 
 namespace Alravik.VisualCasino.BL.Notifications;

@@ -4,7 +4,6 @@ using System.Data.Common;
 using GalnoBex.Data;
 using System.Data.SqlClient;
 using GalnoBex.Security;
-using GalnoBex;
 using Alravik.VisualCasino.BL.Modules;
 
 namespace Alravik.VisualCasino.BL.Notifications;

@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Drawing.Printing;
 using System.Data.Common;
 using Renronia.Data;
-using Alravik.VisualCasino.BL.Globals;
 using GalnoBex.Logging;
 using GalnoBex.Reporting;
 using Microsoft.Extensions.Logging;

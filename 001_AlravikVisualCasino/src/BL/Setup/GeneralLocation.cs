@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 
-using Renronia.Data.Attributes;
 using Renronia.Data;
 using System.Data.Common;
 using System.Windows.Forms;
@@ -9,7 +8,7 @@ using GalnoBex.Data;
 using GalnoBex.Controls;
 using GalnoBex.RandomHelper;
 
-namespace Alravik.VisualCasino.BL.Setup
+namespace Alravik.VisualCasino.BL
 {
     public class GeneralLocation : DbObject, IRandom, IRandomSave
     {
@@ -91,7 +90,7 @@ namespace Alravik.VisualCasino.BL.Setup
             }
         }
 
-        public static string GetPropertiesSelectFrom(int? maxResults)
+        public static string GetPropertiesSelectFrom(int? maxResults = null)
         {
             string s = GetPropertiesSelect(maxResults);
             s += "\n" + GetPropertiesFrom();

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using GalnoBex.Json;
-using Alravik.VisualCasino.SinClient7.BL.Entity;
 
 namespace Alravik.VisualCasino.SinClient7.BL.Event
 {

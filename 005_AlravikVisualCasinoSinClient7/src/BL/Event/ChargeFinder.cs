@@ -1,4 +1,3 @@
-using Alravik.VisualCasino.SinClient7.BL.Entity;
 using GalnoBex.Json;
 
 namespace Alravik.VisualCasino.SinClient7.BL.Event

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using GalnoBex.Json;
 using GalnoBex.Logging;
 using Alravik.VisualCasino.SinClient7.BL.Finders;
-using Alravik.VisualCasino.SinClient7.BL.Entity;
 
 
 namespace Alravik.VisualCasino.SinClient7.BL.Event

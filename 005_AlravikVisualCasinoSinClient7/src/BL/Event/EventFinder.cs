@@ -1,4 +1,3 @@
-using Alravik.VisualCasino.SinClient7.BL.Entity;
 using GalnoBex.Json;
 using Alravik.VisualCasino.SinClient7.BL.Finders;
 

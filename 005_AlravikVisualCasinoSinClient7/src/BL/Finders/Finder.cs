@@ -3,12 +3,9 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Threading.Tasks;
-using Alravik.VisualCasino.SinClient7.BL.Entity;
 using Alravik.VisualCasino.SinClient7.BL.Event;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
-using Alravik.VisualCasino.SinClient7.BL.Settings;
-using Alravik.VisualCasino.SinClient7.BL.User;
 using Alravik.VisualCasino.SinClient7.Caching;
 using System.Text.RegularExpressions;
 using GalnoBex.Logging;
@@ -173,9 +170,9 @@ namespace Alravik.VisualCasino.SinClient7.BL.Finders
 		/// Status and IsError. It turns delayedResults on, and it stays on for later calls on this
 		/// finder.
 		/// </summary>
-		public GalnoBex.Thread.SimpleTask<List<T>> searchAsync(SinConnection2 connection)
+		public GalnoBex.Threading.SimpleTask<List<T>> searchAsync(SinConnection2 connection)
 		{
-			GalnoBex.Thread.SimpleTask<List<T>> task = new GalnoBex.Thread.SimpleTask<List<T>>();
+			GalnoBex.Threading.SimpleTask<List<T>> task = new GalnoBex.Threading.SimpleTask<List<T>>();
 			task.Tag = connection;
 			task.IsRunning = true;
 			this.delayedResults = true;
@@ -193,7 +190,7 @@ namespace Alravik.VisualCasino.SinClient7.BL.Finders
 		/// </summary>
 		private void searchThreadSafe(object obj)
 		{
-			GalnoBex.Thread.SimpleTask<List<T>> task = (GalnoBex.Thread.SimpleTask<List<T>>)obj;
+			GalnoBex.Threading.SimpleTask<List<T>> task = (GalnoBex.Threading.SimpleTask<List<T>>)obj;
 			try
 			{
 				task.Status = "running";

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Alravik.VisualCasino.SinClient7.FacialRecognition;
-using GalnoBex.Models;
+using Alravik.VisualCasino.SinClient7.BL;
 
 namespace Alravik.VisualCasino.SinClient7.BL.Finders
 {

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Alravik.VisualCasino.SinClient7.BL.Entity;
 using Newtonsoft.Json;
 
 namespace Alravik.VisualCasino.SinClient7.BL.Finders

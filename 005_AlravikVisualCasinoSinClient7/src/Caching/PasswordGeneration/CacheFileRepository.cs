@@ -59,7 +59,7 @@ namespace Alravik.VisualCasino.SinClient7.Caching.PasswordGeneration
         }
         public void CreateDirectoryIfNotExist()
         {
-            if (!Path.Exists(CacheFilesFolder))
+            if (!Directory.Exists(CacheFilesFolder))
             {
                 Directory.CreateDirectory(CacheFilesFolder);
                 try
@@ -71,7 +71,7 @@ namespace Alravik.VisualCasino.SinClient7.Caching.PasswordGeneration
                     ApplicationLogs.AddLog("Cache directory ACL error", aclerr.Message + ": Can't grant access to everyone because current user is not an admin" , LogLevel.Debug);
                 }
             }
-            if(Path.Exists(CacheFilesFolder))
+            if(Directory.Exists(CacheFilesFolder))
             {
                 AclHelpers.AclHelpers.GrantReadWriteToEveryone(CacheFilesFolder, true);
             }
@@ -102,7 +102,7 @@ namespace Alravik.VisualCasino.SinClient7.Caching.PasswordGeneration
         {
             try
             {
-                if (Path.Exists(CacheFilesFolder))
+                if (Directory.Exists(CacheFilesFolder))
                 {
                     var directory = new DirectoryInfo(CacheFilesFolder);
                     foreach (FileInfo fi in directory.GetFiles())
