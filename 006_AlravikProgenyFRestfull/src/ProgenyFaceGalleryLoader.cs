@@ -256,7 +256,7 @@ namespace Alravik.ProgenyFRestfull
 
                         fElem.Attributes.Append(fileNameAttr);
 
-                        img.Save(fileName, ImageFormat.Jpeg);
+                        using (var fs = File.Create(fileName)) img.Save(fs, ImageFormat.Jpeg);
 
                         // Only ProgenyFaceData has its ImageFile set to the saved path.
                         if (fd is ProgenyFaceData)

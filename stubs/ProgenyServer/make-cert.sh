@@ -17,6 +17,6 @@ if [ ! -f server.pfx ]; then
   openssl pkcs12 -export -out server.pfx -inkey server.key -in server.crt -passout pass:progeny \
     -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1
 fi
-store="${XDG_CONFIG_HOME:-$HOME/.config}/.mono/new-certs/Trust"
+store=${XDG_CONFIG_HOME:-~/.config}/.mono/new-certs/Trust
 mkdir -p "$store"
 cp ca.crt "$store/$(openssl x509 -in ca.crt -noout -subject_hash).0"

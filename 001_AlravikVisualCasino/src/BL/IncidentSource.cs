@@ -100,7 +100,7 @@ namespace Alravik.VisualCasino.BL
 				command.Transaction = trans;
 				command.CommandText =
 					"SELECT Top 1 SUBSTRING(IncidentSourceName, " + startPos.ToString() + ", 10) AS TypeNumber\r\nFROM IncidentSources\r\n" +
-					"WHERE IncidentSourceName LIKE " + (baseName + "%").ToQuotedString() + "\r\n" +
+					"WHERE IncidentSourceName LIKE " + SQLUtils.ToQuotedString(baseName + "%") + "\r\n" +
 					"ORDER BY LEN(IncidentSourceName) DESC, \r\n" +
 					"SUBSTRING(IncidentSourceName, " + startPos.ToString() + ", 10) DESC";
 				using (DbDataReader reader = command.ExecuteReader())

@@ -178,7 +178,7 @@ namespace VersionManagement
 		private static XmlElement AppendElement(XmlElement parent, string name, string value)
 		{
 			XmlElement e = parent.OwnerDocument.CreateElement(name);
-			e.InnerText = System.Security.SecurityElement.Escape(value);
+			e.InnerText = value;
 			parent.AppendChild(e);
 
 			return e;

@@ -24,5 +24,6 @@ namespace GalnoBex.Data
         Active,
         Inactive,
         Deleted,
+        Normal,
     }
 }

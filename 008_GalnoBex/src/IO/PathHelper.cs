@@ -68,7 +68,7 @@ namespace GalnoBex.IO
         {
             try
             {
-                string tempPath = Path.GetTempPath() + subDir + @"\";
+                string tempPath = Path.GetTempPath() + subDir + Path.DirectorySeparatorChar;
 
                 if (!Directory.Exists(tempPath))
                 {

@@ -11,6 +11,23 @@ using Cv = OpenCvSharp;
 
 namespace Emgu.CV
 {
+    /// <summary>
+    /// Like Emgu's own loader, loads the native library from the application folder before first use, so it is found
+    /// even when the assemblies run from a shadow copy (as under test runners).
+    /// </summary>
+    internal static class NativeLoader
+    {
+        [DllImport("libdl.so.2")] private static extern IntPtr dlopen(string fileName, int flags);
+
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void Load()
+        {
+            string path = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "libOpenCvSharpExtern.so");
+            if (Environment.OSVersion.Platform == PlatformID.Unix && System.IO.File.Exists(path))
+                dlopen(path, 0x102); // RTLD_NOW | RTLD_GLOBAL
+        }
+    }
+
     public interface IInputArray { }
     public interface IOutputArray : IInputArray { }
     public interface IInputOutputArray : IOutputArray { }

@@ -1,0 +1,133 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Linq;
+using System.Xml;
+using Alravik.VisualCasino.BL.ThirdParty;
+using Ionic.Zip;
+using UserManagement;
+using VersionManagement;
+using VideoCapture;
+using Xunit;
+
+namespace Alravik.Tests.VisualCasino
+{
+    public class VisualCasinoTests
+    {
+        [Fact]
+        public void ScanHolderReadsScannerZipAndMergesSources()
+        {
+            string zipPath = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".zip");
+            using (var zip = new ZipFile())
+            using (var photo = new Bitmap(6, 4))
+            using (var png = new MemoryStream())
+            {
+                photo.Save(png, ImageFormat.Png);
+                zip.AddEntry("MMMInfo.json", "{\"codeLineSurname\":\" SMITH\",\"aamvSurname\":\"SMITH\",\"rFSurname\":\"Smith\"," +
+                    "\"aamvDateOfBirth\":{\"Day\":-1,\"Month\":-1,\"Year\":1980},\"codeLineDateOfBirth\":{\"Day\":1,\"Month\":1,\"Year\":1980}," +
+                    "\"aamvLicenceNumber\":\"D123\",\"codeLineDocumentType\":\"P\",\"checksum\":-2,\"securityCheck\":4,\"status\":\"OK\"}");
+                zip.AddEntry("photoImage", png.ToArray());
+                zip.Save(zipPath);
+            }
+            var holder = new _3MScanHolder();
+            holder.LoadFromZip(zipPath);
+            File.Delete(zipPath);
+
+            Assert.Equal(new[] { "SMITH", "Smith" }, holder.GetLastNameList());
+            Assert.Equal(new[] { new DateTime(1980, 1, 1) }, holder.GetDateOfBirthList());
+            Assert.Equal(new[] { "AAMV License", "P" }, holder.GetDocumentTypes());
+            Assert.True(holder.IsValid(out bool warning));
+            Assert.True(warning);
+            Assert.Equal("N/A", holder.GetStatus());
+            Assert.Equal(new Size(6, 4), holder.photoImage.Size);
+            Assert.Null(holder.irImage);
+
+            // A second scan clears the first one's values before its own are read.
+            using (var zip = new ZipFile())
+            {
+                zip.AddEntry("MMMInfo.json", "{\"securityCheck\":1}");
+                using (var stream = new MemoryStream())
+                {
+                    zip.Save(stream);
+                    stream.Position = 0;
+                    holder.LoadFromZip(ZipFile.Read(stream));
+                }
+            }
+            Assert.Null(holder.photoImage);
+            Assert.Equal("", holder.rFSurname);
+            Assert.False(holder.IsSecurityCheckValid());
+        }
+
+        [Fact]
+        public void VersionDataExportsToXmlFilesAndImportsBack()
+        {
+            var version = new VersionData
+            {
+                VersionGuid = Guid.NewGuid(), ApplicationGuid = Guid.NewGuid(), MinAppVersion = "8.0", TargetAppVersion = "8.1",
+                TargetWebVersion = "2", TargetDbVersion = "132", TargetTestDate = new DateTime(2024, 5, 1, 10, 0, 0),
+                TargetLiveDate = new DateTime(2024, 6, 1), Description = "Fixes <alerts> & reports", IsReady = true, Rank = 7,
+                CreationDate = new DateTime(2024, 4, 30)
+            };
+            var change = new VersionChange { VersionChangeGuid = Guid.NewGuid(), VersionGuid = version.VersionGuid, Title = "Alerts", Description = "a & b", Rank = 1, CreationDate = version.CreationDate };
+            var update = new VersionUpdate { VersionUpdateGuid = Guid.NewGuid(), VersionGuid = version.VersionGuid, TargetFileName = "UpdateFile.sql", FileType = FileType.Application, FileSize = 1234, Rank = 2, CreationDate = version.CreationDate };
+
+            string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            Directory.CreateDirectory(dir);
+            string file = dir + "/" + version.VersionGuid + "Version.xml";
+            VersionXml.ToXml(version, new List<VersionChange> { change }, new List<VersionUpdate> { update }).Save(file);
+
+            VersionData read = VersionData.GetVersionFromFile(file, version.VersionGuid);
+            var doc = new XmlDocument();
+            doc.Load(file);
+            VersionChange readChange = VersionXml.VersionChangeFromXml(doc).Single();
+            VersionUpdate readUpdate = VersionXml.VersionUpdateFromXml(doc).Single();
+            Directory.Delete(dir, true);
+
+            Assert.Equal(version.VersionGuid, read.VersionGuid);
+            Assert.Equal("Fixes <alerts> & reports", read.Description);
+            Assert.Equal(version.TargetTestDate, read.TargetTestDate);
+            Assert.True(read.IsReady);
+            Assert.False(read.IsInstalled);
+            Assert.Equal(7, read.Rank);
+            Assert.Equal("a & b", readChange.Description);
+            Assert.Equal(update.VersionUpdateGuid, readUpdate.VersionUpdateGuid);
+            Assert.Equal(1234, readUpdate.FileSize);
+            Assert.Equal(FileType.Application, readUpdate.FileType);
+        }
+
+        [Fact]
+        public void PermissionsSortByKindThenRankAndByCodeDescending()
+        {
+            var permissions = new Permissions();
+            permissions.PermissionList.Insert(0, new ApplicationPermission("AppX", "App", "App"));
+
+            permissions.SortByRank();
+            Assert.Equal(new[] { "ViewUserManager", "AddDeleteUsers", "AddDeleteGroups", "ModifyGroups", "ModifyUsers", "ResetPassword", "AppX" },
+                permissions.PermissionList.Select(p => p.Code));
+
+            permissions.SortByCode();
+            Assert.Equal(new[] { "ViewUserManager", "ResetPassword", "ModifyUsers", "ModifyGroups", "AppX", "AddDeleteUsers", "AddDeleteGroups" },
+                permissions.PermissionList.Select(p => p.Code));
+
+            Assert.Throws<ArgumentException>(() => new CommonPermission(new string('x', 51), "n", "d"));
+        }
+
+        [Fact]
+        public void CaptureWritesJpegWithClampedQualityAndFindsNoDevice()
+        {
+            using (var image = new Bitmap(16, 16))
+            {
+                using (Graphics g = Graphics.FromImage(image))
+                    g.FillEllipse(Brushes.Red, 2, 2, 12, 12);
+                byte[] q100 = Capture_ImageToStreamJpg.ImageToStreamJpg(image, 100).ToArray();
+                Assert.Equal(new byte[] { 0xFF, 0xD8 }, q100.Take(2));
+                Assert.Equal(q100, Capture_ImageToStreamJpg.ImageToStreamJpg(image, 120).ToArray());
+                Assert.Equal(Capture_ImageToStreamJpg.ImageToStreamJpg(image, 0).ToArray(), Capture_ImageToStreamJpg.ImageToStreamJpg(image, -5).ToArray());
+            }
+            Assert.Empty(CaptureHelper.GetCaptureList());
+            Assert.Null(CaptureHelper.FindCrossbarDevice("Crossbar"));
+        }
+    }
+}
