@@ -185,14 +185,14 @@ namespace Alravik.VisualCasino
 		{
 			if (checklistTypeAttachment.FileBytes == null)
 			{
-				connection.SaveBlob(trans, "ChecklistTypes", "Legend", "WHERE ChecklistTypes.ChecklistTypeGuid = " + checklistTypeAttachment.ChecklistTypeGuid.ToQuotedString(), checklistTypeAttachment.FileStreamTemp);
+				SqlUtils.SaveBlob(connection, trans, "ChecklistTypes", "Legend", "WHERE ChecklistTypes.ChecklistTypeGuid = " + checklistTypeAttachment.ChecklistTypeGuid.ToQuotedString(), checklistTypeAttachment.FileStreamTemp);
 			}
 			else
 			{
 
 				using (MemoryStream stream = new MemoryStream(checklistTypeAttachment.FileBytes))
 				{
-					connection.SaveBlob(trans, "ChecklistTypes", "Legend", "WHERE ChecklistTypes.ChecklistTypeGuid = " + checklistTypeAttachment.ChecklistTypeGuid.ToQuotedString(), stream);
+					SqlUtils.SaveBlob(connection, trans, "ChecklistTypes", "Legend", "WHERE ChecklistTypes.ChecklistTypeGuid = " + checklistTypeAttachment.ChecklistTypeGuid.ToQuotedString(), stream);
 					stream.Close();
 				}
 			}
@@ -208,7 +208,7 @@ namespace Alravik.VisualCasino
 				checklistTypeAttachment.FileStreamTemp = SqlUtils.LoadBlob(connection, trans, "ChecklistTypes", "Legend", "WHERE ChecklistTypes.ChecklistTypeGUID = " + checklistTypeAttachment.ChecklistTypeGuid.ToQuotedString());
 				if (checklistTypeAttachment.FileName.EndsWith("docx") || checklistTypeAttachment.FileName.EndsWith("xlsx") || checklistTypeAttachment.FileName.EndsWith("pptx"))
 				{
-					checklistTypeAttachment.FileStreamTemp.FixBytes();
+					ReaderUtils.FixBytes(checklistTypeAttachment.FileStreamTemp);
 				}
 			}
 			else
@@ -226,7 +226,7 @@ namespace Alravik.VisualCasino
 					// ChecklistAttachmentDb.LoadFile.
 					if (checklistTypeAttachment.FileName.EndsWith("docx") || checklistTypeAttachment.FileName.EndsWith("xlsx") || checklistTypeAttachment.FileName.EndsWith("pptx"))
 					{
-						checklistTypeAttachment.FileBytes = checklistTypeAttachment.FileBytes.FixBytes();
+						checklistTypeAttachment.FileBytes = ReaderUtils.FixBytes(checklistTypeAttachment.FileBytes);
 					}
 
 					stream.Close();

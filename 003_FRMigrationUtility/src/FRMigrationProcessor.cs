@@ -384,7 +384,7 @@ namespace FRMigrationUtility
                             {
                                 // Entry names are the bare file names, since only top-level .bin
                                 // files are collected.
-                                var entryName = Path.GetRelativePath(EmbeddingCacheDirectory, file);
+                                var entryName = Path.GetFileName(file);
                                 var entry = archive.CreateEntry(entryName);
                                 using var fileStream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read);
                                 using var entryStream = entry.Open();

@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Xml;
 using Alravik.VisualCasino.BL.ThirdParty;
+using Alravik.VisualCasino.Setup;
 using Ionic.Zip;
 using UserManagement;
 using VersionManagement;
@@ -128,6 +129,53 @@ namespace Alravik.Tests.VisualCasino
             }
             Assert.Empty(CaptureHelper.GetCaptureList());
             Assert.Null(CaptureHelper.FindCrossbarDevice("Crossbar"));
+        }
+
+        [Fact]
+        public void DownloadUrlsAreBuiltOnTheProductionBases()
+        {
+            Assert.Equal("https://deploy.vendor.example/Downloads/2008SQLEXPR_x86_ENU.exe", VC6Download.DownloadSql2008Location);
+            Assert.Equal("https://deploy.vendor.example/Downloads/ABIS_Foundation_SDK_8.4.ECO.zip", VC6Download.FRDownloadUrl);
+            Assert.Equal("https://deploy.vendor.example/publish.htm", VC6Download.OneClickUrl);
+            Assert.Equal("https://license.vendor.example/GetApplicationBioLicenseUpdate.ashx", VC6Download.DefaultLicenseUpdateUrl);
+            Assert.Equal("https://license.vendor.example/LogExtract/UploadLogs.ashx", VC6Download.DefaultLogUploadUrl);
+        }
+
+        [Fact]
+        public void LoginUserRefusesBlankUserOrDomainBeforeAnyDatabaseCall()
+        {
+            // Neither a connection factory nor a connection exists, so reaching the database would throw.
+            var user = new LoginUser(null, null);
+            Assert.Equal(LoginError.BlankEnvironmentUserName, user.DoDomainLogin("  ", "pw", "CASINO", "8", null, null, out Guid property));
+            Assert.Equal(Guid.Empty, property);
+            Assert.Equal(LoginError.BlankEnvironmentUserDomainName, user.DoDomainLogin("bob", "pw", " ", "8", null, null, out property));
+            Assert.Equal(LoginError.BlankEnvironmentUserName, user.DoDomainLogin(null, "", "pw", "CASINO", "8", true, null, null, out property));
+            Assert.False(user.IsLoggedIn);
+            Assert.Equal("Too many users logged in", LoginUser.LoginErrorToString(LoginError.TooManyUsers));
+        }
+
+        [Fact]
+        public void LogUploaderSendsOnlyDayOldLogsAndNeedsALicence()
+        {
+            string folder = global::GalnoBex.Logging.JsonLogger.logFolder.Replace('\\', '/');
+            Directory.CreateDirectory(folder);
+            string old = Path.Combine(folder, "uploadtest_json_" + Guid.NewGuid().ToString("N") + ".log");
+            File.WriteAllText(old, "{\"logs\":[]}");
+            try
+            {
+                // Without an old file there is nothing to send, which counts as done.
+                File.SetLastWriteTime(old, DateTime.Now);
+                Assert.True(Alravik.VisualCasino.Uploader.LogUploader.UploadJsonLogs());
+
+                // A day-old file is zipped, but no licence is loaded, so nothing is sent and the file keeps its name.
+                File.SetLastWriteTime(old, DateTime.Now.AddDays(-2));
+                Assert.False(Alravik.VisualCasino.Uploader.LogUploader.UploadJsonLogs());
+                Assert.True(File.Exists(old));
+            }
+            finally
+            {
+                File.Delete(old);
+            }
         }
     }
 }

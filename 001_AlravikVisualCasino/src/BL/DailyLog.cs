@@ -31,7 +31,6 @@ namespace Alravik.VisualCasino.BL
 		public Guid CreatedByUserGUID { get; set; }
 		public Guid DailyLogTypeGUID { get; set; }
 		public string DailyLogTypeName { get; set; }
-		public Guid IncidentGuid { get; set; }
 		public string Description { get; set; }
 		public string BriefDescription { get; set; }
 		public bool IsPublicClearance { get; set; }
@@ -65,7 +64,7 @@ namespace Alravik.VisualCasino.BL
 			DailyLogNumber = DailyLogTypeName = Description = BriefDescription = "";
 			ClearanceSummaryCache = PersonsInvolvedSummary = "";
 			StartDate = EndDate = LastModifiedDate = DateTime.Now;
-			CreatedByUserGUID = DailyLogTypeGUID = IncidentGuid = Guid.Empty;
+			CreatedByUserGUID = DailyLogTypeGUID = Guid.Empty;
 			IsPublicClearance = true;
 			ext = new DailyLogExt(Guid.Empty, "");
 		}
@@ -85,7 +84,6 @@ namespace Alravik.VisualCasino.BL
 			CreatedByUserGUID = SQLUtils.ReadGuid(reader, "CreatedByUserGUID");
 			DailyLogTypeGUID = SQLUtils.ReadGuid(reader, "DailyLogTypeGUID");
 			DailyLogTypeName = SQLUtils.ReadString(reader, "DailyLogTypeName");
-			IncidentGuid = SQLUtils.ReadGuid(reader, "IncidentGuid");
 			Description = SQLUtils.ReadString(reader, "Description");
 			BriefDescription = SQLUtils.ReadString(reader, "BriefDescription");
 			IsPublicClearance = SQLUtils.ReadLogicalInt(reader, "IsPublicClearance");
@@ -114,7 +112,6 @@ namespace Alravik.VisualCasino.BL
 			values.AddFieldValue("LastModifiedDate", LastModifiedDate);
 			values.AddFieldValue("CreatedByUserGUID", CreatedByUserGUID);
 			values.AddFieldValue("DailyLogTypeGUID", DailyLogTypeGUID);
-			values.AddFieldValue("IncidentGuid", IncidentGuid);
 			values.AddFieldValue("Description", Description);
 			values.AddFieldValue("BriefDescription", BriefDescription, 500);
 			values.AddFieldValue("IsPublicClearance", IsPublicClearance);

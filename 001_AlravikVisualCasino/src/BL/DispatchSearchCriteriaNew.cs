@@ -107,7 +107,7 @@ WHERE DispatchTypes.IsActive <> 0");
                 case DispatchField.PriorityName:
                 case DispatchField.PriorityGuid:
                     List<DispatchPriority> dispatchPriorityList = LoadableExtensions.GetList<DispatchPriority>(
-                        connection, trans, DispatchPriority.GetSelectQuery(IsActive.Yes) + @"
+                        connection, trans, DispatchPriority.GetSelectQuery((int)IsActive.Yes, null) + @"
 WHERE DispatchPrioritys.IsActive <> 0");
                     foreach (DispatchPriority dispatchPriority in dispatchPriorityList)
                     {

@@ -30,12 +30,9 @@ namespace Alravik.VisualCasino.BL
 		public DateTime LastModifiedDate { get; set; }
 		public Guid CreatedByUserGUID { get; set; }
 		public Guid OwnerUserGUID { get; set; }
-		public Guid ApprovedByUserGUID { get; set; }
 		public Guid IncidentTypeGUID { get; set; }
 		public string IncidentTypeName { get; set; }
 		public Guid IncidentSubTypeGUID { get; set; }
-		public Guid IncidentSourceGUID { get; set; }
-		public Guid RecoveryTypeGUID { get; set; }
 		public Guid GeneralLocationGUID { get; set; }
 		public string GeneralLocationName { get; set; }
 		public Guid SpecificLocationGUID { get; set; }
@@ -104,8 +101,7 @@ namespace Alravik.VisualCasino.BL
 			CreatedByUserNameDep = CreatedByUserFullNameDep = CreatedByUserAssociateNumber = "";
 			ApprovedByUserName = ApprovedByUserFullName = ApprovedByUserAssociateNumber = "";
 			IncidentDate = ReportedDate = LastModifiedDate = DateTime.Now;
-			CreatedByUserGUID = OwnerUserGUID = ApprovedByUserGUID = Guid.Empty;
-			IncidentTypeGUID = IncidentSubTypeGUID = IncidentSourceGUID = RecoveryTypeGUID = Guid.Empty;
+			CreatedByUserGUID = OwnerUserGUID = IncidentTypeGUID = IncidentSubTypeGUID = Guid.Empty;
 			GeneralLocationGUID = SpecificLocationGUID = Guid.Empty;
 			IncidentStatus = IncidentStatus.Open;
 			IncidentStage = IncidentStage.New;
@@ -133,11 +129,8 @@ namespace Alravik.VisualCasino.BL
 			LastModifiedDate = SQLUtils.ReadDateTime(reader, "LastModifiedDate");
 			CreatedByUserGUID = SQLUtils.ReadGuid(reader, "CreatedByUserGUID");
 			OwnerUserGUID = SQLUtils.ReadGuid(reader, "OwnerUserGUID");
-			ApprovedByUserGUID = SQLUtils.ReadGuid(reader, "ApprovedByUserGUID");
 			IncidentTypeGUID = SQLUtils.ReadGuid(reader, "IncidentTypeGUID");
 			IncidentSubTypeGUID = SQLUtils.ReadGuid(reader, "IncidentSubTypeGUID");
-			IncidentSourceGUID = SQLUtils.ReadGuid(reader, "IncidentSourceGUID");
-			RecoveryTypeGUID = SQLUtils.ReadGuid(reader, "RecoveryTypeGUID");
 			GeneralLocationGUID = SQLUtils.ReadGuid(reader, "GeneralLocationGUID");
 			SpecificLocationGUID = SQLUtils.ReadGuid(reader, "SpecificLocationGUID");
 			BriefDescription = SQLUtils.ReadString(reader, "BriefDescription");

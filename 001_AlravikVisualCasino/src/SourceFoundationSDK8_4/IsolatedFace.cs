@@ -625,6 +625,8 @@ namespace Alravik.VisualCasino.SourceFoundationSDK8_4
                     {
                         Alravik.VisualCasino.BL.VC6ImageStore.RemoveRef(this.originalImage);
                         this.originalImage = Alravik.VisualCasino.BL.VC6ImageStore.AddRef(ref originalImage);
+                        // The store keeps the given image; the caller gets a copy to dispose.
+                        originalImage = new Bitmap(originalImage);
                     }
                     else
                     {

@@ -32,7 +32,7 @@ namespace Alravik.VisualCasino.SinClient7.BL
 
             if (jsonResult.status.Equals("SUCCESS", StringComparison.OrdinalIgnoreCase))
             {
-                Photo result = jsonResult.result.ToString().ToObject<Photo>();
+                Photo result = Json.ToObject<Photo>(jsonResult.result.ToString());
                 this.id = result.id;
             }
             else
@@ -53,7 +53,7 @@ namespace Alravik.VisualCasino.SinClient7.BL
 
             if (jsonResult.status.Equals("SUCCESS", StringComparison.OrdinalIgnoreCase))
             {
-                results = jsonResult.result.ToString().ToObject<List<EnrollmentDatabase>>();
+                results = Json.ToObject<List<EnrollmentDatabase>>(jsonResult.result.ToString());
             }
             else
             {

@@ -2,7 +2,7 @@ using System;
 
 namespace GalnoBex.Data
 {
-  public class SqlFormatter
+  public static class SqlFormatter
   {
     public const String DB_SHORT_DATE_FORMAT = "yyyyMMdd";
     /// <summary>
@@ -24,7 +24,7 @@ namespace GalnoBex.Data
       return ToQuotedString(guid, false);
     }
 
-    public static String ToQuotedString(String value)
+    public static String ToQuotedString(this String value)
     {
       // Doubles embedded quotes: it's becomes 'it''s'.
       return "'" + value.Replace("'", "''") + "'";

@@ -6,6 +6,13 @@ namespace Alravik.Examples
         private static readonly Dictionary<string, Action<string[]>> examples = new Dictionary<string, Action<string[]>>
         {
             { "shim", ShimExample.Run },
+            { "frclient", FRClientExample.Run },
+            { "progeny", ProgenyExample.Run },
+            { "sin", SinExample.Run },
+            { "galnobex", GalnoBexExample.Run },
+            { "renronia", RenroniaExample.Run },
+            { "bl", BLExample.Run },
+            { "fr", FRExample.Run },
         };
 
         [STAThread]

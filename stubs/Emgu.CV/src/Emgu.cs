@@ -12,8 +12,10 @@ using Cv = OpenCvSharp;
 namespace Emgu.CV
 {
     /// <summary>
-    /// Like Emgu's own loader, loads the native library from the application folder before first use, so it is found
-    /// even when the assemblies run from a shadow copy (as under test runners).
+    /// Like Emgu's own loader, loads the native library from beside this assembly before first use, so it is found
+    /// even when the assemblies run from a shadow copy (as under test runners). The library carries its own libjpeg
+    /// under the system's names: the system libjpeg (used by System.Drawing) is put first in the global scope, and
+    /// the library binds to its own copy.
     /// </summary>
     internal static class NativeLoader
     {
@@ -22,9 +24,10 @@ namespace Emgu.CV
         [System.Runtime.CompilerServices.ModuleInitializer]
         internal static void Load()
         {
-            string path = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "libOpenCvSharpExtern.so");
-            if (Environment.OSVersion.Platform == PlatformID.Unix && System.IO.File.Exists(path))
-                dlopen(path, 0x102); // RTLD_NOW | RTLD_GLOBAL
+            if (Environment.OSVersion.Platform != PlatformID.Unix) return;
+            dlopen("libjpeg.so.62", 0x102); // RTLD_NOW | RTLD_GLOBAL
+            string path = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(new Uri(typeof(NativeLoader).Assembly.CodeBase).LocalPath), "libOpenCvSharpExtern.so");
+            if (System.IO.File.Exists(path)) dlopen(path, 0xA); // RTLD_NOW | RTLD_DEEPBIND
         }
     }
 

@@ -79,13 +79,13 @@ WHERE Persons.IsCID = 1
                             // is disposed once it has been saved.
                             using (Image image = img.Bitmap.GetImage())
                             {
-                                string imageFileName = PathHelper.GetTempFileName("EnrollCIDToProgeny", ".png");
+                                string imageFileName = PathHelper.GetTempFileName("EnrollCIDToProgeny", ".png", false);
                                 image.Save(imageFileName, ImageFormat.Png);
                                 allFiles.Add(imageFileName);
                             }
                         }
 
-                        string dataFileName = PathHelper.GetTempFileName("EnrollCIDToProgeny", ".json");
+                        string dataFileName = PathHelper.GetTempFileName("EnrollCIDToProgeny", ".json", false);
                         allFiles.Add(dataFileName);
 
                         try

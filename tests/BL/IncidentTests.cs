@@ -1,0 +1,110 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.Common;
+using Alravik.Tests.Renronia;
+using Alravik.VisualCasino.BL;
+using Xunit;
+
+namespace Alravik.Tests.BL
+{
+    public class IncidentTests
+    {
+        private static readonly string[] Columns =
+        {
+            "IncidentGUID", "IncidentNumber", "IncidentDate", "ReportedDate", "LastModifiedDate", "CreatedByUserGUID", "OwnerUserGUID",
+            "ApprovedByUserGUID", "IncidentTypeGUID", "IncidentSubTypeGUID", "IncidentSourceGUID", "RecoveryTypeGUID", "GeneralLocationGUID",
+            "SpecificLocationGUID", "BriefDescription", "Description", "SourceDescription", "PoliceInfo", "GamingCommissionInfo",
+            "GamingCommissionReference", "IncidentStatus", "IncidentStage", "IsPublicClearance", "IsProactive", "IsProcedureViolation",
+            "IsPoliceInvolved", "IsGamingCommissionNotified", "RecoveryAmount", "ClearanceSummaryCache", "PersonsInvolvedSummary",
+            "IncidentTypeName", "IncidentSubTypeName", "IncidentSourceName", "RecoveryTypeName", "GeneralLocationName", "SpecificLocationName",
+            "CreatedByUserName", "CreatedByUserFullName", "CreatedByUserAssociateNumber", "ApprovedByUserName", "ApprovedByUserFullName",
+            "ApprovedByUserAssociateNumber",
+        };
+
+        /// <summary>
+        /// One row as Incident.GetPropertiesSelectFrom returns it; unnamed columns are NULL.
+        /// </summary>
+        private static DataTable Row(Dictionary<string, object> values)
+        {
+            DataTable table = new DataTable();
+            foreach (string column in Columns)
+                table.Columns.Add(column, values.ContainsKey(column) ? values[column].GetType() : typeof(string));
+            DataRow row = table.NewRow();
+            foreach (string column in Columns)
+                row[column] = values.ContainsKey(column) ? values[column] : DBNull.Value;
+            table.Rows.Add(row);
+            return table;
+        }
+
+        [Fact]
+        public void SearchCriteriaBuildsFilterAndLoadsIncidents()
+        {
+            IncidentSearchCriteria criteria = new IncidentSearchCriteria
+            {
+                IncidentStatuses = { IncidentStatus.Open, IncidentStatus.Void },
+                PoliceInvolved = true,
+                ProactiveOnly = true,
+                StartDateLow = new DateTime(2024, 1, 1),
+            };
+            // A date range with one end only is ignored.
+            Assert.Equal("WHERE IncidentStatus IN ('Open', 'Void') AND Incidents.IsPoliceInvolved <> 0 AND Incidents.IsProactive <> 0", criteria.WhereClauseSQL);
+            criteria.Keyword = "IN-5";
+            Assert.EndsWith(") OR\n(Incidents.IncidentNumber = 'IN-5')", criteria.WhereClauseSQL);
+            Assert.StartsWith("SELECT Incidents.*", criteria.GetSQL());
+
+            Guid guid = Guid.NewGuid();
+            DataTable table = Row(new Dictionary<string, object>
+            {
+                { "IncidentGUID", guid }, { "IncidentNumber", "IN-5" }, { "Description", "Narrative" }, { "IncidentStatus", "Void" },
+                { "IncidentStage", "PendingApproval" }, { "IsProactive", 1 }, { "RecoveryAmount", 12.5m }, { "CreatedByUserName", "jdoe" },
+            });
+            using (DataTableReader reader = table.CreateDataReader())
+            {
+                reader.Read();
+                Incident incident = (Incident)criteria.GetObjectFromReader(reader);
+                Assert.Equal(guid, incident.IncidentGUID);
+                Assert.Equal("Narrative", incident.LargeDescription);
+                Assert.Equal("Void", incident.IncidentStatusString);
+                Assert.Equal("Pending Approval", incident.IncidentStageString);
+                Assert.Equal("Proactive", incident.IsProactiveString);
+                Assert.Equal(12.5m, incident.RecoveryAmount);
+                Assert.Equal("jdoe", incident.CreatedByUserNameDep);
+                Assert.True(incident.InDatabase);
+                Assert.True(criteria.IsEqual(incident, new Incident { IncidentGUID = guid }));
+            }
+        }
+
+        [Fact]
+        public void SaveWritesIncidentThenChildrenAndDeletesChildrenFirst()
+        {
+            RecordingConnection connection = new RecordingConnection();
+            Incident incident = new Incident { IncidentNumber = "IN-9", BriefDescription = "<Fight>", IncidentStatus = IncidentStatus.Closed };
+            IncidentNote note = new IncidentNote { Comments = "Seen" };
+            incident.ReportNotes.Add(note);
+
+            incident.Save(connection);
+            Assert.StartsWith("INSERT INTO Incidents(IncidentGUID, IncidentNumber,", connection.Executed[0]);
+            Assert.Contains("'Closed'", connection.Executed[0]);
+            Assert.StartsWith("INSERT INTO IncidentNotes(IncidentNoteGUID, IncidentGUID,", connection.Executed[1]);
+            Assert.Equal(incident.IncidentGUID, note.IncidentGUID);
+            Assert.True(note.InDatabase);
+
+            incident.IsPoliceInvolved = true;
+            incident.SetModifiedFlag();
+            incident.Save(connection);
+            Assert.Equal(3, connection.Executed.Count);
+            Assert.StartsWith("UPDATE Incidents\r\nSET IncidentGUID = '" + incident.IncidentGUID + "'", connection.Executed[2]);
+
+            incident.IsDeleted = true;
+            incident.Save(connection);
+            Assert.Equal(new[] { "DELETE FROM IncidentNotes WHERE IncidentNoteGUID = @RecordID", "DELETE FROM Incidents WHERE IncidentGUID = @RecordID" },
+                connection.Executed.GetRange(3, 2));
+            Assert.Empty(incident.ReportNotes);
+
+            string html = Incident.ToHtml(new List<object> { incident }, true);
+            Assert.Contains("<td style='font:10pt arial;text-align: left;border-bottom: 1px solid #c9c9c9;padding:0.3em;vertical-align: top;'>&lt;Fight&gt;</td>", html);
+            Assert.StartsWith("<html>", html);
+        }
+    }
+}

@@ -1,0 +1,95 @@
+using System.Linq;
+using Alravik.VisualCasino.FRClient7;
+using Alravik.VisualCasino.SinClient7;
+using Alravik.VisualCasino.SinClient7.BL;
+using Alravik.VisualCasino.SinClient7.BL.Finders;
+using Alravik.VisualCasino.SinClient7.Caching;
+using Alravik.VisualCasino.SinClient7.Caching.PasswordGeneration;
+using GalnoBex.Web;
+using Xunit;
+
+namespace Alravik.Tests.SinClient7
+{
+    /// <summary>
+    /// 005's jobs that need no server, and 004's base-URL rule.
+    /// </summary>
+    public class SinClientRulesTests
+    {
+        [Fact]
+        public void EncryptionRoundTripsThroughHexWithAFreshIvEachTime()
+        {
+            var encryption = new Encryption(Encryption.StringToSecureString("0123456789abcdef"));
+            string first = encryption.EncryptString("cached reply {\"status\":\"SUCCESS\"}");
+            string second = encryption.EncryptString("cached reply {\"status\":\"SUCCESS\"}");
+
+            Assert.Matches("^[0-9A-F]+$", first);
+            Assert.NotEqual(first, second);
+            Assert.Equal("cached reply {\"status\":\"SUCCESS\"}", encryption.DecryptString(first));
+            Assert.Equal("cached reply {\"status\":\"SUCCESS\"}", new Encryption(() => Encryption.StringToSecureString("0123456789abcdef")).DecryptString(second));
+        }
+
+        [Fact]
+        public void GeneratedPasswordsFollowTheirOptions()
+        {
+            string password = CryptoPassword.GenerateRandomPassword();
+            Assert.Equal(16, password.Length);
+            Assert.Contains(password, char.IsUpper);
+            Assert.Contains(password, char.IsLower);
+            Assert.Contains(password, char.IsDigit);
+            Assert.Contains(password, c => "!@$?_-".IndexOf(c) >= 0);
+
+            // Length alone is not enough: characters are added until enough of them differ.
+            string digits = CryptoPassword.GenerateRandomPassword(new PasswordOptions { RequiredLength = 2, RequiredUniqueChars = 6, RequireDigit = true });
+            Assert.True(digits.Distinct().Count() >= 6);
+            Assert.Contains(digits, char.IsDigit);
+            Assert.Equal("", CryptoPassword.GenerateRandomPassword(new PasswordOptions()));
+        }
+
+        [Fact]
+        public void ReplyEnvelopeParsingAndNotFound()
+        {
+            JsonResult ok = JsonResult.FromJson("{\"status\":\"success\",\"result\":{\"id\":\"a1\",\"name\":\"VIP\"},\"total\":1}");
+            Assert.True(ok.IsSuccess());
+            Assert.False(ok.IsFail());
+            Assert.Equal("VIP", ok.GetResultValue("name"));
+            Assert.Equal("", ok.GetResultValue("missing"));
+            Assert.Equal("a1", ok.ToObject<Tag>(null).id);
+
+            JsonResult pending = JsonResult.FromJson("{\"status\":\"PENDING\",\"result\":{}}");
+            Assert.True(pending.IsPending());
+            Assert.False(pending.IsFail());
+
+            JsonResult notFound = JsonResult.FromJson("{\"status\":\"ERROR\",\"result\":\"NOT FOUND\"}");
+            Assert.True(notFound.IsFail());
+            Assert.Null(notFound.ToObject<Suspect>(null));
+
+            JsonResult broken = JsonResult.FromJson("<html>Bad Gateway</html>");
+            Assert.Equal(JsonResult.STATUS_EXCEPTION, broken.status);
+            Assert.True(broken.IsFail());
+            Assert.Contains("Bad Gateway", (string)broken.result);
+        }
+
+        [Fact]
+        public void JavaDatesTravelAsMillisecondsSince1970()
+        {
+            var finder = new SuspectFinder { startDate = new System.DateTime(1970, 1, 2) };
+            Assert.Equal(86400000L, finder.startDate_long);
+            Assert.Null(finder.endDate_long);
+            string json = global::GalnoBex.Json.Json.ToString(finder);
+            Assert.Contains("\"startDate\":86400000", json);
+            Assert.DoesNotContain("endDate", json);
+
+            Alert alert = global::GalnoBex.Json.Json.ToObject<Alert>("{\"sinAlertDate\":1700000000000}");
+            Assert.Equal(1700000000000L, alert.sinAlertDate);
+            Assert.Equal(new System.DateTime(2023, 11, 14, 22, 13, 20), alert.sinAlertDateFromLong_date);
+        }
+
+        [Fact]
+        public void BaseUrlsLoseTrailingSeparators()
+        {
+            Assert.Equal("http://127.0.0.1:9", new FRConnection(new ProxySetup(), "http://127.0.0.1:9/\\/").FRServerBaseUrl);
+            Assert.Equal("http://127.0.0.1:9/fr", new FRConnection("http://127.0.0.1:9/fr/").FRServerBaseUrl);
+            Assert.Equal("http://127.0.0.1:9/sin", new SinConnection2(new ProxySetup(), new ProgramInfo(), "http://127.0.0.1:9/sin\\//").SinServerBaseUrl);
+        }
+    }
+}
