@@ -86,7 +86,7 @@ namespace Alravik.Tests.BL
             criteria.ChecklistStatuses.Clear();
             criteria.ClearanceUserGUID = Guid.NewGuid();
             string where = criteria.WhereClauseSQL;
-            Assert.StartsWith("WHERE (  (CreatedByUsers.UserGUID = '" + criteria.ClearanceUserGUID + "') OR", where);
+            Assert.StartsWith("WHERE (  (CreatedByUsers.UserGUID = " + global::Renronia.Toolkit.GuidToQuotedStr(criteria.ClearanceUserGUID) + ") OR", where);
             Assert.DoesNotContain("()", where);
             Assert.EndsWith(") AND ChecklistTypes.ChecklistModule = 'IRChecklist'", where);
         }

@@ -65,7 +65,7 @@ namespace Alravik.Tests.BL
             Assert.Contains(">Guest &lt;A&gt; &amp; guest B</td>", html);
             Assert.Contains(">" + VisualCasinoToolkit.DateTimeFormatter(dispatch.CallDateTime) + "</td>", html);
             Assert.Contains("Arrival Time:</td>\r\n        <td style='width:25%;text-align:left;vertical-align:top;padding-bottom: 8px;'></td>", html);
-            Assert.EndsWith("</table>\r\n", html);
+            Assert.EndsWith("</table>" + Environment.NewLine, html);
             Assert.Equal("Generated from Dispatch DP-3", dispatch.CreateIncident(Guid.Empty, null).BriefDescription);
         }
     }

@@ -48,7 +48,7 @@ namespace Alravik.Tests.BL
             Assert.Null(NotificationSetup.GetTrigger(Module.Dispatch));
             INotificationTrigger trigger = NotificationSetup.GetTrigger(Module.Incident);
             Assert.IsType<IncidentNotificationTrigger>(trigger);
-            Assert.Equal(new[] { NotificationConditionOperator.Equals }, trigger.GetOperators("Police Involved"));
+            Assert.Equal("Equals", string.Join(",", trigger.GetOperators("Police Involved")));
 
             Incident incident = new Incident { InDatabaseBeforeNotification = true, IsPoliceInvolved = true, RecoveryAmount = 1250.5m };
             Incident original = new Incident { RecoveryAmount = 1250.5m };

@@ -3,13 +3,16 @@ using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using GalnoBex.Controls;
 using GalnoBex.Cryptography;
+using GalnoBex.Debugging;
 using GalnoBex.HtmlList;
 using GalnoBex.Json;
 using GalnoBex.Reporting;
+using Alravik.VisualCasino.BL;
+using Alravik.VisualCasino.Tests;
 
 namespace Alravik.Examples
 {
-    /// <summary>008's ListViewColor and TagControl in a window, an HTML report of the list, a JSON and an AES round trip.</summary>
+    /// <summary>008's ListViewColor, TagControl and TestsControl (001's tests) in a window, an HTML report of the list, a JSON and an AES round trip.</summary>
     public static class GalnoBexExample
     {
         class Tag : IDisplay
@@ -27,7 +30,7 @@ namespace Alravik.Examples
 
         public static void Run(string[] args)
         {
-            var form = new Form { Text = "GalnoBex", Width = 640, Height = 420 };
+            var form = new Form { Text = "GalnoBex", Width = 640, Height = 640 };
             var list = new ListViewColor { View = View.Details, FullRowSelect = true, Dock = DockStyle.Top, Height = 150 };
             list.Columns.Add("Table", 120);
             list.Columns.Add("Game", 160);
@@ -35,11 +38,18 @@ namespace Alravik.Examples
             foreach (var row in new[] { new[] { "Table 7", "Blackjack", "2,500" }, new[] { "Table 9", "Roulette", "1,200" }, new[] { "Table 12", "Baccarat", "8,000" } })
                 list.Items.Add(new ListViewItem(row));
             list.Items[1].Selected = true;
-            var tags = new TagControl { Dock = DockStyle.Fill };
+            var tags = new TagControl { Dock = DockStyle.Top, Height = 90 };
             Tag people = new Tag { Text = "Persons" }, games = new Tag { Text = "Games" };
             tags.Add(people, new Tag { Text = "VIP" }, false);
             tags.Add(people, new Tag { Text = "Banned" }, false);
             tags.Add(games, new Tag { Text = "Blackjack" }, false);
+            // 001's diagnostics reach the database first; it is set to 127.0.0.1, where none runs.
+            Database2.Servername = "127.0.0.1";
+            Database2.ControlDbFactory = Database2.DbConnectionFactory;
+            List<ITest> tests = Testers.GetTests();
+            var testsControl = new TestsControl { Dock = DockStyle.Fill };
+            testsControl.InitTests("Visual Casino diagnostics", tests);
+            form.Controls.Add(testsControl);
             form.Controls.Add(tags);
             form.Controls.Add(list);
 
@@ -61,6 +71,20 @@ namespace Alravik.Examples
                 string html = File.ReadAllText(file);
                 Console.WriteLine("HTML report: " + file + " (" + html.Length + " chars), cells: "
                     + string.Join(", ", Regex.Matches(html, "<td[^>]*>([^<]*)</td>").Cast<Match>().Select(m => m.Groups[1].Value).Where(t => t.Trim().Length > 0)));
+                ((Button)testsControl.Controls.Find("buttonStart", true)[0]).PerformClick();
+            }, () =>
+            {
+                List<TesterControl> testers = Window.All(testsControl).OfType<TesterControl>().ToList();
+                for (int i = 0; i < 300 && testers.Any(t => t.StatusText == "Running"); i++)
+                {
+                    Application.DoEvents();
+                    Thread.Sleep(100);
+                }
+                Console.WriteLine("TestsControl after Start:");
+                foreach (var (test, tester) in tests.Zip(Window.All(testsControl).OfType<TesterControl>(), (t, c) => (t, c)))
+                    Console.WriteLine("  " + test.TestName + ": " + tester.StatusText);
+                foreach (var log in GalnoBex.Logging.ApplicationLogs.Logs.Where(l => l.Category == "Database Connection Exception").Take(1))
+                    Console.WriteLine("  logged: " + log.Category + ": " + log.Message);
             });
 
             var chip = new Chip { Table = "Table 7", Amount = 2500, Seen = new DateTime(2024, 3, 1, 21, 30, 0) };
