@@ -1,29 +1,30 @@
+using System.Text.RegularExpressions;
 using Alravik.VisualCasino.BL;
 
 namespace Alravik.Examples
 {
-    /// <summary>001's BL without a database: an entity built in memory written as its HTML report, and the SQL a search criteria builds.</summary>
+    /// <summary>001's BL without a database: a person built in memory written as its HTML report, and the SQL a search criteria builds.</summary>
     public static class BLExample
     {
         public static void Run(string[] args)
         {
-            var group = new ClearanceGroup { ClearanceGroupGUID = Guid.NewGuid(), ClearanceGroupName = "Surveillance & Security", IsActive = true };
-            foreach (string name in new[] { "Supervisors", "Investigators" })
-                group.ClearanceGroupGroups.Add(new ClearanceGroupGroup { ClearanceGroupGUID = group.ClearanceGroupGUID, GroupGUID = Guid.NewGuid(), GroupName = name });
-            string file = Path.Combine(Path.GetTempPath(), "bl-example.html");
-            File.WriteAllText(file, group.ToHtml());
-            Console.WriteLine("ClearanceGroup HTML report: " + file + "; group summary: " + group.ClearanceGroupGroupSummary);
-            Console.WriteLine(group.ToHtml());
-
-            var criteria = new DailyLogSearchCriteria
+            var person = new Person
             {
-                DailyLogNumber = "DL 2024",
-                HighPriority = true,
-                StartDateLow = new DateTime(2024, 3, 1),
-                StartDateHigh = new DateTime(2024, 3, 31),
+                Type = PersonType.Patron, FirstName = "John", LastName = "Doe", AccountNumber = "A-1047", Gender = PersonGender.Male,
+                Race = "White", EyeColor = "Brown", HairColor = "Black", Height = 71, Weight = 180, IsActive = true,
+                PhysicalComments = "Scar over the left eye & a limp",
             };
-            Console.WriteLine("DailyLogSearchCriteria options: " + criteria.GetOptionsDisplay());
-            Console.WriteLine("WHERE clause:\n" + criteria.GetWhereClause(out Dictionary<string, object> parameters));
+            string html = person.ToHtml(false);
+            string file = Path.Combine(Path.GetTempPath(), "bl-person.html");
+            File.WriteAllText(file, html);
+            Console.WriteLine("Person.ToHtml -> " + file + " (" + html.Length + " chars), its text:");
+            Console.WriteLine("  " + Regex.Replace(System.Web.HttpUtility.HtmlDecode(Regex.Replace(html, "<[^>]+>", " ")), @"\s+", " ").Trim());
+
+            var criteria = new PersonSearchCriteria { Name = "john doe", PersonTypes = { PersonType.Patron }, OnlyBanned = true,
+                hasPatronsLocalSearchPermission = true, hasPatronsCIDSearchPermission = true };
+            string sql = criteria.GetWhereClauseSQL(out string options);
+            Console.WriteLine("PersonSearchCriteria options: " + options);
+            Console.WriteLine("its SQL filter:\n" + sql);
         }
     }
 }

@@ -84,7 +84,7 @@ namespace Alravik.Examples
                 foreach (var (test, tester) in tests.Zip(Window.All(testsControl).OfType<TesterControl>(), (t, c) => (t, c)))
                     Console.WriteLine("  " + test.TestName + ": " + tester.StatusText);
                 foreach (var log in GalnoBex.Logging.ApplicationLogs.Logs.Where(l => l.Category == "Database Connection Exception").Take(1))
-                    Console.WriteLine("  logged: " + log.Category + ": " + log.Message);
+                    Console.WriteLine("  logged: " + log.Category + ": " + log.Message.Replace("\r", "").Replace("\n", " "));
             });
 
             var chip = new Chip { Table = "Table 7", Amount = 2500, Seen = new DateTime(2024, 3, 1, 21, 30, 0) };
