@@ -81,7 +81,7 @@ namespace Alravik.Examples
                     Thread.Sleep(100);
                 }
                 Console.WriteLine("TestsControl after Start:");
-                foreach (var (test, tester) in tests.Zip(Window.All(testsControl).OfType<TesterControl>(), (t, c) => (t, c)))
+                foreach (var (test, tester) in tests.Zip(testers, (t, c) => (t, c)))
                     Console.WriteLine("  " + test.TestName + ": " + tester.StatusText);
                 foreach (var log in GalnoBex.Logging.ApplicationLogs.Logs.Where(l => l.Category == "Database Connection Exception").Take(1))
                     Console.WriteLine("  logged: " + log.Category + ": " + log.Message.Replace("\r", "").Replace("\n", " "));

@@ -11,10 +11,10 @@ namespace Alravik.Examples
         {
             ApplicationLogs.AddLog("Example", "first entry");
             ApplicationLogs.AddLog("Example", "second entry");
-            var logs = new FormLogsLive { Text = "FormLogsLive" };
+            var logs = new FormLogsLive { Text = "FormLogsLive", StartPosition = FormStartPosition.Manual, Location = new System.Drawing.Point(360, 20), Width = 640, Height = 300 };
             ListView rows = Window.All(logs).OfType<ListView>().Single();
 
-            var form = new Form { Text = "ReadOnlyControlManager", Width = 320, Height = 140 };
+            var form = new Form { Text = "ReadOnlyControlManager", StartPosition = FormStartPosition.Manual, Location = new System.Drawing.Point(20, 20), Width = 320, Height = 140 };
             var combo = new ComboBox { Left = 10, Top = 10, Width = 280, DropDownStyle = ComboBoxStyle.DropDownList };
             combo.Items.AddRange(new object[] { "Table 7", "Table 9" });
             combo.SelectedIndex = 0;
