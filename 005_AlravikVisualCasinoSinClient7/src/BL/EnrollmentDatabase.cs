@@ -32,7 +32,7 @@ namespace Alravik.VisualCasino.SinClient7.BL
 
             if (jsonResult.status.Equals("SUCCESS", StringComparison.OrdinalIgnoreCase))
             {
-                Photo result = Json.ToObject<Photo>(jsonResult.result.ToString());
+                Photo result = jsonResult.result.ToString().ToObject<Photo>();
                 this.id = result.id;
             }
             else
@@ -53,7 +53,7 @@ namespace Alravik.VisualCasino.SinClient7.BL
 
             if (jsonResult.status.Equals("SUCCESS", StringComparison.OrdinalIgnoreCase))
             {
-                results = Json.ToObject<List<EnrollmentDatabase>>(jsonResult.result.ToString());
+                results = jsonResult.result.ToString().ToObject<List<EnrollmentDatabase>>();
             }
             else
             {

@@ -70,7 +70,7 @@ namespace Alravik.VisualCasino.SinClient7.BL
 
             if (jsonResult.status.Equals("SUCCESS", StringComparison.OrdinalIgnoreCase))
             {
-                Photo result = Json.ToObject<Photo>(jsonResult.result.ToString());
+                Photo result = jsonResult.result.ToString().ToObject<Photo>();
                 this.id = result.id;
             }
             else
@@ -91,7 +91,7 @@ namespace Alravik.VisualCasino.SinClient7.BL
 
             if (jsonResult.status.Equals("SUCCESS", StringComparison.OrdinalIgnoreCase))
             {
-                results = Json.ToObject<List<EnrollmentPDE>>(jsonResult.result.ToString());
+                results = jsonResult.result.ToString().ToObject<List<EnrollmentPDE>>();
             }
             else
             {
@@ -115,7 +115,7 @@ namespace Alravik.VisualCasino.SinClient7.BL
             JsonResult jsonResult = sinConnection.SendRequest(page);
             if (jsonResult.status.Equals("SUCCESS", StringComparison.OrdinalIgnoreCase))
             {
-                result = Json.ToObject<EnrollmentPDE>(jsonResult.result.ToString());
+                result = jsonResult.result.ToString().ToObject<EnrollmentPDE>();
             }
             else
             {

@@ -51,7 +51,7 @@ namespace Alravik.VisualCasino.SinClient7.BL
 
             if (jsonResult.status.Equals("SUCCESS", StringComparison.OrdinalIgnoreCase))
             {
-                Photo result = Json.ToObject<Photo>(jsonResult.result.ToString());
+                Photo result = jsonResult.result.ToString().ToObject<Photo>();
                 this.id = result.id;
             }
             else
@@ -95,7 +95,7 @@ namespace Alravik.VisualCasino.SinClient7.BL
             jsonResult = sinConnection.SendRequest(page);
             if (jsonResult.status.Equals("SUCCESS", StringComparison.OrdinalIgnoreCase))
             {
-                results = Json.ToObject<List<EnrollmentPDENotification>>(jsonResult.result.ToString());
+                results = jsonResult.result.ToString().ToObject<List<EnrollmentPDENotification>>();
             }
             else
             {

@@ -93,7 +93,7 @@ namespace GalnoBex.Json
             return  JsonConvert.SerializeObject(obj, settings);
         }
 
-        public static T ToObject<T>(string jsonString)
+        public static T ToObject<T>(this string jsonString)
         {
             return ToObject<T>(jsonString, false);        
         }
