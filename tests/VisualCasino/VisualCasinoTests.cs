@@ -177,5 +177,25 @@ namespace Alravik.Tests.VisualCasino
                 File.Delete(old);
             }
         }
+
+        [Fact]
+        public void IncidentVideoSectionWritesOneEncodedRowPerVideo()
+        {
+            var videos = new List<Alravik.VisualCasino.BL.IncidentVideo>
+            {
+                new Alravik.VisualCasino.BL.IncidentVideo { VideoDate = new DateTime(2024, 3, 9, 22, 15, 0), VideoIdentifier = "Cam <7>", TapeColourName = "Red", ReleaseDate = new DateTime(2024, 3, 10), ReleasedBy = "Gaming Board", IsReleased = true },
+                new Alravik.VisualCasino.BL.IncidentVideo { VideoIdentifier = "Cam 8", ReturnDate = null, IsReleased = false }
+            };
+            var writer = new StringWriter();
+            global::GalnoBex.Reporting.HtmlReportGenerator.WriteHtml(new Alravik.VisualCasino.SourceReporting.IncidentVideosHtmlReport(videos), writer, null);
+            string html = writer.ToString();
+
+            Assert.Contains("Release Date", html);
+            Assert.Contains("Cam &lt;7&gt;", html);
+            Assert.DoesNotContain("Cam <7>", html);
+            Assert.Contains("Gaming Board", html);
+            Assert.True(html.IndexOf("Yes") < html.IndexOf("Cam 8") && html.IndexOf("Cam 8") < html.LastIndexOf("No"));
+            Assert.DoesNotContain("0001", html);
+        }
     }
 }
