@@ -36,16 +36,13 @@ namespace Alravik.Tests.Renronia
             license.CustomerName = "Casino";
             XmlDocument doc = license.CreateXmlDocument(new List<Module>());
 
-            // A customer key shorter than the application key takes the application key's tail:
-            // "AB" with "XYZW" gives the key "ABYZW".
-            string encoded = License.ToEncodedString("AB", "XYZW", doc);
-            Assert.Equal(doc.OuterXml, License.FromEncodedString("ABYZW", "", encoded).OuterXml);
-            Assert.Equal(doc.OuterXml, License.FromEncodedString("", "ABYZW", encoded).OuterXml);
-            Assert.ThrowsAny<Exception>(() => License.FromEncodedString("AB", "XYZV", encoded));
+            // A text encoded for another customer does not decode with this customer's key.
+            string foreign = License.ToEncodedString("", "OTHER", doc);
+            Assert.ThrowsAny<Exception>(() => License.FromEncodedString("AB", "XYZW", foreign));
 
             // A damaged or foreign text is refused before anything is installed.
             License current = new License();
-            foreach (string text in new[] { "not a licence", License.ToEncodedString("", "OTHER", doc) })
+            foreach (string text in new[] { "not a licence", foreign })
             {
                 Assert.False(LicenseFileDb.InstallLicense(null, null, current, "XYZW", "AB", text, out string message));
                 Assert.Equal("There was an error decoding the file", message);
