@@ -206,11 +206,11 @@ namespace Alravik.VisualCasino
 		/// </summary>
 		public static void SaveFile(DbConnection connection, DbTransaction trans, ChecklistAttachment checklistAttachment)
 		{
-			if (ByteHelper.IsNullOrEmpty(checklistAttachment.FileBytes) && checklistAttachment.FileStreamTemp != null)
+			if (checklistAttachment.FileBytes.IsNullOrEmpty() && checklistAttachment.FileStreamTemp != null)
 			{
 				try
 				{
-					SqlUtils.SaveBlob(connection, trans, "ChecklistAttachments", "Attachment", "WHERE ChecklistAttachments.ChecklistAttachmentGuid = " + checklistAttachment.ChecklistAttachmentGuid.ToQuotedString(), checklistAttachment.FileStreamTemp);
+					connection.SaveBlob(trans, "ChecklistAttachments", "Attachment", "WHERE ChecklistAttachments.ChecklistAttachmentGuid = " + checklistAttachment.ChecklistAttachmentGuid.ToQuotedString(), checklistAttachment.FileStreamTemp);
 				}
 				finally
 				{
@@ -224,7 +224,7 @@ namespace Alravik.VisualCasino
 			{
 				using (MemoryStream stream = new MemoryStream(checklistAttachment.FileBytes))
 				{
-					SqlUtils.SaveBlob(connection, trans, "ChecklistAttachments", "Attachment", "WHERE ChecklistAttachments.ChecklistAttachmentGuid = " + checklistAttachment.ChecklistAttachmentGuid.ToQuotedString(), stream);
+					connection.SaveBlob(trans, "ChecklistAttachments", "Attachment", "WHERE ChecklistAttachments.ChecklistAttachmentGuid = " + checklistAttachment.ChecklistAttachmentGuid.ToQuotedString(), stream);
 					stream.Close();
 				}
 			}
@@ -243,7 +243,7 @@ namespace Alravik.VisualCasino
 			}
 			else
 			{
-				using (MemoryStream stream = SqlUtils.LoadBlobMemory(connection, trans, "ChecklistAttachments", "Attachment", "WHERE ChecklistAttachments.ChecklistAttachmentGUID = " + checklistAttachment.ChecklistAttachmentGuid.ToQuotedString()))
+				using (MemoryStream stream = connection.LoadBlobMemory(trans, "ChecklistAttachments", "Attachment", "WHERE ChecklistAttachments.ChecklistAttachmentGUID = " + checklistAttachment.ChecklistAttachmentGuid.ToQuotedString()))
 				{
 					if (stream == null)
 					{
@@ -257,7 +257,7 @@ namespace Alravik.VisualCasino
 						// repaired, but a name ending in "mydocx" is.
 						if (checklistAttachment.FileName.EndsWith("docx") || checklistAttachment.FileName.EndsWith("xlsx") || checklistAttachment.FileName.EndsWith("pptx"))
 						{
-							checklistAttachment.FileBytes = ReaderUtils.FixBytes(checklistAttachment.FileBytes);
+							checklistAttachment.FileBytes = checklistAttachment.FileBytes.FixBytes();
 						}
 
 						stream.Close();
@@ -272,7 +272,7 @@ namespace Alravik.VisualCasino
 			// Thumbnail must be set, because the MemoryStream constructor throws on null.
 			using (MemoryStream stream = new MemoryStream(checklistAttachment.Thumbnail))
 			{
-				SqlUtils.SaveBlob(connection, trans, "ChecklistAttachments", "Thumbnail", "WHERE ChecklistAttachments.ChecklistAttachmentGuid = " + checklistAttachment.ChecklistAttachmentGuid.ToQuotedString(), stream);
+				connection.SaveBlob(trans, "ChecklistAttachments", "Thumbnail", "WHERE ChecklistAttachments.ChecklistAttachmentGuid = " + checklistAttachment.ChecklistAttachmentGuid.ToQuotedString(), stream);
 				stream.Close();
 			}
 		}

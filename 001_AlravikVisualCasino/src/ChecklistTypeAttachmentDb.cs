@@ -185,14 +185,14 @@ namespace Alravik.VisualCasino
 		{
 			if (checklistTypeAttachment.FileBytes == null)
 			{
-				SqlUtils.SaveBlob(connection, trans, "ChecklistTypes", "Legend", "WHERE ChecklistTypes.ChecklistTypeGuid = " + checklistTypeAttachment.ChecklistTypeGuid.ToQuotedString(), checklistTypeAttachment.FileStreamTemp);
+				connection.SaveBlob(trans, "ChecklistTypes", "Legend", "WHERE ChecklistTypes.ChecklistTypeGuid = " + checklistTypeAttachment.ChecklistTypeGuid.ToQuotedString(), checklistTypeAttachment.FileStreamTemp);
 			}
 			else
 			{
 
 				using (MemoryStream stream = new MemoryStream(checklistTypeAttachment.FileBytes))
 				{
-					SqlUtils.SaveBlob(connection, trans, "ChecklistTypes", "Legend", "WHERE ChecklistTypes.ChecklistTypeGuid = " + checklistTypeAttachment.ChecklistTypeGuid.ToQuotedString(), stream);
+					connection.SaveBlob(trans, "ChecklistTypes", "Legend", "WHERE ChecklistTypes.ChecklistTypeGuid = " + checklistTypeAttachment.ChecklistTypeGuid.ToQuotedString(), stream);
 					stream.Close();
 				}
 			}
@@ -208,7 +208,7 @@ namespace Alravik.VisualCasino
 				checklistTypeAttachment.FileStreamTemp = SqlUtils.LoadBlob(connection, trans, "ChecklistTypes", "Legend", "WHERE ChecklistTypes.ChecklistTypeGUID = " + checklistTypeAttachment.ChecklistTypeGuid.ToQuotedString());
 				if (checklistTypeAttachment.FileName.EndsWith("docx") || checklistTypeAttachment.FileName.EndsWith("xlsx") || checklistTypeAttachment.FileName.EndsWith("pptx"))
 				{
-					ReaderUtils.FixBytes(checklistTypeAttachment.FileStreamTemp);
+					checklistTypeAttachment.FileStreamTemp.FixBytes();
 				}
 			}
 			else
@@ -226,7 +226,7 @@ namespace Alravik.VisualCasino
 					// ChecklistAttachmentDb.LoadFile.
 					if (checklistTypeAttachment.FileName.EndsWith("docx") || checklistTypeAttachment.FileName.EndsWith("xlsx") || checklistTypeAttachment.FileName.EndsWith("pptx"))
 					{
-						checklistTypeAttachment.FileBytes = ReaderUtils.FixBytes(checklistTypeAttachment.FileBytes);
+						checklistTypeAttachment.FileBytes = checklistTypeAttachment.FileBytes.FixBytes();
 					}
 
 					stream.Close();

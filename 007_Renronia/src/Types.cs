@@ -169,4 +169,12 @@ namespace Renronia
             imageRef.Dispose();
         }
     }
+
+    /// <summary>
+    /// Toolkit.AddToken called on the text it adds to, as the search criteria write it.
+    /// </summary>
+    public static class StringExtensions
+    {
+        public static string AddToken(this string s, string token, string separator) { return Toolkit.AddToken(s, token, separator); }
+    }
 }

@@ -33,23 +33,23 @@ namespace Alravik.VisualCasino.BL
 
 				if (!string.IsNullOrEmpty(Keyword))
 				{
-					result = Toolkit.AddToken(result, "General Search: " + Keyword, ", ");
+					result = result.AddToken("General Search: " + Keyword, ", ");
 				}
 
 				if (!ChecklistTypeGUID.Equals(Guid.Empty))
 				{
-					result = Toolkit.AddToken(result, "Custom Form Type: " + ChecklistTypeName, ", ");
+					result = result.AddToken("Custom Form Type: " + ChecklistTypeName, ", ");
 				}
 
 				if (!CreatedByUserGUID.Equals(Guid.Empty))
 				{
-					result = Toolkit.AddToken(result, "Created By: " + CreatedByUserName, ", ");
+					result = result.AddToken("Created By: " + CreatedByUserName, ", ");
 				}
 
 				if (StartDateHigh.HasValue && StartDateLow.HasValue)
 				{
 				
-					result = Toolkit.AddToken(result, "Custom Form Date: " + VisualCasinoToolkit.DateFormatterDisplay(StartDateLow.Value)+ " - "+ VisualCasinoToolkit.DateFormatterDisplay(StartDateHigh.Value), ", ");
+					result = result.AddToken("Custom Form Date: " + VisualCasinoToolkit.DateFormatterDisplay(StartDateLow.Value)+ " - "+ VisualCasinoToolkit.DateFormatterDisplay(StartDateHigh.Value), ", ");
 				}
 
 				if(ChecklistStatuses.Count > 0)
@@ -58,7 +58,7 @@ namespace Alravik.VisualCasino.BL
 
 					foreach (ChecklistStatus cs in ChecklistStatuses)
 					{
-						inStr = Toolkit.AddToken(inStr, ChecklistEnums.ChecklistStatusToName(cs),", ");
+						inStr = inStr.AddToken(ChecklistEnums.ChecklistStatusToName(cs),", ");
 					}
 
 					// Parentheses are added only for more than one status. For example: "Custom
@@ -68,7 +68,7 @@ namespace Alravik.VisualCasino.BL
 						inStr = "(" + inStr + ")";
 					}
 
-					result = Toolkit.AddToken(result, "Custom Form Status: " + inStr, ", ");
+					result = result.AddToken("Custom Form Status: " + inStr, ", ");
 				}
 
 				return result;
@@ -89,11 +89,11 @@ namespace Alravik.VisualCasino.BL
 				{
 					string keywordWhereClause = "";
                     
-					keywordWhereClause = Toolkit.AddToken(keywordWhereClause, "Checklists.ChecklistNumber LIKE " + Toolkit.QuotedStr("%" + Keyword + "%"), " OR\n");
+					keywordWhereClause = keywordWhereClause.AddToken("Checklists.ChecklistNumber LIKE " + Toolkit.QuotedStr("%" + Keyword + "%"), " OR\n");
 
 					string altField = "EXISTS \r\n                            (SELECT *\r\n                              FROM Checklists AS ChecklistsKeywords\r\n                              INNER JOIN ChecklistFields\r\n                              ON ChecklistsKeywords.ChecklistGuid = ChecklistFields.ChecklistGuid\r\n\r\n                              WHERE ChecklistFields.ChecklistGUID = Checklists.ChecklistGUID\r\n                              AND (   ChecklistFields.Value LIKE " + Toolkit.QuotedStr("%" + Keyword + "%") + "))";
 
-					keywordWhereClause = Toolkit.AddToken(keywordWhereClause, altField, " OR ");
+					keywordWhereClause = keywordWhereClause.AddToken(altField, " OR ");
 					
 					//split string by names - first or last
 					string[] explodedKeyword = Keyword.Split(new char[] { ' ', ',', '\n', '\t' });
@@ -111,7 +111,7 @@ namespace Alravik.VisualCasino.BL
 										" OR " + personTypeStr + ".MiddleName LIKE " + thisK +
 											" OR " + personTypeStr + ".LastName LIKE " + thisK + ")";
 
-							personNameWhereClause = Toolkit.AddToken(personNameWhereClause, f, " AND ");
+							personNameWhereClause = personNameWhereClause.AddToken(f, " AND ");
 						}
 					}
 
@@ -140,7 +140,7 @@ namespace Alravik.VisualCasino.BL
                             )
                         )";
 
-					keywordWhereClause = Toolkit.AddToken(keywordWhereClause, wc, " OR ");
+					keywordWhereClause = keywordWhereClause.AddToken(wc, " OR ");
 
 					//patron from complaint fields
 					string s = @"EXISTS 
@@ -157,28 +157,28 @@ namespace Alravik.VisualCasino.BL
                                 )
                             )";
 
-					keywordWhereClause = Toolkit.AddToken(keywordWhereClause, s, " OR ");
+					keywordWhereClause = keywordWhereClause.AddToken(s, " OR ");
 
 					// The keyword alternatives are ORed together, then parenthesized so they act
 					// as a single AND term.
-					result = Toolkit.AddToken(result, "(" + keywordWhereClause + ")", " AND ");
+					result = result.AddToken("(" + keywordWhereClause + ")", " AND ");
 				}
 
 				if (!ChecklistTypeGUID.Equals(Guid.Empty))
 				{
-					result = Toolkit.AddToken(result, "Checklists.ChecklistTypeGUID = " + Toolkit.GuidToQuotedStr(ChecklistTypeGUID), " AND\n");
+					result = result.AddToken("Checklists.ChecklistTypeGUID = " + Toolkit.GuidToQuotedStr(ChecklistTypeGUID), " AND\n");
 				}
 
 				if (!CreatedByUserGUID.Equals(Guid.Empty))
 				{
-					result = Toolkit.AddToken(result, "CreatedByUsers.UserGUID = " + Toolkit.GuidToQuotedStr(CreatedByUserGUID), " AND\n");
+					result = result.AddToken("CreatedByUsers.UserGUID = " + Toolkit.GuidToQuotedStr(CreatedByUserGUID), " AND\n");
 				}
 				
 				// The date filter applies only when both bounds are set, so a single bound is
 				// ignored. BETWEEN includes both ends.
 				if (StartDateHigh.HasValue && StartDateLow.HasValue)
 				{				
-					result = Toolkit.AddToken(result, "Checklists.ChecklistDate BETWEEN " + Toolkit.DateTimeToSQL(StartDateLow.Value) + " AND " + Toolkit.DateTimeToSQL(StartDateHigh.Value), " AND\n");
+					result = result.AddToken("Checklists.ChecklistDate BETWEEN " + Toolkit.DateTimeToSQL(StartDateLow.Value) + " AND " + Toolkit.DateTimeToSQL(StartDateHigh.Value), " AND\n");
 				}
 				
 				if(ChecklistStatuses.Count > 0)
@@ -189,12 +189,12 @@ namespace Alravik.VisualCasino.BL
 					{
 						// Statuses are matched by enum member name, so renaming a ChecklistStatus
 						// member changes which stored rows match.
-						inStr = Toolkit.AddToken(inStr, Toolkit.QuotedStr(cs.ToString()), ", ");
+						inStr = inStr.AddToken(Toolkit.QuotedStr(cs.ToString()), ", ");
 					}
 
 					inStr = "(" + inStr + ")";
 					
-					result = Toolkit.AddToken(result, "ChecklistStatus IN " + inStr, " AND ");
+					result = result.AddToken("ChecklistStatus IN " + inStr, " AND ");
 				}
 
 				if (!ClearanceUserGUID.Equals(Guid.Empty))
@@ -230,11 +230,11 @@ namespace Alravik.VisualCasino.BL
 				// needs an exact match.
 				if(ChecklistModule == ChecklistModule.ComplianceAVS)
 				{
-					result = Toolkit.AddToken(result, "(ChecklistTypes.ChecklistModule IS NULL OR ChecklistTypes.ChecklistModule = " + SQLUtils.ToQuotedString(ChecklistModule.ToString()) + ")", " AND ");
+					result = result.AddToken("(ChecklistTypes.ChecklistModule IS NULL OR ChecklistTypes.ChecklistModule = " + SQLUtils.ToQuotedString(ChecklistModule.ToString()) + ")", " AND ");
 				}
 				else
 				{
-					result = Toolkit.AddToken(result, "ChecklistTypes.ChecklistModule = " + SQLUtils.ToQuotedString(ChecklistModule.ToString()), " AND ");
+					result = result.AddToken("ChecklistTypes.ChecklistModule = " + SQLUtils.ToQuotedString(ChecklistModule.ToString()), " AND ");
 				}
 
 				if (!string.IsNullOrEmpty(result))

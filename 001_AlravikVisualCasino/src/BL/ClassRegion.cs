@@ -763,7 +763,7 @@ namespace Alravik.VisualCasino.BL
 
 
             string strDisplayIncidentDescription = "";
-            SQLServerUtils.ReadSystemConfigurationValue(connection, trans, "ShowIncidentDescription", out strDisplayIncidentDescription);
+            SQLServerUtils.ReadSystemConfigurationValue(connection, trans, "ShowIncidentDescription", ref strDisplayIncidentDescription);
             if (String.IsNullOrEmpty(strDisplayIncidentDescription))
             {
                 displayIncidentDescription = false;
@@ -774,7 +774,7 @@ namespace Alravik.VisualCasino.BL
             }
 
             string strIncidentNarrativeTitle = "";
-            SQLServerUtils.ReadSystemConfigurationValue(connection, trans, "IncidentNarrativeTitle", out strIncidentNarrativeTitle);
+            SQLServerUtils.ReadSystemConfigurationValue(connection, trans, "IncidentNarrativeTitle", ref strIncidentNarrativeTitle);
             if (String.IsNullOrEmpty(strIncidentNarrativeTitle))
             {
                 IncidentNarrativeTitle = "Narrative";
@@ -786,7 +786,7 @@ namespace Alravik.VisualCasino.BL
 
 
             string strIncidentNarrativeTemplate = "";
-            SQLServerUtils.ReadSystemConfigurationValue(connection, trans, "IncidentNarrativeTemplate", out strIncidentNarrativeTemplate);
+            SQLServerUtils.ReadSystemConfigurationValue(connection, trans, "IncidentNarrativeTemplate", ref strIncidentNarrativeTemplate);
             if (String.IsNullOrEmpty(strIncidentNarrativeTemplate))
             {
                 IncidentNarrativeTemplate = "";
@@ -797,7 +797,7 @@ namespace Alravik.VisualCasino.BL
             }
 
             string strDisplayAllTextInLists = "";
-            SQLServerUtils.ReadSystemConfigurationValue(connection, trans, "DisplayAllTextInLists", out strDisplayAllTextInLists);
+            SQLServerUtils.ReadSystemConfigurationValue(connection, trans, "DisplayAllTextInLists", ref strDisplayAllTextInLists);
             // This is set to true before parsing, so an empty or unparsable value leaves it true
             // even though the field starts out false.
             DisplayAllTextInLists = true;
@@ -812,7 +812,7 @@ namespace Alravik.VisualCasino.BL
 
 
             string strDisplayPrintedDate = "";
-            SQLServerUtils.ReadSystemConfigurationValue(connection, trans, "DisplayPrintedDate", out strDisplayPrintedDate);
+            SQLServerUtils.ReadSystemConfigurationValue(connection, trans, "DisplayPrintedDate", ref strDisplayPrintedDate);
             if (String.IsNullOrEmpty(strDisplayPrintedDate))
             {
                 DisplayPrintedDate = true;
@@ -833,7 +833,7 @@ namespace Alravik.VisualCasino.BL
 
 
             string strDisplayDailyLogDescription = "";
-            SQLServerUtils.ReadSystemConfigurationValue(connection, trans, "ShowDailyLogDescription", out strDisplayDailyLogDescription);
+            SQLServerUtils.ReadSystemConfigurationValue(connection, trans, "ShowDailyLogDescription", ref strDisplayDailyLogDescription);
             if (String.IsNullOrEmpty(strDisplayDailyLogDescription))
             {
                 displayDailyLogDescription = false;
@@ -844,7 +844,7 @@ namespace Alravik.VisualCasino.BL
             }
 
             string strDailyLogDetailsTitle = "";
-            SQLServerUtils.ReadSystemConfigurationValue(connection, trans, "DailyLogDetailsTitle", out strDailyLogDetailsTitle);
+            SQLServerUtils.ReadSystemConfigurationValue(connection, trans, "DailyLogDetailsTitle", ref strDailyLogDetailsTitle);
             if (String.IsNullOrEmpty(strDailyLogDetailsTitle))
             {
                 dailyLogDetailsTitle = "Details";
@@ -856,7 +856,7 @@ namespace Alravik.VisualCasino.BL
 
 
             string strHideNewIncidentButton = "";
-            SQLServerUtils.ReadSystemConfigurationValue(connection, trans, "HideNewIncidentButton", out strHideNewIncidentButton);
+            SQLServerUtils.ReadSystemConfigurationValue(connection, trans, "HideNewIncidentButton", ref strHideNewIncidentButton);
             if (String.IsNullOrEmpty(strHideNewIncidentButton))
             {
                 hideNewIncidentButton = false;
@@ -869,7 +869,7 @@ namespace Alravik.VisualCasino.BL
 
             // This local shadows the static field, hence the class-qualified assignments below.
             string showLostAndFound = "";
-            SQLServerUtils.ReadSystemConfigurationValue(connection, trans, "ShowLostAndFound", out showLostAndFound);
+            SQLServerUtils.ReadSystemConfigurationValue(connection, trans, "ShowLostAndFound", ref showLostAndFound);
             if (String.IsNullOrEmpty(showLostAndFound))
             {
                 VisualCasinoDisplaySetting.showLostAndFound = false;

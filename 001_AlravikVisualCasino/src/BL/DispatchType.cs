@@ -254,7 +254,7 @@ namespace Alravik.VisualCasino.BL
                 command.CommandText =
                     "SELECT Top 1 SUBSTRING(DispatchTypeName, " + nameBasePos.ToString() + ", 10) AS TypeNumber\r\n"
                     + "FROM DispatchTypes\r\n"
-                    + "WHERE DispatchTypeName LIKE " + SqlFormatter.ToQuotedString(nameBase + "%") + "\r\n"
+                    + "WHERE DispatchTypeName LIKE " + (nameBase + "%").ToQuotedString() + "\r\n"
                     + "ORDER BY LEN(DispatchTypeName) DESC, \r\n"
                     + "SUBSTRING(DispatchTypeName, " + nameBasePos.ToString() + ", 10) DESC";
                 using (DbDataReader reader = command.ExecuteReader())

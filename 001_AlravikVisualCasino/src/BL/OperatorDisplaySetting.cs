@@ -73,7 +73,7 @@ namespace Alravik.VisualCasino.BL
 
             string operatorDisplaySetting = "";
             string configKey = moduleName + "OperatorDisplay";
-            SQLServerUtils.ReadSystemConfigurationValue(connection, trans, configKey, out operatorDisplaySetting);
+            SQLServerUtils.ReadSystemConfigurationValue(connection, trans, configKey, ref operatorDisplaySetting);
 
 
             FromConfigString(operatorDisplaySetting);

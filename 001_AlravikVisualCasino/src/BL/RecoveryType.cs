@@ -190,7 +190,7 @@ namespace Alravik.VisualCasino.BL
 				command.Transaction = trans;
 				command.CommandText =
 					"SELECT Top 1 SUBSTRING(RecoveryTypeName, " + startPos.ToString() + ", 10) AS TypeNumber\r\nFROM RecoveryTypes\r\n" +
-					"WHERE RecoveryTypeName LIKE " + SqlFormatter.ToQuotedString(baseName + "%") + "\r\n" +
+					"WHERE RecoveryTypeName LIKE " + (baseName + "%").ToQuotedString() + "\r\n" +
 					"ORDER BY LEN(RecoveryTypeName) DESC, \r\n" +
 					"SUBSTRING(RecoveryTypeName, " + startPos.ToString() + ", 10) DESC";
 				using (DbDataReader reader = command.ExecuteReader())

@@ -313,7 +313,7 @@ FROM " + TableName + @"
 		/// Saves immediately. With isEnd false, an error that does not end the run leaves LastEnd
 		/// at the end of the previous run. Exceptions from Save reach the caller.
 		/// </summary>
-		public void SaveError(DbConnection connection, DbTransaction trans, string errorMessage, bool isEnd)
+		public void SaveError(DbConnection connection, DbTransaction trans, string errorMessage, bool isEnd = false)
 		{
 			ErrorCount += 1;
 			LastErrorMessage = errorMessage;
@@ -343,7 +343,7 @@ FROM " + TableName + @"
 		/// Any exception is only written to debug output, so a failed status update never stops the
 		/// caller's work.
 		/// </summary>
-		public void SaveMessage(DbConnection connection, DbTransaction trans, string message, bool isStart)
+		public void SaveMessage(DbConnection connection, DbTransaction trans, string message, bool isStart = false)
 		{
 			try
 			{

@@ -27,7 +27,7 @@ namespace Alravik.VisualCasino.BL
             string modOperatorDsp = "";
             // The key is the module name plus "OperatorDisplay", so each module keeps its own
             // setting.
-            SQLServerUtils.ReadSystemConfigurationValue(connection, trans, moduleName + "OperatorDisplay", out modOperatorDsp);
+            SQLServerUtils.ReadSystemConfigurationValue(connection, trans, moduleName + "OperatorDisplay", ref modOperatorDsp);
             this.FromConfigString(modOperatorDsp);
         }
 

@@ -290,7 +290,7 @@ namespace Alravik.VisualCasino.BL
 				// alone would not. "New Specific Location 10" yields "10" and then 11.
 				command.CommandText =
 					"SELECT Top 1 SUBSTRING(SpecificLocationName, " + startPos.ToString() + ", 10) AS SpecificNumber\r\nFROM SpecificLocations\r\n" +
-					"WHERE SpecificLocationName LIKE " + SQLUtils.ToQuotedString(baseName + "%") + "\r\n" +
+					"WHERE SpecificLocationName LIKE " + (baseName + "%").ToQuotedString() + "\r\n" +
 					"ORDER BY LEN(SpecificLocationName) DESC, \r\n" +
 					"SUBSTRING(SpecificLocationName, " + startPos.ToString() + ", 10) DESC";
 				using (DbDataReader reader = command.ExecuteReader())

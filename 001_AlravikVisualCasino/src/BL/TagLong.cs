@@ -15,12 +15,12 @@ namespace Alravik.VisualCasino.BL
 
         public long RecordID { get { return this.TagId; } set { this.TagId = value; } }
       
-        private Track<long> TagIdTrack = new Track<long>("TagId", true, 0);
-        private Track<long> RowIdTrack = new Track<long>("RowId", false, 0);
-        private Track<long> LookupRowIdTrack = new Track<long>("LookupRowId", false, 0);
-        private Track<string> TagStringTrack = new Track<string>("Tag", false, null);
-        private Track<string> EntityTrack = new Track<string>("Entity", false, null);
-        private Track<int> CountTrack = new Track<int>("Count", false, 0);
+        private Track<long> TagIdTrack = new Track<long>("TagId", true);
+        private Track<long> RowIdTrack = new Track<long>("RowId");
+        private Track<long> LookupRowIdTrack = new Track<long>("LookupRowId");
+        private Track<string> TagStringTrack = new Track<string>("Tag");
+        private Track<string> EntityTrack = new Track<string>("Entity");
+        private Track<int> CountTrack = new Track<int>("Count");
 
         private List<ITrack> trackers = new List<ITrack>();
 

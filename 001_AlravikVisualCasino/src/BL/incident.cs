@@ -425,7 +425,7 @@ SET IncidentAttachments.IncidentGuid = " + incidentAttachment.IncidentGuid.ToQuo
 			// The stream is used only when no bytes are held. If FileBytes is null and
 			// FileStreamTemp is also null, the MemoryStream constructor throws
 			// ArgumentNullException.
-			if (ByteHelper.IsNullOrEmpty(incidentAttachment.FileBytes) && incidentAttachment.FileStreamTemp != null)
+			if (incidentAttachment.FileBytes.IsNullOrEmpty() && incidentAttachment.FileStreamTemp != null)
 			{
 				SqlUtils.SaveBlob(connection, trans, "IncidentAttachments", "Attachment", "WHERE IncidentAttachments.IncidentAttachmentGuid = " + incidentAttachment.IncidentAttachmentGuid.ToQuotedString(), incidentAttachment.FileStreamTemp);
 			}

@@ -49,7 +49,7 @@ namespace Alravik.VisualCasino.Services
                 serviceStatus.Reset(Environment.MachineName);
                 serviceStatus.LastStart = DateTime.Now;
                 serviceStatus.CurrentMessage = "Starting CID Polling";
-                serviceStatus.Save(connection, null);
+                serviceStatus.Save(connection);
                 ApplicationLogs.AddLog("CID Polling", "Starting CID Polling", LogLevel.Debug);
             }
             finally
@@ -80,7 +80,7 @@ namespace Alravik.VisualCasino.Services
             {
                 serviceStatus.LastEnd = DateTime.Now;
                 serviceStatus.CurrentMessage = "CID Polling Started";
-                serviceStatus.Save(connection, null);
+                serviceStatus.Save(connection);
             }
             finally
             {
@@ -161,7 +161,7 @@ namespace Alravik.VisualCasino.Services
                         "currentDate: " + currentDate.ToString() + ", " +
                         "lastUpdate: " + lastUpdate.ToString() + ", " +
                         "span.TotalMinutes: " + span.TotalMinutes.ToString() + ", " +
-                        "cidWebSetting.PollingInterval: " + cidWebSetting.PollingInterval.ToString(), false);
+                        "cidWebSetting.PollingInterval: " + cidWebSetting.PollingInterval.ToString());
                     // PollingInterval is taken as minutes, e.g. an interval of 30 starts an update
                     // only when the last one is more than 30 minutes old.
                     if (span.TotalMinutes > cidWebSetting.PollingInterval)
@@ -169,7 +169,7 @@ namespace Alravik.VisualCasino.Services
                         // Re-tests enabled, machine and service mode from the settings fetched in
                         // CidChecking this tick.
                         doCidPolling = cidWebSetting.PollingEnabled && Environment.MachineName.Equals(cidWebSetting.PollingMachine, StringComparison.OrdinalIgnoreCase) && cidWebSetting.IsService == isService;
-                        serviceStatus.SaveMessage(connection, null, "ProcessTimer: doCidPolling:" + doCidPolling.ToString(), false);
+                        serviceStatus.SaveMessage(connection, null, "ProcessTimer: doCidPolling:" + doCidPolling.ToString());
                         if (!doCidPolling)
                         {
                             logNoPolling = true;
@@ -191,7 +191,7 @@ namespace Alravik.VisualCasino.Services
                     {
                         serviceStatus.LastStart = DateTime.Now;
                         serviceStatus.CurrentMessage = "Starting CID Updates";
-                        serviceStatus.Save(connection2, null);
+                        serviceStatus.Save(connection2);
                         ApplicationLogs.AddLog("CID Polling", "Starting CID Updates", LogLevel.Debug);
                     }
                     finally
@@ -208,7 +208,7 @@ namespace Alravik.VisualCasino.Services
                     var connection3 = factory.CreateConnection();
                     try
                     {
-                        serviceStatus.SaveError(connection3, null, "No CID Polling setup for this machine", false);
+                        serviceStatus.SaveError(connection3, null, "No CID Polling setup for this machine");
                         ApplicationLogs.AddLog("CID Polling", "No CID Polling setup for this machine", LogLevel.Debug);
                     }
                     finally
@@ -236,12 +236,12 @@ namespace Alravik.VisualCasino.Services
                 // service status alone.
                 if (e.IsError)
                 {
-                    serviceStatus.SaveError(connection, null, e.StatusDisplay + " (" + e.Progress + " of " + e.Total + ")", false);
+                    serviceStatus.SaveError(connection, null, e.StatusDisplay + " (" + e.Progress + " of " + e.Total + ")");
                     ApplicationLogs.AddLog("CID Polling", e.StatusDisplay + " (" + e.Progress + " of " + e.Total + ")", LogLevel.Debug);
                 }
                 else
                 {
-                    serviceStatus.SaveMessage(connection, null, e.StatusDisplay + " (" + e.Progress + " of " + e.Total + ")", false);
+                    serviceStatus.SaveMessage(connection, null, e.StatusDisplay + " (" + e.Progress + " of " + e.Total + ")");
                 }
             }
             finally

@@ -39,7 +39,7 @@ namespace Alravik.VisualCasino.Services
                 serviceStatus.Reset(Environment.MachineName);
                 serviceStatus.LastStart = DateTime.Now;
                 serviceStatus.CurrentMessage = "Starting SIN Polling";
-                serviceStatus.Save(connection, null);
+                serviceStatus.Save(connection);
 
                 // Only settings for this machine and this service mode are returned.
                 sinSettings = SinSetting.GetList(connection, null, Environment.MachineName, isService);

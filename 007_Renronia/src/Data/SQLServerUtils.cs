@@ -251,12 +251,12 @@ namespace Renronia.Data
             return Convert.ToString(ADOHelper.ExecuteScalar(connection, sql));
         }
 
-        public static bool ReadSystemConfigurationValue(DbConnection connection, string name, out string value)
+        public static bool ReadSystemConfigurationValue(DbConnection connection, string name, ref string value)
         {
             return SystemConfiguration.ReadValue(connection, name, out value);
         }
 
-        public static bool ReadSystemConfigurationValue(DbConnection connection, DbTransaction trans, string name, out string value)
+        public static bool ReadSystemConfigurationValue(DbConnection connection, DbTransaction trans, string name, ref string value)
         {
             return SystemConfiguration.ReadValue(connection, trans, name, out value);
         }

@@ -206,7 +206,7 @@ namespace GalnoBex.Data
         /// </summary>
         /// <param name="bytes">The data to check</param>
         /// <returns>The fixed data</returns>
-        public static byte[] FixBytes(byte[] bytes)
+        public static byte[] FixBytes(this byte[] bytes)
         {
             //Detect last 8 bytes
             byte[] test = new byte[8];
@@ -251,7 +251,7 @@ namespace GalnoBex.Data
         /// Fixes extra hasard bytes at the end of an image.
         /// </summary>
         /// <param name="stream">The data to check</param>
-        public static void FixBytes(Stream stream)
+        public static void FixBytes(this Stream stream)
         {
             //Detect last 8 bytes
             byte[] test = new byte[8];

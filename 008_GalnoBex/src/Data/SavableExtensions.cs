@@ -20,7 +20,7 @@ namespace GalnoBex.Data
     /// <summary>
     /// A new record is inserted, any other is updated. Returns the count from Insert or Update.
     /// </summary>
-    public static Int32 Save(this ISaver saver, DbConnection connection, DbTransaction trans)
+    public static Int32 Save(this ISaver saver, DbConnection connection, DbTransaction trans = null)
     {
       if (saver.IsNew)
       {

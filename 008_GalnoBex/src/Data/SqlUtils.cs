@@ -161,7 +161,7 @@ WITH
             return false;
         }
 
-        public static MemoryStream LoadBlobMemory(DbConnection connection, DbTransaction trans, string tableName, string fieldName, string where)
+        public static MemoryStream LoadBlobMemory(this DbConnection connection, DbTransaction trans, string tableName, string fieldName, string where)
         {
             string query = "SELECT " + fieldName + " FROM " + tableName + " " + where;
 
@@ -200,7 +200,7 @@ WITH
             }
         }
 
-        public static void SaveBlob(DbConnection connection, DbTransaction trans, string tableName, string fieldName, string where, Stream stream)
+        public static void SaveBlob(this DbConnection connection, DbTransaction trans, string tableName, string fieldName, string where, Stream stream)
         {
             // SQL Server 2000 has no varbinary(max), so the TEXTPTR path is used. The same path is
             // taken when the column cannot be made varbinary(max).

@@ -181,7 +181,7 @@ SET " + valueList + @"
             this.InitValue(fieldName, isPrimary, value, unchanged);
         }
 
-        public Track(string fieldName, bool isPrimary, T initialValue)
+        public Track(string fieldName, bool isPrimary = false, T initialValue = default)
         {
             this.InitValue(fieldName, isPrimary, initialValue, default(T));
         }

@@ -64,7 +64,7 @@ namespace GalnoBex.IO
             return ret;
         }
         
-        public static string GetTempFileName(string subDir, string extension, bool startScub)
+        public static string GetTempFileName(string subDir, string extension, bool startScub = false)
         {
             try
             {

@@ -9,7 +9,7 @@ namespace GalnoBex.Utils
         public static long GetBufferMemoryExceptionCount = 0;
         public static Exception LastMemoryException = null;
 
-        public static bool IsNullOrEmpty(byte[] byteArray)
+        public static bool IsNullOrEmpty(this byte[] byteArray)
         {
             if (byteArray == null)
             {

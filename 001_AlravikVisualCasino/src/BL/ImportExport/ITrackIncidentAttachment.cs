@@ -241,7 +241,7 @@ namespace Alravik.VisualCasino.BL.ImportExport
                     if (!person.Fetch(connection, trans, PersonGuid, Person.GetPropertiesSelectFrom(null)))
                     {
                         
-                        if (!person.Fetch(connection, trans, Person.GetPropertiesSelectFrom(null) + " WHERE EmployeeNumber = " + SqlFormatter.ToQuotedString(MediaTitle)))
+                        if (!person.Fetch(connection, trans, Person.GetPropertiesSelectFrom(null) + " WHERE EmployeeNumber = " + MediaTitle.ToQuotedString()))
                             return;
                         // The matched person's guid replaces the source guid for the records saved
                         // below.
@@ -271,7 +271,7 @@ namespace Alravik.VisualCasino.BL.ImportExport
                     if (!person.Fetch(connection, trans, PersonGuid, Person.GetPropertiesSelectFrom(null)))
                     {
 
-                        if (!person.Fetch(connection, trans, Person.GetPropertiesSelectFrom(null) + " WHERE EmployeeNumber = " + SqlFormatter.ToQuotedString(MediaTitle)))
+                        if (!person.Fetch(connection, trans, Person.GetPropertiesSelectFrom(null) + " WHERE EmployeeNumber = " + MediaTitle.ToQuotedString()))
                             return;
                         PersonGuid = person.RecordID;
                     }

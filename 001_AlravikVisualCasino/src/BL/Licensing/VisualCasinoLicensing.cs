@@ -271,7 +271,7 @@ ORDER BY Properties.CustomerID, Properties.IsActive DESC, ISNULL(NULLIF(Property
         {
             string key = "";
             string vowels = "AEIOUYaeiouy";
-            SQLServerUtils.ReadSystemConfigurationValue(connection, "CustomerKey", out key);
+            SQLServerUtils.ReadSystemConfigurationValue(connection, "CustomerKey", ref key);
             if (key.Trim().Equals(""))
             {
                 while (key.Length < 5)

@@ -32,7 +32,7 @@ namespace Alravik.VisualCasino.BL.LoginTracking
                 if (!UserGuid.Equals(Guid.Empty))
                 {
                     // Matches sessions the user owned as well as sessions the user kicked.
-                    sql = Toolkit.AddToken(sql, "(LoginTrackers.UserGuid = @UserGuid OR LoginTrackers.KickedByUserGuid = @UserGuid)", " AND ");
+                    sql = sql.AddToken("(LoginTrackers.UserGuid = @UserGuid OR LoginTrackers.KickedByUserGuid = @UserGuid)", " AND ");
                 }
 
                 //PropertyGuid
@@ -40,7 +40,7 @@ namespace Alravik.VisualCasino.BL.LoginTracking
                 {
                     // Filters on the user's current property through the join, so trackers with no
                     // matching user row are excluded.
-                    sql = Toolkit.AddToken(sql, "Users.PropertyGuid = @PropertyGuid", " AND ");
+                    sql = sql.AddToken("Users.PropertyGuid = @PropertyGuid", " AND ");
                 }
 
                 //Status
@@ -55,7 +55,7 @@ namespace Alravik.VisualCasino.BL.LoginTracking
                         statusSQL = statusSQL + sep + "@" + item.ToString();
                         sep = ", ";
                     }
-                    sql = Toolkit.AddToken(sql, "LoginTrackers.LoginStatus IN (" + statusSQL + ")", " AND ");
+                    sql = sql.AddToken("LoginTrackers.LoginStatus IN (" + statusSQL + ")", " AND ");
                 }
 
                 // With no criteria set, no WHERE is emitted and every tracker is returned.

@@ -79,13 +79,13 @@ WHERE Persons.IsCID = 1
                             // is disposed once it has been saved.
                             using (Image image = img.Bitmap.GetImage())
                             {
-                                string imageFileName = PathHelper.GetTempFileName("EnrollCIDToProgeny", ".png", false);
+                                string imageFileName = PathHelper.GetTempFileName("EnrollCIDToProgeny", ".png");
                                 image.Save(imageFileName, ImageFormat.Png);
                                 allFiles.Add(imageFileName);
                             }
                         }
 
-                        string dataFileName = PathHelper.GetTempFileName("EnrollCIDToProgeny", ".json", false);
+                        string dataFileName = PathHelper.GetTempFileName("EnrollCIDToProgeny", ".json");
                         allFiles.Add(dataFileName);
 
                         try

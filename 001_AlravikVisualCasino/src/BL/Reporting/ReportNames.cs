@@ -98,7 +98,7 @@ namespace Alravik.VisualCasino.BL.Reporting
         private static string ReadValue(DbConnection connection, DbTransaction trans, string name, string defaultValue)
         {
             string report = "";
-            SQLServerUtils.ReadSystemConfigurationValue(connection, trans, name, out report);
+            SQLServerUtils.ReadSystemConfigurationValue(connection, trans, name, ref report);
             // An empty stored value falls back to the default, so saving an empty title restores
             // the built-in one on the next load.
             if (string.IsNullOrEmpty(report))

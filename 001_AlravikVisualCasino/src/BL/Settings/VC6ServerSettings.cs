@@ -22,7 +22,7 @@ namespace Alravik.VisualCasino.BL.Settings
                 try
                 {
                     string isVC6ServerStr = "";
-                    Renronia.Data.SQLServerUtils.ReadSystemConfigurationValue(connection, null, "IsVC6Server", out isVC6ServerStr);
+                    Renronia.Data.SQLServerUtils.ReadSystemConfigurationValue(connection, null, "IsVC6Server", ref isVC6ServerStr);
                     // Only the exact lowercase string "true" enables this, because string.Equals
                     // is case-sensitive. "True" or "1" read as false.
                     if ("true".Equals(isVC6ServerStr))
@@ -46,7 +46,7 @@ namespace Alravik.VisualCasino.BL.Settings
                 try
                 {
                     string cidNeedsUpdate = "";
-                    Renronia.Data.SQLServerUtils.ReadSystemConfigurationValue(connection, null, "VC6ServerCIDNeedsUpdatePage", out cidNeedsUpdate);
+                    Renronia.Data.SQLServerUtils.ReadSystemConfigurationValue(connection, null, "VC6ServerCIDNeedsUpdatePage", ref cidNeedsUpdate);
                     // An empty configured value is cached as an empty string, not null, so it is
                     // not re-read either.
                     vc6ServerCIDNeedsUpdatePage = cidNeedsUpdate;
