@@ -463,7 +463,7 @@ namespace Alravik.VisualCasino.BL
 				using (System.Drawing.Graphics gfx = System.Drawing.Graphics.FromImage(newImage))
 					fontSize = gfx.MeasureString(drawString, font, maxWidth);
 
-				resizedImage = new System.Drawing.Bitmap(newWidth, newHeight + (int)fontSize.Height);
+				resizedImage = new System.Drawing.Bitmap((int)Math.Ceiling(Math.Max(newWidth, fontSize.Width)), newHeight + (int)fontSize.Height);
 			}
 			else
 				return newImage;
@@ -479,7 +479,7 @@ namespace Alravik.VisualCasino.BL
 
 				gfx.FillRectangle(System.Drawing.Brushes.White, 0, 0, adjustedWidth, adjustedHeight);
 
-				gfx.DrawImage(newImage, (newWidth - adjustedWidth) / 2, fontSize.Height, newImage.Width, newImage.Height);
+				gfx.DrawImage(newImage, (adjustedWidth - newWidth) / 2, fontSize.Height, newImage.Width, newImage.Height);
 
 				if (!string.IsNullOrEmpty(drawString))
 				{
