@@ -359,7 +359,8 @@ SUBSTRING(CameraName, " + qs + @", 10) DESC";
 						s = SQLUtils.ReadString(reader, "TypeNumber").Trim();
 						
 						// A non-numeric suffix becomes 1 followed by one zero per suffix
-						// character, which is one digit longer than the suffix. "New Camera abc"
+						// character, which is one digit longer than the suffix, up to the digits
+						// an int can hold. "New Camera abc"
 						// gives 1000. An empty suffix, from a name of exactly "New Camera", gives
 						// 1.
 						if (int.TryParse(s, out typeNumber) == false)
@@ -367,7 +368,7 @@ SUBSTRING(CameraName, " + qs + @", 10) DESC";
 							string _qs;
 							
 							_qs = "1";
-							for(int i = 0; i < s.Length; i++) 
+							for(int i = 0; i < s.Length && _qs.Length < int.MaxValue.ToString().Length; i++) 
 							{
 								_qs += "0";
 							}
