@@ -152,9 +152,9 @@ namespace Alravik.VisualCasino.BL
 					case ChecklistFieldDataType.Label:
 						return "";
 					case ChecklistFieldDataType.Checkbox:
-						// Boolean.Parse throws on null, empty or any text other than "True" or
-						// "False", so checkbox values must be stored in that form.
-						return Toolkit.BooleanToYesNo(Boolean.Parse(FieldValue));
+						// An empty value shows as blank. Otherwise Boolean.Parse throws on any text
+						// other than "True" or "False", so checkbox values must be stored in that form.
+						return string.IsNullOrEmpty(FieldValue) ? "" : Toolkit.BooleanToYesNo(Boolean.Parse(FieldValue));
 					case ChecklistFieldDataType.SingleLineText:
 					case ChecklistFieldDataType.MultiLineText:
 					case ChecklistFieldDataType.WholeNumber:
