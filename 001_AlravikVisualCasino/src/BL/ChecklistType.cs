@@ -140,15 +140,20 @@ namespace Alravik.VisualCasino.BL
             bool retval = base.CanDelete(connection, transaction, out noDeleteReason);
             if (retval)
             {
-                using (DbDataReader reader = ADOHelper.ExecuteReader(connection, "EXECUTE " + "dbo.CanDeleteChecklistType @ChecklistTypeGUID = " + Toolkit.GuidToQuotedStr(ChecklistTypeGUID)))
+                using (DbCommand cmd = connection.CreateCommand())
                 {
-                    if (reader.Read())
+                    cmd.Transaction = transaction;
+                    cmd.CommandText = "EXECUTE " + "dbo.CanDeleteChecklistType @ChecklistTypeGUID = " + Toolkit.GuidToQuotedStr(ChecklistTypeGUID);
+                    using (DbDataReader reader = cmd.ExecuteReader())
                     {
-                        noDeleteReason = SQLUtils.ReadString(reader, "NoDeleteReason");
-                        retval = SQLUtils.ReadLogicalInt(reader, "CanDelete");
+                        if (reader.Read())
+                        {
+                            noDeleteReason = SQLUtils.ReadString(reader, "NoDeleteReason");
+                            retval = SQLUtils.ReadLogicalInt(reader, "CanDelete");
+                        }
+                        else
+                            throw new Exception("No rows returned from CanDeleteChecklistType stored procedure");
                     }
-                    else
-                        throw new Exception("No rows returned from CanDeleteChecklistType stored procedure");
                 }
             }
             return retval;
@@ -173,7 +178,7 @@ namespace Alravik.VisualCasino.BL
                 
                 // This assigns a new list instance. References taken earlier through
                 // ChecklistTypeFields keep the old list and do not see the fetched fields.
-                this.checklistTypeFields = ChecklistTypeField.FetchChecklistTypeFieldList(con, null, this.ChecklistTypeGUID);
+                this.checklistTypeFields = ChecklistTypeField.FetchChecklistTypeFieldList(con, tx, this.ChecklistTypeGUID);
             }
         }
 
@@ -370,6 +375,25 @@ ChecklistTypes.ChecklistModule";
                         ChecklistType item = new ChecklistType();
                         item.SetPropertiesWithReader(reader);
                         retval.Add(item);
+                    }
+                }
+            }
+
+            if (forceIncludeChecklistTypeGUID != Guid.Empty && !retval.Exists(x => x.ChecklistTypeGUID == forceIncludeChecklistTypeGUID))
+            {
+                using (DbCommand cmd = connection.CreateCommand())
+                {
+                    cmd.Transaction = tx;
+                    cmd.CommandText = GetPropertiesSelectFrom(null) + "WHERE ChecklistTypes.ChecklistTypeGUID = @ChecklistTypeGUID";
+                    SQLUtils.AddParameter(cmd, "@ChecklistTypeGUID", forceIncludeChecklistTypeGUID);
+                    using (var reader = cmd.ExecuteReader())
+                    {
+                        if (reader.Read())
+                        {
+                            ChecklistType item = new ChecklistType();
+                            item.SetPropertiesWithReader(reader);
+                            retval.Add(item);
+                        }
                     }
                 }
             }
