@@ -140,15 +140,20 @@ namespace Alravik.VisualCasino.BL
             bool retval = base.CanDelete(connection, transaction, out noDeleteReason);
             if (retval)
             {
-                using (DbDataReader reader = ADOHelper.ExecuteReader(connection, "EXECUTE " + "dbo.CanDeleteChecklistTypeField @ChecklistTypeFieldGUID = " + Toolkit.GuidToQuotedStr(this.ChecklistTypeFieldGUID)))
+                using (DbCommand cmd = connection.CreateCommand())
                 {
-                    if (reader.Read())
+                    cmd.Transaction = transaction;
+                    cmd.CommandText = "EXECUTE " + "dbo.CanDeleteChecklistTypeField @ChecklistTypeFieldGUID = " + Toolkit.GuidToQuotedStr(this.ChecklistTypeFieldGUID);
+                    using (DbDataReader reader = cmd.ExecuteReader())
                     {
-                        noDeleteReason = SQLUtils.ReadString(reader, "NoDeleteReason");
-                        retval = SQLUtils.ReadLogicalInt(reader, "CanDelete");
+                        if (reader.Read())
+                        {
+                            noDeleteReason = SQLUtils.ReadString(reader, "NoDeleteReason");
+                            retval = SQLUtils.ReadLogicalInt(reader, "CanDelete");
+                        }
+                        else
+                            throw new Exception("No rows returned from CanDeleteChecklistTypeField stored procedure");
                     }
-                    else
-                        throw new Exception("No rows returned from CanDeleteChecklistTypeField stored procedure");
                 }
             }
             return retval;
