@@ -102,8 +102,6 @@ namespace Alravik.VisualCasino.BL
                 return;
             }
 
-            ++threadCount;
-
             backgroundWorker = new BackgroundWorker();
 
             backgroundWorker.WorkerReportsProgress = true;
@@ -130,6 +128,8 @@ namespace Alravik.VisualCasino.BL
             {
                 factory.DisposeConnection(connection);
             }
+
+            ++threadCount;
 
             backgroundWorker.RunWorkerAsync(new CidWebUpdateBackgroundThreadArgument(factory,cidWebSetting, threadGuid, entireCatalog));
 
@@ -171,6 +171,12 @@ namespace Alravik.VisualCasino.BL
 
             try
             {
+                if (e.Error != null)
+                {
+                    DoCancelled(this, new UpdateEventArgs(0, 0, e.Error.Message, UpdateStatus.Error));
+                    return;
+                }
+
                 var arg = (CidWebUpdateBackgroundThreadArgument)e.Result;
 
                 // Licence is tested before the guid so an unlicensed run reports the licence
@@ -274,6 +280,7 @@ namespace Alravik.VisualCasino.BL
                             if(countCIDsDownloaded>0)
                                 UserMessageDb.BroadcastMessage(argument.factory, countCIDsDownloaded.ToString() + " CID Patron updates are available", "CID");
 
+                            lastRetrieveSuccess = (errorCount == 0);
                             return;
                         }
                     }
@@ -330,6 +337,7 @@ namespace Alravik.VisualCasino.BL
                             if (countDownloaded > 0)
                                 UserMessageDb.BroadcastMessage(argument.factory, "CID updates are available. Choose CID Update History from the Administration menu to review.", "CID");
 
+                            lastRetrieveSuccess = (errorCount == 0);
                             return;
                         }
                     }
