@@ -221,6 +221,8 @@ namespace Alravik.VisualCasino.BL
 		public static string GetLockInfoString(DbConnection connection)
 		{
 			ApplicationLockInfo lockInfo = GetLockInfo(connection);
+			if (lockInfo == null)
+				return "";
 			return lockInfo.FullName + ": Host = " + lockInfo.HostName + ": Program = " + lockInfo.ProgramName;
 		}
 
@@ -382,7 +384,8 @@ namespace Alravik.VisualCasino.BL
 				int index = 1;
 				
 				connection = factory.CreateConnection();
-
+				try
+				{
 
 				if (backgroundWorker != null) backgroundWorker.ReportProgress(0, "Preparing " + personNodes.Count + " items for download");
 
@@ -457,6 +460,11 @@ namespace Alravik.VisualCasino.BL
 
 				GalnoBex.Logging.ApplicationLogs.AddLog("CidWebUpdater", "Finished preparing CIDs for download", LogLevel.Debug);
 				return true;
+				}
+				finally
+				{
+					factory.DisposeConnection(connection);
+				}
 			}
 			catch (Exception ex)
 			{
