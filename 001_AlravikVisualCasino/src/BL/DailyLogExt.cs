@@ -259,6 +259,7 @@ namespace Alravik.VisualCasino.BL
            ,[CameraSummaryCache]
            ,[MonitorSummaryCache]
            ,[DailyLogStatus]
+           ,[IsExecutiveSummary]
 )
      VALUES
            (@DailyLogGUID
@@ -273,6 +274,7 @@ namespace Alravik.VisualCasino.BL
            ,@CameraSummaryCache
            ,@MonitorSummaryCache
            ,@DailyLogStatus
+           ,@IsExecutiveSummary
 		   )";
             }
         }
@@ -356,6 +358,7 @@ namespace Alravik.VisualCasino.BL
       ,[CameraSummaryCache]
       ,[MonitorSummaryCache]
       ,[DailyLogStatus]
+      ,[IsExecutiveSummary]
   FROM [dbo].[DailyLogsExt]";
             }
         }
