@@ -82,7 +82,7 @@ namespace Alravik.VisualCasino.BL
                         string name = "(~tablename~.FirstName LIKE " + p + " OR ~tablename~.MiddleName LIKE " + p + " OR ~tablename~.LastName LIKE " + p + ")";
                         names = Toolkit.AddToken(names, name, " AND ");
                     }
-                    names = " (" + names + ") ";
+                    names = names.Length > 0 ? " (" + names + ") " : " (1 = 0) ";
 
                     // A person linked to the log matches on employee number or account number
                     // containing the whole keyword, or on all name words.
@@ -256,7 +256,7 @@ namespace Alravik.VisualCasino.BL
                 // The filter built so far is wrapped and ORed with a log-number match. A log whose
                 // number matches is kept even when it fails the other criteria. The clearance
                 // filter below still applies to it.
-                if (!string.IsNullOrEmpty(DailyLogNumber))
+                if (!StringHelper.IsNullOrEmptyTrimmed(DailyLogNumber))
                 {
                     q = Toolkit.AddToken("(" + q + ")", @"(DailyLogs.DailyLogNumber LIKE " + Toolkit.QuotedStr("%" + DailyLogNumber.Replace(" ", "%") + "%") + ")", " OR\n");
 
