@@ -73,7 +73,7 @@ namespace Alravik.VisualCasino.BL
                         }
                     }
 
-                    firstLastName = " (" + firstLastName + ") ";
+                    firstLastName = firstLastName.Length > 0 ? " (" + firstLastName + ") " : " (1 = 0) ";
 
                     string temp3 = "EXISTS \r\n" +
                                 "                            (SELECT *\r\n" +
@@ -272,7 +272,7 @@ namespace Alravik.VisualCasino.BL
                 }
 
                 // DailyLogNumber
-                if (!string.IsNullOrEmpty(DailyLogNumber))
+                if (!GalnoBex.Utils.StringHelper.IsNullOrEmptyTrimmed(DailyLogNumber))
                 {
                     whereClause = Renronia.Toolkit.AddToken("(" + whereClause + ")", "(DailyLogs.DailyLogNumber LIKE " + Renronia.Toolkit.QuotedStr("%" + DailyLogNumber.Replace(" ", "%") + "%") + ")", " OR\n");
                 }
