@@ -462,7 +462,6 @@ namespace Alravik.VisualCasino.BL
             switch (field)
             {
                 case DailyLogField.Number: validField = "DailyLogs.DailyLogNumber"; break;
-                case DailyLogField.TypeName: validField = "DailyLogTypes.DailyLogTypeName"; break;
                 case DailyLogField.TypeGuid: validField = "DailyLogTypes.DailyLogTypeGuid"; break;
                 case DailyLogField.SubTypeGuid: validField = "DailyLogSubTypes.DailyLogSubTypeGuid"; break;
                 case DailyLogField.CreatedByGuid: validField = "Users.UserGUID"; break;
@@ -504,6 +503,22 @@ WHERE DailyLogPersons.DailyLogGuid = DailyLogs.DailyLogGuid
 AND DailyLogPersons.PersonGuid IN (" + fieldsBuilder + @")
 )";
                         return where;
+                    case DailyLogField.CameraGuid:
+                        where = @"EXISTS 
+(SELECT Top 1 * 
+FROM DailyLogCameras
+WHERE DailyLogCameras.DailyLogGuid = DailyLogs.DailyLogGuid 
+AND DailyLogCameras.CameraGUID IN (" + fieldsBuilder + @")
+)";
+                        return where;
+                    case DailyLogField.MonitorGuid:
+                        where = @"EXISTS 
+(SELECT Top 1 * 
+FROM DailyLogMonitors
+WHERE DailyLogMonitors.DailyLogGuid = DailyLogs.DailyLogGuid 
+AND DailyLogMonitors.MonitorGUID IN (" + fieldsBuilder + @")
+)";
+                        return where;
                     case DailyLogField.ClearanceGroupGuid:
                         where = @"EXISTS 
                             (SELECT *
@@ -512,7 +527,7 @@ AND DailyLogPersons.PersonGuid IN (" + fieldsBuilder + @")
                             AND DailyLogs.DailyLogGuid = DailyLogClearanceGroups.DailyLogGuid
                             )";
 
-                        if (fieldsBuilder.Contains(Guid.Empty.ToString()))
+                        if (fields.Contains(Guid.Empty))
                         {
                             where = "(" + where + " OR DailyLogs.IsPublicClearance <> 0 )";
                         }
