@@ -324,13 +324,13 @@ SUBSTRING(DailyLogSubTypeName, " + trunc.ToString() + @", 10) DESC";
                     {
                         string val = SQLUtils.ReadString(reader, "TypeNumber").Trim();
                         // A suffix that is not an int becomes 1 followed by one zero per
-                        // character, e.g. "x" from "New Daily Log Sub Types" gives 10. A numeric
+                        // character, at most nine zeros, e.g. "x" from "New Daily Log Sub Types" gives 10. A numeric
                         // suffix of 10 gives 11. With no matching rows num stays 1.
                         if (!int.TryParse(val, out num))
                         {
                             //If its obscenely large, just make the next bigger more safeley.
                             string zeros = "1";
-                            for (int i = 0; i < val.Length; i++)
+                            for (int i = 0; i < Math.Min(val.Length, 9); i++)
                             {
                                 zeros += "0";
                             }
