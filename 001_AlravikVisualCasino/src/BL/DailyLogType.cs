@@ -179,19 +179,24 @@ namespace Alravik.VisualCasino.BL
         {
             // The GUID is written into the command text as a quoted literal rather than passed as
             // a parameter.
-            using (DbDataReader reader = ADOHelper.ExecuteReader(connection, "EXECUTE dbo.CanDeleteDailyLogType " +
-                  "@DailyLogTypeGUID = " + Toolkit.GuidToQuotedStr(dailyLogTypeGuid)))
+            using (DbCommand command = connection.CreateCommand())
             {
-                if (reader.Read())
+                command.Transaction = trans;
+                command.CommandText = "EXECUTE dbo.CanDeleteDailyLogType " +
+                  "@DailyLogTypeGUID = " + Toolkit.GuidToQuotedStr(dailyLogTypeGuid);
+                using (DbDataReader reader = command.ExecuteReader())
                 {
-                    noDeleteReason = SQLUtils.ReadString(reader, "NoDeleteReason");
-                    return SQLUtils.ReadLogicalInt(reader, "CanDelete");
-                }
-                else
-                {
-                    // The procedure must return one row. An empty result is treated as an error
-                    // instead of allowing the delete.
-                    throw new Exception("No rows returned from CanDeleteDailyLogType stored procedure");
+                    if (reader.Read())
+                    {
+                        noDeleteReason = SQLUtils.ReadString(reader, "NoDeleteReason");
+                        return SQLUtils.ReadLogicalInt(reader, "CanDelete");
+                    }
+                    else
+                    {
+                        // The procedure must return one row. An empty result is treated as an error
+                        // instead of allowing the delete.
+                        throw new Exception("No rows returned from CanDeleteDailyLogType stored procedure");
+                    }
                 }
             }
         }
@@ -236,13 +241,12 @@ namespace Alravik.VisualCasino.BL
                         string s = SQLUtils.ReadString(reader, "TypeNumber");
                         s = s.Trim();
                         // Example: "12" gives 13. When the suffix is not a number, the next power
-                        // of ten above its length is used: "X" gives 10, and "abc" gives 1000. A
-                        // suffix of 10 or more characters builds a number above int.MaxValue, and
-                        // int.Parse throws OverflowException.
+                        // of ten above its length is used: "X" gives 10, and "abc" gives 1000,
+                        // with at most nine zeros so the number stays within int.
                         if (!int.TryParse(s, out typeNum))
                         {
                             string t = "1";
-                            for (int i = 0; i < s.Length; i++)
+                            for (int i = 0; i < s.Length && i < 9; i++)
                             {
                                 t += "0";
                             }
@@ -391,10 +395,35 @@ ORDER BY newID()
             // When the random filter matched nothing, it tries again with a new random value. The
             // recursive call's sub-type GUID is replaced on the next line.
             if (typeGuid == Guid.Empty)
+            {
+                if (!HasActiveTypes(factory))
+                {
+                    dailyLogSubTypeGuid = Guid.Empty;
+                    return Guid.Empty;
+                }
                 typeGuid = GetRandomGuid(factory, out dailyLogSubTypeGuid);
+            }
             // The sub-type is always picked from within the type that was finally chosen.
             dailyLogSubTypeGuid = DailyLogSubType.GetRandomGuid(factory, typeGuid);
             return typeGuid;
+        }
+
+        private static bool HasActiveTypes(IDbConnectionFactory factory)
+        {
+            DbConnection connection = factory.CreateConnection();
+            try
+            {
+                Dictionary<string, object> parms = new Dictionary<string, object>();
+                using (DbDataReader reader = ConnectionUtils.ExecuteDataReader(connection, null,
+                    "SELECT TOP 1 DailyLogTypeGuid FROM DailyLogTypes WHERE DailyLogTypes.IsActive <> 0", parms))
+                {
+                    return reader.Read();
+                }
+            }
+            finally
+            {
+                factory.DisposeConnection(connection);
+            }
         }
     }
 }
