@@ -22,6 +22,7 @@ namespace Alravik.VisualCasino.BL
         {
             base.AddFieldValues(values);
             values.AddFieldValue("Color", _color);
+            values.AddFieldValue("IsActive", _isActive);
         }
 
         /// <summary>
@@ -71,9 +72,14 @@ namespace Alravik.VisualCasino.BL
                 where = @"(IsActive <> 0)";
             }
 
-            if (!Toolkit.IsNullGuid(forceIncludeDeckColorGuid))
+            if (activeOnly == true && !Toolkit.IsNullGuid(forceIncludeDeckColorGuid))
             {
-                Toolkit.AddToken(where, @"(DeckColorGUID = " + Toolkit.GuidToQuotedStr(forceIncludeDeckColorGuid), " OR ");
+                where = Toolkit.AddToken(where, @"(DeckColorGUID = " + Toolkit.GuidToQuotedStr(forceIncludeDeckColorGuid) + ")", " OR ");
+            }
+
+            if (where != "")
+            {
+                query += "\r\nWHERE " + where;
             }
 
             query += "\r\nORDER BY Color";
@@ -233,12 +239,12 @@ SUBSTRING(Color, " + trunc.ToString() + @", 10) DESC";
                     {
                         string val = SQLUtils.ReadString(reader, "TypeNumber").Trim();
                         // A suffix that is not an int becomes 1 followed by one zero per
-                        // character, e.g. "s" from "New Deck Colors" gives 10.
+                        // character, at most nine, e.g. "s" from "New Deck Colors" gives 10.
                         if (!int.TryParse(val, out num))
                         {
                             //If its obscenely large, just make the next bigger more safeley.
                             string zeros = "1";
-                            for (int i = 0; i < val.Length; i++)
+                            for (int i = 0; i < val.Length && i < 9; i++)
                             {
                                 zeros += "0";
                             }
