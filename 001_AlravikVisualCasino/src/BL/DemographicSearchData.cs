@@ -282,7 +282,7 @@ namespace Alravik.VisualCasino.BL
                     suspectFinder.startDate = ModifiedDate;
                     break;
                 case ModifiedDateSearchType.ModifiedOnOrBefore:
-                    suspectFinder.endDate = ModifiedDate;
+                    suspectFinder.endDate = ModifiedDate.AddDays(1);
                     break;
             }
 
@@ -399,7 +399,7 @@ namespace Alravik.VisualCasino.BL
                     }
                 }
 
-                clause = " (" + clause + ") ";
+                clause = clause.Length > 0 ? " (" + clause + ") " : " (1 = 0) ";
                 string searchAliasesClause = clause.Replace("~tablename~", "SearchPersons");
                 searchAliasesClause = searchAliasesClause + " OR EXISTS (\r\n"
                     + "    SELECT FirstName \r\n"
