@@ -239,8 +239,8 @@ namespace Alravik.VisualCasino.BL {
             if (result) {
                 // The procedure must return at least one row. Only the first row is read, and zero
                 // rows throws.
-                using (DbDataReader reader = ADOHelper.ExecuteReader(connection, "EXECUTE dbo.CanDeleteDepartment @DepartmentGUID = " + Toolkit.GuidToQuotedStr(DepartmentGUID))) {
-                    // does not use a transaction, since no harm can result
+                using (DbDataReader reader = ConnectionUtils.ExecuteDataReader(connection, transaction, "EXECUTE dbo.CanDeleteDepartment @DepartmentGUID = " + Toolkit.GuidToQuotedStr(DepartmentGUID), new Dictionary<string, object>())) {
+                    // runs within the given transaction, if any
                     if (reader.Read()) {
                         noDeleteReason = SQLUtils.ReadString(reader, "NoDeleteReason");
                         result = SQLUtils.ReadLogicalInt(reader, "CanDelete");
