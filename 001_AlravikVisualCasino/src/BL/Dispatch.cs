@@ -672,11 +672,11 @@ namespace Alravik.VisualCasino.BL
             html += "<h1 style='font: 14pt arial;background-color: black; color: white;font-weight: bold;'>" +
                      System.Web.HttpUtility.HtmlEncode(DispatchNumber) +
                      "</h1>\r\n\r\n" +
-                    "                <h2 style='font: 14pt arial;font-weight: bold;border-bottom: 1px solid black;'>Lost and Found Details</h2>\r\n" +
+                    "                <h2 style='font: 14pt arial;font-weight: bold;border-bottom: 1px solid black;'>Dispatch Details</h2>\r\n" +
                     "                <table style='font: 12pt arial;width: 100%;'>\r\n" +
                     "                    <tr>";
             html +=
-                    "<td style='font-weight: bold;vertical-align: top;'>Found Date</td>\r\n" +
+                    "<td style='font-weight: bold;vertical-align: top;'>Call Date</td>\r\n" +
                     "                                <td>" +
                      System.Web.HttpUtility.HtmlEncode(VisualCasinoToolkit.DateFormatter(CallDateTime)) +
                      "</td>";
