@@ -131,11 +131,23 @@ namespace Alravik.VisualCasino.BL
                 // displays as comes back as Returned.
                 return DispatchPersonnelStatus.Returned;
             }
-            // Only the short form "Dispatched" is mapped here. Any other text must be an exact,
+            // The short form "Dispatched" and the displayed labels are mapped here. Any other text must be an exact,
             // case-sensitive member name or number, or Enum.Parse throws.
             if (value == "Dispatched")
             {
                 return DispatchPersonnelStatus.DispatchedToScene;
+            }
+            if (value.Equals("Dispatched To Scene", StringComparison.InvariantCultureIgnoreCase))
+            {
+                return DispatchPersonnelStatus.DispatchedToScene;
+            }
+            if (value.Equals("Arrived At Scene", StringComparison.InvariantCultureIgnoreCase))
+            {
+                return DispatchPersonnelStatus.ArrivedAtScene;
+            }
+            if (value.Equals("Cleared Scene", StringComparison.InvariantCultureIgnoreCase))
+            {
+                return DispatchPersonnelStatus.Returned;
             }
             return (DispatchPersonnelStatus)Enum.Parse(typeof(DispatchPersonnelStatus), value);
         }
