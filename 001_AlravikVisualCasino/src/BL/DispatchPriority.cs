@@ -60,6 +60,7 @@ namespace Alravik.VisualCasino.BL
         {
             IsNew = true;
             trackers.Add(DispatchPriorityGuidTrack);
+            trackers.Add(EnabledTrack);
             trackers.Add(NameTrack);
             trackers.Add(CodeTrack);
             trackers.Add(RankTrack);
@@ -324,7 +325,7 @@ namespace Alravik.VisualCasino.BL
                 <table style='font: 12pt arial;width: 100%;'>
                     <tr>";
             htmlContent += "<td style='font-weight: bold;vertical-align: top;'>Found Date</td>\r\n"
-                        + "                                <td>" + Code + "</td>"
+                        + "                                <td>" + HttpUtility.HtmlEncode(Code) + "</td>"
                         ;
             htmlContent +=
                         @"
