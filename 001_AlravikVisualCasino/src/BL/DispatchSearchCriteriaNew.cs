@@ -380,9 +380,6 @@ WHERE SpecificLocations.IsActive <> 0");
             // table must be reachable from the outer select in GetSQL.
             switch (field)
             {
-                case DispatchField.TypeName:
-                    joinString = "DispatchTypes.DispatchTypeName";
-                    break;
                 case DispatchField.TypeGuid:
                     joinString = "DispatchTypes.DispatchTypeGuid";
                     break;
@@ -420,6 +417,19 @@ WHERE SpecificLocations.IsActive <> 0");
                         WHERE Shifts.ShiftGuid IN ( " + parameterList + @")
                         AND dbo.fn_CompareTime(Shifts.StartTime, Shifts.EndTime, TagDisplays.MinDate, TagDisplays.MaxDate) > 0
                         )";
+
+                return retval;
+            }
+
+            // A personnel id matches when the dispatch has staff whose employee is a selected person.
+            if (field == DispatchField.PersonnelGuid)
+            {
+                retval = @"EXISTS 
+(SELECT Top 1 * 
+FROM DispatchPersonnels
+INNER JOIN DispatchEmployees
+ON DispatchEmployees.DispatchEmployeeGUID = DispatchPersonnels.DispatchEmployeeGUID
+WHERE DispatchPersonnels.DispatchGuid = Dispatches.DispatchGuid AND DispatchEmployees.EmployeeGUID IN (" + parameterList + "))";
 
                 return retval;
             }
