@@ -184,8 +184,8 @@ namespace Alravik.VisualCasino.BL {
             if (result) {
                 // The procedure must return at least one row. Only the first row is read, and zero
                 // rows throws.
-                using (DbDataReader reader = ADOHelper.ExecuteReader(connection, "EXECUTE dbo.CanDeleteDivision @DivisionGUID = " + Toolkit.GuidToQuotedStr(DivisionGUID))) {
-                    // does not use a transaction, since no harm can result
+                using (DbDataReader reader = ConnectionUtils.ExecuteDataReader(connection, transaction, "EXECUTE dbo.CanDeleteDivision @DivisionGUID = " + Toolkit.GuidToQuotedStr(DivisionGUID), new Dictionary<string, object>())) {
+                    // runs within the given transaction, if any
                     if (reader.Read()) {
                         noDeleteReason = SQLUtils.ReadString(reader, "NoDeleteReason");
                         result = SQLUtils.ReadLogicalInt(reader, "CanDelete");
