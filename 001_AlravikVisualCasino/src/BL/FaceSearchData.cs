@@ -165,11 +165,10 @@ namespace Alravik.VisualCasino.BL {
                     try {
                         int perPassResultCount = 0;
 
-                        // The start index is fixed at (page - 1) * pageSize, but the loop stops
-                        // after pageSize accepted entries. Skipped entries therefore pull later
-                        // ones onto this page. For example, page 2 with size 20 starts at index 20
-                        // and may read beyond index 39.
-                        for (uint i = (page - 1) * pageSize; perPassResultCount < pageSize && i < resultListManaged.Count; i++) {
+                        // The page covers indexes (page - 1) * pageSize up to page * pageSize, so
+                        // skipped entries leave the page shorter. For example, page 2 with size 20
+                        // reads indexes 20 to 39.
+                        for (uint i = (page - 1) * pageSize; perPassResultCount < pageSize && i < page * pageSize && i < resultListManaged.Count; i++) {
                             UInt64 personId, transactionId;
                             String source;
                             float score = 0;
@@ -368,9 +367,10 @@ namespace Alravik.VisualCasino.BL {
                                 Person person = new Person();
                                 person.SetPropertiesWithReader(reader);
 
-                                // Matches only on PersonId and ignores DatabaseId. The first
-                                // matching entry wins. A row with no match keeps Person's default
-                                // score and has no ScorePrefix set.
+                                // Matches on PersonId and DatabaseId. The first matching entry
+                                // wins. A row with no match is a pairing that was not asked for,
+                                // and is left out.
+                                bool matched = false;
                                 for (int i = 0; i < resultManagedList.Count; i++) {
                                     UInt64 personIdTransactionId, transactionId;
                                     String source;
@@ -381,16 +381,19 @@ namespace Alravik.VisualCasino.BL {
                                     UInt32 PersonId, DatabaseId;
                                     FRUtilMethods.SplitUInt64(personIdTransactionId, out DatabaseId, out PersonId);
 
-                                    if ((int)PersonId == person.PersonId) {
+                                    if ((int)PersonId == person.PersonId && (int)DatabaseId == person.CreatedByCustomerId) {
 
                                         person.ScorePrefix = "Local";
                                         person.Score = score;
                                         person.SortScore = originalSortScore;
+                                        matched = true;
                                         break;
                                     }
                                 }
 
-                                personList.Add(person);
+                                if (matched) {
+                                    personList.Add(person);
+                                }
                             }
                         }
                         finally {
