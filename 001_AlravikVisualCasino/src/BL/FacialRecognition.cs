@@ -376,6 +376,8 @@ namespace Alravik.VisualCasino.BL
             List<IsolatedFace> isolatedFaces = new List<IsolatedFace>();
             foreach (TemplateImage templateImage in templateImages)
             {
+                result = false;
+                isolatedFace = null;
                 
                 // The same source order as the single-image overload applies: FaceBitmap,
                 // NormalizedBitmap, then Bitmap.
