@@ -212,8 +212,15 @@ namespace Alravik.VisualCasino.BL
                                                  "WHERE FoundItemAttachments.FoundItemAttachmentGUID = "
                                                  + SQLUtils.ToQuotedString(FoundItemAttachmentGuid)))
             {
-                Thumbnail = stream.ToArray();
-                stream.Close();
+                if (stream == null)
+                {
+                    Thumbnail = new byte[] { };
+                }
+                else
+                {
+                    Thumbnail = stream.ToArray();
+                    stream.Close();
+                }
             }
         }
 
