@@ -174,7 +174,7 @@ public class HtmlReporterEx
         {
             // Fully qualified path entered, use it.
             fullFileName = IO.GetFullPath(fileName);
-            htmlFileName = Path.GetFileNameWithoutExtension(fullFileName) + ".html";
+            htmlFileName = Path.Combine(Path.GetDirectoryName(fullFileName), Path.GetFileNameWithoutExtension(fullFileName) + ".html");
         }
 
         // Check if the file exists and keep adding " (n)." untill we get a file name that does not already exists.
@@ -182,7 +182,7 @@ public class HtmlReporterEx
         string value = fullFileName;
         while (File.Exists(value))
         {
-            value = fullFileName.Replace(".", " (" + i + ").");
+            value = Path.Combine(Path.GetDirectoryName(fullFileName), Path.GetFileNameWithoutExtension(fullFileName) + " (" + i + ")" + Path.GetExtension(fullFileName));
             ++i;
         }
 
@@ -192,7 +192,7 @@ public class HtmlReporterEx
         string value2 = htmlFileName;
         while (File.Exists(value2))
         {
-            value2 = htmlFileName.Replace(".", " (" + i + ").");
+            value2 = Path.Combine(Path.GetDirectoryName(htmlFileName), Path.GetFileNameWithoutExtension(htmlFileName) + " (" + i + ")" + Path.GetExtension(htmlFileName));
             ++i;
         }
 
@@ -302,7 +302,7 @@ public class HtmlReporterEx
 
                     if (saveFileDialog.ShowDialog() == DialogResult.OK)
                     {
-                        File.Copy(fullFileName, saveFileDialog.FileName);
+                        File.Copy(fullFileName, saveFileDialog.FileName, true);
                     }
                 }
             }
