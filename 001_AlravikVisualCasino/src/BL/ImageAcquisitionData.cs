@@ -274,6 +274,8 @@ namespace Alravik.VisualCasino.BL
                     else
                     {
                         normalizedBitmap.Dispose();
+                        isolatedFace.Dispose();
+                        isolatedFace = null;
 
                         normalizedBitmap = (Bitmap ) GalnoBex.Drawing.ImageManipulation.RotateBitmap( bitmap, -angle ) as Bitmap;
                         if( normalizedBitmap != null )
@@ -290,6 +292,8 @@ namespace Alravik.VisualCasino.BL
                             else
                             {
                                 normalizedBitmap.Dispose();
+                                isolatedFace.Dispose();
+                                isolatedFace = null;
                                 // If every attempt fails, normalizedBitmap ends as null.
                                 normalizedBitmap = null;
                             }
@@ -350,7 +354,7 @@ namespace Alravik.VisualCasino.BL
                 }
             }
 
-            return success;
+            return result;
         }
         #endregion
 
