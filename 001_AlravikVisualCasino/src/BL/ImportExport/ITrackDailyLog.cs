@@ -284,7 +284,6 @@ WHERE NOT EXISTS (SELECT * FROM DailyLogPersons WHERE DailyLogGuid = @DailyLogGu
                     break;
 
             }
-            dailyLog.DailyLogStatus = Alravik.VisualCasino.BL.DailyLogStatus.Closed;
             dailyLog.ProceduralViolation = this.ProceduralViolation;
             dailyLog.ProceduralViolation = ProceduralViolation;
             // The check ignores case. A type such as "Procedural Violation" sets the flag even
