@@ -72,6 +72,7 @@ ON Blotter.BlotterGuid = Dispatch.BlotterGuid";
             this.CompletionTime = ReaderUtils.ReadDateTime(reader, "CompletionTime");
             this.CallDateTime = ReaderUtils.ReadDateTime(reader, "CallDateTime");
             this.DispatchType = ReaderUtils.ReadString(reader, "DispatchType");
+            this.DispatchStatus = ReaderUtils.ReadString(reader, "DispatchStatus");
             this.Description = ReaderUtils.ReadString(reader, "Description");
             this.PersonnelSummary = ReaderUtils.ReadString(reader, "PersonnelSummary");
             this.CreatedBy = ReaderUtils.ReadString(reader, "CreatedBy");
@@ -192,10 +193,10 @@ AND NOT ExISTS (SELECT * FROM DispatchPersonnels WHERE DispatchPersonnels.Dispat
                     dispatch.DispatchStatus = Alravik.VisualCasino.BL.DispatchStatus.Completed;
                     break;
                 case ("Cleared"):
+                default:
                     dispatch.DispatchStatus = Alravik.VisualCasino.BL.DispatchStatus.Completed;
                     break;
             }
-            dispatch.DispatchStatus = Alravik.VisualCasino.BL.DispatchStatus.Completed;
             dispatch.Description = this.Description;
             dispatch.PersonnelSummary = this.PersonnelSummary;
             dispatch.UserGuid = UserManagement.User.GetUserGuid(connection, trans, this.CreatedBy);
@@ -242,6 +243,7 @@ AND NOT ExISTS (SELECT * FROM DispatchPersonnels WHERE DispatchPersonnels.Dispat
             {
                 DispatchPriority newDispatchPriority = new DispatchPriority();
                 newDispatchPriority.Name = this.PriorityString;
+                newDispatchPriority.Enabled = true;
                 newDispatchPriority.IsNew = true;
                 newDispatchPriority.Save(connection, trans);
                 dispatch.DispatchPriorityGuid = newDispatchPriority.DispatchPriorityGuid;
