@@ -155,7 +155,7 @@ FROM SystemUsers
                             }
 
                             //The user passphrase need to be fixed
-                            if ( user.PassPhrase == "" )
+                            if ( string.IsNullOrEmpty ( dbUser.PassPhrase ) )
                             {
                                 user.PassPhrase = user.ComputePasswordHash ( user.Username );
                                 user.MustChange = true;
