@@ -29,10 +29,14 @@ namespace Alravik.VisualCasino.BL.ImportExport
 
 			isCancelled = args.Cancelled;
 
-			if (args.IsPaused)
+			while (args.IsPaused)
 			{
 				System.Threading.Thread.Sleep(1000);
-				DoUpdateEvent(progress, total, statusDisplay, UpdateStatus.Paused, tag, ref isCancelled);
+				if (UpdateEvent == null)
+					return;
+				args = new UpdateEventArgs(progress, total, statusDisplay, UpdateStatus.Paused, tag);
+				UpdateEvent(this, args);
+				isCancelled = args.Cancelled;
 			}
 		}
 
@@ -124,6 +128,7 @@ ORDER BY SinAlerts.SinAlertNumber");
 					// on with the next alert.
 					statusDisplay = "Error processing " + sin.SinAlertNumber.ToString() + " " + sin.PrimaryNameSummary
 								  + "\r\n" + ex.Message + "\r\n" + ex.StackTrace;
+					errors.Add(statusDisplay);
 					DoUpdateEvent(progress, total, statusDisplay, UpdateStatus.NonCriticalError, ex, ref isCancelled);
 				}
 				finally
