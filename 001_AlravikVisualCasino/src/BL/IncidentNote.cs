@@ -383,7 +383,7 @@ AND (IsPublicClearance = 1 OR Users.UserGuid = @ClearanceUserGuid)" + "\r\n";
 			values.AddFieldValue("CreatedByUserGUID", CreatedByUserGUID);
 			// The short column receives at most 2048 - 20 = 2028 characters, while LargeComments
 			// gets the full text.
-			if (largeComments.Length > maxCommentsLenght - 20)
+			if (largeComments != null && largeComments.Length > maxCommentsLenght - 20)
 				values.AddFieldValue("Comments", largeComments.Substring(0, maxCommentsLenght - 20));
 			else
 				values.AddFieldValue("Comments", largeComments);
