@@ -91,7 +91,9 @@ namespace Alravik.VisualCasino.BL
                     }
                     // ~tablename~ is swapped for Persons and then Aliases. All tokens must match
                     // within the same table: the real name or one alias.
-                    person_exists_nameLike = " (" + person_exists_nameLike + ") ";
+                    person_exists_nameLike = person_exists_nameLike.Length > 0
+                        ? " (" + person_exists_nameLike + ") "
+                        : " (1 = 0) ";
 
                     // The LEFT JOIN keeps people with no alias, so their own name and number
                     // columns can still match.
