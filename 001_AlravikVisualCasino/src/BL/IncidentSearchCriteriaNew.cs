@@ -456,9 +456,6 @@ namespace Alravik.VisualCasino.BL
             string fieldString = "";
             switch(field)
             {
-                case IncidentField.TypeName:
-                    fieldString = "IncidentTypes.IncidentTypeName";
-                    break;
                 case IncidentField.TypeGuid:
                     fieldString = "IncidentTypes.IncidentTypeGuid";
                     break;
@@ -532,6 +529,13 @@ namespace Alravik.VisualCasino.BL
                         where = "(" + where + " OR Incidents.IsPublicClearance <> 0 )";
                     }
 
+                    return where;
+                case IncidentField.PersonGuid:
+                    where = "EXISTS \r\n" +
+                            "                            (SELECT *\r\n" +
+                            "                            FROM IncidentPersons\r\n" +
+                            "                            WHERE IncidentPersons.PersonGUID IN (" + fieldValues + ")\r\n" +
+                            "                            AND IncidentPersons.IncidentGUID = Incidents.IncidentGUID)";
                     return where;
             }
 
