@@ -114,7 +114,7 @@ namespace Alravik.VisualCasino.BL
 						{
 							//Use next power of 10 if part after "New Incident Source " is entirely not numeric
 							string typeStr = "1";
-							for (int i = 0; i < correctPart.Length; i++)
+							for (int i = 0; i < correctPart.Length && typeStr.Length < int.MaxValue.ToString().Length; i++)
 							{
 								typeStr += "0";
 							}
