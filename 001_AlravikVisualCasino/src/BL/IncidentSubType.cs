@@ -241,11 +241,11 @@ namespace Alravik.VisualCasino.BL
                         // still above any numbered name with a shorter tail.
                         if (!int.TryParse(s, out defaultNameNumber))
                         {
-                            //Worst case, we end up with a value that is too large to fit into 
+                            //The value must still fit into 
                             //an Int32, so keep making the text a 1 but keep adding the number of zeros that
-                            //we see in the last name
+                            //we see in the last name, up to the digits an Int32 holds
                             string zeros = "1";
-                            for (int i = 0; i < s.Length; ++i)
+                            for (int i = 0; i < s.Length && zeros.Length < int.MaxValue.ToString().Length; ++i)
                                 zeros += "0";
                             defaultNameNumber = int.Parse(zeros);
                         }
