@@ -171,7 +171,13 @@ namespace Alravik.VisualCasino.BL
         {
             using (MemoryStream outStream = SqlUtils.LoadBlobMemory(connection, trans, "LostItemAttachments", "Thumbnail", "WHERE LostItemAttachments.LostItemAttachmentGUID = " + SQLUtils.ToQuotedString(this.LostItemAttachmentGuid)))
             {
-                this.FileBytes = outStream.ToArray();
+                if (outStream == null)
+                {
+                    this.Thumbnail = new byte[0];
+                    return;
+                }
+
+                this.Thumbnail = outStream.ToArray();
                 outStream.Close();
             }
         }
