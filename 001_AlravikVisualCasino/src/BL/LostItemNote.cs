@@ -37,7 +37,7 @@ namespace Alravik.VisualCasino.BL
         private Track<Guid> LostItemNoteGuidTrack = new Track<Guid>("LostItemNoteGuid", true, Guid.Empty, Guid.Empty);
         private Track<Guid> LostItemGuidTrack = new Track<Guid>("LostItemGuid", false, Guid.Empty, Guid.Empty);
         private Track<Guid> UserGuidTrack = new Track<Guid>("UserGuid", false, Guid.Empty, Guid.Empty);
-        private Track<DateTime> CreationDateTrack = new Track<DateTime>("CreationDateGuid", false, DateTime.Now, DateTime.MinValue);
+        private Track<DateTime> CreationDateTrack = new Track<DateTime>("CreationDate", false, DateTime.Now, DateTime.MinValue);
         private Track<string?> CommentsTrack = new Track<string?>("Comments", false, "", null);
         private List<ITrack> trackers = new List<ITrack>();
         public LostItemNote()
