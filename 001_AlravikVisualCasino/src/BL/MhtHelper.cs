@@ -183,7 +183,7 @@ namespace Alravik.VisualCasino.BL
                 else
                     str = source.ToString(index, source.Length - index);
 
-                int foundIndex = str.IndexOf(boundry, 0);
+                int foundIndex = str.IndexOf(boundry, 0, StringComparison.Ordinal);
                 if (foundIndex >= 0)
                 {
                     foundIndex = foundIndex + index;
