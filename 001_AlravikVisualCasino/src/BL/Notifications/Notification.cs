@@ -383,7 +383,11 @@ ON Users.UserGUID = Notifications.ToUserGuid
             return @"--Removes Attachments
 DELETE [dbo].[NotificationAttachments] FROM [dbo].[NotificationAttachments]
 INNER JOIN [dbo].[Notifications]
-WHERE [dbo].[Notifications].[NotificationGuid] <> @" + guidParamName + @"
+ON [dbo].[Notifications].[NotificationCommonGuid] = [dbo].[NotificationAttachments].[NotificationCommonGuid]
+WHERE [dbo].[Notifications].[NotificationGuid] = @" + guidParamName + @"
+AND NOT EXISTS (SELECT 1 FROM [dbo].[Notifications] AS [Others]
+    WHERE [Others].[NotificationCommonGuid] = [dbo].[Notifications].[NotificationCommonGuid]
+    AND [Others].[NotificationGuid] <> @" + guidParamName + @")
 
 DELETE [dbo].[Notifications] WHERE NotificationGuid =  @" + guidParamName + @"
 ";
@@ -538,6 +542,7 @@ DELETE [dbo].[Notifications] WHERE NotificationGuid =  @" + guidParamName + @"
                     attachment.LoadFromFile(fileName);
                     attachment.Save(connection, trans);
                     attachment.SaveFile(connection, trans);
+                    l_OutAttachments.Add(attachment);
                 }
                 catch (Exception e)
                 {
