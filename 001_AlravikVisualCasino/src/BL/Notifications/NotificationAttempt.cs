@@ -88,7 +88,7 @@ ORDER BY Notifications.NotificationCommonGuid";
                             if (CancelNotifications)
                             {
                                 ApplicationLogs.AddLog("Notification.SendNotifications", "SendNotifications was Cancelled", LogLevel.Debug);
-                                return;
+                                break;
                             }
 
                             string message = "";
