@@ -156,9 +156,9 @@ public class NotificationSetupTrigger : ILoaderGuid, ILoader, ISelectQuery, ISav
         decimal tValue;
         try
         {
-            // Strips "$" and the current UI culture's group separator before parsing. Under en-US,
+            // Strips "$" and the current culture's group separator before parsing. Under en-US,
             // "$1,250.50" becomes 1250.50.
-            tValue = Decimal.Parse(triggerValue.Replace("$", "").Replace(System.Threading.Thread.CurrentThread.CurrentUICulture.NumberFormat.NumberGroupSeparator, ""));
+            tValue = Decimal.Parse(triggerValue.Replace("$", "").Replace(System.Threading.Thread.CurrentThread.CurrentCulture.NumberFormat.NumberGroupSeparator, ""));
         }
         catch
         {
