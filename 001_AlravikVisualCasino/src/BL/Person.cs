@@ -530,6 +530,18 @@ namespace Alravik.VisualCasino.BL
                     return 0;
                 }
             }
+            else if (bHaveInches)
+            {
+                string strInches = StringHelper.RemoveNonNumeric(HeightString);
+                try
+                {
+                    return Convert.ToInt32(double.Parse(strInches));
+                }
+                catch
+                {
+                    return 0;
+                }
+            }
             return result;
         }
 
@@ -581,12 +593,10 @@ namespace Alravik.VisualCasino.BL
                 return 0;
             }
             int result = 0;
-            // bHaveKilos is set from the pound markers and bHavePounds from the kilogram markers.
-            bool bHaveKilos = StringHelper.ContainsAny(WeightString, new string[] { "lb.", "lb", "lbs", "lbs.", "pounds", "pound", "l" });
-            bool bHavePounds = StringHelper.ContainsAny(WeightString, new string[] { "kg", "kilo", "kilogram", "k", "kilograms" });
-            // Pound markers, or no markers at all, take the number as pounds. Pound markers are
-            // tested first, so text with both kinds is read as pounds.
-            if (bHaveKilos || (!bHaveKilos && !bHavePounds))
+            // bHaveKilos is set from the kilogram markers.
+            bool bHaveKilos = StringHelper.ContainsAny(WeightString, new string[] { "kg", "kilo", "kilogram", "k", "kilograms" });
+            // Text without kilogram markers takes the number as pounds, pound markers or not.
+            if (!bHaveKilos)
             {
                 string temp = StringHelper.RemoveNonNumeric(WeightString);
                 try
@@ -598,7 +608,7 @@ namespace Alravik.VisualCasino.BL
                     return 0;
                 }
             }
-            else if (bHavePounds)
+            else if (bHaveKilos)
             {
                 string temp2 = StringHelper.RemoveNonNumeric(WeightString);
                 try
@@ -1828,6 +1838,21 @@ AND Persons.PersonID <= @Max
             return result;
         }
 
+        private bool HasAlias(string first, string middle, string last, DateTime dob)
+        {
+            foreach (Alias a in aliases)
+            {
+                if (!a.IsDeleted && a.DOB == dob &&
+                    string.Equals(a.FirstName, first, StringComparison.InvariantCultureIgnoreCase) &&
+                    string.Equals(a.MiddleName, middle, StringComparison.InvariantCultureIgnoreCase) &&
+                    string.Equals(a.LastName, last, StringComparison.InvariantCultureIgnoreCase))
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
+
         public bool HasGroup(string group, bool searchDeleted)
         {
             bool result = false;
@@ -1901,7 +1926,7 @@ ON DispatchEmployees.EmployeeGuid = Persons.PersonGuid
         /// </summary>
         public static bool CanDelete(DbConnection connection, DbTransaction trans, Guid personGuid, out string noDeleteReason)
         {
-            using (DbDataReader reader = Renronia.Data.ADOHelper.ExecuteReader(connection, "EXECUTE dbo.CanDeletePerson @PersonGUID = " + Renronia.Toolkit.GuidToQuotedStr(personGuid)))
+            using (DbDataReader reader = ConnectionUtils.ExecuteDataReader(connection, trans, "EXECUTE dbo.CanDeletePerson @PersonGUID = " + Renronia.Toolkit.GuidToQuotedStr(personGuid), new Dictionary<string, object>()))
             {
                 if (reader.Read())
                 {
@@ -1975,7 +2000,7 @@ AND Persons.PersonId = @PersonId";
             string query = GetPropertiesSelectFrom(null) +
                 "\r\nWHERE Persons.EmployeeNumber = " + Renronia.Data.SQLUtils.ToQuotedString(employeeNumber) +
                 "\r\nORDER BY Persons.IsActive DESC ";
-            return this.Fetch(connection, query);
+            return this.Fetch(connection, trans, query);
         }
 
         public bool FetchBySuspectId(DbConnection connection, DbTransaction trans, string suspectId)
@@ -3569,7 +3594,7 @@ AND IsActive <> 0
                 // LastUpdateFull keeps the time to the second, and the import prefers it over the
                 // date-only LastUpdate.
                 entity = xmlDoc.CreateElement("LastUpdateFull");
-                entity.InnerText = this.lastModifiedDate.ToString("yyyy-MM-dd HH:mm:ss");
+                entity.InnerText = this.lastModifiedDate.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
                 xmlDoc.DocumentElement.AppendChild(entity);
             }
 
@@ -5085,6 +5110,13 @@ AND LastModifiedDate = @LastModifiedDate
                 {
                     result = new Person();
                 }
+                else
+                {
+                    // Fetch reads no children, so the stored aliases and keywords are read for
+                    // the checks below.
+                    result.aliases = Alias.FetchAliasesByGuid(connection, trans, result.RecordID);
+                    result.keywords = PersonKeyword.FetchPersonKeywordsForPerson(connection, trans, result.RecordID);
+                }
             }
             if (vc7Person != null)
             {
@@ -5109,15 +5141,23 @@ AND LastModifiedDate = @LastModifiedDate
                 result.Race = vc7Person.race;
                 result.WeightString = vc7Person.weight;
                 result.Category = "<EXTERNAL>";
-                // Tags and aliases are appended to the lists already on the person.
+                // Tags and aliases not already on the person are appended to its lists.
                 foreach (string tag in vc7Person.tags)
                 {
+                    if (result.HasKeyword(tag, false))
+                    {
+                        continue;
+                    }
                     PersonKeyword keyword = new PersonKeyword();
                     keyword.Value = tag;
                     result.keywords.Add(keyword);
                 }
                 foreach (Alravik.VisualCasino.SinClient7.BL.Alias alias in vc7Person.aliases)
                 {
+                    if (result.HasAlias(alias.firstName, alias.middleName, alias.lastName, alias.dateOfBirth_date))
+                    {
+                        continue;
+                    }
                     Alias a = new Alias();
                     a.First = alias.firstName;
                     a.Middle = alias.middleName;
