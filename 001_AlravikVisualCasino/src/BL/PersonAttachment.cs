@@ -499,8 +499,15 @@ SET PersonAttachments.PersonGuid = " + SQLUtils.ToQuotedString(personAttachment.
             // Only the raw Thumbnail bytes are filled in; ThumbnailImage is not built here.
             using (MemoryStream memoryStream = SqlUtils.LoadBlobMemory(connection, trans, "PersonAttachments", "Thumbnail", "WHERE PersonAttachments.PersonAttachmentGUID = " + SQLUtils.ToQuotedString(personAttachment.PersonAttachmentGuid)))
             {
-                personAttachment.Thumbnail = memoryStream.ToArray();
-                memoryStream.Close();
+                if (memoryStream == null)
+                {
+                    personAttachment.Thumbnail = new byte[0];
+                }
+                else
+                {
+                    personAttachment.Thumbnail = memoryStream.ToArray();
+                    memoryStream.Close();
+                }
             }
         }
 
