@@ -830,9 +830,10 @@ ON Users.UserGuid = [dbo].[PersonDocuments].[CreatedByUserGuid]
             // documents.
             Checksum = Math.Min(this.Checksum, document.Checksum);
             SecurityCheck = Math.Max(this.SecurityCheck, document.SecurityCheck);
-            // The images collected below come from the other document's GetImages, which has
-            // already applied that document's inversion. The stored flag is cleared for the merged
-            // result.
+            // The images collected come from each document's GetImages, which has already applied
+            // that document's inversion. The stored flag is cleared for the merged result.
+            if (mergeImages == null)
+                mergeImages = GetImages(databaseConnectionFactory);
             InvertImages = 0;
 
             // The list is created on the first merge and grows with each later merge. Once it
