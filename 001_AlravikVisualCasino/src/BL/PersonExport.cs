@@ -39,10 +39,14 @@ namespace Alravik.VisualCasino.BL
 
 				isCancelled = e.Cancelled;
 
-				if (e.IsPaused)
+				while (e.IsPaused)
 				{
 					Thread.Sleep(1000);
-					DoUpdateEvent(progress, total, statusDisplay, UpdateStatus.UpdatePaused, tag, ref isCancelled);
+					if (UpdateEvent == null)
+						return;
+					e = new UpdateEventArgs(progress, total, statusDisplay, UpdateStatus.UpdatePaused, tag);
+					UpdateEvent(this, e);
+					isCancelled = e.Cancelled;
 				}
 			}
 		}
@@ -126,6 +130,7 @@ namespace Alravik.VisualCasino.BL
 					statusDisplay = "Error processing " + person.PersonId.ToString() + " " + person.ToFullName(true) + "\r\n" + ex.Message + "\r\n" + ex.StackTrace;
 					errors.Add(statusDisplay);
 					DoUpdateEvent(progress, total, statusDisplay, UpdateStatus.UpdateError, ex, ref isCancelled);
+					if (isCancelled) return;
 				}
 				finally
 				{
@@ -187,6 +192,7 @@ namespace Alravik.VisualCasino.BL
 					statusDisplay = "Error processing " + person.PersonId.ToString() + " " + person.ToFullName(true) + "\r\n" + ex.Message + "\r\n" + ex.StackTrace;
 					errors.Add(statusDisplay);
 					DoUpdateEvent(progress, total, statusDisplay, UpdateStatus.UpdateError, ex, ref isCancelled);
+					if (isCancelled) return;
 				}
 				finally
 				{
