@@ -88,7 +88,7 @@ namespace Alravik.VisualCasino.BL
             {
                 try
                 {
-                    if (args.Row.GetField("Height") != null)
+                    if (!string.IsNullOrWhiteSpace(args.Row.GetField("Height")))
                         return Convert.ToInt32(Math.Round(decimal.Parse(args.Row.GetField("Height"))));
                     return null;
                 }
@@ -102,7 +102,7 @@ namespace Alravik.VisualCasino.BL
             {
                 try
                 {
-                    if (args.Row.GetField("Weight") != null)
+                    if (!string.IsNullOrWhiteSpace(args.Row.GetField("Weight")))
                         return Convert.ToInt32(Math.Round(decimal.Parse(args.Row.GetField("Weight"))));
                     return null;
                 }
@@ -133,10 +133,14 @@ namespace Alravik.VisualCasino.BL
                     new Renronia.UpdateEventArgs(progress, total, statusDisplay, updateStatus, tag);
                 UpdateEvent(this, updateEventArgs);
                 isCancelled = updateEventArgs.Cancelled;
-                if (updateEventArgs.IsPaused)
+                while (updateEventArgs.IsPaused)
                 {
                     System.Threading.Thread.Sleep(1000);
-                    DoUpdateEvent(progress, total, statusDisplay, Renronia.UpdateStatus.Paused, tag, ref isCancelled);
+                    if (UpdateEvent == null)
+                        return;
+                    updateEventArgs = new Renronia.UpdateEventArgs(progress, total, statusDisplay, Renronia.UpdateStatus.Paused, tag);
+                    UpdateEvent(this, updateEventArgs);
+                    isCancelled = updateEventArgs.Cancelled;
                 }
             }
         }
@@ -250,6 +254,8 @@ namespace Alravik.VisualCasino.BL
                     {
                         statusDisplay = "Error occured.";
                         DoUpdateEvent(progress, total, $"Error in Line:{line}: {e.Message}", Renronia.UpdateStatus.Error, null, ref isCancelled);
+                        errors.Add($"Error in Line:{line}: {e.Message}");
+                        return false;
                     }
 
                     return true;
@@ -622,7 +628,7 @@ namespace Alravik.VisualCasino.BL
 
         public void DoImport(DbConnection connection, string importDirectory, bool isTesting)
         {
-            DoCsvImport(connection, importDirectory);
+            DoCsvImport(connection, importDirectory).GetAwaiter().GetResult();
         }
 
         public void DoImport(DbConnection connection, string importDirectory, bool forceUpdate, bool convertToJpeg, bool renumber, bool isTesting)
