@@ -102,7 +102,9 @@ namespace Alravik.VisualCasino.BL
                     }
                 }
 
-                tempWhere = " (" + tempWhere + ") ";
+                tempWhere = tempWhere.Length > 0
+                    ? " (" + tempWhere + ") "
+                    : " (1 = 0) ";
 
                 mySubWhere += tempWhere.Replace("~tablename~", "Persons");
                 mySubWhere += " OR EXISTS (\r\n" +
@@ -428,7 +430,7 @@ namespace Alravik.VisualCasino.BL
             string groupClearanceWhere = ClearanceGroup.GetClearanceWhere("Person", "Persons", false);
             if (groupClearanceWhere != "")
             {
-                Where = Toolkit.AddToken("(" + Where + ")",
+                Where = Toolkit.AddToken(string.IsNullOrEmpty(Where) ? "" : "(" + Where + ")",
                     groupClearanceWhere,
                     " AND\r\n");
             }
