@@ -1,5 +1,6 @@
 using System;
 using System.Data.SqlTypes;
+using System.Globalization;
 using System.Text;
 using Renronia.Data;
 
@@ -101,7 +102,7 @@ namespace Alravik.VisualCasino.BL
                                 value = SqlDateTime.MinValue;
                             }
 
-                            valueBuilder.Append($"'{value.ToString()}', ");
+                            valueBuilder.Append($"'{(value is SqlDateTime ? ((SqlDateTime)value).Value : (DateTime)value).ToString("yyyy-MM-dd'T'HH:mm:ss.fff", CultureInfo.InvariantCulture)}', ");
                         }
                         else if (value is Guid)
                         {
@@ -176,7 +177,7 @@ namespace Alravik.VisualCasino.BL
                                 value = SqlDateTime.MinValue;
                             }
 
-                            updateBuilder.Append($"'{value.ToString()}', ");
+                            updateBuilder.Append($"'{(value is SqlDateTime ? ((SqlDateTime)value).Value : (DateTime)value).ToString("yyyy-MM-dd'T'HH:mm:ss.fff", CultureInfo.InvariantCulture)}', ");
                         }
                         else if (value is Guid)
                         {
