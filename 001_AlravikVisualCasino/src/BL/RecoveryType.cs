@@ -205,7 +205,7 @@ namespace Alravik.VisualCasino.BL
 							string typeStr = "1";
 							// "New Recovery or Loss Types" leaves "s", a single character, so the
 							// new name ends in 10.
-							for (int i = 0; i < correctPart.Length; i++)
+							for (int i = 0; i < correctPart.Length && typeStr.Length < int.MaxValue.ToString().Length; i++)
 							{
 								typeStr += "0";
 							}
