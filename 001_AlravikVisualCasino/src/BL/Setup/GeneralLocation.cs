@@ -225,11 +225,11 @@ namespace Alravik.VisualCasino.BL
                         // 1000, which is larger than any three-digit suffix.
                         if (!int.TryParse(s, out defaultNameNumber))
                         {
-                            //Worst case, we end up with a value that is too large to fit into 
+                            //The value must still fit into 
                             //an Int32, so keep making the text a 1 but keep adding the number of zeros that
-                            //we see in the last name
+                            //we see in the last name, at most nine so the value still fits
                             string zeros = "1";
-                            for (int i = 0; i < s.Length; ++i)
+                            for (int i = 0; i < s.Length && i < 9; ++i)
                                 zeros += "0";
                             defaultNameNumber = int.Parse(zeros);
                         }
