@@ -165,7 +165,7 @@ namespace Alravik.VisualCasino.BL
             suspect.eyes = this.EyeColor;
             suspect.dateOfBirth_date = this.DOB;
             suspect.description = this.SinDescription;
-            suspect.gender = Gender.Trim();
+            suspect.gender = (Gender ?? "").Trim();
             suspect.gender_id = "import";
             suspect.hair = this.HairColor;
             suspect.height = this.Height;
@@ -301,7 +301,7 @@ namespace Alravik.VisualCasino.BL
             //Setting origin property
             originProperty = GetProperty(connection, dest, importPropertiesAndTags);
 
-            alert.property_id = originProperty.id;
+            if (originProperty != null) alert.property_id = originProperty.id;
 
             bool sendToOrigin = true;
 
@@ -347,7 +347,9 @@ namespace Alravik.VisualCasino.BL
             }
 
             //REMOVE properties that we had in Vc7 alert and are not now
-            foreach (SinClient7.BL.Property prop in SinClient7.BL.Property.GetCachedProperties(connection).Values)
+            Dictionary<string, SinClient7.BL.Property> cachedProperties = SinClient7.BL.Property.GetCachedProperties(connection);
+            lock (cachedProperties)
+            foreach (SinClient7.BL.Property prop in cachedProperties.Values)
             {
                 if (!destinations.Contains(prop.id))
                 {
@@ -1282,6 +1284,7 @@ ON CAST(SIN.Code AS varchar(50)) = SinAlerts.SinOriginID
 
 
             SinEntity.SetPropertiesFromMht(sinAlertMHT, sinChildrenMHT, null, sinAlert.MhtData, out successful);
+            if (!successful) return;
             if (sinAlertMHT.DOB != sinAlert.DOB)
             {
                 sinAlert.DOB = sinAlertMHT.DOB;
