@@ -583,11 +583,11 @@ namespace Alravik.VisualCasino.BL
 
             // The person's own date is written twice: as ActualDateOfBirth, which a reader uses
             // when present, and as the first top-level DOB. Appending it before the alias DOB loop
-            // keeps it first. When DOB is unset, a reader using the DOB fallback takes the first
-            // alias date as the person's own.
+            // keeps it first. When DOB is unset, an empty ActualDateOfBirth is still written so a
+            // reader does not take the first alias date as the person's own.
+            root.AppendChild(actualDateOfBirthElement);
             if (sinEntity.DOB > DateTime.MinValue)
             {
-                root.AppendChild(actualDateOfBirthElement);
                 XmlElement aliasDOBParent = xmlDoc.CreateElement("DOB");
                 DateTime dateValue = sinEntity.DOB;
                 yearElement = xmlDoc.CreateElement("Year");
@@ -767,7 +767,7 @@ namespace Alravik.VisualCasino.BL
                 root.AppendChild(sinDateElement);
 
                 XmlElement sinDateDtElement = xmlDoc.CreateElement("SINDateDT");
-                sinDateDtElement.InnerText = dateValue.ToString(SINDateTimeFormat);
+                sinDateDtElement.InnerText = dateValue.ToString(SINDateTimeFormat, CultureInfo.InvariantCulture);
                 root.AppendChild(sinDateDtElement);
             }
 
@@ -775,7 +775,7 @@ namespace Alravik.VisualCasino.BL
             {
                 XmlElement utcElement = xmlDoc.CreateElement("UTC");
                 DateTime dateValue = sinEntity.UTCSinDate;
-                utcElement.InnerText = dateValue.ToString(SINDateTimeFormat);
+                utcElement.InnerText = dateValue.ToString(SINDateTimeFormat, CultureInfo.InvariantCulture);
                 root.AppendChild(utcElement);
             }
 
@@ -1001,9 +1001,8 @@ namespace Alravik.VisualCasino.BL
                     }
                     else
                     {
-                        // The loop does not stop at the first match: every alias still at MinValue
-                        // takes this date. The next DOB then finds none empty and becomes a new
-                        // nameless alias.
+                        // The first alias still at MinValue takes this date. When none is empty,
+                        // the date becomes a new nameless alias.
                         bool aliasFound = false;
                         foreach (IName alias in sinChildren.Aliases)
                         {
@@ -1014,6 +1013,7 @@ namespace Alravik.VisualCasino.BL
                                 {
                                     dateValue.Value = dateTimeValue.Value;
                                     aliasFound = true;
+                                    break;
                                 }
                             }
                         }
