@@ -244,7 +244,16 @@ namespace Alravik.VisualCasino.BL
 			String sendAddr = ProxySetting.FixUrlServicePoint(ProxySetting.AppProxySetting, urlToSend);
 			Uri myUri = new Uri(sendAddr);
 			
-			IPAddress[] addressList = Dns.GetHostAddresses(myUri.Host);
+			IPAddress[] addressList;
+			try
+			{
+				addressList = Dns.GetHostAddresses(myUri.Host);
+			}
+			catch (Exception E)
+			{
+				successful = false;
+				return E.Message;
+			}
 			bool sucessfulResult = false;
 
 			if (addressList.Length != 0)
