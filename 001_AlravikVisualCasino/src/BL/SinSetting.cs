@@ -230,8 +230,14 @@ ON Properties.PropertyGUID = SinSettings.PropertyGUID
             using (DbCommand cmd = connection.CreateCommand())
             {
                 cmd.Transaction = trans;
+                string where = "WHERE PropertyGUID = " + Renronia.Data.SQLUtils.ToQuotedString(propertyGuid);
+                // Guid.Empty is looked up as a NULL PropertyGUID, the default setting row.
+                if (Guid.Empty.Equals(propertyGuid))
+                {
+                    where = "WHERE PropertyGUID IS NULL";
+                }
                 cmd.CommandText = @"SELECT * FROM SinSettings
-WHERE PropertyGUID = " + Renronia.Data.SQLUtils.ToQuotedString(propertyGuid) + @"
+" + where + @"
 " + duplicateClause;
                 using (DbDataReader rdr = cmd.ExecuteReader())
                 {
