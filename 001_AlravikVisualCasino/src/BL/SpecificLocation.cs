@@ -304,9 +304,9 @@ namespace Alravik.VisualCasino.BL
 						{
 							//Use next power of 10 if part after "New Specific Location " is entirely not numeric
 							string typeStr = "1";
-							// One zero per character. "New Specific Locations" leaves "s" and
-							// gives 10; a tail of "abc" gives 1000.
-							for (int i = 0; i < correctPart.Length; i++)
+							// One zero per character, at most nine so the value fits in an int.
+							// "New Specific Locations" leaves "s" and gives 10; a tail of "abc" gives 1000.
+							for (int i = 0; i < correctPart.Length && i < 9; i++)
 							{
 								typeStr += "0";
 							}
