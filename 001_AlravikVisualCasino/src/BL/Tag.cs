@@ -269,6 +269,10 @@ VALUES (@TagSearchGuid, @TagSearch" + i + @")
                     break;
                 }
             }
+            if (insertSql.Length == 0)
+            {
+                return;
+            }
             using (DbCommand cmd = connection.CreateCommand())
             {
                 cmd.Transaction = trans;
@@ -390,9 +394,9 @@ WHERE Tags.LookupRowGuid = " + parentRowName + @"
 ) )";
         }
 
-        public static string GetWhere(DbConnection connection, DbTransaction trans, string parentRowName, List<ITag> searchTags, bool hasClearanceGroups)
+        public static string GetWhere(DbConnection connection, DbTransaction trans, string parentRowName, List<ITag> searchTags, bool hasClearanceGroups, out Guid searchGuid)
         {
-            Tag.CreateTagSearch(connection, trans, searchTags);
+            searchGuid = Tag.CreateTagSearch(connection, trans, searchTags);
             return GetWhere(parentRowName, hasClearanceGroups);
         }
 
