@@ -67,13 +67,13 @@ namespace Alravik.VisualCasino.BL
             {
                 parameters.Add("Entity", Entity);
             }
+            var searchTags = Tags != null ? new List<ITag>(Tags) : new List<ITag>();
             if (!string.IsNullOrEmpty(Keyword))
             {
                 // add to the tags
-                if (Tags == null) Tags = new List<ITag>();
-                TagHelper.AppendTags(Tags, "Search", Keyword, Guid.Empty, Guid.Empty);
+                TagHelper.AppendTags(searchTags, "Search", Keyword, Guid.Empty, Guid.Empty);
             }
-            if (Tags != null && Tags.Count > 0)
+            if (searchTags.Count > 0)
             {
                 // Only GetQuery sets tagSearchGuid, so GetQuery must run before this method.
                 // Otherwise Guid.Empty is sent.
@@ -112,17 +112,17 @@ namespace Alravik.VisualCasino.BL
             {
                 sep = "\r\nOR";
             }
+            var searchTags = Tags != null ? new List<ITag>(Tags) : new List<ITag>();
             if (!string.IsNullOrEmpty(Keyword))
             {
                 // add to the tags
-                if (Tags == null) Tags = new List<ITag>();
-                TagHelper.AppendTags(Tags, "Search", Keyword, Guid.Empty, Guid.Empty);
+                TagHelper.AppendTags(searchTags, "Search", Keyword, Guid.Empty, Guid.Empty);
             }
-            if (Tags != null && Tags.Count > 0)
+            if (searchTags.Count > 0)
             {
                 // Creates the tag search rows on the database under the given transaction. They
                 // stay there until ClearTagSearch removes them.
-                tagSearchGuid = Tag.CreateTagSearch(connection, trans, Tags);
+                tagSearchGuid = Tag.CreateTagSearch(connection, trans, searchTags);
                 var tagWhere = Tag.GetWhere("TagDisplays.RowGuid", true);
                 qry += cond + $"({tagWhere})";
                 cond = sep;
