@@ -549,9 +549,9 @@ ORDER BY TemplateID"))
         /// <summary>
         /// Walks template IDs in ascending order across calls, with minTemplateId as a cursor the
         /// caller keeps. The smallest ID above the cursor is loaded, and the cursor moves to that
-        /// ID plus increment, even when the load fails. With IDs 3, 10, 20, start 0 and increment
-        /// 1, the calls return 3, 10, 20 and then wrap to 3. With increment 8, the cursor after 3
-        /// is 11, so 10 is skipped.
+        /// ID plus increment minus one, even when the load fails. With IDs 3, 10, 20, start 0 and
+        /// increment 1, the calls return 3, 10, 20 and then wrap to 3. With increment 8, the cursor
+        /// after 3 is 10, so 10 is skipped.
         /// </summary>
         public static TemplateImage FetchSequential(DbConnection connection, DbTransaction trans, ref int minTemplateId, int increment)
         {
@@ -590,7 +590,7 @@ ORDER BY TemplateID";
             bool success = templImage.Fetch(connection, trans, @"SELECT Top 1 TemplateImages.*
 FROM TemplateImages WITH(NOLOCK)
 WHERE TemplateImages.TemplateID = " + minTemplateId);
-            minTemplateId = minTemplateId + increment;
+            minTemplateId = minTemplateId + increment - 1;
             if (!success)
             {
                 templImage.Dispose();
@@ -947,7 +947,8 @@ AND TemplateImages.TemplateImageGuid = @TemplateImageGuid
                 }
                 finally
                 {
-                    paramsList.Clear();
+                    if (!tryAgain)
+                        paramsList.Clear();
                 }
             }
             catch (Exception x)
