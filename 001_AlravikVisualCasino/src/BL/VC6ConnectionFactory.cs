@@ -111,6 +111,8 @@ namespace Alravik.VisualCasino.BL
                     {
                         // Let Windows handle it's business...
                         Application.DoEvents();
+                        // Briefly release the monitor so Lock/Unlock can change the lock key.
+                        System.Threading.Monitor.Wait(LockCreateConnection, 1);
                     }
                     lockPassed = true;
                     try
