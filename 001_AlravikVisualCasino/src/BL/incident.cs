@@ -560,8 +560,13 @@ AND (IsPublicClearance = 1 OR Users.UserGuid = " + clearanceUserGuid.ToQuotedStr
 			using (MemoryStream ms = SQLUtils.LoadBlob(connection, trans, "IncidentAttachments", "Thumbnail", 
 			                                           "WHERE IncidentAttachments.IncidentAttachmentGUID = " + incidentAttachment.IncidentAttachmentGuid.ToQuotedString()))
 			{
-				incidentAttachment.Thumbnail = ms.ToArray();
-				ms.Close();
+				if (ms == null)
+					incidentAttachment.Thumbnail = new byte[0];
+				else
+				{
+					incidentAttachment.Thumbnail = ms.ToArray();
+					ms.Close();
+				}
 			}
 		}
 
