@@ -99,12 +99,14 @@ namespace Alravik.VisualCasino
 		// Save
 		private static String GetUpdateQuery(ChecklistTypeAttachment checklistTypeAttachment, bool isInsert)
 		{
-			// The guid generated here goes only to ChecklistTypeAttachmentGuid, which no statement
-			// in this class uses. The row key is ChecklistTypeGuid as already set on the object.
+			// The guid generated for ChecklistTypeAttachmentGuid is used by no statement in this
+			// class. The row key is ChecklistTypeGuid, generated here when still empty.
 			if (isInsert)
 			{
 				if (checklistTypeAttachment.ChecklistTypeAttachmentGuid.Equals(Guid.Empty))
 					checklistTypeAttachment.ChecklistTypeAttachmentGuid = Guid.NewGuid();
+				if (checklistTypeAttachment.ChecklistTypeGuid.Equals(Guid.Empty))
+					checklistTypeAttachment.ChecklistTypeGuid = Guid.NewGuid();
 
 				return "INSERT INTO ChecklistTypes " +
 					"\n(" +
