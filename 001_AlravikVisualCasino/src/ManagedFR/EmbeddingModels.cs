@@ -24,8 +24,9 @@ namespace Alravik.VisualCasino.ManagedFR
         private readonly int inputHeight;
         /// <summary>
         /// These three are not readonly because TryAlternativeFormat rewrites them, and the new
-        /// values stay in force for every later call. A failed call changes how every following
-        /// image is encoded, so calls sharing one instance must not overlap.
+        /// values stay in force for every later call. A failed call before the first success
+        /// changes how every following image is encoded, so calls sharing one instance must not
+        /// overlap.
         /// </summary>
         private bool useNchw;
         private bool normalizeToZeroOne;
@@ -38,6 +39,7 @@ namespace Alravik.VisualCasino.ManagedFR
         /// five switches ever happen, one per failed ComputeEmbedding call.
         /// </summary>
         private int retryAttempt = 0;
+        private bool formatConfirmed;
 
         /// <summary>
         /// Throws FileNotFoundException for a null, empty or missing path, so callers must be ready
@@ -234,7 +236,8 @@ namespace Alravik.VisualCasino.ManagedFR
         /// <summary>
         /// Returns null for a null image, a size mismatch, a non-float output or any caught
         /// failure, so callers must handle null. At most one format switch is tried per call, and
-        /// only for errors whose message matches the phrases tested in the catch.
+        /// only for errors whose message matches the phrases tested in the catch, until a call
+        /// has succeeded.
         /// </summary>
         public float[] ComputeEmbedding(Image image)
         {
@@ -316,6 +319,7 @@ namespace Alravik.VisualCasino.ManagedFR
                     embedding[i] = output.GetValue(i);
                 }
 
+                formatConfirmed = true;
                 return EmbeddingVectorUtils.EnsureTargetDimension(embedding);
             }
             catch (Exception ex)
@@ -326,7 +330,7 @@ namespace Alravik.VisualCasino.ManagedFR
                 if (ex.Message.Contains("bad allocation") || ex.Message.Contains("RuntimeException"))
                 {
                     // Try alternative formats
-                    if (TryAlternativeFormat())
+                    if (!formatConfirmed && TryAlternativeFormat())
                     {
                         // The retry rebuilds the input from the switched fields and skips the size
                         // check and the shape log. If it fails, the switched format still stays
@@ -357,6 +361,7 @@ namespace Alravik.VisualCasino.ManagedFR
                             }
 
                             embedding = EmbeddingVectorUtils.EnsureTargetDimension(embedding);
+                            formatConfirmed = true;
                             ApplicationLogs.AddLog("FaceNet", $"Successfully computed embedding with alternative format: " +
                                 $"format={(useNchw ? "NCHW" : "NHWC")}, norm={(normalizeToZeroOne ? "[0,1]" : "[-1,1]")}, color={(useBgr ? "BGR" : "RGB")}", LogLevel.Debug);
                             return embedding;
