@@ -180,8 +180,8 @@ namespace Alravik.VisualCasino.ManagedFR
                 ApplicationLogs.AddLog("FaceQualityScorer scoring detected face (RetinaFace)", $"Exception : {ex.Message}: {ex.StackTrace}", Microsoft.Extensions.Logging.LogLevel.Error);
             }
 
-            // Reached only after a logged exception, and the result is then 100, not 0.
-            return 100;
+            // Reached only after a logged exception, and the result is then 0.
+            return 0;
         }
 
         public int ScoreFaceImage(ref Bitmap bitmap, Rectangle[]? faces)
@@ -189,7 +189,7 @@ namespace Alravik.VisualCasino.ManagedFR
             try
             {
                 // A null faces array counts as empty and scores 0. Any exception is logged and
-                // gives 100.
+                // gives 0.
                 using (var image = bitmap.ToMat().ToImage<Bgr, byte>())
                 {
                     // Pure Emgu.CV implementation: operates directly on the
@@ -202,7 +202,7 @@ namespace Alravik.VisualCasino.ManagedFR
                 ApplicationLogs.AddLog("FaceQualityScorer scoring detected face", $"Exception : {ex.Message}: {ex.StackTrace}", Microsoft.Extensions.Logging.LogLevel.Error);
             }
 
-            return 100;
+            return 0;
         }
 
         public int ScoreFaceImage(string imagePath, Rectangle[]? faces)
@@ -211,7 +211,7 @@ namespace Alravik.VisualCasino.ManagedFR
             {
                 Console.WriteLine($"Processing image: {imagePath}");
                 // Same rules as the Bitmap overload: null faces score 0 and an exception gives
-                // 100.
+                // 0.
                 using (var image = new Image<Bgr, byte>(imagePath))
                 {
                     // Pure Emgu.CV implementation: operates directly on the
@@ -222,7 +222,7 @@ namespace Alravik.VisualCasino.ManagedFR
             catch (Exception ex)
             {
                 Console.WriteLine("Error processing image: " + ex.Message);
-                return 100;
+                return 0;
             }
         }
 
