@@ -400,6 +400,7 @@ namespace Alravik.VisualCasino.ManagedFR
 			catch (Exception ex)
 			{
 				errorMessage = ex.Message;
+				return false;
 			}
 
 			var personId = FbsIdRecordManaged.CombineUInt32(personIdHigh, personIdLow);
