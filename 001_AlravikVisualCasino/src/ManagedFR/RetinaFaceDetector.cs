@@ -232,8 +232,8 @@ namespace Alravik.VisualCasino.ManagedFR
         }
 
         /// <summary>
-        /// Order is grid (80, 40, 20), then row i, then column j, then each min size. Grid sizes
-        /// are fixed, but widths are divided by the actual input size.
+        /// Order is grid (stride 8, 16, 32), then row i, then column j, then each min size. Grid
+        /// sizes, centres and widths all follow the actual input size.
         /// </summary>
         private static List<(float cx, float cy, float w, float h)> GeneratePriorBoxes(int inputWidth, int inputHeight, int maxBoxes)
         {
@@ -247,18 +247,20 @@ namespace Alravik.VisualCasino.ManagedFR
             // Feature map grids with their min sizes
             var grids = new[]
             {
-                (size: 80, minSizes: new[] { 16, 32 }),     // Stride 8, sizes 16-32 pixels
-                (size: 40, minSizes: new[] { 64, 128 }),    // Stride 16, sizes 64-128 pixels
-                (size: 20, minSizes: new[] { 256, 512 })    // Stride 32, sizes 256-512 pixels
+                (step: 8, minSizes: new[] { 16, 32 }),      // Stride 8, sizes 16-32 pixels
+                (step: 16, minSizes: new[] { 64, 128 }),    // Stride 16, sizes 64-128 pixels
+                (step: 32, minSizes: new[] { 256, 512 })    // Stride 32, sizes 256-512 pixels
             };
 
             for (int fi = 0; fi < grids.Length && boxes.Count < maxBoxes; fi++)
             {
-                var (size, minSizes) = grids[fi];
+                var (step, minSizes) = grids[fi];
+                int rows = (int)Math.Ceiling(inputHeight / (double)step);
+                int cols = (int)Math.Ceiling(inputWidth / (double)step);
                 
-                for (int i = 0; i < size && boxes.Count < maxBoxes; i++)
+                for (int i = 0; i < rows && boxes.Count < maxBoxes; i++)
                 {
-                    for (int j = 0; j < size && boxes.Count < maxBoxes; j++)
+                    for (int j = 0; j < cols && boxes.Count < maxBoxes; j++)
                     {
                         foreach (int minSize in minSizes)
                         {
@@ -267,9 +269,9 @@ namespace Alravik.VisualCasino.ManagedFR
                             if (boxes.Count >= maxBoxes) break;
                             
                             // Python: cx = (j + 0.5) * steps[k] / self.image_size[1]
-                            // Since grid size = input_size / step, this simplifies to: (j + 0.5) / size
-                            float cx = (j + 0.5f) / size;
-                            float cy = (i + 0.5f) / size;
+                            // Grid dimensions are ceil(input_size / step), as in the Python prior box.
+                            float cx = (j + 0.5f) * step / inputWidth;
+                            float cy = (i + 0.5f) * step / inputHeight;
                             
                             // Python: s_kx = self.min_sizes[k][0] / self.image_size[1]
                             // s_kx = minSize / inputWidth (normalize pixels to [0,1] range)
