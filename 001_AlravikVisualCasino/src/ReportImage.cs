@@ -253,7 +253,7 @@ namespace Alravik.VisualCasino
         {
             using (var reportImage = Fetch(connection))
             {
-                if (reportImage is null)
+                if (reportImage is null || reportImage.MemoryStream == null)
                 {
                     return new byte[0];
                 }
