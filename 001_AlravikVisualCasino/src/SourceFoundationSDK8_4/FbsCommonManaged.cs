@@ -29,11 +29,31 @@ namespace Alravik.VisualCasino.SourceFoundationSDK8_4
 		
 		// fbsBlobGetCStr
 		[DllImport("FoundationBridge.dll", EntryPoint = "fbsBlobGetCStr")]
-		public static extern string BlobGetCStr(IntPtr FbsBlobHandle);
+		private static extern IntPtr fbsBlobGetCStr(IntPtr FbsBlobHandle);
+
+		public static string BlobGetCStr(IntPtr FbsBlobHandle)
+		{
+			// The blob owns the native string; copy it without freeing it.
+			return Marshal.PtrToStringAnsi(fbsBlobGetCStr(FbsBlobHandle));
+		}
 
 		// fbsBlobGetDataPointer
 		[DllImport("FoundationBridge.dll", EntryPoint = "fbsBlobGetDataPointer")]
-		public static extern bool BlobGetDataPointer(IntPtr FbsBlobHandle, ref byte[] data, ref int dataSize);
+		private static extern bool fbsBlobGetDataPointer(IntPtr FbsBlobHandle, ref IntPtr data, ref int dataSize);
+
+		public static bool BlobGetDataPointer(IntPtr FbsBlobHandle, ref byte[] data, ref int dataSize)
+		{
+			// The blob owns the native buffer; copy its bytes without freeing it.
+			IntPtr dataPtr = IntPtr.Zero;
+			bool result = fbsBlobGetDataPointer(FbsBlobHandle, ref dataPtr, ref dataSize);
+			data = null;
+			if (dataPtr != IntPtr.Zero && dataSize >= 0)
+			{
+				data = new byte[dataSize];
+				Marshal.Copy(dataPtr, data, 0, dataSize);
+			}
+			return result;
+		}
 
 		// fbsBlobLoadFromFile
 		[DllImport("FoundationBridge.dll", EntryPoint = "fbsBlobLoadFromFile")]
