@@ -630,7 +630,7 @@ namespace Alravik.VisualCasino.SourceFoundationSDK8_4
             get
             {
                 int answer;
-                FbsTemplateMatcherManaged.TemplateMatcherGetNumberOfPersons(templateMatcher, out answer);
+                FbsTemplateMatcherManaged.TemplateMatcherGetNumberOfIdRecords(templateMatcher, out answer);
                 return answer;
             }
         }
