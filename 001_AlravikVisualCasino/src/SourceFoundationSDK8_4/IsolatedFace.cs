@@ -685,21 +685,21 @@ namespace Alravik.VisualCasino.SourceFoundationSDK8_4
                             PointF mouthRel = new PointF(mouth.X - faceRect.X, mouth.Y - faceRect.Y);
                             
                             // Only set eye centers when landmarks are non-empty (0,0 = occluded, e.g. sunglasses)
-                            if (!leftRel.IsEmpty)
+                            if (!left.IsEmpty)
                             {
                                 this.leftEyeCenter = leftRel;
                                 this.normalizedLeftEyeCenter = leftRel;
                             }
-                            if (!rightRel.IsEmpty)
+                            if (!right.IsEmpty)
                             {
                                 this.rightEyeCenter = rightRel;
                                 this.normalizedRightEyeCenter = rightRel;
                             }
-                            if (!mouthRel.IsEmpty)
+                            if (!mouth.IsEmpty)
                                 this.mouthCenter = mouthRel;
                             
                             // Calculate roll angle from the (valid) eye landmarks
-                            if (!leftRel.IsEmpty && !rightRel.IsEmpty)
+                            if (!left.IsEmpty && !right.IsEmpty)
                             {
                                 // Roll is the angle of the left-minus-right eye vector, in
                                 // degrees. Left (60,50) and right (20,40) give atan2(10, 40),
@@ -775,6 +775,20 @@ namespace Alravik.VisualCasino.SourceFoundationSDK8_4
                             {
                                 faceRegion.Dispose();
                             }
+                            // Filling the found face in the caller's image lets a later pass on the
+                            // same image reach the next face.
+                            if (blackoutFaces)
+                            {
+                                try
+                                {
+                                    using (var g = Graphics.FromImage(originalImage))
+                                    {
+                                        g.FillRectangle(blankBrush, faceRect);
+                                    }
+                                }
+                                catch
+                                {}
+                            }
                             
                             ApplicationLogs.AddLog("IsolatedFace", 
                                 "InitTemplate: RetinaFace detector located a face; using cropped and aligned image.", 
@@ -800,11 +814,11 @@ namespace Alravik.VisualCasino.SourceFoundationSDK8_4
                     // Set manual eye centers if provided
                     if (manualLeftEyeCenter.X != 0 || manualLeftEyeCenter.Y != 0)
                     {
-                        this.leftEyeCenter = manualLeftEyeCenter;
+                        this.leftEyeCenter = new PointF(manualLeftEyeCenter.X - offsetFromOriginal.X, manualLeftEyeCenter.Y - offsetFromOriginal.Y);
                     }
                     if (manualRightEyeCenter.X != 0 || manualRightEyeCenter.Y != 0)
                     {
-                        this.rightEyeCenter = manualRightEyeCenter;
+                        this.rightEyeCenter = new PointF(manualRightEyeCenter.X - offsetFromOriginal.X, manualRightEyeCenter.Y - offsetFromOriginal.Y);
                     }
                     
                     ApplicationLogs.AddLog("IsolatedFace", "InitTemplate: Using x64 fallback (FoundationBridge not initialized). Image loaded for managed FR.", LogLevel.Debug);
@@ -953,6 +967,7 @@ namespace Alravik.VisualCasino.SourceFoundationSDK8_4
             if (image != null)
             {
                 Alravik.VisualCasino.BL.VC6ImageStore.RemoveRef(image);
+                image = null;
             }
             BioImage = null;
 
