@@ -85,6 +85,10 @@ namespace Alravik.VisualCasino.Uploader
                                 DoCancel();
                                 return false;
                             }
+                            if (!string.Equals(Path.GetExtension(file), ".log", StringComparison.OrdinalIgnoreCase))
+                            {
+                                continue;
+                            }
                             var fileInfo = new FileInfo(file);
                             // if the file has not been updated in the last day, or we are testing
                             if (fileInfo.LastWriteTime < DateTime.Now.AddDays(-1) || IsTesting)
