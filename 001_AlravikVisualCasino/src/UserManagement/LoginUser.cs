@@ -363,6 +363,11 @@ public class LoginUser : User
                 if (domainName.ToUpper().Equals(DomainName))
                 {
                     //If the username and password didn't match then don't record this as a successful login.
+                    if (String.IsNullOrEmpty(password))
+                    {
+                        return LoginError.InvalidUsernamePassword;
+                    }
+
                     DirectoryEntry directoryEntry = new DirectoryEntry("LDAP://" + domainName, username,
                                                                        password);
                     directoryEntry.AuthenticationType = AuthenticationTypes.Secure;
@@ -760,6 +765,11 @@ public class LoginUser : User
             if (domainName.ToUpper().Equals(DomainName))
             {
                 //If the username and password didn't match then don't record this as a successful login.
+                if (String.IsNullOrEmpty(password))
+                {
+                    return LoginError.InvalidUsernamePassword;
+                }
+
                 DirectoryEntry directoryEntry = new DirectoryEntry("LDAP://" + domainName, username,
                                                                    password);
                 directoryEntry.AuthenticationType = AuthenticationTypes.Secure;
