@@ -292,7 +292,7 @@ namespace UserManagement
         }
 
         /// <summary>
-        /// Errors are swallowed, and whether any row matched is not reported.
+        /// Errors are passed on to the caller, and whether any row matched is not reported.
         /// </summary>
         public static void SetPropertyGuid(DbConnection connection, DbTransaction trans, Guid userGuid, Guid propertyGuid) 
         {
@@ -306,6 +306,7 @@ namespace UserManagement
             } 
             catch
             {
+                throw;
             }
         }
 
