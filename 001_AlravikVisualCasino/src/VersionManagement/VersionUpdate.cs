@@ -189,6 +189,7 @@ namespace VersionManagement
 			fileSize			= reader.ReadInt64("FileSize");
 			description			= reader.ReadString("Description", "");
 			rank				= reader.ReadInt("Rank", 0);
+			creationDate		= reader.ReadDateTime("CreationDate", creationDate);
 		}
 
 		/// <summary>
