@@ -1,6 +1,7 @@
 using System;
 using DirectShowLib;
 using System.Drawing;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using GalnoBex;
 using Logging = GalnoBex.Logging;
@@ -127,6 +128,7 @@ namespace VideoCapture
             }
             finally
             {
+                Marshal.ReleaseComObject(captureGraphBuilder);
                 graphBuilder = null;
             }
         }
@@ -141,9 +143,13 @@ namespace VideoCapture
                 return;
             }
             mediaControl.Stop();
+            Marshal.ReleaseComObject(mediaControl);
             mediaControl = null;
+            if (captureFilter != null) Marshal.ReleaseComObject(captureFilter);
             captureFilter = null;
+            if (crossbarFilter != null) Marshal.ReleaseComObject(crossbarFilter);
             crossbarFilter = null;
+            if (videoFilter != null) Marshal.ReleaseComObject(videoFilter);
             videoFilter = null;
             isRunning = false;
             Logging.ApplicationLogs.AddLog("VideoCapture", "AverMediaCapture.Stop() - Stopped", LogLevel.Debug);
