@@ -1619,7 +1619,14 @@ namespace VideoCapture
                 if (pf != PixelFormat.DontCare)
                 {
                     // Create the bitmap
-                    newBitmap = new Bitmap(vih.Width, vih.Height, (vih.Width * (vih.BitCount >> 3)) /* stride */, pf, pBits);
+                    // The DIB is freed below, so its pixels are copied into a bitmap that owns its
+                    // own memory.
+                    newBitmap = new Bitmap(vih.Width, vih.Height, pf);
+                    using (Bitmap frame = new Bitmap(vih.Width, vih.Height, (vih.Width * (vih.BitCount >> 3)) /* stride */, pf, pBits))
+                    using (Graphics graphics = Graphics.FromImage(newBitmap))
+                    {
+                        graphics.DrawImage(frame, new Rectangle(0, 0, vih.Width, vih.Height));
+                    }
 
                     if (this.captureConfig.FlipImage)
                     {
