@@ -131,6 +131,10 @@ namespace VideoCapture
 
         public static IBaseFilter BuildFilter(DsDevice device)
         {
+            if (device == null)
+            {
+                return null;
+            }
             object @object = null;
             var guid = typeof(IBaseFilter).GUID;
             // The filter is bound from the device moniker. The result is null when the bound
@@ -730,7 +734,11 @@ namespace VideoCapture
                 // above keeps this division from throwing.
                 stride = bitmapInfoHeader.ImageSize / bitmapInfoHeader.Height;
                 
-                var bitmap = new Bitmap(bitmapInfoHeader.Width, bitmapInfoHeader.Height, stride, PixelFormat.Format32bppRgb, snapshotPtr);
+                Bitmap bitmap;
+                using (var wrapped = new Bitmap(bitmapInfoHeader.Width, bitmapInfoHeader.Height, stride, PixelFormat.Format32bppRgb, IntPtr.Add(snapshotPtr, bitmapInfoHeader.Size)))
+                {
+                    bitmap = new Bitmap(wrapped);
+                }
                 // Rows arrive bottom-up, as in a device-independent bitmap, so the vertical flip
                 // puts the first row at the top.
                 bitmap.RotateFlip(RotateFlipType.RotateNoneFlipY);
