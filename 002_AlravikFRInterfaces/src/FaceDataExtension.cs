@@ -48,7 +48,7 @@ namespace Alravik.FRInterfaces
                 using (Graphics graphics = Graphics.FromImage(image2))
                 {
                     // Copy original image
-                    graphics.DrawImage(image, new Point(0, 0));
+                    graphics.DrawImage(image, new Rectangle(0, 0, image.Width, image.Height));
                     // Show landmarks
                     graphics.DrawPolygon(redPen, faceData.GetOffsetPoints());
                 }
