@@ -22,6 +22,7 @@ namespace FRMigrationUtility
         private int _success;
         private int _failed;
         private int _total;
+        private HashSet<string> _expectedEmbeddingFiles = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         private readonly MigrationFileLogger? _fileLogger;
 
@@ -78,6 +79,7 @@ namespace FRMigrationUtility
             // The counters are reset above, but _total is set only here. Progress reported before
             // this point shows the previous run's total.
             _total = faceMetas.Count;
+            _expectedEmbeddingFiles = new HashSet<string>(faceMetas.Select(m => m.TemplateImageGuid.ToString("N") + ".bin"), StringComparer.OrdinalIgnoreCase);
             Log($"Found {_total} Images to process", Color.FromArgb(166, 227, 161));
 
             if (_total == 0)
@@ -345,8 +347,9 @@ namespace FRMigrationUtility
         }
 
         /// <summary>
-        /// Packs every top-level .bin file in the cache directory into one in-memory zip and stores
-        /// it as the LocalFRCache blob. This includes files left by earlier runs.
+        /// Packs the top-level .bin files in the cache directory that belong to templates loaded for
+        /// this run into one in-memory zip and stores it as the LocalFRCache blob. Files left by
+        /// earlier runs are included only when their template was loaded for this run.
         /// </summary>
         private async Task ZipAndUploadCacheAsync(CancellationToken ct, bool overwrite)
         {
@@ -358,7 +361,9 @@ namespace FRMigrationUtility
                     return;
                 }
 
-                var embeddingFiles = Directory.GetFiles(EmbeddingCacheDirectory, "*.bin", SearchOption.TopDirectoryOnly);
+                var embeddingFiles = Directory.GetFiles(EmbeddingCacheDirectory, "*.bin", SearchOption.TopDirectoryOnly)
+                    .Where(f => _expectedEmbeddingFiles.Contains(Path.GetFileName(f)))
+                    .ToArray();
                 if (embeddingFiles.Length == 0)
                 {
                     Log("No embedding files to upload", Color.FromArgb(249, 226, 175));
