@@ -316,7 +316,7 @@ public class LoginForm : Form
                 // Manual entry
                 builder = new SqlConnectionStringBuilder
                 {
-                    DataSource = txtServer.Text.Trim(),
+                    DataSource = cbServer.SelectedItem is ServerSelection ? txtServer.Text.Trim() : selectedSelection.value,
                     InitialCatalog = txtDatabase.Text.Trim(),
                     TrustServerCertificate = true,
                     ConnectTimeout = 15
