@@ -115,9 +115,9 @@ namespace Alravik.VisualCasino.SinClient7.BL
             WebRequestHelper.AddFormData(data, "partialForm", "basicAlertFields");
             WebRequestHelper.AddFormData(data, "mainForm", "sinAlertForm");
             WebRequestHelper.AddFormData(data, "id", "");
-            if (string.IsNullOrEmpty(importSinAlertDate))
+            if (!string.IsNullOrEmpty(importSinAlertDate))
             {
-                WebRequestHelper.AddFormData(data, "importSinAlertDate", sinAlertDate_date.ToString("yyyy-MM-dd'T'HH:mm:ss.fff-0000"));
+                WebRequestHelper.AddFormData(data, "importSinAlertDate", sinAlertDate_date.ToString("yyyy-MM-dd'T'HH:mm:ss.fff-0000", System.Globalization.CultureInfo.InvariantCulture));
             }
             WebRequestHelper.AddFormData(data, "alertNumber", alertNumber.ToString());
             WebRequestHelper.AddFormData(data, "alertNumberFull", alertNumberFull);
@@ -155,7 +155,7 @@ namespace Alravik.VisualCasino.SinClient7.BL
                 string fileName = photoFileNames[i];
                 // Each file is opened and uploaded before the form is sent. A missing file throws
                 // from FileMode.Open after earlier files have already been uploaded.
-                using (var fileStream = new System.IO.FileStream(fileName, FileMode.Open))
+                using (var fileStream = new System.IO.FileStream(fileName, FileMode.Open, FileAccess.Read))
                 {
                     fileStream.Position = 0;
                     Photo photo = Photo.UploadPhoto(connection, fileName, fileStream);
@@ -184,7 +184,7 @@ namespace Alravik.VisualCasino.SinClient7.BL
                 WebRequestHelper.AddFormData(data, "aliasLastName" + aliasEdit, alias.lastName);
                 if (alias.dateOfBirth_date > DateTime.MinValue)
                 {
-                    WebRequestHelper.AddFormData(data, "aliasDateOfBirth" + aliasEdit, alias.dateOfBirth_date.ToString("MM/dd/yyyy"));
+                    WebRequestHelper.AddFormData(data, "aliasDateOfBirth" + aliasEdit, alias.dateOfBirth_date.ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture));
                 }
                 else
                 {
