@@ -133,7 +133,7 @@ namespace Alravik.VisualCasino.SinClient7.BL.Event
         {
             // Only the first arrest is used for the display line.
             Arrest arrest = null;
-            if (arrestBinderList.Count > 0)
+            if (arrestBinderList?.Count > 0)
                 arrest = arrestBinderList[0];
 
             string display = "";
@@ -227,7 +227,7 @@ public class DispositionBinder : IdObject
 
             if (data != null)
             {
-                display += " Number: " + data.dcNumber.ToString();
+                display += " Number: " + data.dcNumber;
             }
 
             if (!string.IsNullOrEmpty(data?.facility))
