@@ -61,6 +61,10 @@ namespace Alravik.VisualCasino.SinClient7.BL
         {
             List<EyeColor> rslt = GetCachedEyeColors(connection);
             List<EyeColor> list = new List<EyeColor>();
+            if (rslt == null)
+            {
+                return list;
+            }
             foreach (EyeColor genericTemp in rslt)
             {
                 if (genericTemp.isActive)
@@ -90,6 +94,10 @@ namespace Alravik.VisualCasino.SinClient7.BL
         public static EyeColor GetEyeColor(SinConnection2 sinConnection, string itemStr)
         {
             List<EyeColor> list = EyeColor.GetCachedEyeColors(sinConnection);
+            if (list == null)
+            {
+                return null;
+            }
             foreach (EyeColor generic in list)
             {
                 if (generic.name.Equals(itemStr, StringComparison.OrdinalIgnoreCase))
