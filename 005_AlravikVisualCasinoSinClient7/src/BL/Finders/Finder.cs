@@ -273,11 +273,12 @@ namespace Alravik.VisualCasino.SinClient7.BL.Finders
 								TimeSpan? diff = now - modified;
 								if(diff.Value.Days >=1)
 								{
+									Finder<T> refreshFinder = this.clone();
 									Task.Run(() =>
 									{
 										try
 										{
-											return connection.SendPostRequest(endPoint, this);
+											return connection.SendPostRequest(endPoint, refreshFinder);
 										}
 										catch (System.Exception)
 										{
@@ -302,11 +303,14 @@ namespace Alravik.VisualCasino.SinClient7.BL.Finders
 					{
 						jsonResult = connection.SendPostRequest(endPoint, this);
 
-						// Only SUCCESS and PENDING are cached. Any other status returns an empty
-						// list.
+						// Only SUCCESS of a search without delayed results is cached, and SUCCESS
+						// and PENDING are processed. Any other status returns an empty list.
 						if (jsonResult.status == "SUCCESS" || jsonResult.status == "PENDING")
 						{
-							Cache.Instance.Set(Cache.Instance.GetHash(cachekey), jsonResult);
+							if (jsonResult.status == "SUCCESS" && !this.delayedResults)
+							{
+								Cache.Instance.Set(Cache.Instance.GetHash(cachekey), jsonResult);
+							}
 
 							if (this.delayedResults)
 							{
@@ -334,7 +338,7 @@ namespace Alravik.VisualCasino.SinClient7.BL.Finders
 								}
 								else
 								{
-									retValue = GalnoBex.Json.Json.ToObject<List<T>>(jsonResult.result.ToString());
+									retValue = new List<T>();
 								}
 							}
 						}
