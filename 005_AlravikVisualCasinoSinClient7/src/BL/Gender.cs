@@ -76,7 +76,7 @@ namespace Alravik.VisualCasino.SinClient7.BL
         {
             List<Gender> rslt = GetCachedGenders(connection);
             List<Gender> list = new List<Gender>();
-            foreach (Gender genericTemp in rslt)
+            foreach (Gender genericTemp in rslt ?? new List<Gender>())
             {
                 if (genericTemp.isActive)
                 {
@@ -108,7 +108,7 @@ namespace Alravik.VisualCasino.SinClient7.BL
         public static Gender GetGender(SinConnection2 connection, string genderStr)
         {
             List<Gender> list = Gender.GetCachedGenders(connection);
-            foreach (Gender generic in list)
+            foreach (Gender generic in list ?? new List<Gender>())
             {
                 if (generic.name.Equals(genderStr, StringComparison.OrdinalIgnoreCase))
                 {
