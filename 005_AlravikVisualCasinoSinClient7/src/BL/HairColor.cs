@@ -61,6 +61,10 @@ namespace Alravik.VisualCasino.SinClient7.BL
         {
             List<HairColor> rslt = GetCachedHairColors(connection);
             List<HairColor> list = new List<HairColor>();
+            if (rslt == null)
+            {
+                return list;
+            }
             foreach (HairColor genericTemp in rslt)
             {
                 if (genericTemp.isActive)
@@ -93,6 +97,10 @@ namespace Alravik.VisualCasino.SinClient7.BL
         public static HairColor GetHairColor(SinConnection2 sinConnection, string itemStr)
         {
             List<HairColor> list = HairColor.GetCachedHairColors(sinConnection);
+            if (list == null)
+            {
+                return null;
+            }
             foreach (HairColor generic in list)
             {
                 if (generic.name.Equals(itemStr, StringComparison.OrdinalIgnoreCase))
