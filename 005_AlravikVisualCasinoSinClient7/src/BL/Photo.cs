@@ -47,7 +47,10 @@ namespace Alravik.VisualCasino.SinClient7.BL
         public static Photo StartUploadPhoto(SinConnection2 connection, string fileName, System.Drawing.Image img)
         {
             Photo photo = new Photo();
-            photo.Save(connection);
+            if (!photo.Save(connection).status.Equals("SUCCESS", StringComparison.OrdinalIgnoreCase))
+            {
+                return photo;
+            }
 
             PhotoUploadStuffer pus = new PhotoUploadStuffer();
             pus.connection = connection;
@@ -68,7 +71,10 @@ namespace Alravik.VisualCasino.SinClient7.BL
         {
             Photo photo = new Photo();
             photo.references = references;
-            photo.Save(connection);
+            if (!photo.Save(connection).status.Equals("SUCCESS", StringComparison.OrdinalIgnoreCase))
+            {
+                return photo;
+            }
 
             PhotoUploadStuffer pus = new PhotoUploadStuffer();
             pus.connection = connection;
@@ -165,7 +171,7 @@ namespace Alravik.VisualCasino.SinClient7.BL
             for (int i = 0; i < fileNames.Count; i++)
             {
                 string filename = fileNames[i];
-                using (System.IO.FileStream stream = new System.IO.FileStream(filename, System.IO.FileMode.Open))
+                using (System.IO.FileStream stream = new System.IO.FileStream(filename, System.IO.FileMode.Open, System.IO.FileAccess.Read))
                 {
 
                     stream.Position = 0;
