@@ -123,11 +123,14 @@ namespace Alravik.VisualCasino.SinClient7.BL
             Dictionary<string, Property> sin7Properties = GetCachedProperties(connection);
 
             List<Property> activeProperties = new List<Property>();
-            foreach (Property property in sin7Properties.Values)
+            lock (sin7Properties)
             {
-                if (property.isActive)
+                foreach (Property property in sin7Properties.Values)
                 {
-                    activeProperties.Add(property);
+                    if (property.isActive)
+                    {
+                        activeProperties.Add(property);
+                    }
                 }
             }
             return activeProperties;
@@ -151,9 +154,12 @@ namespace Alravik.VisualCasino.SinClient7.BL
                 if (DateTime.Now.Subtract(cachedPropertiesLastDate).TotalMinutes > 120 )
                 {
                     List<Property> sin7Properties = GetAllProperties(connection);
+                    if (sin7Properties == null)
+                    {
+                        return cachedProperties;
+                    }
 
-                    // Cleared before refilling, so when the fetch returned null the cache stays
-                    // empty until the next 120-minute window.
+                    // Cleared before refilling; a failed fetch keeps the previous entries.
                     cachedProperties.Clear();
                     if (onlyBioProperties && !connection.SinServerBaseUrl.Contains("ssin-test"))
                     {
@@ -208,8 +214,8 @@ namespace Alravik.VisualCasino.SinClient7.BL
 
                     }
 
-                    // Set even when the fetch failed, which delays the next attempt by 120
-                    // minutes.
+                    // Set only after a successful fetch, so a failed fetch is retried on the
+                    // next call.
                     cachedPropertiesLastDate = DateTime.Now;
                 }
             }
@@ -241,11 +247,14 @@ namespace Alravik.VisualCasino.SinClient7.BL
         /// </summary>
         public static Property GetPropertyByIdCache(SinConnection2 connection, string property_id)
         {
-            foreach (Property property in GetCachedProperties(connection).Values)
+            lock (cachedProperties)
             {
-                if (property.id.Equals(property_id, StringComparison.OrdinalIgnoreCase))
+                foreach (Property property in GetCachedProperties(connection).Values)
                 {
-                    return property;
+                    if (property.id.Equals(property_id, StringComparison.OrdinalIgnoreCase))
+                    {
+                        return property;
+                    }
                 }
             }
 
