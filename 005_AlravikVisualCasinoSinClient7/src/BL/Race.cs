@@ -75,7 +75,7 @@ namespace Alravik.VisualCasino.SinClient7.BL
             List<Race> races = GetCachedRaces(connection);
 
             List<Race> activeRaces = new List<Race>();
-            foreach (Race race in races)
+            foreach (Race race in races ?? new List<Race>())
             {
                 if (race.isActive)
                 {
@@ -102,7 +102,7 @@ namespace Alravik.VisualCasino.SinClient7.BL
         /// </summary>
         public static Race GetRace(SinConnection2 sinConnection, string itemStr)
         {
-            foreach(Race race in GetCachedRaces(sinConnection))
+            foreach(Race race in GetCachedRaces(sinConnection) ?? new List<Race>())
             {
                 if (race.name.Equals(itemStr, StringComparison.OrdinalIgnoreCase))
                 {
