@@ -51,20 +51,20 @@ namespace Alravik.VisualCasino.SinClient7.BL
             {
                 int start = 0;
                 int limit = 500;
-                List<Tag> tags = GetList(connection, start, limit, onlyActive);
-                jsonTags.AddRange(tags);
-                // With onlyActive, the count is taken after filtering, so a page holding inactive
-                // tags ends the paging.
+                List<Tag> tags = GetList(connection, start, limit, false);
+                jsonTags.AddRange(onlyActive ? tags.FindAll(t => t.isActive) : tags);
+                // Pages are fetched unfiltered so the count reflects the server page, and
+                // inactive tags are dropped afterwards when onlyActive is set.
                 while (tags.Count >= limit)
                 {
                     start += limit;
-                    tags = GetList(connection, start, limit, onlyActive);
+                    tags = GetList(connection, start, limit, false);
                     // A failed page ends paging and keeps the tags collected so far.
                     if (null == tags)
                     {
                         break;
                     }
-                    jsonTags.AddRange(tags);
+                    jsonTags.AddRange(onlyActive ? tags.FindAll(t => t.isActive) : tags);
                 }
             }
             catch (Exception e)
