@@ -466,7 +466,7 @@ namespace Alravik.VisualCasino.SinClient7
                 return "";
             }
 
-            return dateTime.ToString("yyyy-MM-ddTHH:mm:ss");
+            return dateTime.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture);
         }
 
         /// <summary>
