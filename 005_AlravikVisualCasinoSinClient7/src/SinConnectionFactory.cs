@@ -137,7 +137,7 @@ namespace Alravik.VisualCasino.SinClient7
                     if(source.GetIsMain())
                     {
                         this.mainConnection.SourceName = source.name;
-                        this.mainConnection.SourceDisplay = source.display;
+                        this.mainConnection.SourceDisplay = source.getActualDisplay();
                         ((List<SinConnection2>)this.sourceConnections).Add(this.mainConnection);
                     }
                     else
