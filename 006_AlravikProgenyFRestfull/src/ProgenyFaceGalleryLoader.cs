@@ -113,8 +113,23 @@ namespace Alravik.ProgenyFRestfull
             }
 
 			// The wrapper enrols first, so if that throws, the reference file is left unchanged.
+			int newIndex = EntryCount;
 			base.Add(entry);
-            AddXmlEntry(entry);
+            try
+            {
+                AddXmlEntry(entry);
+            }
+            catch
+            {
+                // Keep the XML entries and the wrapper's subjects in the same order.
+                if (EntryCount > newIndex)
+                {
+                    XmlNode addedNode = refXmlDoc.SelectNodes("//Entry")[newIndex];
+                    addedNode.ParentNode.RemoveChild(addedNode);
+                }
+                base.RemoveAt(newIndex);
+                throw;
+            }
         }
 
         /// <summary>
