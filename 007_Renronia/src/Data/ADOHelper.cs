@@ -82,7 +82,7 @@ namespace Renronia.Data
             if (!string.IsNullOrEmpty(systemName))
                 ret += "Data Source=" + systemName + ";";
             if (!string.IsNullOrEmpty(username))
-                ret += "Uesr Id=" + username + ";";
+                ret += "User Id=" + username + ";";
             if (!string.IsNullOrEmpty(password))
                 ret += "Password=" + password + ";";
             return ret;
