@@ -280,11 +280,13 @@ namespace Renronia.Data
             // The query must return XML in one column, as FOR XML does. XmlDocument.Load rejects
             // output with several top-level elements, so more than one row needs a single root,
             // such as FOR XML ... ROOT.
-            XmlReader r = command.ExecuteXmlReader();
-
-            XmlDocument xmlDoc = new XmlDocument();
-            xmlDoc.Load(r);
-            return xmlDoc;
+            using (command)
+            using (XmlReader r = command.ExecuteXmlReader())
+            {
+                XmlDocument xmlDoc = new XmlDocument();
+                xmlDoc.Load(r);
+                return xmlDoc;
+            }
         }
 
         public SQLServerUtils()
