@@ -231,10 +231,10 @@ public class Toolkit
     if (s == null)
       s = "";
 
-    string result = s.Replace("'", "''");
-
     if (maxLength.HasValue && (maxLength.Value >= 0) && (s.Length > maxLength.Value))
-      result = result.Substring(0, maxLength.Value);
+      s = s.Substring(0, maxLength.Value);
+
+    string result = s.Replace("'", "''");
 
     return "'" + result + "'";
   }
@@ -530,9 +530,11 @@ public class Toolkit
   {
     int openKeyPos;
     int separatorPos;
+    int skipLength;
     string result;
 
     openKeyPos = s.IndexOf("\"");
+    skipLength = token.Length;
     separatorPos = s.IndexOf(token);
     result = s;
     if (openKeyPos >= 0)
@@ -542,11 +544,14 @@ public class Toolkit
         result = result.Substring(openKeyPos);
         result = result.Remove(0, 1);
         separatorPos = result.IndexOf("\"");
+        skipLength = 1;
+        if ((separatorPos >= 0) && result.Substring(separatorPos + 1).StartsWith(token, StringComparison.Ordinal))
+          skipLength += token.Length;
       }
     }
     if (separatorPos >= 0)
     {
-      s = result.Substring(separatorPos + token.Length);
+      s = result.Substring(separatorPos + skipLength);
       return result.Substring(0, separatorPos);
     }
     else
@@ -2604,7 +2609,7 @@ public class Toolkit
   /// </summary>
   public static string DateToSQL(DateTime value)
   {
-    return ("'" + value.ToString("yyyyMMdd") + "'");
+    return ("'" + value.ToString("yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture) + "'");
   }
 
   public static string TimeToSQL(DateTime value)
@@ -2615,7 +2620,7 @@ public class Toolkit
 
   public static string DateTimeToSQL(DateTime value)
   {
-    return ("'" + value.ToString("yyyyMMdd HH':'mm':'ss.fff") + "'");
+    return ("'" + value.ToString("yyyyMMdd HH':'mm':'ss.fff", System.Globalization.CultureInfo.InvariantCulture) + "'");
   }
 
   public static DateTime FloorYear(DateTime dayInYear)
@@ -2925,6 +2930,10 @@ public class Toolkit
   /// </summary>
   public static bool CheckADUserCredentials(string accountName, string password, string domain)
   {
+    // An empty password would bind anonymously, so it is refused before the bind.
+    if (string.IsNullOrEmpty(password))
+      return false;
+
     using (DirectoryEntry directoryEntry = new DirectoryEntry("LDAP://" + domain, accountName, password))
     {
       using (DirectorySearcher directorySearcher = new DirectorySearcher(directoryEntry))

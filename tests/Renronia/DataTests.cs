@@ -54,8 +54,8 @@ namespace Alravik.Tests.Renronia
             RecordingConnection connection = new RecordingConnection();
             Widget widget = new Widget { Name = "O'Neil" };
             widget.Save(connection);
-            // The value is quoted with its quote doubled, then cut to the field length.
-            Assert.Equal("INSERT INTO Widgets(WidgetGuid, Name)\r\nVALUES ('" + widget.RecordID + "', 'O''Ne')", connection.Executed[0]);
+            // The value is cut to the field length, then quoted with its quote doubled.
+            Assert.Equal("INSERT INTO Widgets(WidgetGuid, Name)\r\nVALUES ('" + widget.RecordID + "', 'O''Nei')", connection.Executed[0]);
             Assert.True(widget.InDatabase);
             Assert.False(widget.IsModified);
 
