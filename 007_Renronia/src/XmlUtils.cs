@@ -199,7 +199,7 @@ namespace Renronia
 		public static bool GetNodeText(System.Xml.XmlNode node, out float value)
 		{
 			if(node != null) {
-				if(float.TryParse(node.InnerText, out value) == false) {
+				if(float.TryParse(node.InnerText, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value) == false) {
 					value = 0;
 					return false;
 				} else {
@@ -213,7 +213,7 @@ namespace Renronia
 		public static bool GetNodeText(System.Xml.XmlNode node, out double value)
 		{
 			if(node != null) {
-				if(double.TryParse(node.InnerText, out value) == false) {
+				if(double.TryParse(node.InnerText, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value) == false) {
 					value = 0;
 					return false;
 				} else {
@@ -227,7 +227,7 @@ namespace Renronia
 		public static bool GetNodeText(System.Xml.XmlNode node, out decimal value)
 		{
 			if(node != null) {
-				if(decimal.TryParse(node.InnerText, out value) == false) {
+				if(decimal.TryParse(node.InnerText, NumberStyles.Number, CultureInfo.InvariantCulture, out value) == false) {
 					value = 0.0m;
 					return false;
 				} else {
