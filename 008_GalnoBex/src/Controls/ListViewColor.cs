@@ -171,6 +171,10 @@ namespace GalnoBex.Controls
                         int offSetX = Items[0].Position.X;
                         p = new Point(temp.X + (offSetX * -1), temp.Y);
                     }
+                    else if (VirtualMode)
+                    {
+                        p = temp;
+                    }
                     else
                     {
                         // With no rows there is nothing to read the scroll offset from. A
@@ -401,6 +405,8 @@ namespace GalnoBex.Controls
         public void ColumnFilterClear()
         {
             itemsInColumn.Clear();
+            if (removedItems.Count > 0)
+                Items.AddRange(removedItems.ToArray());
             removedItems.Clear();
             selectedColumn = null;
 
