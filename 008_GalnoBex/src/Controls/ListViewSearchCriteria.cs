@@ -144,9 +144,8 @@ namespace GalnoBex.Controls
             {
                 return;
             }
-            // The first shown column writes into the item itself (SubItems[0]). Each later column,
-            // shown or hidden, adds one subitem, so the subitem count equals ColumnCount once any
-            // column is shown.
+            // Column 0 writes into the item itself (SubItems[0]). Each later column, shown or
+            // hidden, adds one subitem, so the subitem count equals ColumnCount.
             bool first = false;
             for (int i = 0; i < this.columnController.ColumnCount; i++)
             {
@@ -156,17 +155,20 @@ namespace GalnoBex.Controls
                 {
                     if (!first)
                     {
-                        item.Text = this.columnController.GetDisplay(itemObject, i, out tag);
                         item.BackColor = this.columnController.GetBackColor(itemObject);
-                        item.SubItems[0].Tag = tag;
                         first = true;
+                    }
+                    if (i == 0)
+                    {
+                        item.Text = this.columnController.GetDisplay(itemObject, i, out tag);
+                        item.SubItems[0].Tag = tag;
                     }
                     else
                     {
                         item.SubItems.Add(this.columnController.GetDisplay(itemObject, i, out tag)).Tag = tag;
                     }
                 }
-                else
+                else if (i > 0)
                 {
                     item.SubItems.Add("").Tag = null;
                 }
@@ -314,6 +316,10 @@ namespace GalnoBex.Controls
                 this.lvResults.ColumnFilterClear();
                 this.lvResults.VirtualListSize = 0;
                 this.virtualList.Clear();
+                lock (this.resultList)
+                {
+                    this.resultList.Clear();
+                }
                 currentSearch = Guid.NewGuid();
                 searchCriteria.SearchGuid = currentSearch;
             }
@@ -433,7 +439,10 @@ namespace GalnoBex.Controls
                                     return;
                                 }
                             }
-                            this.resultList.Add(result);
+                            lock (this.resultList)
+                            {
+                                this.resultList.Add(result);
+                            }
 
                             max = this.resultList.Count;
                             total = this.resultList.Count;
@@ -442,7 +451,7 @@ namespace GalnoBex.Controls
                             // smaller remainder is flushed only by the final report below.
                             if (this.resultList.Count >= 1000)
                                 backgroundWorker.ReportProgress(max * 100 / total, currentResult);
-                            if (currentResult.isCancelled)
+                            if (currentResult.isCancelled || backgroundWorker.CancellationPending)
                             {
                                 backgroundWorker.CancelAsync();
                                 break;
@@ -527,8 +536,11 @@ namespace GalnoBex.Controls
             }
             // Runs on the UI thread. Clearing resultList afterwards releases a worker waiting at
             // the 1000 limit.
-            this.AddRangeRemoveDuplicates(resultList);
-            this.resultList.Clear();
+            lock (this.resultList)
+            {
+                this.AddRangeRemoveDuplicates(resultList);
+                this.resultList.Clear();
+            }
 
             string searching = "Searching, ";
 
