@@ -33,7 +33,7 @@ namespace GalnoBex.Controls
             MemoryLeakHelper.UnhookObject(menuStrip);
             // Menu items recurse into their drop-downs; other item types are unhooked and disposed
             // directly.
-            for (int i = 0; i < menuStrip.Items.Count; i++)
+            for (int i = menuStrip.Items.Count - 1; i >= 0; i--)
             {
                 ToolStripItem item = menuStrip.Items[i];
                 if (item is ToolStripMenuItem)
@@ -55,9 +55,8 @@ namespace GalnoBex.Controls
                 // The drop-down is unhooked before disposal, and its items are handled in the loop
                 // below.
                 MemoryLeakHelper.UnhookObject(item.DropDown);
-                item.DropDown.Dispose();
             }
-            for (int i = 0; i < item.DropDownItems.Count; i++)
+            for (int i = item.DropDownItems.Count - 1; i >= 0; i--)
             {
                 ToolStripItem item2 = item.DropDownItems[i];
                 if (item2 is ToolStripMenuItem)
@@ -69,6 +68,10 @@ namespace GalnoBex.Controls
                     MemoryLeakHelper.UnhookObject(item2);
                     item2.Dispose();
                 }
+            }
+            if (item.DropDown != null)
+            {
+                item.DropDown.Dispose();
             }
             MemoryLeakHelper.UnhookObject(item);
             item.Dispose();
