@@ -99,12 +99,13 @@ namespace GalnoBex.Data
     }
 
     /// <summary>
-    /// Appends a WHERE on the record field to the select query as it stands.
+    /// Adds a filter on the record field to the select query, joined with AND when the query
+    /// already contains an upper-case WHERE.
     /// </summary>
     private static String GetSelectQueryWithWhere(this ILoaderID loader)
     {
       String query = loader.SelectQuery + @"
-WHERE " + loader.RecordFieldName + " = @PrimaryKey";
+" + (loader.SelectQuery.IndexOf("WHERE") >= 0 ? "AND " : "WHERE ") + loader.RecordFieldName + " = @PrimaryKey";
       return query;
     }
     #endregion
@@ -116,9 +117,15 @@ WHERE " + loader.RecordFieldName + " = @PrimaryKey";
     public static Int32 GetCount(DbConnection connection, DbTransaction transaction, String sql)
     {
       var finalQuery = sql;
-      if (finalQuery.IndexOf("order by", 0, finalQuery.Length, StringComparison.OrdinalIgnoreCase) >= 0)
+      var orderIndex = finalQuery.LastIndexOf("order by", StringComparison.OrdinalIgnoreCase);
+      if (orderIndex >= 0)
       {
-        finalQuery = Regex.Replace(finalQuery, "ORDER BY", "/*ORDER BY", RegexOptions.IgnoreCase) + "*/";
+        // Only a trailing ORDER BY outside any parentheses belongs to the outer query.
+        var tail = finalQuery.Substring(orderIndex);
+        if (tail.Split('(').Length == tail.Split(')').Length)
+        {
+          finalQuery = finalQuery.Substring(0, orderIndex);
+        }
       }
       finalQuery = "SELECT COUNT(*) FROM (" + finalQuery + ") as CountTable";
       using (var command = connection.CreateCommand())
