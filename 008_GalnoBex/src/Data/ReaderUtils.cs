@@ -83,10 +83,9 @@ namespace GalnoBex.Data
             if (typeof(Guid) == typeof(T))
                 return (T)Convert.ChangeType(new Guid(tmp.ToString()), typeof(T));
 
-            // bool is read here only from a byte (tinyint) value. A bit column arrives boxed as
-            // bool, and this unbox throws.
+            // bool is read from a bit value or from a byte (tinyint) value.
             if (typeof(bool) == typeof(T))
-                return (T)Convert.ChangeType(((byte)tmp) > 0, typeof(T));
+                return (T)Convert.ChangeType(tmp is bool ? (bool)tmp : ((byte)tmp) > 0, typeof(T));
 
             // Use the normal return method
             return (T)tmp;
@@ -261,7 +260,7 @@ namespace GalnoBex.Data
             stream.Read(test, 0, test.Length);
 
             //Repeat and try again
-            while (test.SequenceEqual(new byte[] { 0, 0, 0, 0, 0, 0, 0, 0 }))
+            while (stream.Length > 0 && test.SequenceEqual(new byte[] { 0, 0, 0, 0, 0, 0, 0, 0 }))
             {
                 // Math.Max keeps the length from going below zero on short streams.
                 stream.SetLength((Math.Max(0, stream.Length - 4)));
