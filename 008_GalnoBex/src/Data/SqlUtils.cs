@@ -379,6 +379,14 @@ SELECT @Pointer = TEXTPTR(" + fieldName + ") FROM " + tableName + " " + where + 
                     
                 }
 
+                // Removes the single placeholder byte left after the written data. position
+                // counts whole buffers, so the data length is taken from the stream.
+                command.CommandText = query.Replace("@Offset 0 @Bytes", "@Offset 1");
+                command.Parameters.Clear();
+                ConnectionUtils.AddParameter(command, "@Pointer", pointer);
+                ConnectionUtils.AddParameter(command, "@Offset", (int)stream.Length);
+                command.ExecuteNonQuery();
+
                 // Closing the BinaryReader also closes the caller's stream.
                 reader.Close();
             }
