@@ -245,6 +245,11 @@ VALUES (@TagSearchGuid, @TagSearch" + i.ToString() + @")
                 }
             }
 
+            if (sql.Length == 0)
+            {
+                return;
+            }
+
             using (var command = connection.CreateCommand())
             {
                 command.Transaction = trans;
@@ -385,9 +390,9 @@ WHERE Tags.LookupRowGuid = " + parentRowName + @"
             return sql;
         }
 
-        public static string GetWhere(DbConnection connection, DbTransaction trans, string parentRowName, List<ITag> searchTags, bool hasClearanceGroups)
+        public static string GetWhere(DbConnection connection, DbTransaction trans, string parentRowName, List<ITag> searchTags, bool hasClearanceGroups, out Guid searchGuid)
         {
-            CreateTagSearch(connection, trans, searchTags);
+            searchGuid = CreateTagSearch(connection, trans, searchTags);
 
             return GetWhere(parentRowName, hasClearanceGroups);
         }
