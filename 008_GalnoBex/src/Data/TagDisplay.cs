@@ -35,12 +35,12 @@ namespace GalnoBex.Data
                 parameters.Add("Entity", this.Entity);
             }
 
+            List<ITag> searchTags = this.Tags == null ? new List<ITag>() : new List<ITag>(this.Tags);
             if (!String.IsNullOrEmpty(this.Keyword))
             {
-                if (Tags == null) Tags = new List<ITag>();
-                TagHelper.AppendTags(Tags, "Search", this.Keyword, Guid.Empty, Guid.Empty);
+                TagHelper.AppendTags(searchTags, "Search", this.Keyword, Guid.Empty, Guid.Empty);
             }
-            if (this.Tags != null && this.Tags.Count > 0)
+            if (searchTags.Count > 0)
             {
                 parameters.Add("TagSearchGuid", tagSearchGuid);
             }
@@ -71,15 +71,15 @@ ON viewAllClearanceGroups.ClearanceRowGuid = TagDisplays.RowGuid
                 andOr = "\r\nOR";
             }
 
+            List<ITag> searchTags = this.Tags == null ? new List<ITag>() : new List<ITag>(this.Tags);
             if (!String.IsNullOrEmpty(this.Keyword))
             {
-                if (Tags == null) Tags = new List<ITag>();
-                TagHelper.AppendTags(Tags, "Search", this.Keyword, Guid.Empty, Guid.Empty);
+                TagHelper.AppendTags(searchTags, "Search", this.Keyword, Guid.Empty, Guid.Empty);
             }
 
-            if (this.Tags != null && this.Tags.Count > 0)
+            if (searchTags.Count > 0)
             {
-                tagSearchGuid = Tag.CreateTagSearch(connection, trans, Tags);
+                tagSearchGuid = Tag.CreateTagSearch(connection, trans, searchTags);
 
                 string innerWhere = Tag.GetWhere("TagDisplays.RowGuid", true);
 
