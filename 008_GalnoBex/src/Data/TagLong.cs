@@ -232,6 +232,11 @@ VALUES (@TagSearchId, @TagSearch" + i.ToString() + @")
                 }
             }
 
+            if (sql == "")
+            {
+                return;
+            }
+
             using (var command = connection.CreateCommand())
             {
                 command.Transaction = trans;
@@ -351,10 +356,10 @@ WHERE TagLongs.LookupRowId = " + parentRowName + @"
             return sql;
         }
 
-        public static string GetWhere(DbConnection connection, DbTransaction trans, string parentRowName, List<ITagLong> searchTagLongs, bool hasClearanceGroups)
+        public static string GetWhere(DbConnection connection, DbTransaction trans, string parentRowName, List<ITagLong> searchTagLongs, bool hasClearanceGroups, out long searchId)
         {
-            // The current local tick count serves as the search id. It is not returned.
-            var searchId = DateTime.Now.Ticks;
+            // The current local tick count serves as the search id, handed back for @TagSearchId.
+            searchId = DateTime.Now.Ticks;
 
             CreateTagLongSearch(connection, trans, searchId, searchTagLongs);
 
