@@ -114,8 +114,8 @@ namespace GalnoBex.Forms
             this.homeForm.Activated += new EventHandler(homeForm_Activated);
         }
         /// <summary>
-        /// When a form with the same FormIdentifier is already tracked, the passed instance is
-        /// disposed and the tracked one is shown instead. Callers must use the return value.
+        /// When a form with the same FormIdentifier is already tracked, the tracked one is shown
+        /// instead, and a different passed instance is disposed. Callers must use the return value.
         /// </summary>
         public IModeless Show(IModeless formToShow)
         {
@@ -124,7 +124,10 @@ namespace GalnoBex.Forms
 
             if (forms.Contains(formToShow.FormIdentifier))
             {
-                form.Dispose();
+                if (!ReferenceEquals(forms[formToShow.FormIdentifier], formToShow))
+                {
+                    form.Dispose();
+                }
                 retVal = (IModeless)forms[formToShow.FormIdentifier]!;
                 form = (Form)retVal;
             }
