@@ -112,11 +112,21 @@ namespace GalnoBex.Forms
         }
         public bool Hide(Form snapInForm)
         {
-            return HideSnapIn(snapInForm);
+            bool hidden = HideSnapIn(snapInForm);
+            if (hidden && snapInForm == currentSnapInForm)
+            {
+                currentSnapInForm = null;
+            }
+            return hidden;
         }
         public bool Hide()
         {
-            return HideSnapIn(currentSnapInForm);
+            bool hidden = HideSnapIn(currentSnapInForm);
+            if (hidden)
+            {
+                currentSnapInForm = null;
+            }
+            return hidden;
         }
         private void ShowSnapIn(Control snapInControl)
         {
@@ -189,17 +199,17 @@ namespace GalnoBex.Forms
         /// </summary>
         public void GoBack()
         {
-            if (!IsFirst())
+            if (stackPointer > 0 && Show(controlStack[stackPointer - 1], false, null))
             {
-                Show(controlStack[--stackPointer], false, null);
+                stackPointer--;
             }
         }
 
         public void GoForward()
         {
-            if (!IsLast())
+            if (!IsLast() && Show(controlStack[stackPointer + 1], false, null))
             {
-                Show(controlStack[++stackPointer], false, null);
+                stackPointer++;
             }
         }
         /// <summary>
