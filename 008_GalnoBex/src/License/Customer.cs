@@ -238,7 +238,7 @@ DELETE [dbo].[Customers] WHERE CustomerGuid =  @" + guidParamName;
         // positive CustomerId is kept as it is.
         if (CustomerId <= 0)
         {
-            string sql = @"SELECT MAX(CustomerID) + 1 AS NextCustomerID FROM Customers";
+            string sql = @"SELECT MAX(CustomerID) + 1 AS NextCustomerID FROM Customers HAVING MAX(CustomerID) IS NOT NULL";
             var parameters = new Dictionary<string, object>();
             using (DbDataReader reader = ConnectionUtils.ExecuteDataReader(connection, trans, sql, parameters))
             {
