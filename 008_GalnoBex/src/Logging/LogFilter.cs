@@ -224,9 +224,9 @@ OR LogInfos.CustomerName LIKE @Customer
                 }
                 catch (Exception ex)
                 {
-                    // Errors are only written to debug output. The caller gets whatever rows were
-                    // read, possibly none.
+                    // Errors are written to debug output and then passed on to the caller.
                     Debug.WriteLine(ex.ToString());
+                    throw;
                 }
 
             }
