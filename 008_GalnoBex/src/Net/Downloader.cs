@@ -55,10 +55,13 @@ namespace GalnoBex.Net
                 int contentLength;
                 // A missing header, or a length above int.MaxValue (files over about 2 GB), fails
                 // to parse and reports -1, the same value as a failed request.
-                if (int.TryParse(req.GetResponse().Headers.Get("Content-Length"), out contentLength))
-                    return contentLength;
-                else
-                    return -1;
+                using (WebResponse resp = req.GetResponse())
+                {
+                    if (int.TryParse(resp.Headers.Get("Content-Length"), out contentLength))
+                        return contentLength;
+                    else
+                        return -1;
+                }
             }
             catch
             {
@@ -260,7 +263,26 @@ namespace GalnoBex.Net
                 Console.WriteLine("\nMessage:{0}", e.Message);
                 Console.WriteLine("\nStatus:{0}", e.Status);
                 if (myRequestState != null)
+                {
+                    myRequestState.error = true;
+                    myRequestState.errorString = e.Message;
                     myRequestState.allDone.Set();
+                }
+            }
+            catch (ObjectDisposedException)
+            {
+                // The streams were closed while a chunk was being handled, as happens on cancel.
+                if (myRequestState != null)
+                    myRequestState.allDone.Set();
+            }
+            catch (Exception e)
+            {
+                if (myRequestState != null)
+                {
+                    myRequestState.error = true;
+                    myRequestState.errorString = e.Message;
+                    myRequestState.allDone.Set();
+                }
             }
         }
 
