@@ -70,12 +70,18 @@ namespace GalnoBex.Reporting
         }
 
         /// <summary>
-        /// Only single-letter columns: 1 maps to "A" (or "a") and 26 maps to "Z".
+        /// 1 maps to "A" (or "a"), 26 maps to "Z" and 27 maps to "AA".
         /// </summary>
         private static string NumberToString(int number, bool isCaps)
         {
-            char c = (char)((isCaps ? 65 : 97) + (number - 1));
-            return c.ToString();
+            string name = "";
+            while (number > 0)
+            {
+                char c = (char)((isCaps ? 65 : 97) + ((number - 1) % 26));
+                name = c.ToString() + name;
+                number = (number - 1) / 26;
+            }
+            return name;
         }
 
         private static string NumberToString(int number)
@@ -1037,7 +1043,8 @@ namespace GalnoBex.Reporting
             {
 
                 string docName = PathHelper.GetTempFileName("xlsx", false);
-                document = SpreadsheetDocument.Create(docName, SpreadsheetDocumentType.Workbook);
+                WorksheetPart createdWorksheetPart;
+                document = CreateSpreadsheetWorkbook(docName, out createdWorksheetPart);
 
                 WorkbookPart workbookPart = document.WorkbookPart;
 
@@ -1071,6 +1078,21 @@ namespace GalnoBex.Reporting
                     HtmlList.Interfaces.IHtmlList HtmlList = HtmlLists[sheetCounter];
                     string title = titles[sheetCounter];
                     string subTitle = subTitles[sheetCounter];
+
+                    if (sheetCounter > 0)
+                    {
+                        WorksheetPart nextWorksheetPart = workbookPart.AddNewPart<WorksheetPart>();
+                        nextWorksheetPart.Worksheet = new Worksheet(new SheetData());
+                        workbookPart.Workbook.GetFirstChild<Sheets>().Append(new Sheet()
+                        {
+                            Id = workbookPart.GetIdOfPart(nextWorksheetPart),
+                            SheetId = Convert.ToUInt32(sheetCounter + 1),
+                            Name = "sheet" + (sheetCounter + 1)
+                        });
+                        firstWorksheet = nextWorksheetPart.Worksheet;
+                        firstWorksheet.AppendChild(new PageSetup() { Orientation = ov });
+                        FixPageSetup(document, firstWorksheet, ov);
+                    }
 
                     // ***********************
                     // Start Adding to Excel
@@ -1155,6 +1177,10 @@ namespace GalnoBex.Reporting
                                 Width = width,
                                 CustomWidth = true
                             };
+                            if (sheetColumns == null)
+                            {
+                                sheetColumns = firstWorksheet.InsertAt(new DocumentFormat.OpenXml.Spreadsheet.Columns(), 0);
+                            }
                             sheetColumns.Append(col);
 
                             cell = GetCell(firstWorksheet, rowIndex, columnIndex);
@@ -1253,6 +1279,13 @@ namespace GalnoBex.Reporting
                 MessageBox.Show("Error: " + ex.Message + " Line: " + ex.Source, "Error");
                 return null;
             }
+            finally
+            {
+                if (document != null)
+                {
+                    document.Close();
+                }
+            }
         }
 
         /// <summary>
@@ -1269,14 +1302,14 @@ namespace GalnoBex.Reporting
             pageMargins.Bottom = ((DoubleValue)(0.5D));
             pageMargins.Header = ((DoubleValue)(0.3D));
             pageMargins.Footer = ((DoubleValue)(0.3D));
-            firstWorksheet.AppendChild(pageMargins);
+            firstWorksheet.InsertBefore(pageMargins, firstWorksheet.Descendants<PageSetup>().FirstOrDefault());
 
             PrintOptions printOptions = new PrintOptions();
             printOptions.GridLines = ((BooleanValue)(false));
             printOptions.Headings = ((BooleanValue)(false));
             printOptions.HorizontalCentered = ((BooleanValue)(false));
             printOptions.VerticalCentered = ((BooleanValue)(false));
-            firstWorksheet.AppendChild(printOptions);
+            firstWorksheet.InsertBefore(printOptions, pageMargins);
 
             PageSetup pageSetup = firstWorksheet.Descendants<PageSetup>().FirstOrDefault();
             pageSetup.BlackAndWhite = ((BooleanValue)(false));
