@@ -70,7 +70,7 @@ namespace GalnoBex.Threading
             // Maximum is set before Value so the new value is checked against the new range.
             progressBar1.Maximum = reporter.CurrentTotal;
             progressBar1.Minimum = 0;
-            progressBar1.Value = reporter.CurrentProgress;
+            progressBar1.Value = Math.Max(progressBar1.Minimum, Math.Min(reporter.CurrentProgress, progressBar1.Maximum));
 
             // The rate is measured from the last report with zero progress, while originalStart
             // keeps the full elapsed time.
