@@ -210,10 +210,10 @@ namespace GalnoBex.Web
             }
 
             ProxySetup proxySetup = new ProxySetup();
-            proxySetup.ForceSSL = GalnoBex.Xml.XmlHelper.NodeBool(xmlNode.SelectSingleNode("//ForceSSL"), true);
-            proxySetup.CheckCertificateRevocationList = GalnoBex.Xml.XmlHelper.NodeBool(xmlNode.SelectSingleNode("//CheckCertificateRevocationList"), true);
+            proxySetup.ForceSSL = GalnoBex.Xml.XmlHelper.NodeBool(xmlNode.SelectSingleNode(".//ForceSSL"), true);
+            proxySetup.CheckCertificateRevocationList = GalnoBex.Xml.XmlHelper.NodeBool(xmlNode.SelectSingleNode(".//CheckCertificateRevocationList"), true);
 
-            string sslOptionsString = XmlHelper.NodeValue(xmlNode.SelectSingleNode("//SSLOptions"));
+            string sslOptionsString = XmlHelper.NodeValue(xmlNode.SelectSingleNode(".//SSLOptions"));
             if (string.IsNullOrEmpty(sslOptionsString))
             {
                 proxySetup.SSLOptions = SSLOptions.TLS12;
@@ -229,13 +229,13 @@ namespace GalnoBex.Web
                     proxySetup.SSLOptions = SSLOptions.TLS12;
                 }
             }
-            proxySetup.OverrideSystem = GalnoBex.Xml.XmlHelper.NodeBool(xmlNode.SelectSingleNode("//OverrideSystem"));
-            proxySetup.BypassProxyOnLocal = GalnoBex.Xml.XmlHelper.NodeBool(xmlNode.SelectSingleNode("//BypassProxyOnLocal"));
-            proxySetup.Address = GalnoBex.Xml.XmlHelper.NodeValue(xmlNode.SelectSingleNode("//Address"));
-            proxySetup.Port = GalnoBex.Xml.XmlHelper.NodeInt(xmlNode.SelectSingleNode("//Port"), proxySetup.Port);
-            proxySetup.Username = GalnoBex.Xml.XmlHelper.NodeValue(xmlNode.SelectSingleNode("//Username"));
-            proxySetup.Password = GalnoBex.Xml.XmlHelper.NodeValue(xmlNode.SelectSingleNode("//Password"));
-            proxySetup.Timeout = GalnoBex.Xml.XmlHelper.NodeInt(xmlNode.SelectSingleNode("//Timeout"), proxySetup.Timeout);
+            proxySetup.OverrideSystem = GalnoBex.Xml.XmlHelper.NodeBool(xmlNode.SelectSingleNode(".//OverrideSystem"));
+            proxySetup.BypassProxyOnLocal = GalnoBex.Xml.XmlHelper.NodeBool(xmlNode.SelectSingleNode(".//BypassProxyOnLocal"));
+            proxySetup.Address = GalnoBex.Xml.XmlHelper.NodeValue(xmlNode.SelectSingleNode(".//Address"));
+            proxySetup.Port = GalnoBex.Xml.XmlHelper.NodeInt(xmlNode.SelectSingleNode(".//Port"), proxySetup.Port);
+            proxySetup.Username = GalnoBex.Xml.XmlHelper.NodeValue(xmlNode.SelectSingleNode(".//Username"));
+            proxySetup.Password = GalnoBex.Xml.XmlHelper.NodeValue(xmlNode.SelectSingleNode(".//Password"));
+            proxySetup.Timeout = GalnoBex.Xml.XmlHelper.NodeInt(xmlNode.SelectSingleNode(".//Timeout"), proxySetup.Timeout);
 
             return proxySetup;
         }
