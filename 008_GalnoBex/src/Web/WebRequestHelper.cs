@@ -219,6 +219,10 @@ namespace GalnoBex.Web
             catch (WebException wex)
             {
                 WebResponse errorResponse = wex.Response;
+                if (errorResponse == null)
+                {
+                    throw;
+                }
                 StreamReader sr = new StreamReader(errorResponse.GetResponseStream());
 
                 if (errorResponse is HttpWebResponse)
@@ -228,6 +232,8 @@ namespace GalnoBex.Web
                 }
 
                 string errorText = sr.ReadToEnd();
+                sr.Close();
+                errorResponse.Close();
                 return errorText;
             }
             finally
@@ -499,6 +505,12 @@ namespace GalnoBex.Web
             }
             catch (WebException exc)
             {
+                if (exc.Response == null)
+                {
+                    Console.WriteLine("Error code: {0}", exc.Message);
+                    return exc.Message;
+                }
+
                 using (WebResponse response = exc.Response)
                 {
                     HttpWebResponse httpResponse = (HttpWebResponse)response;
@@ -565,6 +577,12 @@ namespace GalnoBex.Web
             }
             catch (WebException exc)
             {
+                if (exc.Response == null)
+                {
+                    Console.WriteLine("Error code: {0}", exc.Message);
+                    return null;
+                }
+
                 using (WebResponse response = exc.Response)
                 {
                     HttpWebResponse httpResponse = (HttpWebResponse)response;
