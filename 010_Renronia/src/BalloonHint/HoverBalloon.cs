@@ -156,6 +156,8 @@ public class HoverBalloon : IDisposable
         };
 
         // let us create the tooltip
+        if (m_tool.Handle != IntPtr.Zero)
+            m_tool.DestroyHandle();
         m_tool.CreateHandle( toolParams );
 
         // force as topmost object
