@@ -292,6 +292,8 @@ namespace Renronia.Controls
 						col.SizeType = SizeType.Percent;
 						col.Width = 100f / columnCount;
 					}
+					while (tableLayoutPanel1.RowStyles.Count < tableLayoutPanel1.RowCount)
+						tableLayoutPanel1.RowStyles.Add(new RowStyle(SizeType.Percent));
 					foreach (RowStyle row in tableLayoutPanel1.RowStyles)
 					{
 						row.SizeType = SizeType.Percent;
@@ -512,12 +514,12 @@ namespace Renronia.Controls
 		#endregion
 		#region AddEvent RemoveEvent RemoveAllEvents
 		/// <summary>
-		/// The cell is looked up by the date returned from Toolkit.FloorMonth. If no cell in the
+		/// The cell is looked up by the date returned from Toolkit.FloorDay. If no cell in the
 		/// grid holds that date, nothing is added.
 		/// </summary>
 		public void AddEvent(DateTime eventDate, String text, Object data)
 		{
-			eventDate = Toolkit.FloorMonth(eventDate);
+			eventDate = Toolkit.FloorDay(eventDate);
 			DayPanel dayPanel = FindDayPanel(eventDate);
 			if (dayPanel != null)
 			{
