@@ -51,6 +51,7 @@ namespace Renronia.Controls
 					else
 					{
 						this.Control.Visible = false;
+						this.TextBox.Text = this.Control.Text;
 						
 						this.TextBox.Visible = true;
 						this.TextBox.TabStop = true;
