@@ -149,7 +149,7 @@ namespace Renronia.Data
 
             // If progress was sent, the pending drain calls DoQueryComplete once it empties the
             // list. Otherwise nothing else will, so completion is reported here.
-            if (!progressSent.value)
+            if (!progressSent.value || (terminated && active))
             {
                 DoQueryComplete();
             }
@@ -223,6 +223,7 @@ namespace Renronia.Data
                 if (worker != null)
                 {
                     worker.RunWorkerCompleted -= OnRunWorkerCompleted;
+                    worker.ProgressChanged -= OnWorkerProgressChanged;
                     worker.CancelAsync();
                     workerCompleteEvent.WaitOne();
                     worker = null;
