@@ -148,7 +148,12 @@ namespace Renronia.Logging
         {
             // This must run on the UI thread because it clears the rows at once, while the new
             // logs are only queued and appear on the next timer tick.
-            listViewItems.Items.Clear();
+            lock (logsToAdd)
+            {
+                logsToAdd.Clear();
+                logsToRemove.Clear();
+                listViewItems.Items.Clear();
+            }
             foreach (ILog log in logs)
             {
                 AddLog(log);
