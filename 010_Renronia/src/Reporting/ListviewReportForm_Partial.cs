@@ -171,9 +171,9 @@ namespace Renronia.Reporting {
                 string encoding;
                 string extension;
                 byte[] bytes = form.reportViewer1.LocalReport.Render("PDF", null, out mimeType, out encoding, out extension, out streamids, out warnings);
-                // Only the temp file's name is kept, with the renderer's extension added. The
-                // export is therefore written to the current working directory.
-                string filename = Path.GetFileNameWithoutExtension(Path.GetTempFileName()) + "." + extension;
+                // A random name is used, with the renderer's extension added. The export is
+                // written to the user's temp folder.
+                string filename = Path.Combine(Path.GetTempPath(), Path.GetFileNameWithoutExtension(Path.GetRandomFileName()) + "." + extension);
                 File.WriteAllBytes(filename, bytes);
                 // UseShellExecute must be true for .NET to open a document with its associated
                 // application.
@@ -209,7 +209,7 @@ namespace Renronia.Reporting {
                 string encoding;
                 string extension;
                 byte[] bytes = form.reportViewer1.LocalReport.Render("Excel", null, out mimeType, out encoding, out extension, out streamids, out warnings);
-                string filename = Path.GetFileNameWithoutExtension(Path.GetTempFileName()) + "." + extension;
+                string filename = Path.Combine(Path.GetTempPath(), Path.GetFileNameWithoutExtension(Path.GetRandomFileName()) + "." + extension);
                 File.WriteAllBytes(filename, bytes);
                 System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(filename) { UseShellExecute = true });
             }
