@@ -418,7 +418,7 @@ SUBSTRING(MonitorName, " + defaultNameLength.ToString() + ", 10) DESC";
                         if (!int.TryParse(lastCountString, out newNum))
                         {
                             string zeroString = "1";
-                            for (var i = 0; i < lastCountString.Length; i++)
+                            for (var i = 0; i < lastCountString.Length && i < 9; i++)
                             {
                                 zeroString += "0";
                             }
