@@ -235,12 +235,12 @@ namespace Alravik.VisualCasino.BL.Settings
                     {
                         String numValue = reader.ReadString("TypeNumber").Trim();
                         // A numeric suffix is incremented: 9 becomes 10. A non-numeric suffix of n
-                        // characters gives 10^n, so "abc" gives 1000. An empty suffix (the bare
+                        // characters gives 10^n, at most 10^9, so "abc" gives 1000. An empty suffix (the bare
                         // base name) gives 1.
                         if (!Int32.TryParse(numValue, out newNumber))
                         {
                             String tens = "1";
-                            for (Int32 i = 0; i < numValue.Length; i++)
+                            for (Int32 i = 0; i < numValue.Length && i < 9; i++)
                             {
                                 tens += "0";
                             }
