@@ -194,10 +194,9 @@ SUBSTRING(TapeColourName, " + InitialId.ToString() + ", 10) DESC";
                             //Number is alphanumeric, check the number of digit and "up" plus one
                             string newNumber = "1";
                             // A non-numeric suffix gives 1 followed by one zero per character, so
-                            // "3a" gives 100 and an empty suffix gives 1. A ten-character suffix
-                            // gives 11 digits, beyond int range, and int.Parse throws
-                            // OverflowException.
-                            for (int i = 0; i < lastNumber.Length; i++) {
+                            // "3a" gives 100 and an empty suffix gives 1. At most nine zeros are
+                            // added, so the number stays within int range.
+                            for (int i = 0; i < lastNumber.Length && i < 9; i++) {
                                 newNumber += "0";
                             }
                             nextNumber = int.Parse(newNumber);
