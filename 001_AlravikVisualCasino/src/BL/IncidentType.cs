@@ -218,7 +218,7 @@ SUBSTRING(IncidentTypeName, " + startingColumn.ToString() + @", 10) DESC";
                         if (!int.TryParse(generatedNumber, out maxGeneratedNumber))
                         {
                             string high = "1";
-                            for (int i = 0; i < generatedNumber.Length; i++)
+                            for (int i = 0; i < generatedNumber.Length && i < 9; i++)
                                 high += "0";
                             maxGeneratedNumber = int.Parse(high);
                         }
