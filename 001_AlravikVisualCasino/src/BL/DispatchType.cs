@@ -265,9 +265,9 @@ namespace Alravik.VisualCasino.BL
                         if (!int.TryParse(nameCode, out nextNum))
                         { //Length is probably too big to parse.
                             // Produces 1 followed by one zero per suffix character, so "1a"
-                            // becomes 100, a number with more digits than the suffix.
+                            // becomes 100, a number with more digits than the suffix, at most ten.
                             string numString = "1";
-                            for (int i = 0; i < nameCode.Length; i++)
+                            for (int i = 0; i < nameCode.Length && i < 9; i++)
                             {
                                 numString = numString + "0";
                             }
