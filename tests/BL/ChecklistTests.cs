@@ -1,7 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
+using System.IO;
 using Alravik.Tests.Renronia;
 using Alravik.VisualCasino.BL;
+using Alravik.VisualCasino.SourceReporting;
 using Xunit;
 
 namespace Alravik.Tests.BL
@@ -89,6 +92,21 @@ namespace Alravik.Tests.BL
             Assert.StartsWith("WHERE (  (CreatedByUsers.UserGUID = " + global::Renronia.Toolkit.GuidToQuotedStr(criteria.ClearanceUserGUID) + ") OR", where);
             Assert.DoesNotContain("()", where);
             Assert.EndsWith(") AND ChecklistTypes.ChecklistModule = 'IRChecklist'", where);
+        }
+
+        [Fact]
+        public void ReportShowsUnansweredCheckboxAsBlank()
+        {
+            Checklist checklist = new Checklist { ChecklistTypeName = "Cage count" };
+            checklist.ChecklistFields.Add(new ChecklistField { ChecklistFieldDataType = ChecklistFieldDataType.Checkbox, ChecklistTypeFieldName = "Door locked", FieldValue = "True" });
+            checklist.ChecklistFields.Add(new ChecklistField { ChecklistFieldDataType = ChecklistFieldDataType.Checkbox, ChecklistTypeFieldName = "Seal intact", FieldValue = "" });
+            StringWriter writer = new StringWriter();
+            new ChecklistHtmlReport(null, checklist, new List<Alravik.VisualCasino.ChecklistAttachment>(), null).WriteIRPartialHtml(writer);
+            string html = writer.ToString();
+
+            // An answered box shows Yes; an unanswered one shows an empty value cell.
+            Assert.Matches(@"Door locked\s*</td>\s*<td[^>]*>\s*Yes\s*</td>", html);
+            Assert.Matches(@"Seal intact\s*</td>\s*<td[^>]*>\s*</td>", html);
         }
     }
 }
