@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
+using System.Data.SqlClient;
 using Alravik.Tests.Renronia;
 using Alravik.VisualCasino.BL;
 using Xunit;
@@ -88,6 +90,41 @@ namespace Alravik.Tests.BL
             // Clearance is ANDed around everything, so the number alternative cannot bypass it.
             Assert.Contains(") AND\n(  (DailyLogs.CreatedByUserGUID = '" + user.ToString("B") + "') OR", where);
             Assert.Equal("", new DailyLogSearchCriteria().WhereClauseSQL);
+        }
+
+        [Fact]
+        public void NewExtensionRowInsertsTheExecutiveSummaryFlag()
+        {
+            DailyLogExt ext = new DailyLogExt(Guid.NewGuid(), "DL-9") { IsExecutiveSummary = true };
+            Assert.Contains("[IsExecutiveSummary]", ext.SelectQuery);
+            using (SqlCommand command = new SqlCommand())
+            {
+                ext.SetParameters(command);
+                Assert.True(command.Parameters.Contains("IsExecutiveSummary"));
+                // Every value sent with the insert has its place in the statement.
+                foreach (SqlParameter parameter in command.Parameters)
+                    Assert.Contains("@" + parameter.ParameterName, ext.InsertQuery, StringComparison.OrdinalIgnoreCase);
+            }
+        }
+
+        [Fact]
+        public void NewSearchCriteriaMatchPickedCamerasMonitorsAndPublicClearance()
+        {
+            Guid camera = Guid.NewGuid(), monitor = Guid.NewGuid(), group = Guid.NewGuid();
+            DailyLogSearchCriteriaNew criteria = new DailyLogSearchCriteriaNew();
+            criteria.AddSearchValue(DailyLogField.CameraGuid, camera, "Cam 1");
+            criteria.AddSearchValue(DailyLogField.MonitorGuid, monitor, "Monitor 1");
+            criteria.AddSearchValue(DailyLogField.ClearanceGroupGuid, group, "Security");
+            criteria.AddSearchValue(DailyLogField.ClearanceGroupGuid, Guid.Empty, "Public (All Users)");
+
+            Dictionary<string, object> parameters;
+            string where = criteria.GetWhereClause(out parameters);
+            Assert.Contains("DailyLogCameras.CameraGUID IN (@CameraGuid0)", where);
+            Assert.Contains("DailyLogMonitors.MonitorGUID IN (@MonitorGuid0)", where);
+            Assert.Contains("DailyLogClearanceGroups.ClearanceGroupGuid IN (@ClearanceGroupGuid0, @ClearanceGroupGuid1)", where);
+            Assert.Contains(" OR DailyLogs.IsPublicClearance <> 0 )", where);
+            Assert.Equal(camera, parameters["CameraGuid0"]);
+            Assert.Equal(monitor, parameters["MonitorGuid0"]);
         }
     }
 }
