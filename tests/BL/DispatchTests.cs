@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data.SqlClient;
 using System.IO;
 using Alravik.VisualCasino.BL;
 using Alravik.VisualCasino.SourceReporting;
@@ -43,6 +44,26 @@ namespace Alravik.Tests.BL
             criteria.CurrentLastDays = -1;
             Assert.StartsWith("WHERE (Dispatches.DispatchDateTime BETWEEN @StartLow AND @StartHigh", criteria.GetWhereClause(out parameters));
             Assert.Equal(new DateTime(2024, 1, 1), parameters["StartLow"]);
+
+            // A person picked as personnel matches dispatches that person was sent to.
+            Guid person = Guid.NewGuid();
+            criteria = new DispatchSearchCriteriaNew();
+            criteria.AddSearchValue(DispatchField.PersonnelGuid, person, "Sam Guard");
+            where = criteria.GetWhereClause(out parameters);
+            Assert.Contains("DispatchEmployees.EmployeeGUID IN (@PersonnelGuid0)", where);
+            Assert.Equal(person, parameters["PersonnelGuid0"]);
+        }
+
+        [Fact]
+        public void PriorityEnabledFlagIsSaved()
+        {
+            DispatchPriority priority = new DispatchPriority { Code = "P1", Name = "Urgent", Enabled = true };
+            Assert.Contains("Enabled", priority.InsertQuery);
+            using (SqlCommand command = new SqlCommand())
+            {
+                priority.SetParameters(command);
+                Assert.Equal(true, command.Parameters["Enabled"].Value);
+            }
         }
 
         [Fact]
