@@ -204,10 +204,14 @@ namespace Alravik.VisualCasino.BL {
 
         public void LoadThumbnail(DbConnection connection, DbTransaction trans) {
 			using (MemoryStream fileStream = SQLUtils.LoadBlob(connection, trans, "LostAndFoundAttachments", "Thumbnail", "WHERE LostAndFoundAttachments.LostAndFoundAttachmentGUID = " + SQLUtils.ToQuotedString(LostAndFoundAttachmentGuid))) {
-				// A null result from LoadBlob throws NullReferenceException at ToArray; there is
-				// no empty fallback as in LoadFile.
-				Thumbnail = fileStream.ToArray();
-				fileStream.Close();
+				// A missing blob gives an empty array, as in LoadFile.
+				if(fileStream == null) {
+					Thumbnail = new byte[0];
+				}
+				else {
+					Thumbnail = fileStream.ToArray();
+					fileStream.Close();
+				}
 			}
 		}
 		#endregion // Thumbnail Methods
