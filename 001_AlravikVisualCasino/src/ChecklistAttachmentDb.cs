@@ -281,8 +281,15 @@ namespace Alravik.VisualCasino
 		{
 			using (MemoryStream stream = SQLUtils.LoadBlob(connection, trans, "ChecklistAttachments", "Thumbnail", "WHERE ChecklistAttachments.ChecklistAttachmentGUID = " + checklistAttachment.ChecklistAttachmentGuid.ToQuotedString()))
 			{
-				checklistAttachment.Thumbnail = stream.ToArray();
-				stream.Close();
+				if (stream == null)
+				{
+					checklistAttachment.Thumbnail = new byte[0];
+				}
+				else
+				{
+					checklistAttachment.Thumbnail = stream.ToArray();
+					stream.Close();
+				}
 			}
 		}
 
