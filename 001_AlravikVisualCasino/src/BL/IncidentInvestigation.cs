@@ -71,7 +71,7 @@ namespace Alravik.VisualCasino.BL
 		{
 			// Capped at FLEN_Comments - 48 characters, so 2048 gives at most 2000. Shorter text is
 			// returned unchanged. This is the value written to the short Comments column.
-			get { return largeComments.Length>FLEN_Comments-48?largeComments.Substring(0,FLEN_Comments-48): largeComments; }
+			get { return largeComments != null && largeComments.Length>FLEN_Comments-48?largeComments.Substring(0,FLEN_Comments-48): largeComments; }
 		}
 
 		public string SmallComments
@@ -343,7 +343,7 @@ namespace Alravik.VisualCasino.BL
 			values.AddFieldValue("IncidentGUID", IncidentGUID);
 			values.AddFieldValue("NoteDate", NoteDate);
 			values.AddFieldValue("CreatedByUserGUID", CreatedByUserGUID);
-			if (Comments.Length > FLEN_Comments-20)
+			if (Comments != null && Comments.Length > FLEN_Comments-20)
 				values.AddFieldValue("Comments", Comments.Substring(0, FLEN_Comments-20));
 			else
 				values.AddFieldValue("Comments", Comments);
