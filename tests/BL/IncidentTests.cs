@@ -76,6 +76,45 @@ namespace Alravik.Tests.BL
         }
 
         [Fact]
+        public void SearchCriteriaBuildValidFiltersForBlankNameTokensTypeNamesAndPersons()
+        {
+            // A keyword of separators only gives no name test, not empty parentheses.
+            Assert.DoesNotContain("()", new IncidentSearchCriteria { Keyword = " , " }.WhereClauseSQL);
+
+            Guid person = Guid.NewGuid();
+            IncidentSearchCriteriaNew criteria = new IncidentSearchCriteriaNew();
+            criteria.AddSearchValue(IncidentField.TypeName, "Slot", "Slot");
+            criteria.AddSearchValue(IncidentField.PersonGuid, person, "Ann");
+            Dictionary<string, object> parameters;
+            string where = criteria.GetWhereClause(out parameters);
+            Assert.Contains("IncidentTypes.IncidentTypeName LIKE @TypeName0", where);
+            Assert.Equal("%Slot%", parameters["TypeName0"]);
+            Assert.Contains("IncidentPersons.PersonGUID IN (@PersonGuid0)", where);
+            Assert.Equal(person, parameters["PersonGuid0"]);
+        }
+
+        [Fact]
+        public void GenerateNewCapsNumberAfterLongNonNumericName()
+        {
+            // The longest name ends in ten letters; the next number stays within an int.
+            DataTable table = new DataTable();
+            table.Columns.Add("TypeNumber", typeof(string));
+            table.Rows.Add("abcdefghij");
+            RecordingConnection connection = new RecordingConnection { Results = new[] { table } };
+            Assert.Equal("New Incident Source 1000000000", IncidentSource.GenerateNew(connection, null).IncidentSourceName);
+            Assert.Equal("New Incident Sub Type 1000000000", IncidentSubType.GenerateNew(connection, null, Guid.NewGuid()).IncidentSubTypeName);
+        }
+
+        [Fact]
+        public void NoteWithoutCommentsSaves()
+        {
+            RecordingConnection connection = new RecordingConnection();
+            IncidentNote note = new IncidentNote { Comments = null };
+            note.Save(connection);
+            Assert.StartsWith("INSERT INTO IncidentNotes(", connection.Executed[0]);
+        }
+
+        [Fact]
         public void SaveWritesIncidentThenChildrenAndDeletesChildrenFirst()
         {
             RecordingConnection connection = new RecordingConnection();
