@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
+using Alravik.Tests.Renronia;
 using Alravik.VisualCasino.BL;
 using GalnoBex.Data;
 using Xunit;
@@ -57,6 +59,18 @@ namespace Alravik.Tests.BL
             List<LostAndFoundFilterResult> results = new List<LostAndFoundFilterResult> { umbrella, hat };
             results.Sort(new LostAndFoundFilterResultComparer());
             Assert.Same(hat, results[0]);
+        }
+
+        [Fact]
+        public void LoadThumbnailFillsThumbnailOnly()
+        {
+            DataTable table = new DataTable();
+            table.Columns.Add("Thumbnail", typeof(byte[]));
+            table.Rows.Add(new byte[] { 1, 2, 3 });
+            LostItemAttachment attachment = new LostItemAttachment { FileBytes = new byte[] { 9 } };
+            attachment.LoadThumbnail(new RecordingConnection { Results = new[] { table } }, null);
+            Assert.Equal(new byte[] { 1, 2, 3 }, attachment.Thumbnail);
+            Assert.Equal(new byte[] { 9 }, attachment.FileBytes);
         }
     }
 }
