@@ -5,6 +5,7 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Text;
 using Alravik.VisualCasino.BL;
+using GalnoBex.Threading;
 using Xunit;
 
 namespace Alravik.Tests.BL
@@ -40,6 +41,25 @@ namespace Alravik.Tests.BL
             Assert.Equal(new Size(2, 3), images[0].Size);
             Assert.Equal("1", images[0].Tag);
             Assert.Empty(new StringBuilder("no boundary here").ToSections());
+        }
+
+        [Fact]
+        public void PdfNameBesideAnExistingFileStaysInItsFolder()
+        {
+            // The folder name has a dot and the file already exists; a cancelled run stops
+            // before the conversion and returns the chosen name.
+            string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "reports." + Guid.NewGuid().ToString("N"))).FullName;
+            try
+            {
+                File.WriteAllText(Path.Combine(folder, "daily.pdf"), "");
+                ThreadReporter cancelled = new ThreadReporter(1) { CancelRequested = true };
+                Assert.Equal(Path.Combine(folder, "daily (1).pdf"),
+                    HtmlReporterEx.HtmlToPdfDepricated(Path.Combine(folder, "daily.pdf"), "<html></html>", false, false, cancelled));
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
         }
     }
 }
