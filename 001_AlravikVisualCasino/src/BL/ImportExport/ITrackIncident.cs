@@ -289,7 +289,6 @@ WHERE NOT EXISTS (SELECT * FROM IncidentPersons WHERE IncidentGuid = @IncidentGu
                     incident.IncidentStatus = BL.IncidentStatus.Void;
                     break;
             }
-            incident.IncidentStatus = BL.IncidentStatus.Closed;
 
             incident.IsProcedureViolation = this.ProceduralViolation;
             if ( !incident.IsProcedureViolation && this.IncidentTypeName.ToUpper ().Contains ( "VIOLATION" ) )
