@@ -92,5 +92,13 @@ namespace Alravik.Tests.BL
             Assert.Equal(new[] { "10 Door", "lobby", "Pit 2", "Pit 02b", "Pit 10" }, cameras.Select(c => c.CameraName));
             Assert.Contains("WHERE Cameras.CameraGUID = @CameraGUID OR Cameras.IsActive = 1", connection.Executed[0]);
         }
+
+        [Fact]
+        public void HeightAndWeightTextKeepTheirUnits()
+        {
+            Assert.Equal(70, Person.GetStringToHeightInches("70 in."));
+            Assert.Equal(176, Person.GetStringToWeightPounds("80 kilograms"));
+            Assert.Equal(180, Person.GetStringToWeightPounds("180 lbs"));
+        }
     }
 }
