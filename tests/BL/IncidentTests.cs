@@ -145,5 +145,23 @@ namespace Alravik.Tests.BL
             Assert.Contains("<td style='font:10pt arial;text-align: left;border-bottom: 1px solid #c9c9c9;padding:0.3em;vertical-align: top;'>&lt;Fight&gt;</td>", html);
             Assert.StartsWith("<html>", html);
         }
+
+        [Fact]
+        public void GeneratedSetupNamesAfterATenLetterTailStillFitAnInt()
+        {
+            // The highest name found has ten letters where its number would be, so the new
+            // number is the largest power of ten that fits an int.
+            RecordingConnection Found(string column)
+            {
+                DataTable table = new DataTable();
+                table.Columns.Add(column);
+                table.Rows.Add("sAndOthers");
+                return new RecordingConnection { Results = new[] { table } };
+            }
+
+            Assert.Equal("New Recovery or Loss Type 1000000000", RecoveryType.GenerateNew(Found("TypeNumber"), null).RecoveryTypeName);
+            Assert.Equal("New General Location 1000000000", GeneralLocation.GenerateNew(Found("GeneralNumber"), null).GeneralLocationName);
+            Assert.Equal("New Specific Location 1000000000", SpecificLocation.GenerateNew(Found("SpecificNumber"), null, Guid.Empty).SpecificLocationName);
+        }
     }
 }
