@@ -197,5 +197,21 @@ namespace Alravik.Tests.VisualCasino
             Assert.True(html.IndexOf("Yes") < html.IndexOf("Cam 8") && html.IndexOf("Cam 8") < html.LastIndexOf("No"));
             Assert.DoesNotContain("0001", html);
         }
+
+        [Fact]
+        public void SinEntityWithoutOwnBirthDateLoadsAliasBirthDateOnTheAliasOnly()
+        {
+            var children = new Alravik.VisualCasino.BL.SinChildren();
+            children.Aliases.Add(new Alravik.VisualCasino.BL.Name("Ann", "", "Lee") { DOB = new DateTime(1980, 5, 6) });
+            XmlDocument xml = Alravik.VisualCasino.BL.SinEntity.ToXml(new Alravik.VisualCasino.BL.SinEntity(), children);
+
+            var loaded = new Alravik.VisualCasino.BL.SinEntity();
+            var loadedChildren = new Alravik.VisualCasino.BL.SinChildren();
+            Alravik.VisualCasino.BL.SinEntity.SetPropretiesFromXml(loaded, loadedChildren, xml, out bool successful);
+
+            Assert.True(successful);
+            Assert.Equal(DateTime.MinValue, loaded.DOB);
+            Assert.Equal(new DateTime(1980, 5, 6), ((Alravik.VisualCasino.BL.Name)loadedChildren.Aliases.Single()).DOB);
+        }
     }
 }
