@@ -121,6 +121,7 @@ namespace VersionManagement
             title = SQLUtils.ReadString(reader,  "Title", "");
             description = SQLUtils.ReadString(reader,  "Description", "");
             rank = SQLUtils.ReadInt(reader, "Rank", 0);
+            creationDate = SQLUtils.ReadDateTime(reader, "CreationDate", creationDate);
         }
 
         #endregion
