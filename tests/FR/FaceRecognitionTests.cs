@@ -165,5 +165,15 @@ namespace Alravik.Tests.FR
             var messi = (Bitmap)Image.FromFile(Messi);
             Assert.InRange(scorer.ScoreFaceImage(ref messi, new[] { new Rectangle(200, 60, 100, 110) }), 60, 90);
         }
+
+        [Fact]
+        public void QualityScorer_GivesZeroForAnImageItCannotRead()
+        {
+            var scorer = new FaceQualityScorer();
+            Assert.Equal(0, scorer.ScoreFaceImage("/nonexistent/face.jpg", new[] { new Rectangle(0, 0, 10, 10) }));
+            var gone = Flat(200, 128);
+            gone.Dispose();
+            Assert.Equal(0, scorer.ScoreFaceImage(ref gone, new[] { new Rectangle(50, 50, 100, 100) }));
+        }
     }
 }
