@@ -154,6 +154,17 @@ namespace Alravik.Tests.FR
         }
 
         [Fact]
+        public void Gallery_RefusesAnImageItCannotEmbed()
+        {
+            var gallery = new Gallery(1, 0.9f);
+            var gone = Face(false, 0, 0);
+            gone.Dispose();
+            Assert.False(gallery.AddOrUpdateImage(0, 3, 31, gone, out string error));
+            Assert.NotEqual("", error);
+            Assert.Equal(0, gallery.PersonCount);
+        }
+
+        [Fact]
         public void QualityScorer_WeighsSizeBrightnessContrastAndSharpness()
         {
             var scorer = new FaceQualityScorer();
