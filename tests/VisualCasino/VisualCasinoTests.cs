@@ -99,6 +99,43 @@ namespace Alravik.Tests.VisualCasino
         }
 
         [Fact]
+        public void VersionRowsKeepTheirStoredCreationDate()
+        {
+            var stored = new DateTime(2023, 11, 2, 8, 30, 0);
+            var updates = new System.Data.DataTable();
+            foreach (string column in new[] { "VersionUpdateGUID", "VersionGuid", "OriginalFileName", "TargetFileName", "FileType", "Description" })
+                updates.Columns.Add(column, column.EndsWith("GUID", StringComparison.OrdinalIgnoreCase) ? typeof(Guid) : typeof(string));
+            updates.Columns.Add("FileSize", typeof(long));
+            updates.Columns.Add("Rank", typeof(int));
+            updates.Columns.Add("CreationDate", typeof(DateTime));
+            updates.Rows.Add(Guid.NewGuid(), Guid.NewGuid(), "a.sql", "b.sql", "Application", "", 10L, 1, stored);
+            var changes = new System.Data.DataTable();
+            changes.Columns.Add("VersionChangeGUID", typeof(Guid));
+            changes.Columns.Add("VersionGuid", typeof(Guid));
+            changes.Columns.Add("Title", typeof(string));
+            changes.Columns.Add("Description", typeof(string));
+            changes.Columns.Add("Rank", typeof(int));
+            changes.Columns.Add("CreationDate", typeof(DateTime));
+            changes.Rows.Add(Guid.NewGuid(), Guid.NewGuid(), "Alerts", "", 1, stored);
+
+            var update = new VersionUpdate();
+            using (var reader = updates.CreateDataReader())
+            {
+                reader.Read();
+                update.SetPropertiesWithReader(reader);
+            }
+            var change = new VersionChange();
+            using (var reader = changes.CreateDataReader())
+            {
+                reader.Read();
+                change.SetPropertiesWithReader(reader);
+            }
+
+            Assert.Equal(stored, update.CreationDate);
+            Assert.Equal(stored, change.CreationDate);
+        }
+
+        [Fact]
         public void PermissionsSortByKindThenRankAndByCodeDescending()
         {
             var permissions = new Permissions();
