@@ -46,6 +46,22 @@ namespace Alravik.Tests.FRMigrationUtility
         }
 
         [Fact]
+        public void LoginFormConnectsToTheServerTypedIntoTheList()
+        {
+            using (var form = new LoginForm())
+            {
+                form.Show();
+                var server = Field<ComboBox>(form, "cbServer");
+                server.Items.Clear();
+                Field<TextBox>(form, "txtServer").Text = @"(local)\OTHER";
+                server.Text = NoServer;
+                Field<Button>(form, "btnConnect").PerformClick();
+                Assert.True(PumpUntil(() => Field<Button>(form, "btnConnect").Enabled));
+                Assert.Contains("Data Source=" + NoServer + ";", form.ConnectionString);
+            }
+        }
+
+        [Fact]
         public void MigrationFormLogsThatItsStatisticsCouldNotLoad()
         {
             using (var form = new MigrationForm("Data Source=" + NoServer + ";Initial Catalog=VisualCasino8;User ID=sa;Password=x;Connect Timeout=2;TrustServerCertificate=true"))
