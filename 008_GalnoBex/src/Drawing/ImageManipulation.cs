@@ -56,7 +56,7 @@ namespace GalnoBex.Drawing
                 graphics.TranslateTransform(bitmap.Width/2f,bitmap.Height/2f);
                 graphics.RotateTransform(angle);
                 graphics.TranslateTransform(-bitmap.Width/2f,-bitmap.Height/2f);
-                graphics.DrawImage(bitmap, new Point(0, 0));
+                graphics.DrawImage(bitmap, new Rectangle(0, 0, bitmap.Width, bitmap.Height));
                 graphics.Dispose();
             }
             return rotatedBitmap;
