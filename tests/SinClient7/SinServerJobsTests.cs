@@ -241,6 +241,22 @@ namespace Alravik.Tests.SinClient7
         }
 
         [Fact]
+        public void DelayedSearchRunsAgainOnTheSameFinderAndANewOne()
+        {
+            foreach (string first in new[] { "Cara", "Abe", "Bea" })
+                sin.SaveSuspect(first, "Repeat", 31);
+
+            var delayed = new SuspectFinder { searchText = "repeat", limit = 10 };
+            foreach (SuspectFinder finder in new[] { delayed, delayed, new SuspectFinder { searchText = "repeat", limit = 10 } })
+            {
+                global::GalnoBex.Threading.SimpleTask<List<Suspect>> task = finder.searchAsync(connection);
+                while (task.IsRunning) Thread.Sleep(100);
+                Assert.False(task.IsError, task.Status);
+                Assert.Equal(3, task.Result.Count);
+            }
+        }
+
+        [Fact]
         public void FaceSearchFindsTheStoredSuspectFirst()
         {
             Suspect wanted = sin.SaveSuspect("Face", "Match", 40);
