@@ -135,7 +135,7 @@ namespace Alravik.VisualCasino.SinClient7.BL
             {
                 rVal += DateTime.Now.ToString() + " Sending File: " + file + "\r\n";
                 string photoId = "";
-                using (System.IO.FileStream fs = new System.IO.FileStream(file, System.IO.FileMode.Open))
+                using (System.IO.FileStream fs = new System.IO.FileStream(file, System.IO.FileMode.Open, System.IO.FileAccess.Read))
                 {
                     photoId = FrMatch.SendFrSearchPhoto(connection, sessionId, frameId.ToString(), fs);
                 }
