@@ -415,7 +415,7 @@ namespace Renronia.Data
 
             public string FormatFieldValue(DateTime value)
             {
-                return Toolkit.QuotedStr(value.ToString("yyyyMMdd HH':'mm':'ss.fff"));
+                return Toolkit.QuotedStr(value.ToString("yyyyMMdd HH':'mm':'ss.fff", CultureInfo.InvariantCulture));
             }
 
 
@@ -424,7 +424,7 @@ namespace Renronia.Data
                 if (value.HasValue == false) {
                     return "NULL";
                 } else {
-                    return Toolkit.QuotedStr(value.Value.ToString("yyyyMMdd HH':'mm':'ss.fff"));
+                    return Toolkit.QuotedStr(value.Value.ToString("yyyyMMdd HH':'mm':'ss.fff", CultureInfo.InvariantCulture));
                 }
             }
 
