@@ -51,6 +51,29 @@ namespace Alravik.Tests.Renronia
         }
 
         [Fact]
+        public void XmlUtilsReadsBackFractionsUnderACommaDecimalCulture()
+        {
+            XmlDocument doc = new XmlDocument();
+            XmlElement root = XmlUtils.AddElement(doc, "root");
+            XmlUtils.AddElement(root, "single", 0.25f);
+            XmlUtils.AddElement(root, "double", 1.5);
+            XmlUtils.AddElement(root, "decimal", 2.75m);
+
+            System.Globalization.CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                Assert.True(XmlUtils.GetNodeText(root, "single", out float single) && single == 0.25f);
+                Assert.True(XmlUtils.GetNodeText(root, "double", out double number) && number == 1.5);
+                Assert.True(XmlUtils.GetNodeText(root, "decimal", out decimal money) && money == 2.75m);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
+        }
+
+        [Fact]
         public void ApplicationLogsCapTheListAndLiveFormShowsIt()
         {
             int savedMax = ApplicationLogs.MaxLogs;
