@@ -150,6 +150,35 @@ namespace Alravik.Tests.Renronia
         }
 
         [Fact]
+        public void DateLiteralsKeepTheGregorianYearUnderAThaiCulture()
+        {
+            System.Globalization.CultureInfo culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("th-TH");
+            try
+            {
+                FieldValuesList values = new FieldValuesList();
+                values.AddFieldValue("T", new DateTime(2024, 5, 6, 13, 4, 5));
+                Assert.Equal("INSERT INTO X(T)\r\nVALUES ('20240506 13:04:05.000')", values.GetInsertSql("X"));
+                Assert.Equal("'20240506'", global::Renronia.Toolkit.DateToSQL(new DateTime(2024, 5, 6)));
+                Assert.Equal("'20240506 13:04:05.000'", global::Renronia.Toolkit.DateTimeToSQL(new DateTime(2024, 5, 6, 13, 4, 5)));
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+            }
+        }
+
+        [Fact]
+        public void QuotedTokensAreSplitWithoutEmptyOnes()
+        {
+            string s = "\"Ann Lee\",Bob,\"C, D\"";
+            Assert.Equal("Ann Lee", global::Renronia.Toolkit.GetNextQuotedToken(ref s, ","));
+            Assert.Equal("Bob", global::Renronia.Toolkit.GetNextQuotedToken(ref s, ","));
+            Assert.Equal("C, D", global::Renronia.Toolkit.GetNextQuotedToken(ref s, ","));
+            Assert.Equal("", s);
+        }
+
+        [Fact]
         public void LockStringsAreTaggedAndFailedLocksReportTheError()
         {
             string tagged = SqlLocker.GetTaggedLockString("CID Updater");
