@@ -85,6 +85,24 @@ namespace Alravik.Tests.SinClient7
         }
 
         [Fact]
+        public void TimestampsKeepTheirFormUnderAnyCulture()
+        {
+            System.Globalization.CultureInfo culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            try
+            {
+                foreach (string name in new[] { "th-TH", "fi-FI" })
+                {
+                    System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo(name);
+                    Assert.Equal("2024-03-05T13:04:05", SinConnection2.DateTimeToString(new System.DateTime(2024, 3, 5, 13, 4, 5)));
+                }
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+            }
+        }
+
+        [Fact]
         public void BaseUrlsLoseTrailingSeparators()
         {
             Assert.Equal("http://127.0.0.1:9", new FRConnection(new ProxySetup(), "http://127.0.0.1:9/\\/").FRServerBaseUrl);
