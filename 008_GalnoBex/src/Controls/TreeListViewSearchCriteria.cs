@@ -445,6 +445,10 @@ namespace GalnoBex.Controls
                 addedItems.Clear();
                 this.lvResults.Nodes.Clear();
                 this.virtualList.Clear();
+                lock (virtualList)
+                {
+                    resultList.Clear();
+                }
                 this.currentSearch = Guid.NewGuid();
                 searchCriteria.SearchGuid = this.currentSearch;
             }
@@ -601,7 +605,7 @@ namespace GalnoBex.Controls
                             {
                                 worker.ReportProgress(progress * 100 / start, state);
                             }
-                            if (state.isCancelled)
+                            if (state.isCancelled || worker.CancellationPending)
                             {
                                 worker.CancelAsync();
                                 break;
@@ -681,11 +685,11 @@ namespace GalnoBex.Controls
             if (doAdd)
             {
                 // This adds the results to the list and clears the searches for the next query.
-                AddRangeRemoveDuplicates(this.resultList);
-                // Cleared under the same lock the worker uses to add, so no row is lost between
-                // copy and clear.
+                // Copy and clear share one hold of the lock the worker uses to add, so no row is
+                // lost between them.
                 lock (virtualList)
                 {
+                    AddRangeRemoveDuplicates(this.resultList);
                     resultList.Clear();
                 }
 
