@@ -48,25 +48,11 @@ namespace Alravik.VisualCasino.BL
                 parameters.Add("DispatchNumber", Number);
             }
 
-            if (!String.IsNullOrEmpty(Keyword))
+            if (GetSearchTags().Count > 0)
             {
-                if (Tags == null)
-                {
-                    Tags = new List<ITag>();
-                }
-
-                // Tags is created if null and passed to AppendTags with the keyword; GetWhere
-                // repeats this step on the same list.
-                TagHelper.AppendTags(Tags, "Search", Keyword, Guid.Empty, Guid.Empty);
-            }
-            if (Tags != null)
-            {
-                if (Tags.Count > 0)
-                {
-                    // Added under the same condition that makes GetWhere write the tag clause; the
-                    // value is whatever the last GetQuery produced.
-                    parameters.Add("TagSearchGuid", tagSearchGuid);
-                }
+                // Added under the same condition that makes GetWhere write the tag clause; the
+                // value is whatever the last GetQuery produced.
+                parameters.Add("TagSearchGuid", tagSearchGuid);
             }
             if (!String.IsNullOrEmpty(Username))
             {
@@ -79,6 +65,20 @@ namespace Alravik.VisualCasino.BL
             }
 
             return parameters;
+        }
+
+        /// <summary>
+        /// Tags plus the keyword's tags, in a new list so Tags keeps only the caller's tags
+        /// between searches.
+        /// </summary>
+        private List<ITag> GetSearchTags()
+        {
+            List<ITag> searchTags = Tags != null ? new List<ITag>(Tags) : new List<ITag>();
+            if (!String.IsNullOrEmpty(Keyword))
+            {
+                TagHelper.AppendTags(searchTags, "Search", Keyword, Guid.Empty, Guid.Empty);
+            }
+            return searchTags;
         }
 
         public string GetQuery(DbConnection connection, DbTransaction trans)
@@ -109,27 +109,15 @@ namespace Alravik.VisualCasino.BL
                 cond = condType;
             }
 
-            if (!String.IsNullOrEmpty(Keyword))
+            List<ITag> searchTags = GetSearchTags();
+            if (searchTags.Count > 0)
             {
-                if (Tags == null)
-                {
-                    Tags = new List<ITag>();
-                }
-
-                TagHelper.AppendTags(Tags, "Search", Keyword, Guid.Empty, Guid.Empty);
-            }
-
-            if (Tags != null)
-            {
-                if (Tags.Count > 0)
-                {
-                    // Creates a tag search in the database identified by the returned guid;
-                    // GetList clears it after reading the results.
-                    tagSearchGuid = Tag.CreateTagSearch(connection, trans, Tags);
-                    string tagWhere = Tag.GetWhere("Dispatches.DispatchGuid", false);
-                    where += cond + "(" + tagWhere + ")";
-                    cond = condType;
-                }
+                // Creates a tag search in the database identified by the returned guid;
+                // GetList clears it after reading the results.
+                tagSearchGuid = Tag.CreateTagSearch(connection, trans, searchTags);
+                string tagWhere = Tag.GetWhere("Dispatches.DispatchGuid", false);
+                where += cond + "(" + tagWhere + ")";
+                cond = condType;
             }
 
             // One LIKE pattern is tested against username and full name joined by '~', so it can
@@ -239,10 +227,11 @@ namespace Alravik.VisualCasino.BL
         {
             int ret = 0;
 
-            if (Tags != null)
+            List<ITag> searchTags = GetSearchTags();
+            if (searchTags.Count > 0)
             {
                 List<ITag> DispatchTags = Dispatch.GetTags();
-                foreach (ITag tag in Tags)
+                foreach (ITag tag in searchTags)
                 {
                     ITag t = TagHelper.FindTag(DispatchTags, tag.TagString);
 
