@@ -70,15 +70,7 @@ namespace Alravik.VisualCasino.BL {
 			if(!string.IsNullOrEmpty(Number)) {
 				retVal.Add("LostAndFoundNumber", Number);
 			}
-			// Each call appends the Keyword tags to Tags again, as GetWhere also does, and
-			// GetScore then scores against them.
-			if(Keyword != null && Keyword != "") {
-				if(Tags == null) {
-					Tags = new List<ITag>();
-				}
-				TagHelper.AppendTags(Tags, "Search", Keyword, Guid.Empty, Guid.Empty);
-			}
-			if(Tags != null && Tags.Count > 0) {
+			if(GetSearchTags().Count > 0) {
 				retVal.Add("TagSearchGuid", tagSearchGuid);
 			}
 			if(!string.IsNullOrEmpty(Username)) {
@@ -97,6 +89,18 @@ namespace Alravik.VisualCasino.BL {
 				retVal.Add("ExcludeLostAndFoundGuid", ExcludeLostAndFoundGuid);
 			}
 			return retVal;
+		}
+
+		/// <summary>
+		/// Tags plus the Keyword tags, in a new list so Tags keeps only the caller's tags between
+		/// searches. GetScore scores against the same list.
+		/// </summary>
+		private List<ITag> GetSearchTags() {
+			List<ITag> searchTags = Tags != null ? new List<ITag>(Tags) : new List<ITag>();
+			if(Keyword != null && Keyword != "") {
+				TagHelper.AppendTags(searchTags, "Search", Keyword, Guid.Empty, Guid.Empty);
+			}
+			return searchTags;
 		}
 
 		public string GetQuery(DbConnection connection, DbTransaction trans) {
@@ -128,16 +132,11 @@ namespace Alravik.VisualCasino.BL {
 						  "OR FoundItems.FoundItemNumber = @LostAndFoundNumber)";
 				opStr = op;
 			}
-			if(Keyword != null && Keyword != "") {
-				if(Tags == null) {
-					Tags = new List<ITag>();
-				}
-				TagHelper.AppendTags(Tags, "Search", Keyword, Guid.Empty, Guid.Empty);
-			}
-			if(Tags != null && Tags.Count > 0) {
+			List<ITag> searchTags = GetSearchTags();
+			if(searchTags.Count > 0) {
 				// Creates the tag search in the database within trans; GetList clears it after
 				// reading.
-				tagSearchGuid = Tag.CreateTagSearch(connection, trans, Tags);
+				tagSearchGuid = Tag.CreateTagSearch(connection, trans, searchTags);
 				string tagWhere = Tag.GetWhere("LostItems.LostItemGuid", false)
 								+ " OR " + Tag.GetWhere("FoundItems.FoundItemGuid", false)
 								+ " OR " + Tag.GetWhere("LostAndFounds.LostAndFoundGuid", false);
@@ -266,11 +265,12 @@ namespace Alravik.VisualCasino.BL {
 		/// </summary>
 		public int GetScore(LostAndFound lostAndFound) {
 			int retVal = 0;
-			if(Tags != null) {
+			List<ITag> searchTags = GetSearchTags();
+			if(searchTags.Count > 0) {
 				List<ITag> lostAndFoundTags = lostAndFound.GetTags();
 				lostAndFoundTags.AddRange(lostAndFound.GetLostItemTags());
 				lostAndFoundTags.AddRange(lostAndFound.GetFoundItemTags());
-				foreach(ITag tag in Tags) {
+				foreach(ITag tag in searchTags) {
 					ITag lfTag = TagHelper.FindTag(lostAndFoundTags, tag.TagString);
 					if(lfTag != null) {
 						retVal += lfTag.Count * 2;
