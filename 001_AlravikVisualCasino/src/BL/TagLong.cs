@@ -233,6 +233,9 @@ namespace Alravik.VisualCasino.BL
                     break;
             }
 
+            if (cmdText == "")
+                return;
+
             using (DbCommand command = connection.CreateCommand())
             {
                 command.Transaction = trans;
@@ -322,10 +325,10 @@ namespace Alravik.VisualCasino.BL
             return " ( EXISTS ( SELECT Top 1 * \r\nFROM TagLongs\r\n    INNER JOIN TagLongSearches\r\n    ON TagLongSearches.TagSearchId = @TagSearchId\r\n    AND (TagLongs.Tag LIKE '%' + TagLongSearches.TagSearch + '%' OR SOUNDEX(TagLongs.Tag) = SOUNDEX(TagLongSearches.TagSearch))\r\n    " + joinClearance + "\r\nWHERE TagLongs.LookupRowId = " + parentRowName + "\r\n" + clearanceGroupWhere + "\r\n) )";
         }
 
-        public static string GetWhere(DbConnection connection, DbTransaction trans, string parentRowName, List<ITagLong> searchTagLongs, bool hasClearanceGroups)
+        public static string GetWhere(DbConnection connection, DbTransaction trans, string parentRowName, List<ITagLong> searchTagLongs, bool hasClearanceGroups, out long searchId)
         {
             // The time stamp will provide a unique search Id for each query, the TagLongSearches will be deleted after 1 day
-            long searchId = DateTime.Now.Ticks;
+            searchId = DateTime.Now.Ticks;
             CreateTagLongSearch(connection, trans, searchId, searchTagLongs);
 
             return GetWhere(parentRowName, hasClearanceGroups);
