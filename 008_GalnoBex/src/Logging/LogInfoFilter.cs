@@ -169,8 +169,7 @@ OR LogInfos.CustomerName LIKE @Customer
 
                 ConnectionUtils.AddParameters(command, GetParameters());
 
-                // There is no try/catch here, so database errors reach the caller, unlike
-                // LogFilter.GetList.
+                // There is no try/catch here, so database errors reach the caller.
                 using (System.Data.Common.DbDataReader reader = command.ExecuteReader())
                 {
 
