@@ -52,6 +52,21 @@ namespace Alravik.Tests.GalnoBex
         }
 
         [Fact]
+        public void ReadValueReadsBoolFromBitAndTinyintColumns()
+        {
+            DataTable table = new DataTable();
+            table.Columns.Add("Bit", typeof(bool));
+            table.Columns.Add("Tiny", typeof(byte));
+            table.Rows.Add(true, (byte)0);
+            using (var reader = table.CreateDataReader())
+            {
+                reader.Read();
+                Assert.True(reader.ReadValue("Bit", false));
+                Assert.False(reader.ReadValue("Tiny", true));
+            }
+        }
+
+        [Fact]
         public void DateSearchCriteriaBuildsWhereClausesAndParameters()
         {
             var criteria = new DateSearchCriteria { DateLimiting = true, DateRange = true, DateRangeStart = new DateTime(2024, 1, 5), DateRangeEnd = new DateTime(2024, 1, 6) };
