@@ -82,6 +82,25 @@ namespace Alravik.Tests.GalnoBex
         }
 
         [Fact]
+        public void ListViewColorPutsFilteredRowsBackWhenTheFilterIsSwitchedOff()
+        {
+            List list = Show(new List { View = View.Details, EnableColumnFilter = true });
+            list.Columns.Add("No", 100);
+            list.Columns.Add("Kind", 100);
+            foreach (string[] row in new[] { new[] { "1", "A" }, new[] { "2", "B" } })
+                list.Items.Add(new ListViewItem(row));
+
+            Cursor.Position = list.PointToScreen(new Point(150, 5));
+            list.Send(0x7B);
+            All(list).OfType<ListView>().Single().Items[0].Checked = true;
+            Assert.Equal(new[] { "1" }, list.Items.Cast<ListViewItem>().Select(i => i.Text));
+
+            list.EnableColumnFilter = false;
+            Assert.Equal(new[] { "1", "2" }, list.Items.Cast<ListViewItem>().Select(i => i.Text).OrderBy(t => t));
+            list.FindForm().Close();
+        }
+
+        [Fact]
         public void TagControlRemovesATagOnlyWhenTheHandlerAllows()
         {
             TagControl tags = Show(new TagControl());
