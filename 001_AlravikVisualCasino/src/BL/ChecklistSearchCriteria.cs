@@ -115,7 +115,9 @@ namespace Alravik.VisualCasino.BL
 						}
 					}
 
-					personNameWhereClause = " (" + personNameWhereClause + ") ";
+					personNameWhereClause = personNameWhereClause.Length > 0
+						? " (" + personNameWhereClause + ") "
+						: " (1 = 0) ";
 
 					//name
 					string wc = @"EXISTS 
