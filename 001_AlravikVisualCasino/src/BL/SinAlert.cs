@@ -597,7 +597,7 @@ namespace Alravik.VisualCasino.BL
                     Alravik.VisualCasino.BL.Keyword sinKeyword = new Alravik.VisualCasino.BL.Keyword();
                     if (sinClientTag.name == null)
                     {
-                        Alravik.VisualCasino.SinClient7.BL.Tag.FixTag(sinConnection, sinClientTag); //#4511 api seems to have a bug in some version, hack to fix
+                        Alravik.VisualCasino.SinClient7.BL.Tag.FixTag(sinConnection, sinClientTag); //api seems to have a bug in some version, hack to fix
                     }
                     sinKeyword.Value = sinClientTag.name;
 
@@ -1672,7 +1672,7 @@ WHERE SinAlerts.SinAlertGuid = " + Renronia.Data.SQLUtils.ToQuotedString(sinAler
         {
             string archiveStr= "";
             // When the pair is New and Read, in either order, Archive rows match as well.
-            if ((type1.Equals("New") && type2.Equals("Read")) || (type2.Equals("New") && type1.Equals("Read")))//Read-->New#7683
+            if ((type1.Equals("New") && type2.Equals("Read")) || (type2.Equals("New") && type1.Equals("Read")))//Read-->New
             {
                 archiveStr = " OR Type = 'Archive'";
             }
