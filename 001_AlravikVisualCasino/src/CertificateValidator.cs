@@ -9,7 +9,7 @@ namespace Alravik.VisualCasino
     {
         private static bool isInit = false;
 
-        private static bool customXertificateValidation(object sender, X509Certificate cert, X509Chain chain, SslPolicyErrors error)
+        private static bool customCertificateValidation(object sender, X509Certificate cert, X509Chain chain, SslPolicyErrors error)
         {
             return error == SslPolicyErrors.None;
         }
@@ -24,7 +24,7 @@ namespace Alravik.VisualCasino
             if (!isInit)
             {
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.SystemDefault;
-                ServicePointManager.ServerCertificateValidationCallback += new RemoteCertificateValidationCallback(customXertificateValidation);
+                ServicePointManager.ServerCertificateValidationCallback += new RemoteCertificateValidationCallback(customCertificateValidation);
             }
             isInit = true;
         }

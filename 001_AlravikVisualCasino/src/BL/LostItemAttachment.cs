@@ -14,7 +14,7 @@ namespace Alravik.VisualCasino.BL
     /// </summary>
     public class LostItemAttachment : DbObject, IAttachment, IThumbnail, IAttachmentSaveable
     {
-        private Guid lostIemGuid;
+        private Guid lostItemGuid;
         private string fileName = "";
         private string description = "";
         private int attachmentSize;
@@ -24,7 +24,7 @@ namespace Alravik.VisualCasino.BL
         private System.Drawing.Image thumbnailImage;
 
         public Guid   LostItemAttachmentGuid { get { return RecordID; }  set { RecordID = value; } }
-        public Guid   LostItemGuid           { get { return lostIemGuid; }  set { lostIemGuid = value; } }
+        public Guid   LostItemGuid           { get { return lostItemGuid; }  set { lostItemGuid = value; } }
         public string FileName               { get { return fileName; } set { fileName = value; } }
         public string Description            { get { return description; } set { description = value; } }
         public int    AttachmentSize         { get { return attachmentSize; } set { attachmentSize = value; } }
@@ -54,7 +54,7 @@ namespace Alravik.VisualCasino.BL
         public override void Clear()
         {
             base.Clear();
-            lostIemGuid = Guid.Empty;
+            lostItemGuid = Guid.Empty;
             fileName = "";
             description = "";
             attachmentSize = 0;
@@ -69,7 +69,7 @@ namespace Alravik.VisualCasino.BL
         protected override void AddFieldValues(FieldValuesList values)
         {
             base.AddFieldValues(values);
-            values.AddFieldValue("LostItemGuid",              lostIemGuid);
+            values.AddFieldValue("LostItemGuid",              lostItemGuid);
             values.AddFieldValue("FileName",     fileName);
             values.AddFieldValue("Description",     description);
             values.AddFieldValue("AttachmentSize",  attachmentSize);
@@ -204,7 +204,7 @@ namespace Alravik.VisualCasino.BL
         public override void SetPropertiesWithReader(DbDataReader reader)
         {
             base.SetPropertiesWithReader(reader);
-            lostIemGuid = SQLUtils.ReadGuid(reader,         "LostItemGuid");
+            lostItemGuid = SQLUtils.ReadGuid(reader,         "LostItemGuid");
             fileName = SQLUtils.ReadString( reader,         "FileName");
             description = SQLUtils.ReadString( reader,      "Description");
             attachmentSize = SQLUtils.ReadInt(reader,       "AttachmentSize");

@@ -351,8 +351,8 @@ namespace Renronia.Reporting {
                 // listView.Columns by position, so columnCount must not exceed the ListView's
                 // column count.
                 XmlNode width = doc.GetElementsByTagName("TableColumn")[0];
-                const int i3 = 1;
-                for (int index = i3; index < columnCount; index++) {
+                const int templateColumnCount = 1;
+                for (int index = templateColumnCount; index < columnCount; index++) {
                     XmlNode newNode = width.Clone();
                     width.ParentNode.AppendChild(newNode);
                 }
