@@ -133,9 +133,8 @@ namespace Alravik.VisualCasino.BL
 		protected override void DeleteChildren(DbConnection con, DbTransaction tx, bool commitChanges)
 		{
 			base.DeleteChildren(con, tx, commitChanges);
-			string reason;
 			if (!ext.IsNew)
-				ext.Delete(con, tx, out reason);
+				ext.Delete(con, tx, out _);
 		}
 
 		public override string ToString()

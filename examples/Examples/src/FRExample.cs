@@ -19,13 +19,13 @@ namespace Alravik.Examples
         public static void Run(string[] args)
         {
             var gallery = new Gallery(1);
-            Console.WriteLine("enrol person 1 (messi5.jpg face): " + gallery.AddOrUpdateImage(0, 1, 101, Crop("messi5.jpg", new Rectangle(200, 60, 100, 110)), out string error));
-            Console.WriteLine("enrol person 2 (baboon.jpg face): " + gallery.AddOrUpdateImage(0, 2, 201, Crop("baboon.jpg", new Rectangle(60, 40, 400, 440)), out error));
+            Console.WriteLine("enrol person 1 (messi5.jpg face): " + gallery.AddOrUpdateImage(0, 1, 101, Crop("messi5.jpg", new Rectangle(200, 60, 100, 110)), out _));
+            Console.WriteLine("enrol person 2 (baboon.jpg face): " + gallery.AddOrUpdateImage(0, 2, 201, Crop("baboon.jpg", new Rectangle(60, 40, 400, 440)), out _));
             ResultList results = gallery.Identify(Crop("messi5.jpg", new Rectangle(196, 58, 104, 112)), 10, 0.01f, null);
             Console.WriteLine("probe (messi5.jpg face, cropped again) ranked:");
             for (int i = 0; i < results.Count; i++)
             {
-                results.GetScore(i, out ulong id, out ulong transactionId, out string otherId, out float score, out int sortScore);
+                results.GetScore(i, out ulong id, out ulong transactionId, out _, out float score, out _);
                 Console.WriteLine("  " + (i + 1) + ". person " + (uint)id + ", transaction " + transactionId + ", score " + score.ToString("0.0"));
             }
 
