@@ -11,7 +11,7 @@ using Xunit;
 namespace Alravik.Tests.SinClient7
 {
     /// <summary>
-    /// 005's jobs that need no server, and 004's base-URL rule.
+    /// SinClient7's jobs that need no server, and FRClient7's base-URL rule.
     /// </summary>
     public class SinClientRulesTests
     {

@@ -3,7 +3,7 @@ using Alravik.VisualCasino.BL;
 
 namespace Alravik.Examples
 {
-    /// <summary>001's BL without a database: a person built in memory written as its HTML report, and the SQL a search criteria builds.</summary>
+    /// <summary>AlravikVisualCasino's BL without a database: a person built in memory written as its HTML report, and the SQL a search criteria builds.</summary>
     public static class BLExample
     {
         public static void Run(string[] args)

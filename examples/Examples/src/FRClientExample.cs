@@ -3,7 +3,7 @@ using GalnoBex.Web;
 
 namespace Alravik.Examples
 {
-    /// <summary>004's FRConnection logging in to the FRServer stand-in.</summary>
+    /// <summary>FRClient7's FRConnection logging in to the FRServer stand-in.</summary>
     public static class FRClientExample
     {
         public static void Run(string[] args)

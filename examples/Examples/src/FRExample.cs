@@ -4,7 +4,7 @@ using Gallery = Alravik.VisualCasino.ManagedFR.Gallery;
 
 namespace Alravik.Examples
 {
-    /// <summary>001's ManagedFR.Gallery enrolling two photos and identifying a probe; IsolatedFace on a photo with a face.</summary>
+    /// <summary>AlravikVisualCasino's ManagedFR.Gallery enrolling two photos and identifying a probe; IsolatedFace on a photo with a face.</summary>
     public static class FRExample
     {
         // Debian opencv-doc photos.

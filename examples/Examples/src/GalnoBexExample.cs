@@ -12,7 +12,7 @@ using Alravik.VisualCasino.Tests;
 
 namespace Alravik.Examples
 {
-    /// <summary>008's ListViewColor, TagControl and TestsControl (001's tests) in a window, an HTML report of the list, a JSON and an AES round trip.</summary>
+    /// <summary>GalnoBex's ListViewColor, TagControl and TestsControl (AlravikVisualCasino's tests) in a window, an HTML report of the list, a JSON and an AES round trip.</summary>
     public static class GalnoBexExample
     {
         class Tag : IDisplay

@@ -5,7 +5,7 @@ using Alravik.ProgenyFRestfull;
 
 namespace Alravik.Examples
 {
-    /// <summary>006's ProgenyWrapper against the ProgenyServer stand-in (HTTPS; run stubs/ProgenyServer/make-cert.sh once).</summary>
+    /// <summary>ProgenyFRestfull's ProgenyWrapper against the ProgenyServer stand-in (HTTPS; run stubs/ProgenyServer/make-cert.sh once).</summary>
     public static class ProgenyExample
     {
         public static void Run(string[] args)

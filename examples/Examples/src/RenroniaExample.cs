@@ -4,7 +4,7 @@ using Renronia.Logging;
 
 namespace Alravik.Examples
 {
-    /// <summary>010's FormLogsLive following 007's ApplicationLogs, and ReadOnlyControlManager switching a form's controls.</summary>
+    /// <summary>Renronia's FormLogsLive following its ApplicationLogs, and ReadOnlyControlManager switching a form's controls.</summary>
     public static class RenroniaExample
     {
         public static void Run(string[] args)

@@ -6,7 +6,7 @@ using GalnoBex.Web;
 
 namespace Alravik.Examples
 {
-    /// <summary>005's SinConnectionFactory against the SinServer stand-in: look-ups, a suspect and its alert.</summary>
+    /// <summary>SinClient7's SinConnectionFactory against the SinServer stand-in: look-ups, a suspect and its alert.</summary>
     public static class SinExample
     {
         public static void Run(string[] args)

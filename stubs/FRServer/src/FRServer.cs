@@ -1,4 +1,4 @@
-// Stand-in for the FR web server that 004 FRConnection logs in to: a small working replacement
+// Stand-in for the FR web server that FRClient7's FRConnection logs in to: a small working replacement
 // with the users given at start and in-memory sessions, on http://127.0.0.1:<port>/.
 // POST /login (form email, password) sets PLAY_SESSION holding the url-encoded email; a newer
 // login of the same user takes the session over. GET /logout ends the session; GET /checkCookie

@@ -1,6 +1,6 @@
-// Stand-in for the Progeny face-detection/enrolment REST server that 006 ProgenyFRestfull calls.
+// Stand-in for the Progeny face-detection/enrolment REST server that ProgenyFRestfull calls.
 // It only lets 006's code run: HTTPS on 127.0.0.1, one face per image laid out from the image's
-// size (49 landmarks in 006's order), enrolled images kept in memory per subject id, and
+// size (49 landmarks in ProgenyFRestfull's order), enrolled images kept in memory per subject id, and
 // comparisons scored by a plain pixel difference of small grey thumbnails.
 // Start: mono ProgenyServer.exe <port> <token> [server.pfx]   (certificate: make-cert.sh)
 using System;
@@ -189,7 +189,7 @@ namespace ProgenyServer
             return list;
         }
 
-        /// <summary>One face in the middle of the image: its box and 49 landmarks in 006's order.</summary>
+        /// <summary>One face in the middle of the image: its box and 49 landmarks in ProgenyFRestfull's order.</summary>
         static string Face(int width, int height)
         {
             float x = width * 0.25f, y = height * 0.2f, w = width * 0.5f, h = height * 0.6f;

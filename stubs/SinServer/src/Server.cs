@@ -1,4 +1,4 @@
-// Stand-in for the alert-network (SIN) web server that 005 SinClient7 talks to. It is not that
+// Stand-in for the alert-network (SIN) web server that SinClient7 talks to. It is not that
 // server: a small in-memory replacement so the client can run and be tested on 127.0.0.1. It
 // answers the routes the client calls with the same reply envelope, session cookie and multipart
 // handling; everything it returns is stored from or computed out of earlier requests.
