@@ -48,7 +48,7 @@ namespace Alravik.VisualCasino.BL
                 parameters.Add("DispatchNumber", Number);
             }
 
-            if (GetSearchTags().Count > 0)
+            if (TagHelper.WithSearchKeyword(Tags, Keyword).Count > 0)
             {
                 // Added under the same condition that makes GetWhere write the tag clause; the
                 // value is whatever the last GetQuery produced.
@@ -65,20 +65,6 @@ namespace Alravik.VisualCasino.BL
             }
 
             return parameters;
-        }
-
-        /// <summary>
-        /// Tags plus the keyword's tags, in a new list so Tags keeps only the caller's tags
-        /// between searches.
-        /// </summary>
-        private List<ITag> GetSearchTags()
-        {
-            List<ITag> searchTags = Tags != null ? new List<ITag>(Tags) : new List<ITag>();
-            if (!String.IsNullOrEmpty(Keyword))
-            {
-                TagHelper.AppendTags(searchTags, "Search", Keyword, Guid.Empty, Guid.Empty);
-            }
-            return searchTags;
         }
 
         public string GetQuery(DbConnection connection, DbTransaction trans)
@@ -109,7 +95,7 @@ namespace Alravik.VisualCasino.BL
                 cond = condType;
             }
 
-            List<ITag> searchTags = GetSearchTags();
+            List<ITag> searchTags = TagHelper.WithSearchKeyword(Tags, Keyword);
             if (searchTags.Count > 0)
             {
                 // Creates a tag search in the database identified by the returned guid;
@@ -227,7 +213,7 @@ namespace Alravik.VisualCasino.BL
         {
             int ret = 0;
 
-            List<ITag> searchTags = GetSearchTags();
+            List<ITag> searchTags = TagHelper.WithSearchKeyword(Tags, Keyword);
             if (searchTags.Count > 0)
             {
                 List<ITag> DispatchTags = Dispatch.GetTags();

@@ -70,7 +70,7 @@ namespace Alravik.VisualCasino.BL {
 			if(!string.IsNullOrEmpty(Number)) {
 				retVal.Add("LostAndFoundNumber", Number);
 			}
-			if(GetSearchTags().Count > 0) {
+			if(TagHelper.WithSearchKeyword(Tags, Keyword).Count > 0) {
 				retVal.Add("TagSearchGuid", tagSearchGuid);
 			}
 			if(!string.IsNullOrEmpty(Username)) {
@@ -89,18 +89,6 @@ namespace Alravik.VisualCasino.BL {
 				retVal.Add("ExcludeLostAndFoundGuid", ExcludeLostAndFoundGuid);
 			}
 			return retVal;
-		}
-
-		/// <summary>
-		/// Tags plus the Keyword tags, in a new list so Tags keeps only the caller's tags between
-		/// searches. GetScore scores against the same list.
-		/// </summary>
-		private List<ITag> GetSearchTags() {
-			List<ITag> searchTags = Tags != null ? new List<ITag>(Tags) : new List<ITag>();
-			if(Keyword != null && Keyword != "") {
-				TagHelper.AppendTags(searchTags, "Search", Keyword, Guid.Empty, Guid.Empty);
-			}
-			return searchTags;
 		}
 
 		public string GetQuery(DbConnection connection, DbTransaction trans) {
@@ -132,7 +120,7 @@ namespace Alravik.VisualCasino.BL {
 						  "OR FoundItems.FoundItemNumber = @LostAndFoundNumber)";
 				opStr = op;
 			}
-			List<ITag> searchTags = GetSearchTags();
+			List<ITag> searchTags = TagHelper.WithSearchKeyword(Tags, Keyword);
 			if(searchTags.Count > 0) {
 				// Creates the tag search in the database within trans; GetList clears it after
 				// reading.
@@ -265,7 +253,7 @@ namespace Alravik.VisualCasino.BL {
 		/// </summary>
 		public int GetScore(LostAndFound lostAndFound) {
 			int retVal = 0;
-			List<ITag> searchTags = GetSearchTags();
+			List<ITag> searchTags = TagHelper.WithSearchKeyword(Tags, Keyword);
 			if(searchTags.Count > 0) {
 				List<ITag> lostAndFoundTags = lostAndFound.GetTags();
 				lostAndFoundTags.AddRange(lostAndFound.GetLostItemTags());

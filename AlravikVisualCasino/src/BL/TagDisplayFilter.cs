@@ -67,12 +67,7 @@ namespace Alravik.VisualCasino.BL
             {
                 parameters.Add("Entity", Entity);
             }
-            var searchTags = Tags != null ? new List<ITag>(Tags) : new List<ITag>();
-            if (!string.IsNullOrEmpty(Keyword))
-            {
-                // add to the tags
-                TagHelper.AppendTags(searchTags, "Search", Keyword, Guid.Empty, Guid.Empty);
-            }
+            var searchTags = TagHelper.WithSearchKeyword(Tags, Keyword);
             if (searchTags.Count > 0)
             {
                 // Only GetQuery sets tagSearchGuid, so GetQuery must run before this method.
@@ -112,12 +107,7 @@ namespace Alravik.VisualCasino.BL
             {
                 sep = "\r\nOR";
             }
-            var searchTags = Tags != null ? new List<ITag>(Tags) : new List<ITag>();
-            if (!string.IsNullOrEmpty(Keyword))
-            {
-                // add to the tags
-                TagHelper.AppendTags(searchTags, "Search", Keyword, Guid.Empty, Guid.Empty);
-            }
+            var searchTags = TagHelper.WithSearchKeyword(Tags, Keyword);
             if (searchTags.Count > 0)
             {
                 // Creates the tag search rows on the database under the given transaction. They

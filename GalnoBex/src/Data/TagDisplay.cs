@@ -35,11 +35,7 @@ namespace GalnoBex.Data
                 parameters.Add("Entity", this.Entity);
             }
 
-            List<ITag> searchTags = this.Tags == null ? new List<ITag>() : new List<ITag>(this.Tags);
-            if (!String.IsNullOrEmpty(this.Keyword))
-            {
-                TagHelper.AppendTags(searchTags, "Search", this.Keyword, Guid.Empty, Guid.Empty);
-            }
+            List<ITag> searchTags = TagHelper.WithSearchKeyword(this.Tags, this.Keyword);
             if (searchTags.Count > 0)
             {
                 parameters.Add("TagSearchGuid", tagSearchGuid);
@@ -71,11 +67,7 @@ ON viewAllClearanceGroups.ClearanceRowGuid = TagDisplays.RowGuid
                 andOr = "\r\nOR";
             }
 
-            List<ITag> searchTags = this.Tags == null ? new List<ITag>() : new List<ITag>(this.Tags);
-            if (!String.IsNullOrEmpty(this.Keyword))
-            {
-                TagHelper.AppendTags(searchTags, "Search", this.Keyword, Guid.Empty, Guid.Empty);
-            }
+            List<ITag> searchTags = TagHelper.WithSearchKeyword(this.Tags, this.Keyword);
 
             if (searchTags.Count > 0)
             {

@@ -13,6 +13,17 @@ namespace GalnoBex.Data
                                                     "where", "how", "why", "who", "then", "their", "there", "him", "her", "she", "he", "them" };
         public static int maxTagLength = 200;
         
+        /// <summary>
+        /// A new list of the given tags (none when null) plus the keyword's search tags, so the
+        /// given list keeps only the caller's tags between searches.
+        /// </summary>
+        public static List<ITag> WithSearchKeyword(List<ITag> tags, string keyword)
+        {
+            List<ITag> searchTags = tags != null ? new List<ITag>(tags) : new List<ITag>();
+            searchTags.AppendTags("Search", keyword, Guid.Empty, Guid.Empty);
+            return searchTags;
+        }
+
         public static void AppendTags(this List<ITag> tags, string entity, string longString, Guid rowGuid, Guid lookupRowGuid)
         {
             if (string.IsNullOrEmpty(longString))
