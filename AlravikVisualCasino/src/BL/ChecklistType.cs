@@ -140,20 +140,15 @@ namespace Alravik.VisualCasino.BL
             bool retval = base.CanDelete(connection, transaction, out noDeleteReason);
             if (retval)
             {
-                using (DbCommand cmd = connection.CreateCommand())
+                using (DbDataReader reader = ADOHelper.ExecuteReader(connection, transaction, "EXECUTE " + "dbo.CanDeleteChecklistType @ChecklistTypeGUID = " + Toolkit.GuidToQuotedStr(ChecklistTypeGUID)))
                 {
-                    cmd.Transaction = transaction;
-                    cmd.CommandText = "EXECUTE " + "dbo.CanDeleteChecklistType @ChecklistTypeGUID = " + Toolkit.GuidToQuotedStr(ChecklistTypeGUID);
-                    using (DbDataReader reader = cmd.ExecuteReader())
+                    if (reader.Read())
                     {
-                        if (reader.Read())
-                        {
-                            noDeleteReason = SQLUtils.ReadString(reader, "NoDeleteReason");
-                            retval = SQLUtils.ReadLogicalInt(reader, "CanDelete");
-                        }
-                        else
-                            throw new Exception("No rows returned from CanDeleteChecklistType stored procedure");
+                        noDeleteReason = SQLUtils.ReadString(reader, "NoDeleteReason");
+                        retval = SQLUtils.ReadLogicalInt(reader, "CanDelete");
                     }
+                    else
+                        throw new Exception("No rows returned from CanDeleteChecklistType stored procedure");
                 }
             }
             return retval;

@@ -140,20 +140,15 @@ namespace Alravik.VisualCasino.BL
             bool retval = base.CanDelete(connection, transaction, out noDeleteReason);
             if (retval)
             {
-                using (DbCommand cmd = connection.CreateCommand())
+                using (DbDataReader reader = ADOHelper.ExecuteReader(connection, transaction, "EXECUTE " + "dbo.CanDeleteChecklistTypeField @ChecklistTypeFieldGUID = " + Toolkit.GuidToQuotedStr(this.ChecklistTypeFieldGUID)))
                 {
-                    cmd.Transaction = transaction;
-                    cmd.CommandText = "EXECUTE " + "dbo.CanDeleteChecklistTypeField @ChecklistTypeFieldGUID = " + Toolkit.GuidToQuotedStr(this.ChecklistTypeFieldGUID);
-                    using (DbDataReader reader = cmd.ExecuteReader())
+                    if (reader.Read())
                     {
-                        if (reader.Read())
-                        {
-                            noDeleteReason = SQLUtils.ReadString(reader, "NoDeleteReason");
-                            retval = SQLUtils.ReadLogicalInt(reader, "CanDelete");
-                        }
-                        else
-                            throw new Exception("No rows returned from CanDeleteChecklistTypeField stored procedure");
+                        noDeleteReason = SQLUtils.ReadString(reader, "NoDeleteReason");
+                        retval = SQLUtils.ReadLogicalInt(reader, "CanDelete");
                     }
+                    else
+                        throw new Exception("No rows returned from CanDeleteChecklistTypeField stored procedure");
                 }
             }
             return retval;

@@ -179,24 +179,19 @@ namespace Alravik.VisualCasino.BL
         {
             // The GUID is written into the command text as a quoted literal rather than passed as
             // a parameter.
-            using (DbCommand command = connection.CreateCommand())
+            using (DbDataReader reader = ADOHelper.ExecuteReader(connection, trans, "EXECUTE dbo.CanDeleteDailyLogType " +
+                  "@DailyLogTypeGUID = " + Toolkit.GuidToQuotedStr(dailyLogTypeGuid)))
             {
-                command.Transaction = trans;
-                command.CommandText = "EXECUTE dbo.CanDeleteDailyLogType " +
-                  "@DailyLogTypeGUID = " + Toolkit.GuidToQuotedStr(dailyLogTypeGuid);
-                using (DbDataReader reader = command.ExecuteReader())
+                if (reader.Read())
                 {
-                    if (reader.Read())
-                    {
-                        noDeleteReason = SQLUtils.ReadString(reader, "NoDeleteReason");
-                        return SQLUtils.ReadLogicalInt(reader, "CanDelete");
-                    }
-                    else
-                    {
-                        // The procedure must return one row. An empty result is treated as an error
-                        // instead of allowing the delete.
-                        throw new Exception("No rows returned from CanDeleteDailyLogType stored procedure");
-                    }
+                    noDeleteReason = SQLUtils.ReadString(reader, "NoDeleteReason");
+                    return SQLUtils.ReadLogicalInt(reader, "CanDelete");
+                }
+                else
+                {
+                    // The procedure must return one row. An empty result is treated as an error
+                    // instead of allowing the delete.
+                    throw new Exception("No rows returned from CanDeleteDailyLogType stored procedure");
                 }
             }
         }

@@ -184,7 +184,7 @@ namespace Alravik.VisualCasino.BL {
             if (result) {
                 // The procedure must return at least one row. Only the first row is read, and zero
                 // rows throws.
-                using (DbDataReader reader = ConnectionUtils.ExecuteDataReader(connection, transaction, "EXECUTE dbo.CanDeleteDivision @DivisionGUID = " + Toolkit.GuidToQuotedStr(DivisionGUID), new Dictionary<string, object>())) {
+                using (DbDataReader reader = ADOHelper.ExecuteReader(connection, transaction, "EXECUTE dbo.CanDeleteDivision @DivisionGUID = " + Toolkit.GuidToQuotedStr(DivisionGUID))) {
                     // runs within the given transaction, if any
                     if (reader.Read()) {
                         noDeleteReason = SQLUtils.ReadString(reader, "NoDeleteReason");

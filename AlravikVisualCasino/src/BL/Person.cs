@@ -1926,7 +1926,7 @@ ON DispatchEmployees.EmployeeGuid = Persons.PersonGuid
         /// </summary>
         public static bool CanDelete(DbConnection connection, DbTransaction trans, Guid personGuid, out string noDeleteReason)
         {
-            using (DbDataReader reader = ConnectionUtils.ExecuteDataReader(connection, trans, "EXECUTE dbo.CanDeletePerson @PersonGUID = " + Renronia.Toolkit.GuidToQuotedStr(personGuid), new Dictionary<string, object>()))
+            using (DbDataReader reader = Renronia.Data.ADOHelper.ExecuteReader(connection, trans, "EXECUTE dbo.CanDeletePerson @PersonGUID = " + Renronia.Toolkit.GuidToQuotedStr(personGuid)))
             {
                 if (reader.Read())
                 {

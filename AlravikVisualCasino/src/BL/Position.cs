@@ -295,7 +295,7 @@ namespace Alravik.VisualCasino.BL
 
             if (can == true)
             {
-                using (DbDataReader reader = ConnectionUtils.ExecuteDataReader(connection, transaction, "EXECUTE dbo.CanDeletePosition @PositionGUID = " + Toolkit.GuidToQuotedStr(PositionGUID), new Dictionary<string, object>()))
+                using (DbDataReader reader = ADOHelper.ExecuteReader(connection, transaction, "EXECUTE dbo.CanDeletePosition @PositionGUID = " + Toolkit.GuidToQuotedStr(PositionGUID)))
                 {
                     // The procedure must return at least one row, and only the first row is used.
                     // Getting no row is raised as an error rather than treated as "cannot delete".
