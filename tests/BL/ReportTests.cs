@@ -44,6 +44,12 @@ namespace Alravik.Tests.BL
         }
 
         [Fact]
+        public void ListViewTextKeepsItsEndWhenNewlinesWiden()
+        {
+            Assert.Equal("ab  cd", VisualCasinoToolkit.FormatListViewText("ab\ncd"));
+        }
+
+        [Fact]
         public void PdfNameBesideAnExistingFileStaysInItsFolder()
         {
             // The folder name has a dot and the file already exists; a cancelled run stops

@@ -937,8 +937,8 @@ namespace Alravik.VisualCasino.BL
         public const String SHORT_DATE_TIME_FORMAT = SHORT_DATE_FORMAT + " " + SHORT_TIME_FORMAT;
 
         /// <summary>
-        /// Null gives "". Text longer than 1024 characters is cut to 1024 and "..." is added, so
-        /// 2,000 characters become 1,027.
+        /// Null gives "". Each "\r\n" or "\n" becomes two spaces; text then longer than 1024
+        /// characters is cut to 1024 and "..." is added, so 2,000 characters become 1,027.
         /// </summary>
         public static String FormatListViewText(String text)
         {
@@ -946,6 +946,11 @@ namespace Alravik.VisualCasino.BL
             {
                 return "";
             }
+            // "\r\n" is replaced before "\n", because in the other order a "\r" would be left
+            // before each pair of spaces. The length is measured after the replacements, so no
+            // character is cut without the "...". A lone "\r" is kept.
+            text = text.Replace("\r\n", "  ");
+            text = text.Replace("\n", "  ");
             int charLength = 1024;
 
             String messageEnd = "...";
@@ -955,11 +960,6 @@ namespace Alravik.VisualCasino.BL
                 messageEnd = "";
             }
 
-            // "\r\n" is replaced before "\n", because in the other order a "\r" would be left
-            // before each pair of spaces. Each replacement keeps or grows the length, so Substring
-            // with the length measured beforehand never runs past the end. A lone "\r" is kept.
-            text = text.Replace("\r\n", "  ");
-            text = text.Replace("\n", "  ");
             return text.Substring(0, charLength) + messageEnd;
 
         }
