@@ -100,5 +100,13 @@ namespace Alravik.Tests.BL
             Assert.Equal(176, Person.GetStringToWeightPounds("80 kilograms"));
             Assert.Equal(180, Person.GetStringToWeightPounds("180 lbs"));
         }
+
+        [Fact]
+        public void SinFileAgeSetsBirthDateThatManyYearsBeforeTheAlert()
+        {
+            SinEntity sin = new SinEntity { SinDate = new DateTime(2024, 5, 6) };
+            SinFileImporter.AddSinElement(sin, new SinChildren(), "Age", "40");
+            Assert.Equal(new DateTime(1984, 5, 6), sin.DOB);
+        }
     }
 }

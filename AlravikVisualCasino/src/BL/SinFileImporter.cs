@@ -230,7 +230,7 @@ catch(Exception E)
 			else if (label.Equals("Age", StringComparison.OrdinalIgnoreCase))
 			{
 				DateValue birthdate = new DateValue();
-				sinEntity.SinDate.AddYears(int.Parse(value));
+				sinEntity.DOB = sinEntity.SinDate.AddYears(-int.Parse(value));
 			}
 			else if (label.Equals("Hair Color", StringComparison.OrdinalIgnoreCase))
 			{
