@@ -126,5 +126,15 @@ namespace Alravik.Tests.BL
             Assert.Equal(camera, parameters["CameraGuid0"]);
             Assert.Equal(monitor, parameters["MonitorGuid0"]);
         }
+
+        [Fact]
+        public void SinLogEmptiesAMonthOldTableBeforeAddingTheNewLog()
+        {
+            DateTime now = new DateTime(2024, 5, 6);
+            RecordingConnection connection = new RecordingConnection { Results = new[] { Row(("MinSinLogDate", now.AddDays(-40)), ("CurrentDate", now)) } };
+            SinLog.AddLog(connection, "x");
+            Assert.Equal("TRUNCATE TABLE SinLogs", connection.Executed[1]);
+            Assert.StartsWith("INSERT INTO SinLogs", connection.Executed[2]);
+        }
     }
 }

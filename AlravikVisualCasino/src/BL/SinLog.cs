@@ -94,6 +94,7 @@ namespace Alravik.VisualCasino.BL
 
 		public static void AddLog(DbConnection connection, DbTransaction trans, String description, Guid sinAlertGuid)
 		{
+			TruncateOldLogs(connection, trans);
 			object sinAlertGuidValue = DBNull.Value;
 
 			if (sinAlertGuid != System.Guid.Empty)
@@ -114,7 +115,6 @@ namespace Alravik.VisualCasino.BL
 
 				command.ExecuteNonQuery();
 			}
-			TruncateOldLogs(connection, trans);
 		}
 		
 
