@@ -99,6 +99,8 @@ namespace Alravik.Tests.FR
             for (uint i = 0; i < scores.Length; i++)
                 list.AddScore(Id(i + 1), 100 + i, scores[i], (int)(10 - i));
             list.MergeScore(Id(3), 0, 60, 1);   // keeps the higher score, takes the lower sort score
+            list.MergeScore("a", 3, 1);         // a new other id with a score of exactly 3 is added once
+            Assert.Equal(7, list.Count);
             list.Sort(40);
             Assert.Equal(new uint[] { 2, 3, 6, 5 }, LowIds(list));
             Assert.Equal(101ul, list.GetFirstTransactionId());

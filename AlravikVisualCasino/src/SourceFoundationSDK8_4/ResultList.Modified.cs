@@ -162,7 +162,7 @@ namespace Alravik.VisualCasino.SourceFoundationSDK8_4
             {
                 AppendScore(otherId, score, sortScore);
             }
-            if (score >= 3)
+            if (score > 3)
             {
                 AppendScore(otherId, score, sortScore);
             }
