@@ -2,8 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
+using System.IO;
+using System.Text.RegularExpressions;
 using Alravik.Tests.Renronia;
 using Alravik.VisualCasino.BL;
+using Alravik.VisualCasino.BL.Reporting;
+using Alravik.VisualCasino.SourceReporting;
 using Xunit;
 
 namespace Alravik.Tests.BL
@@ -144,6 +148,15 @@ namespace Alravik.Tests.BL
             string html = Incident.ToHtml(new List<object> { incident }, true);
             Assert.Contains("<td style='font:10pt arial;text-align: left;border-bottom: 1px solid #c9c9c9;padding:0.3em;vertical-align: top;'>&lt;Fight&gt;</td>", html);
             Assert.StartsWith("<html>", html);
+        }
+
+        [Fact]
+        public void ReportShowsTheLastModifiedDateAsLastUpdated()
+        {
+            Incident incident = new Incident { IncidentDate = new DateTime(2024, 5, 6, 7, 8, 9), LastModifiedDate = new DateTime(2024, 6, 1, 10, 11, 12) };
+            StringWriter writer = new StringWriter();
+            new IncidentHtmlReport(null, incident, new List<IncidentPersonNotify>(), new List<IncidentAttachment>(), null, null, new IncidentPrintOptions()).WritePartialHtml(writer, null);
+            Assert.Matches(@"Last Updated:\s*</td>\s*<td[^>]*>\s*" + Regex.Escape(VisualCasinoToolkit.DateTimeFormatter(incident.LastModifiedDate)), writer.ToString());
         }
 
         [Fact]

@@ -325,7 +325,7 @@ namespace Alravik.VisualCasino.SourceReporting
             Last Updated:
         </td>
         <td style='" + fieldValueCellStyle + @"'>
-" + HtmlReportGenerator.SpecialHtmlEncode(VisualCasinoToolkit.DateTimeFormatter(incident.IncidentDate)) + @"            
+" + HtmlReportGenerator.SpecialHtmlEncode(VisualCasinoToolkit.DateTimeFormatter(incident.LastModifiedDate)) + @"            
         </td>
         <td style='" + labelValueCellStyle + @"'>
             Police Involved:
