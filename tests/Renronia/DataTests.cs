@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
+using System.Data.SqlClient;
+using System.IO;
 using Renronia.Data;
 using Xunit;
 
@@ -176,6 +178,14 @@ namespace Alravik.Tests.Renronia
             Assert.Equal("Bob", global::Renronia.Toolkit.GetNextQuotedToken(ref s, ","));
             Assert.Equal("C, D", global::Renronia.Toolkit.GetNextQuotedToken(ref s, ","));
             Assert.Equal("", s);
+        }
+
+        [Fact]
+        public void ConnectSQLServerThrowsWhenTheServerCannotBeReached()
+        {
+            // The failure is logged to this folder before it is rethrown.
+            Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\" + "Alravik\\VisualCasino8\\logs");
+            Assert.ThrowsAny<SqlException>(() => ADOHelper.ConnectSQLServer("sa", "pw", "127.0.0.1,1", "VisualCasino;Connection Timeout=1"));
         }
 
         [Fact]

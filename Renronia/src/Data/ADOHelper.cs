@@ -180,6 +180,7 @@ namespace Renronia.Data
                 string connectionErrorLogPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\" + "Alravik\\VisualCasino8\\logs\\connectionError.log";
                 File.AppendAllText(connectionErrorLogPath, "connection error, connection string:" + connectionString.Replace(";Password=" + password + ";", ";Password=*****;"));
                 con.Dispose();
+                throw;
             }
             return con;
         }
