@@ -2373,6 +2373,7 @@ public class Toolkit
     memoryStream = new MemoryStream(buffer.Length);
     // write the bytes for the memory stream
     memoryStream.Write(buffer, 0, buffer.Length);
+    memoryStream.Position = 0;
     // The memory stream is left open because GDI+ needs the source stream for as long as the Image
     // lives.
     return Image.FromStream(memoryStream);
