@@ -1,7 +1,7 @@
 using System;
 using System.DirectoryServices;
 using System.Security;
-using System.Data.SqlClient;
+using System.Data.OleDb;
 using System.Data.Common;
 
 namespace Renronia.Security {
@@ -10,7 +10,7 @@ namespace Renronia.Security {
 		/// <summary>
 		/// The connection is opened before it is returned; the caller owns it and must close it.
 		/// </summary>
-		public static SqlConnection CreateActiveDirectoryConnection(string userName, string password)
+		public static OleDbConnection CreateActiveDirectoryConnection(string userName, string password)
 		{
 			string connectionString= 
 				"Provider=ADsDSOObject;Password=" + 
@@ -18,7 +18,7 @@ namespace Renronia.Security {
 				";User ID=" + 
 				userName + 
 				";Encrypt Password=True;Mode=Read;Bind Flags=0;ADSI Flag=-2147483648";
-			SqlConnection conn = new SqlConnection(connectionString);
+			OleDbConnection conn = new OleDbConnection(connectionString);
 			conn.Open();
 			return conn;
 		}
