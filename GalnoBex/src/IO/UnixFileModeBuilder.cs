@@ -33,7 +33,7 @@ namespace GalnoBex.IO
             {
                 if ((owner & 1) == 1)
                 { 
-                    umode = umode | UnixFileMode.UserRead;
+                    umode = umode | UnixFileMode.UserExecute;
                 }
 
                 if ((owner & 2) == 2)
@@ -43,7 +43,7 @@ namespace GalnoBex.IO
 
                 if ((owner & 4) == 4)
                 {
-                    umode = umode | UnixFileMode.UserExecute;
+                    umode = umode | UnixFileMode.UserRead;
                 }
             }
 
@@ -51,7 +51,7 @@ namespace GalnoBex.IO
             {
                 if ((group & 1) == 1)
                 {                    
-                    umode = umode | UnixFileMode.GroupRead;
+                    umode = umode | UnixFileMode.GroupExecute;
                 }
 
                 if ((group & 2) == 2)
@@ -61,7 +61,7 @@ namespace GalnoBex.IO
 
                 if ((group & 4) == 4)
                 {                    
-                    umode = umode | UnixFileMode.GroupExecute;
+                    umode = umode | UnixFileMode.GroupRead;
                 }
             }
 
@@ -70,7 +70,7 @@ namespace GalnoBex.IO
             {
                 if ((other & 1) == 1)
                 {                    
-                    umode = umode | UnixFileMode.OtherRead;
+                    umode = umode | UnixFileMode.OtherExecute;
                 }
 
                 if ((other & 2) == 2)
@@ -80,7 +80,7 @@ namespace GalnoBex.IO
 
                 if ((other & 4) == 4)
                 {
-                    umode = umode | UnixFileMode.OtherExecute;
+                    umode = umode | UnixFileMode.OtherRead;
                 }
             }
             
