@@ -1,11 +1,13 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Data.Common;
 using System.Drawing;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using GalnoBex.Controls;
+using GalnoBex.Data;
 using GalnoBex.Debugging;
 using Xunit;
 
@@ -27,6 +29,35 @@ namespace Alravik.Tests.GalnoBex
                 Message m = Message.Create(Handle, message, IntPtr.Zero, IntPtr.Zero);
                 WndProc(ref m);
             }
+        }
+
+        /// <summary>Rows are { key, text }: one column shows the text, and rows with the same key are equal.</summary>
+        private class Rows : ITreeColumnController, ISearchCriteria
+        {
+            public int ColumnCount => 1;
+            public string GetDisplay(object obj, int column, out object tag) { tag = null; return ((string[])obj)[1]; }
+            public Color GetBackColor(object obj) => Color.White;
+            public string GetHeader(int column, out int width, out bool isVisible, out object tag) { width = 100; isVisible = true; tag = null; return "Row"; }
+            public void InitImageList(ImageList imageList) { }
+            public ColumnSorter ColumnSorter => null;
+            public bool AllowExpand => false;
+            public bool AutoExpand => false;
+            public ContentAlignment GetAlignment(int column) => ContentAlignment.MiddleLeft;
+            public TreeColumnSorter TreeColumnSorter => null;
+            public string Title { get; set; }
+            public bool ForAutoRefresh { get; set; }
+            public Guid SearchGuid { get; set; }
+            public IDatabaseConnectionFactory Factory { get; set; }
+            public string GetSQL() => "";
+            public string GetWhereClause(out Dictionary<string, object> parameters) { parameters = null; return ""; }
+            public string GetOptionsDisplay() => "";
+            public ILoader GetObjectFromReader(DbDataReader reader) => null;
+            public bool IsEqual(object obj1, object obj2) => ((string[])obj1)[0] == ((string[])obj2)[0];
+        }
+
+        private class Tree : TreeListViewSearchCriteria
+        {
+            public Tree(Rows rows) { columnController = rows; searchCriteria = rows; }
         }
 
         private static T Show<T>(T control) where T : Control
@@ -150,6 +181,16 @@ namespace Alravik.Tests.GalnoBex
             text.Text = "typed";
             Assert.Equal("typed", box.GetSelectedValue().Object);
             box.FindForm().Close();
+        }
+
+        [Fact]
+        public void TreeListViewSearchCriteriaRemovingDuplicatesShowsNewRowsAndReplacesEqualOnes()
+        {
+            Tree tree = new Tree(new Rows()) { RemoveDuplicates = true };
+            tree.AddItem(new[] { "1", "Table 7" });
+            tree.AddItem(new[] { "2", "Table 9" });
+            tree.AddItem(new[] { "1", "Table 12" });
+            Assert.Equal(new[] { "Table 12", "Table 9" }, tree.TreeListView.Nodes.Select(n => (string)n[0]));
         }
 
         [Fact]

@@ -740,10 +740,14 @@ namespace GalnoBex.Controls
                     if (searchCriteria.IsEqual(item, newItem))
                     {
                         virtualList[i] = newItem;
+                        TreeListViewControls.Node node = lvResults.Nodes.Find(n => n.Tag == item);
+                        node.Tag = newItem;
+                        RefreshItem(node);
                         return;
                     }
                 }
                 virtualList.Add(result);
+                lvResults.Nodes.Add(AddVirtualItem(result));
                 
             }
             catch (Exception)
