@@ -1,4 +1,6 @@
+using System.IO;
 using System.Linq;
+using System.Reflection;
 using Alravik.VisualCasino.FRClient7;
 using Alravik.VisualCasino.SinClient7;
 using Alravik.VisualCasino.SinClient7.BL;
@@ -26,6 +28,31 @@ namespace Alravik.Tests.SinClient7
             Assert.NotEqual(first, second);
             Assert.Equal("cached reply {\"status\":\"SUCCESS\"}", encryption.DecryptString(first));
             Assert.Equal("cached reply {\"status\":\"SUCCESS\"}", new Encryption(() => Encryption.StringToSecureString("0123456789abcdef")).DecryptString(second));
+        }
+
+        [Fact]
+        public void ReplacingACachedItemKeepsItsFile()
+        {
+            string file = CacheFileRepository.CacheFilesFolder + "\\replaced-key";
+            var saved = new System.Threading.ManualResetEventSlim();
+            Cache.OnCacheItemExpired holdUntilSaved = (key, value, reason) => { if ((string)key == "replaced-key") saved.Wait(2000); };
+            Cache.Instance.OnChacheItemEdpired += holdUntilSaved;
+            CacheFileRepository.ClearCacheFiles();
+            Cache.Instance.InitCache(null);
+            try
+            {
+                Cache.Instance.Set("replaced-key", JsonResult.FromJson("{\"status\":\"SUCCESS\",\"result\":1}"));
+                Cache.Instance.Set("replaced-key", JsonResult.FromJson("{\"status\":\"SUCCESS\",\"result\":2}"));
+                saved.Set();
+                for (int i = 0; i < 20 && File.Exists(file); i++) System.Threading.Thread.Sleep(100);
+                Assert.True(File.Exists(file));
+            }
+            finally
+            {
+                Cache.Instance.OnChacheItemEdpired -= holdUntilSaved;
+                typeof(Cache).GetField("fileRepository", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+                CacheFileRepository.ClearCacheFiles();
+            }
         }
 
         [Fact]

@@ -98,7 +98,7 @@ namespace Alravik.VisualCasino.SinClient7.Caching
             {
                 OnChacheItemEdpired.Invoke(key, value, reason);
             }
-            if (fileRepository != null)
+            if (fileRepository != null && reason != EvictionReason.Replaced)
             {
                 DeleteExpiredCacheItemFile(key);
             }
