@@ -56,6 +56,22 @@ namespace Alravik.Tests.SinClient7
         }
 
         [Fact]
+        public void CacheFileKeysReadBackUnchanged()
+        {
+            var repository = new CacheFileRepository();
+            string[] keys = { "casino_7.1", "q+r/s=" };
+            foreach (string key in keys) repository.SaveCacheItemToFile(key, JsonResult.FromJson("{\"status\":\"SUCCESS\",\"result\":7}"));
+            try
+            {
+                Assert.All(keys, key => Assert.Contains(repository.GetCacheItemsFromFiles<JsonResult>(), item => item.key == key));
+            }
+            finally
+            {
+                foreach (string key in keys) File.Delete(CacheFileRepository.CacheFilesFolder + "\\" + repository.GetFileNameFromKey(key));
+            }
+        }
+
+        [Fact]
         public void GeneratedPasswordsFollowTheirOptions()
         {
             string password = CryptoPassword.GenerateRandomPassword();

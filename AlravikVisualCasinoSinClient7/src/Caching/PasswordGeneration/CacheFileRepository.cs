@@ -26,6 +26,7 @@ namespace Alravik.VisualCasino.SinClient7.Caching.PasswordGeneration
         public CacheFileRepository() { }
         public string GetFileNameFromKey(string key)
         {
+            key = key.Replace("_", "%5F");
             while(key.Contains(@"/", StringComparison.CurrentCulture))
             {
                 key = key.Replace('/', '_');
@@ -38,7 +39,7 @@ namespace Alravik.VisualCasino.SinClient7.Caching.PasswordGeneration
             {
                 key = key.Replace('_', '/');
             }
-            return key;
+            return key.Replace("%5F", "_");
         }
         public void SaveCacheItemToFile<T>(string key, T item)
         {
@@ -87,7 +88,7 @@ namespace Alravik.VisualCasino.SinClient7.Caching.PasswordGeneration
                 try
                 {
                     var item = JsonConvert.DeserializeObject<T>(_encryption != null ? _encryption.DecryptString(encryptedContent) : encryptedContent);
-                    var fileName = Path.GetFileNameWithoutExtension(file);
+                    var fileName = Path.GetFileName(file);
                     var creationDate = File.GetCreationTime(file);
                     itemsArray.Add((GetKeyFromFromFileName(fileName), (item, creationDate)));
                 }
