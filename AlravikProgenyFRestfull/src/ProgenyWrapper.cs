@@ -103,6 +103,7 @@ namespace Alravik.ProgenyFRestfull
         public bool Enroll(string id, List<string> fileNames)
         {
             List<System.IO.Stream> outputStreams = new List<System.IO.Stream>();
+            bool enrolled;
 
             // DotNetZip reads the added file streams only when Save runs. They stay open until
             // after the upload and are disposed afterwards.
@@ -128,7 +129,8 @@ namespace Alravik.ProgenyFRestfull
 
                         //URI: enroll/{subjectid}/{zipfilename}/{security}
                         string url = ProgenyWrapper.BaseUrl + "enroll/" + id + "/ProgenyWrapper.zip/" + ProgenyWrapper.Token;
-                        var aa = GalnoBex.Web.WebRequestHelper.UploadFile(new GalnoBex.Web.ProxySetup(), url, fs, "");
+                        var aa = GalnoBex.Web.WebRequestHelper.UploadFile(new GalnoBex.Web.ProxySetup(), url, fs, "", out System.Net.HttpStatusCode statusCode, out string statusDescription, null);
+                        enrolled = statusCode == System.Net.HttpStatusCode.OK;
                         var resp = GalnoBex.Json.Json.ToObject<ProgenyResult>(aa);
                     }
                 }
@@ -145,7 +147,7 @@ namespace Alravik.ProgenyFRestfull
                 }
             }
 
-            return true;
+            return enrolled;
         }
 
         public int GalleryCount()

@@ -60,7 +60,7 @@ namespace Alravik.Tests.ProgenyFRestfull
         }
 
         [Fact]
-        public void EnrollFromFiles_ThenCompare_PutsTheMatchingSubjectFirst()
+        public void EnrollFromFiles_ThenCompare_PutsTheMatchingSubjectFirst_AndAWrongTokenIsRefused()
         {
             var wrapper = new ProgenyWrapper();
             string ann = Picture("ann.png", Color.White, Color.Black), bob = Picture("bob.png", Color.Black, Color.Yellow);
@@ -75,6 +75,8 @@ namespace Alravik.Tests.ProgenyFRestfull
                 Assert.Equal(new[] { 202, 101 }, new[] { matches[0].DatabaseID, matches[1].DatabaseID });
                 Assert.True(matches[0].MatchScore > matches[1].MatchScore);
             }
+            ProgenyWrapper.Token = "wrong";
+            Assert.False(wrapper.Enroll("303", new List<string> { ann }));
         }
 
         [Fact]
