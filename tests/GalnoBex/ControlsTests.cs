@@ -1,14 +1,18 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.ComponentModel;
+using System.Data;
 using System.Data.Common;
 using System.Drawing;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using GalnoBex.Controls;
 using GalnoBex.Data;
 using GalnoBex.Debugging;
+using Alravik.Tests.Renronia;
 using Xunit;
 
 namespace Alravik.Tests.GalnoBex
@@ -58,6 +62,22 @@ namespace Alravik.Tests.GalnoBex
         private class Tree : TreeListViewSearchCriteria
         {
             public Tree(Rows rows) { columnController = rows; searchCriteria = rows; }
+        }
+
+        /// <summary>Holds each connection until released; with no connection to give it throws.</summary>
+        private class Gate : IDatabaseConnectionFactory
+        {
+            public readonly ManualResetEventSlim Entered = new ManualResetEventSlim(), Release = new ManualResetEventSlim();
+            public DbConnection Connection;
+            public DbConnection CreateConnection()
+            {
+                Entered.Set();
+                Release.Wait();
+                if (Connection == null)
+                    throw new InvalidOperationException("The server went away");
+                return Connection;
+            }
+            public void DisposeConnection(DbConnection connection) { }
         }
 
         private static T Show<T>(T control) where T : Control
@@ -191,6 +211,30 @@ namespace Alravik.Tests.GalnoBex
             tree.AddItem(new[] { "2", "Table 9" });
             tree.AddItem(new[] { "1", "Table 12" });
             Assert.Equal(new[] { "Table 12", "Table 9" }, tree.TreeListView.Nodes.Select(n => (string)n[0]));
+        }
+
+        [Fact]
+        public void TreeListViewSearchCriteriaIgnoresTheErrorOfASupersededSearch()
+        {
+            Tree tree = Show(new Tree(new Rows()));
+            var errors = new List<string>();
+            bool completed = false;
+            tree.UpdateEvent += (sender, e) => { if (e.IsError) errors.Add(e.StatusDisplay); completed |= e.IsCompleted; };
+            Gate failing = new Gate(), working = new Gate { Connection = new RecordingConnection { Results = new[] { new DataTable() } } };
+
+            tree.StartSearch(failing, new Rows(), new Rows(), false);
+            failing.Entered.Wait();
+            BackgroundWorker first = (BackgroundWorker)typeof(TreeListViewSearchCriteria).GetField("backgroundWorker", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(tree);
+            tree.StartSearch(working, new Rows(), new Rows(), false);
+            working.Entered.Wait();
+
+            // The first search fails once the second has begun; only the second is reported.
+            failing.Release.Set();
+            DebuggingTests.WaitUntil(() => !first.IsBusy);
+            working.Release.Set();
+            DebuggingTests.WaitUntil(() => completed);
+            Assert.Empty(errors);
+            tree.FindForm().Close();
         }
 
         [Fact]

@@ -481,6 +481,12 @@ namespace GalnoBex.Controls
             }
             catch (Exception ex)
             {
+                // A superseded worker's error belongs to no search on show, and leaves the
+                // current worker's flag alone.
+                if (sender != this.currentBackgroundWorker)
+                {
+                    return;
+                }
                 this.hasError = true;
                 // Errors are kept in hasError and lastError rather than rethrown.
                 // RunWorkerCompleted reports them through UpdateEvent, and the message includes
@@ -494,8 +500,8 @@ namespace GalnoBex.Controls
         {
             bool isCancelled = false;
 
-            // The error check comes before the sender check, so an error flag set by any worker is
-            // reported, not only by the current one.
+            // The error check comes before the sender check. Only the current worker sets the
+            // error flag.
             if (this.hasError)
             {
                 DoUpdateEvent(0, 0, this.lastError, GalnoBex.Threading.UpdateStatus.Error, this, ref isCancelled);

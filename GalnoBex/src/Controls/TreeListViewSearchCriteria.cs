@@ -634,6 +634,12 @@ namespace GalnoBex.Controls
             }
             catch (Exception ex)
             {
+                // A superseded worker's error belongs to no search on show, and leaves the
+                // current worker's flag alone.
+                if (sender != currentBackgroundWorker)
+                {
+                    return;
+                }
                 hasError = true;
                     lastError = "Error in TreeListViewSearchCriteria: \r\n" +
                     "SQL: " + sql + "\r\n" +
@@ -645,7 +651,7 @@ namespace GalnoBex.Controls
 
 
         /// <summary>
-        /// The error check comes before the sender check, so an error from any worker is reported.
+        /// The error check comes before the sender check. Only the current worker sets the error.
         /// </summary>
         private void backgroundWorker_ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
