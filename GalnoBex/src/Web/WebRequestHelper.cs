@@ -67,13 +67,13 @@ namespace GalnoBex.Web
             Stream requestStream = request.GetRequestStream();
 
             requestStream.Write(boundarybytes, 0, boundarybytes.Length);
-            byte[] bytes = System.Text.Encoding.UTF8.GetBytes("UploadFile");
+            byte[] bytes = System.Text.Encoding.UTF8.GetBytes("Content-Disposition: form-data; name=\"UploadFile\"\r\n\r\nUploadFile");
             requestStream.Write(bytes, 0, bytes.Length);
             requestStream.Write(boundarybytes, 0, boundarybytes.Length);
 
             string headerTemplate = "Content-Disposition: form-data; name=\"{0}\"; filename=\"{1}\"\r\nContent-Type: {2}\r\n\r\n";
 
-            string header = string.Format(headerTemplate, "file", fileName, request.ContentType);
+            string header = string.Format(headerTemplate, "file", fileName, "application/octet-stream");
             byte[] headerbytes = Encoding.UTF8.GetBytes(header);
 
             requestStream.Write(headerbytes, 0, headerbytes.Length);
