@@ -166,6 +166,14 @@ namespace Alravik.Tests.VisualCasino
             }
             Assert.Empty(CaptureHelper.GetCaptureList());
             Assert.Null(CaptureHelper.FindCrossbarDevice("Crossbar"));
+
+            // A software camera has no device path; the search goes on past it.
+            var software = new DirectShowLib.DsDevice();
+            var usb = new DirectShowLib.DsDevice();
+            typeof(DirectShowLib.DsDevice).GetProperty("Name").SetValue(software, "Virtual Cam");
+            typeof(DirectShowLib.DsDevice).GetProperty("Name").SetValue(usb, "USB Camera");
+            typeof(DirectShowLib.DsDevice).GetProperty("DevicePath").SetValue(usb, @"\\?\usb#vid_046d");
+            Assert.Same(usb, CaptureHelper.FindDevice(new List<DirectShowLib.DsDevice> { software, usb }, @"\\?\usb#vid_046d"));
         }
 
         [Fact]

@@ -194,7 +194,7 @@ namespace VideoCapture
                 {
                     return dev;
                 }
-                else if (dev.DevicePath.Equals(name))
+                else if (string.Equals(dev.DevicePath, name))
                 {
                     return dev;
                 }
